@@ -1,0 +1,10 @@
+using System;
+using System.Threading.Tasks;
+
+namespace NorleLor.Logic.Functions.Interfaces
+{
+    public interface IEditStudent
+    {
+        Task<bool> EditAsync(Guid studentId, string firstName, string middlesNames, string lastName);
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace NorleLor.Logic.RemoteSignin.Interfaces
+{
+    public interface IGetTeacherId
+    {
+        Task<string> GetTeacherIdAsync();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using NorleLor.Models.StandardModels;
+
+namespace NorleLor.Logic.SyncManagement.Interfaces
+{
+    public interface IHttpGetAppliedBehaviours
+    {
+        Task<IEnumerable<AppliedBehaviour>> GetAppliedBehavioursAsync();
+
+        Task<IEnumerable<AppliedDetention>> GetAppliedDetentionsAsync();
+
+    }
+}

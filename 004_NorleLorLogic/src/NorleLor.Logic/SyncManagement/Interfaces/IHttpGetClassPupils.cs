@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using NorleLor.Models.StandardModels;
+
+namespace NorleLor.Logic.SyncManagement.Interfaces
+{
+    public interface IHttpGetClassPupils
+    {
+        Task<IEnumerable<ClassStudent>> GetClassPupilAssocationsAsync();
+    }
+}

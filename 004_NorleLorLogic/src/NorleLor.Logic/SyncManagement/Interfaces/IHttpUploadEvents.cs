@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace NorleLor.Logic.SyncManagement.Interfaces
+{
+    public interface IHttpUploadEvents
+    {
+        Task<bool> UploadRecentEventsAsync();
+    }
+}

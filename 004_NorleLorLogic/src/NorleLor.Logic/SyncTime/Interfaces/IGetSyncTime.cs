@@ -1,0 +1,10 @@
+using System;
+using System.Threading.Tasks;
+
+namespace NorleLor.Logic.SyncTime.Interfaces
+{
+    public interface IGetSyncTime
+    {
+        Task<DateTime> GetLastSyncTimeAsync();
+    }
+}

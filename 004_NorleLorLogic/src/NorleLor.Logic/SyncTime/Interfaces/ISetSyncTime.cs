@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace NorleLor.Logic.SyncTime.Interfaces
+{
+    public interface ISetSyncTime
+    {
+        Task SetLastSyncTimeAsync();
+    }
+}

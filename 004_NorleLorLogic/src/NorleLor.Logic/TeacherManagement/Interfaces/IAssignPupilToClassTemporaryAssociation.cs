@@ -1,0 +1,11 @@
+using System;
+using System.Threading.Tasks;
+
+namespace NorleLor.Logic.TeacherManagement.Interfaces
+{
+    public interface IAssignPupilToClassTemporaryAssociation
+    {
+        Task<bool> AssignPupilToClassTemporaryAsync(Guid classId, Guid pupilId);
+        Task<bool> RemovePupiltoClassTemporaryAsync(Guid classId, Guid pupilId);
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace NorleLor.Models.IncidentReporting
+{
+    public class Trigger
+    {
+        public Guid Id { get; set; }
+        public Guid OrganisationId { get; set; }
+        public string Name { get; set; }
+    }
+}

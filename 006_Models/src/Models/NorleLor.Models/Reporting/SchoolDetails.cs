@@ -1,0 +1,7 @@
+namespace NorleLor.Models.Reporting
+{
+    public class SchoolDetails
+    {
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace NorleLor.Models.User
+{
+    public class ApiStatus
+    {
+        public bool Status { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace NorleLor.Models.WebModels
+{
+    public class WebYear
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace NorleLor.ViewModels.Interfaces.ExpandedWindowInterfaces
+
+{
+    public interface IBehaviourViewModel : IViewModel
+    {
+        void CleanVM();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace NorleLor.ViewModels.Interfaces.ExpandedWindowInterfaces
+{
+    public interface IStarOfDayViewModel : IViewModel
+    {
+        Task SetupAsync();
+
+        Task CloseAsync();
+    }
+}

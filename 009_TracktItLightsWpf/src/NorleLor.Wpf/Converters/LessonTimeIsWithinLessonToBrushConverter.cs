@@ -1,0 +1,9 @@
+namespace TracktItLights.Wpf.Converters
+{
+    internal class HasColourToVisibilityConverter
+    {
+        public HasColourToVisibilityConverter()
+        {
+        }
+    }
+}
