@@ -77,7 +77,7 @@ namespace NorleLor.Repository
 
         public async Task<T> FindAsync(System.Linq.Expressions.Expression<Func<T, bool>> predicate)
         {
-            var obj = new T();
+            T obj = null;
             if (_dbContext != null)
             {
                 var obj2 = await _dbContext.Set<T>().FirstOrDefaultAsync(predicate);

@@ -59,7 +59,7 @@ namespace NorleLor.Repository
 
             configOptionss.Add(configOptions);
 
-            IOptions<IdentityOptions> options = new OptionsManager<IdentityOptions>(configOptionss);
+            IOptions<IdentityOptions> options = new OptionsManager<IdentityOptions>(new OptionsFactory<IdentityOptions>(configOptionss, new IPostConfigureOptions<IdentityOptions>[] { }));
 
             _userManager = new UserManager<ApplicationUser>(
                 store,
@@ -73,7 +73,7 @@ namespace NorleLor.Repository
                 new Logger<UserManager<ApplicationUser>>(new LoggerFactory()));
 
             // need to do this if using user manager to reset password ...
-            var tempProvider = new DataProtectorTokenProvider<ApplicationUser>(new BrariVanDataProtectorpProvider());
+            var tempProvider = new DataProtectorTokenProvider<ApplicationUser>(new BrariVanDataProtectorpProvider(), Options.Create(new DataProtectionTokenProviderOptions()), new Logger<DataProtectorTokenProvider<ApplicationUser>>(new LoggerFactory()));
             
             _userManager.RegisterTokenProvider(TokenOptions.DefaultProvider, tempProvider);
         }

@@ -1,0 +1,8 @@
+using System;
+
+namespace NorleLor.MessageCentre.Interfaces
+{
+    public interface IMessageCentre : ISend, ISubscribe, IDisposable
+    {
+    }
+}
