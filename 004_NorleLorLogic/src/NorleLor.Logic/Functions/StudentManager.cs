@@ -13,6 +13,22 @@ namespace NorleLor.Logic.Functions
     public class StudentManager : IAddStudent, IEditStudent, IGetStudents, IDeleteStudent
     {
         /// <summary>
+        /// Splits a full name into its first name, middle names and last name.
+        /// </summary>
+        /// <param name="name">The full name.</param>
+        /// <returns>The first name, the middle names and the last name.</returns>
+        [Obsolete]
+        public string[] ParseStudentName(string name)
+        {
+            var parts = (name ?? string.Empty).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+
+            if (parts.Length < 2)
+                return new[] { parts.FirstOrDefault() ?? string.Empty, string.Empty, string.Empty };
+
+            return new[] { parts[0], string.Join(" ", parts.Skip(1).Take(parts.Length - 2)), parts[parts.Length - 1] };
+        }
+
+        /// <summary>
         /// Adds a new student to the database.
         /// </summary>
         /// <param name="firstName">The first name of the new student.</param>

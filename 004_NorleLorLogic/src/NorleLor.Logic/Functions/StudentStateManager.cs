@@ -4,7 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using NorleLor.Logic.Functions.Interfaces;
-using NorleLor.Logic.Functions.Models;
 using NorleLor.Logic.SpecialEvents;
 using NorleLor.Models.StandardModels;
 using NorleLor.Repository;

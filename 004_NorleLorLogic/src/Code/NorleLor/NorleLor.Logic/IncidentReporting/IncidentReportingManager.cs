@@ -4,9 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using NorleLor.Logic.IncidentReporting.Interfaces;
-using NorleLor.Repository.Database;
-using NorleLor.Data.Pupil;
-using NorleLor.Data.Staff;
 using NorleLor.Models.IncidentReporting;
 using NorleLor.Repository;
 using NorleLor.Repository.Interfaces;
@@ -104,7 +101,7 @@ namespace NorleLor.Logic.IncidentReporting {
 
                 foreach(var leadUp in leadUPs) {
 
-                    if(leadUp.BehaviourId == Guid.Empty || SpecialEventIds.Ids.Contains(leadUp.EventId)) {
+                    if(leadUp.BehaviourId == Guid.Empty || SpecialEventIds.Ids.Contains(leadUp.BehaviourId)) {
                         continue;
                     }
 
