@@ -28,8 +28,8 @@ namespace NorleLor.Logic.Logging
                 return false;
             }
 
-            var machineId = input[0];
-            var email = input[1];
+            var machineId = Environment.MachineName;
+            var email = input[0];
 
             return await _httpClient.HttpPostNoAuthentication(new {
                 UserName = userName,
