@@ -1,0 +1,9 @@
+namespace NorleLor.ViewModels.Interfaces
+{
+    /// <summary>
+    /// Marks a view model.
+    /// </summary>
+    public interface IViewModel
+    {
+    }
+}
