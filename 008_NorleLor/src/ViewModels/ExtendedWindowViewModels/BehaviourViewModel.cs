@@ -17,7 +17,7 @@ using NorleLor.ViewModels.VMMessage;
 
 namespace NorleLor.ViewModels.ExtendedWindowViewModels
 {
-    public class BehaviourViewModel : BaseViewModel, IBehaviourViewModel
+    public class BehaviourViewModel : BaseViewModel, IBehaviourViewModel, IMessageSubscriber
     {
         private readonly IGetBehaviours _behaviourManager;
         private readonly IGetPupilBookedDetentions _bookedDetentionManager;

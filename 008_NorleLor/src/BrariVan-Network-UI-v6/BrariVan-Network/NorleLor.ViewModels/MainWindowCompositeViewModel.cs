@@ -4,14 +4,13 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Windows.Threading;
-using NorleLor.DelegateCommand;
+using DelegateCommand;
 using NorleLor.Logic.Functions.Interfaces;
 using NorleLor.Logic.Printing.Interfaces;
 using NorleLor.Logic.RemoteSignin.Interfaces;
 using NorleLor.MessageCentre;
 using NorleLor.MessageCentre.Interfaces;
 using NorleLor.Models.StandardModels;
-using NorleLor.ProjectConstants;
 using NorleLor.ViewModels.Base;
 using NorleLor.ViewModels.CustomEventArgs;
 using NorleLor.ViewModels.Interfaces;
@@ -160,7 +159,7 @@ namespace NorleLor.ViewModels
             });
 
             _sendMessage = MessageCentreFactory.GetMessageCentre();
-            _sendMessage.Subscribe<MainWindowCompositeViewModel>(this, typeof(IPrimaryCompositeViewModel));
+            ((ISubscribe)_sendMessage).Subscribe<MainWindowCompositeViewModel>(this, typeof(IPrimaryCompositeViewModel));
 
             VerticalViewModel = verticalViewModel;
             ExtendedViewModel = extendedViewModel;
@@ -299,7 +298,7 @@ namespace NorleLor.ViewModels
             if (IsLock)
             {
                 LoginViewModel.Clear();
-                var doUsersExist = _credentialManager.DoUsersExist();
+                var doUsersExist = ((ICreateUser)_credentialManager).DoUsersExist();
                 OnLoginWindow();
                 if (!doUsersExist)
                 {
@@ -330,7 +329,7 @@ namespace NorleLor.ViewModels
 
         private void GetUserStatus()
         { 
-            var doUsersExist = _credentialManager.DoUsersExist();
+            var doUsersExist = ((ICreateUser)_credentialManager).DoUsersExist();
             OnLoginWindow();
 
             if (!doUsersExist)
@@ -410,7 +409,7 @@ namespace NorleLor.ViewModels
         {
             if(IsBusy)return;
             IsBusy = true;
-            _printReport.CreateCertificate(isDay, pupilName, className, date, _certificateGenerator , xpsD =>
+            ((ICreateCertificate)_printReport).CreateCertificate(isDay, pupilName, className, date, _certificateGenerator , xpsD =>
             {
                 var documentPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),
               "tempBrarivanCertXPSDocument.xps");

@@ -644,7 +644,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 return false;
 
             IsBusy = true;
-            var result = await _reportManager.SaveIncidentReportAsync(report.GetReport());
+            var result = await ((ISaveIncidentReport)_reportManager).SaveIncidentReportAsync(report.GetReport());
             IsBusy = false;
             return result;
         }
@@ -672,8 +672,8 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
             }
 
             IsBusy = true;
-            await _reportManager.SaveIncidentReportAsync(SelectedReport.GetReport());
-            var result = await _reportManager.CompleteIncidentReport(SelectedReport.GetReport().Id);
+            await ((ISaveIncidentReport)_reportManager).SaveIncidentReportAsync(SelectedReport.GetReport());
+            var result = await ((ICompleteIncidentReport)_reportManager).CompleteIncidentReport(SelectedReport.GetReport().Id);
             IsBusy = false;
 
             if (result)
@@ -711,7 +711,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
             {
                 if (await _reportManager.PupilExists(outstanding) == false)
                 {
-                    await _reportManager.DeleteReportAsync(outstanding.Id);
+                    await ((IDeleteReport)_reportManager).DeleteReportAsync(outstanding.Id);
                     outstanding.IsDeleted = true;
 
                     if (!hasReportsDeleted)
@@ -726,7 +726,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 var eventLogReport = await _reportManager.GenerateEventLog(outstanding);
                 if (eventLogReport == null)
                 {
-                    await _reportManager.DeleteReportAsync(outstanding.Id);
+                    await ((IDeleteReport)_reportManager).DeleteReportAsync(outstanding.Id);
 
                     if (!hasReportsDeleted)
                         hasReportsDeleted = true;
@@ -776,7 +776,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
         private async void ExecuteDeleteReportAsync()
         {
             IsBusy = true;
-            await _reportManager.DeleteReportAsync(_reportViewModelToDelete.ReportId);
+            await ((IDeleteReport)_reportManager).DeleteReportAsync(_reportViewModelToDelete.ReportId);
             IsBusy = false;
 
             ShowDeleteIncidentReportMessage = false;
@@ -876,11 +876,11 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
 
         private async Task GetOptions()
         {
-            var locations = await _reportManager.GetLocationsAsync();
-            var triggers = await _reportManager.GetTriggersAsync();
-            var motives = await _reportManager.GetMotivesAsync();
-            var actions = await _reportManager.GetActionsAsync();
-            var physicalDropdowns = await _reportManager.GetPhyscalDropdownsAsync();
+            var locations = await ((IGetIncidentReportingOptions)_reportManager).GetLocationsAsync();
+            var triggers = await ((IGetIncidentReportingOptions)_reportManager).GetTriggersAsync();
+            var motives = await ((IGetIncidentReportingOptions)_reportManager).GetMotivesAsync();
+            var actions = await ((IGetIncidentReportingOptions)_reportManager).GetActionsAsync();
+            var physicalDropdowns = await ((IGetIncidentReportingOptions)_reportManager).GetPhyscalDropdownsAsync();
             Locations = locations;
             Triggers = triggers;
             Motives = motives;
@@ -1057,7 +1057,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
             var report = SelectedReport.GetReport();
 
             IsBusy = true;
-            var result = await _reportManager.UpdateCompletedIncidentReportAsync(_verbs,
+            var result = await ((IUpdateCompletedIncidentReport)_reportManager).UpdateCompletedIncidentReportAsync(_verbs,
                 new UpdateIncidentReport
                 {
                     Id = SelectedReport.CompleteReportId,

@@ -214,7 +214,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 behaviour.IsEdited = false;
             }
 
-            await _behaviourManager.SetBehavioursAsync(behavioursForSave);
+            await ((IEditBehaviour)_behaviourManager).SetBehavioursAsync(behavioursForSave);
             this.BehavioursToEdit.Clear();
             this.IsEdited = false;
             IsBusy = false;
@@ -259,7 +259,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
 
             IsBusy = true;
 
-            var behaviours = await _behaviourManager.GetBehavioursAsync(SelectedCategory.Id);
+            var behaviours = await ((IGetBehaviours)_behaviourManager).GetBehavioursAsync(SelectedCategory.Id);
             var returnedBehaviours = new List<EditBehaviourItemViewModel>();
 
             foreach (var behaviour in behaviours)
@@ -289,7 +289,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
         private async Task SetupBehavioursAsync()
         {
             IsBusy = true;
-            await _behaviourManager.SetupAsync();
+            await ((ISetupBehaviours)_behaviourManager).SetupAsync();
             IsBusy = false;
         }
         #endregion
