@@ -780,7 +780,7 @@ namespace NorleLor.ViewModels
             if (!IsFreeVersion)
             {
                 System.Diagnostics.Process.Start(
-                    "https://identity-server.example/account/ForgotPassword");
+                    new System.Diagnostics.ProcessStartInfo("https://identity-server.example/account/ForgotPassword") { UseShellExecute = true });
                 return;
             }
             if (string.IsNullOrWhiteSpace(UserName)) { return; }
@@ -1351,7 +1351,7 @@ namespace NorleLor.ViewModels
                 {
                     if (key != null)
                         key.SetValue("BrariVan Lights Application Startup",
-                                     "\"" + Assembly.GetEntryAssembly().Location + "\"");
+                                     "\"" + Environment.ProcessPath + "\"");
                 }
                 catch
                 {

@@ -570,7 +570,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 return;
 
             var reportId = SelectedReport.CompletedReportId;
-            Process.Start(string.Format("{0}/reporting/incidentreport/{1}", "https://incident-portal.example", reportId));
+            Process.Start(new ProcessStartInfo(string.Format("{0}/reporting/incidentreport/{1}", "https://incident-portal.example", reportId)) { UseShellExecute = true });
         }
 
         #endregion

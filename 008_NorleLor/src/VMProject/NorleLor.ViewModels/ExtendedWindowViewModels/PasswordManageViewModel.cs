@@ -125,7 +125,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 return;
             }
 
-            Process.Start(Constants.CHANGE_PASSWORD_URL);
+            Process.Start(new ProcessStartInfo(Constants.CHANGE_PASSWORD_URL) { UseShellExecute = true });
         }
 
         private void OnViewProfile()
@@ -133,7 +133,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
             if (this.IsFreeVersion)
                 return;
 
-            Process.Start(Constants.MY_CLASSES_URL);
+            Process.Start(new ProcessStartInfo(Constants.MY_CLASSES_URL) { UseShellExecute = true });
         }
         #endregion
 
