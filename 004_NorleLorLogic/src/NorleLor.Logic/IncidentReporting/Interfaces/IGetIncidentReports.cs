@@ -5,7 +5,7 @@ using NorleLor.Models.Reporting;
 
 namespace NorleLor.Logic.IncidentReporting.Interfaces
 {
-    public interface IGetIncidentReports
+    public interface IGetIncidentReports : ISaveIncidentReport, ICompleteIncidentReport, IDeleteReport, IGetIncidentReportingOptions, IUpdateCompletedIncidentReport
     {
         Task<bool> PupilExists(IncidentReport report);
 
