@@ -16,7 +16,7 @@ namespace NorleLor.Logic.SyncManagement
     /// <summary>
     /// This butt-ugly concrete class takes the models from the cloud API and stores them in the local database
     /// </summary>
-    public class ApplicationDataManager : IStoreApplicationSettings
+    public class ApplicationDataManager : IStoreApplicationSettings, IGetApplicationSettings
     {
         /// <summary>
         /// Store the gloabl behaviour cateogries
@@ -444,6 +444,35 @@ namespace NorleLor.Logic.SyncManagement
 
             }
 
+        }
+
+        public async Task StoreAlwaysOnTopAsync(bool onTop)
+        {
+            using (var repo = new RepositoryFactory<SchoolSetting>().GetRepository())
+            {
+                var record = await repo.AllAsync();
+                if (!record.Any())
+                {
+                    repo.Add(new SchoolSetting() { AlwaysOnTop = onTop });
+                }
+                else
+                {
+                    var setting = record.First();
+                    setting.AlwaysOnTop = onTop;
+                    repo.Update(setting);
+                }
+
+                await repo.CommitChangesAsync();
+            }
+        }
+
+        public async Task<SchoolSetting> GetSchoolSettingAsync()
+        {
+            using (var repo = new RepositoryFactory<SchoolSetting>().GetRepository())
+            {
+                var record = await repo.AllAsync();
+                return record.FirstOrDefault() ?? new SchoolSetting();
+            }
         }
 
     }

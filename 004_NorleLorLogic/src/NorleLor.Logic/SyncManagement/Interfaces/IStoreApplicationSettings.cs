@@ -75,5 +75,12 @@ namespace NorleLor.Logic.SyncManagement.Interfaces
         /// <param name="consolidate"></param>
         /// <returns></returns>
         Task StoreIsConsolidatePupilEventsAsync(bool consolidate);
+
+        /// <summary>
+        /// Stores whether the application window stays on top of the other windows
+        /// </summary>
+        /// <param name="onTop"></param>
+        /// <returns></returns>
+        Task StoreAlwaysOnTopAsync(bool onTop);
     }
 }

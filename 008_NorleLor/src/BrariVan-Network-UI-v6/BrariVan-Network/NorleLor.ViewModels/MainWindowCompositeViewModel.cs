@@ -472,7 +472,7 @@ namespace NorleLor.ViewModels
                 OnBehaviourRegistered(m.Value.Item1, m.Value.Item2);
             }
 
-            if (message.From == typeof(IPasswordManageViewModel))
+            if (message.From == typeof(IPasswordManageViewModel) || message.From == typeof(ISettingsViewModel))
             {
                 var m = message as ViewModelMessage<Tuple<int, bool>>;
                 if(m == null)return;
