@@ -7,13 +7,22 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Tuple = System.Tuple;
 using NorleLor.Logic.Functions;
+using NorleLor.Logic.IncidentReporting;
+using NorleLor.Logic.Printing;
+using NorleLor.Logic.RemoteSignin;
+using NorleLor.Logic.Reporting;
+using NorleLor.Logic.SpecialEvents;
 using NorleLor.Logic.SyncManagement;
 using NorleLor.MessageCentre;
 using NorleLor.MessageCentre.Interfaces;
+using NorleLor.Models.StandardModels;
+using NorleLor.Repository;
 using NorleLor.ViewModels;
 using NorleLor.ViewModels.ExtendedWindowViewModels;
 using NorleLor.ViewModels.Interfaces;
 using NorleLor.ViewModels.Interfaces.ExpandedWindowInterfaces;
+using NorleLor.ViewModels.ItemViewModels;
+using NorleLor.ViewModels.VMMessage;
 using Xunit;
 
 namespace TracktItLights.Tests
@@ -46,6 +55,46 @@ namespace TracktItLights.Tests
                 Receive(message);
                 return Task.CompletedTask;
             }
+        }
+
+        /// <summary>
+        /// Stands for the pupils' view model in report mode: answers the class list's report messages with the class and
+        /// the pupils chosen, as the report expects them.
+        /// </summary>
+        private class ReportPupils : IMessageSubscriber
+        {
+            public IEnumerable<StudentItemViewModel> Chosen = new StudentItemViewModel[0];
+
+            public ReportPupils()
+            {
+                ((ISubscribe)MessageCentreFactory.GetMessageCentre()).Subscribe(this, typeof(IStudentViewModel));
+            }
+
+            public void Receive<T>(IMessage<T> message)
+            {
+                if (!(message.Value is Tuple<int, Class, DateTime, DateTime, bool> report) || report.Item1 == 1 || report.Item1 == 4)
+                    return;
+
+                MessageCentreFactory.GetMessageCentre().Send(new ViewModelMessage<Tuple<IEnumerable<StudentItemViewModel>, Class>>
+                {
+                    To = typeof(IReportViewModel),
+                    Value = Tuple.Create(Chosen, report.Item2),
+                    From = typeof(IStudentViewModel)
+                });
+            }
+
+            public Task ReceiveAsync<T>(IMessage<T> message)
+            {
+                Receive(message);
+                return Task.CompletedTask;
+            }
+        }
+
+        private static BehaviourManager NewBehaviourManager()
+        {
+            var users = new UserRepositoryFactory(new Hasher());
+            var authenticate = new AuthenticationManager(new CredentialManager(users), users);
+            return new BehaviourManager(authenticate, new StudentStateManager(), new IncidentReportingManager(new IncidentDetails(authenticate, users)));
         }
 
         private static async Task Until(Func<bool> condition)
@@ -120,6 +169,65 @@ namespace TracktItLights.Tests
 
             Assert.Equal(stored.Id, vm.SelectedClass.Id);
             await Until(() => vm.Pupils.Count == 3);
+        }
+
+        [Fact]
+        public async Task ReportCountsTheClassesAndThePupilsLoggedEvents()
+        {
+            var behaviours = NewBehaviourManager();
+            await behaviours.SetupAsync();
+            // behaviour icons load as WPF images: the behaviours reported here have none, so the report gets no image manager
+            using (var repo = new RepositoryFactory<Behaviour>().GetRepository())
+            {
+                var all = (await repo.AllAsync()).ToList();
+                all.ForEach(b => b.Icon = null);
+                repo.UpdateRange(all);
+                await repo.CommitChangesAsync();
+            }
+            var classes = new ClassManager();
+            var students = new StudentManager();
+            var seven = await classes.AddAsync("7B");
+            var ann = await students.AddAsync("Ann", "", "Lee");
+            var bob = await students.AddAsync("Bob", "", "Hill");
+            await classes.AddStudentToClass(seven.Id, ann.Id);
+            await classes.AddStudentToClass(seven.Id, bob.Id);
+            var categories = (await behaviours.GetCategoriesAsync()).ToList();
+            var green = categories.Single(c => c.IsPositive);
+            var orange = categories.Single(c => c.Order == 1);
+            var teacher = Guid.NewGuid().ToString();
+            await behaviours.SetStudentBehaviourAsync(new[] { ann.Id, bob.Id }, (await behaviours.GetBehavioursAsync(green.Id)).First(b => !SpecialBehaviourIds.Ids.Contains(b.Id)), seven.Id, green, teacher);
+            await behaviours.SetStudentBehaviourAsync(new[] { bob.Id }, (await behaviours.GetBehavioursAsync(orange.Id)).First(), seven.Id, orange, teacher);
+            // the events fall on the last school day: the event log leaves weekends out
+            using (var repo = new RepositoryFactory<Event>().GetRepository())
+            {
+                var events = (await repo.AllAsync()).ToList();
+                events.ForEach(e => { while (e.Time.DayOfWeek == DayOfWeek.Saturday || e.Time.DayOfWeek == DayOfWeek.Sunday) e.Time = e.Time.AddDays(-1); });
+                repo.UpdateRange(events);
+                await repo.CommitChangesAsync();
+            }
+            var classList = new ClassViewModel(classes);
+            await classList.SetupAsync();
+            var pupils = new ReportPupils();
+            var reports = new ReportManager();
+            var report = new ReportViewModel(reports, reports, reports, reports, behaviours, null, new ReportPrintManager());
+
+            report.SelectedDateRange = report.DateRanges.Single(r => r.Text == "This week");
+            await Until(() => report.LoggedEvents != null && !report.IsBusy);
+
+            Assert.Equal(new[] { 2, 1, 0, 0 }, report.PieItems.OrderBy(p => p.Title).Select(p => p.Value));
+            Assert.Equal(2, report.BarItems.SelectMany(g => g).Sum(b => b.Positive.Sum()));
+            Assert.Equal(1, report.BarItems.SelectMany(g => g).Sum(b => b.Negative.Sum()));
+            Assert.Equal(new[] { "Ann Lee", "Bob Hill", "Bob Hill" }, report.LoggedEvents.Select(e => e.EventLogReport.StudentName).OrderBy(n => n));
+            Assert.Equal(new[] { 2, 1, 0, 0 }, report.Categories.Select(c => c.TotalCount));
+
+            pupils.Chosen = new[] { new StudentItemViewModel { Student = bob } };
+            report.ClearReports();
+            report.WholeClass = false;
+            await Until(() => report.LoggedEvents != null && !report.IsBusy);
+
+            Assert.Equal("Bob Hill", report.PupilName);
+            Assert.Equal(new[] { 1, 1, 0, 0 }, report.PieItems.OrderBy(p => p.Title).Select(p => p.Value));
+            Assert.Equal(new[] { 1, 1, 0, 0 }, report.Categories.Select(c => c.TotalCount));
         }
 
         [Fact]
