@@ -4,7 +4,7 @@ using NorleLor.Models.StandardModels;
 
 namespace NorleLor.Logic.Functions.Interfaces
 {
-    public interface IGetBehaviourCategories
+    public interface IGetBehaviourCategories : IGetBehaviours, IEditBehaviour, ISetupBehaviours
     {
         Task<IEnumerable<BehaviourCategory>> GetCategoriesAsync();
     }
