@@ -1,0 +1,140 @@
+using System;
+using System.Linq;
+using System.Security;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using NorleLor.Logic.Functions;
+using NorleLor.Logic.RemoteSignin;
+using NorleLor.Logic.SyncManagement;
+using NorleLor.Models.StandardModels;
+using NorleLor.Repository;
+using NorleLor.WebApi.StandIn;
+
+namespace TracktItLights.Tests
+{
+    /// <summary>
+    /// Starts the web API and sign-in stand-in (stubs/WebApi) in this process on a free port of 127.0.0.1 with a fresh
+    /// copy of its school (stubs/WebApi/school.json), and points the program at it (NORLELOR_WEB_API_URL,
+    /// NORLELOR_TOKEN_ENDPOINT) until it is disposed. Use it as <c>IClassFixture&lt;WebApiStandIn&gt;</c> on a
+    /// <see cref="TestFolder"/> test class, then <see cref="SignInAsync"/> in each test; <see cref="Stop"/> takes the
+    /// server away, <see cref="SchoolStore.Reset"/> on <see cref="Store"/> gives the school back as loaded.
+    /// </summary>
+    public sealed class WebApiStandIn : IDisposable
+    {
+        public const string TEACHER = "alex.morgan@hillstreet.example";
+        public const string EXPIRED_TEACHER = "jo.reid@hillstreet.example";
+        public const string PASSWORD = "Lights-2024";
+        private const string WEB_API_URL_SETTING = "NORLELOR_WEB_API_URL";
+        private const string TOKEN_ENDPOINT_SETTING = "NORLELOR_TOKEN_ENDPOINT";
+
+        private readonly WebApplication _app;
+        private readonly string _previousWebApiUrl = Environment.GetEnvironmentVariable(WEB_API_URL_SETTING);
+        private readonly string _previousTokenEndpoint = Environment.GetEnvironmentVariable(TOKEN_ENDPOINT_SETTING);
+        private bool _stopped;
+
+        public WebApiStandIn()
+        {
+            Store = new SchoolStore();
+            _app = Program.CreateApp(new[] { "--urls", "http://127.0.0.1:0" }, Store);
+            _app.StartAsync().GetAwaiter().GetResult();
+            Address = _app.Urls.Single();
+            Environment.SetEnvironmentVariable(WEB_API_URL_SETTING, Address);
+            Environment.SetEnvironmentVariable(TOKEN_ENDPOINT_SETTING, Address + "/");
+        }
+
+        /// <summary>
+        /// The stand-in's school and what it has received (uploads, usage log)
+        /// </summary>
+        public SchoolStore Store { get; }
+
+        public string Address { get; }
+
+        public static SecureString Secure(string text)
+        {
+            var secure = new SecureString();
+            foreach (var c in text) secure.AppendChar(c);
+            return secure;
+        }
+
+        /// <summary>
+        /// The AuthenticationManager (IAuthenticate, IHttpVerbs) as the DI module binds it
+        /// </summary>
+        public static AuthenticationManager NewAuthenticationManager()
+        {
+            var users = new UserRepositoryFactory(new Hasher());
+            return new AuthenticationManager(new CredentialManager(users), users);
+        }
+
+        /// <summary>
+        /// Signs in to the school edition the way the login screen does (probe, /status, AuthenticateAsync, the local
+        /// login for the teacher id, SetupAccessTokensAsync) and marks the program as the school edition as the upgrade
+        /// does (SetApplicationAsPro). Returns the teacher id, empty when the sign-in is refused.
+        /// </summary>
+        public static async Task<string> SignInAsync(string userName = TEACHER, string password = PASSWORD)
+        {
+            var authenticate = NewAuthenticationManager();
+            if (!await authenticate.HasLoginServiceConnctionAsync() || !await authenticate.HasConnectionAsync() ||
+                !await authenticate.AuthenticateAsync(userName, Secure(password)))
+            {
+                return string.Empty;
+            }
+
+            var teacherId = await new CredentialManager(new UserRepositoryFactory(new Hasher())).LoginUserAsync(userName, Secure(password), false);
+            if (string.IsNullOrEmpty(teacherId))
+            {
+                return string.Empty;
+            }
+
+            await authenticate.SetupAccessTokensAsync();
+            authenticate.SetApplicationAsPro();
+            return teacherId;
+        }
+
+        /// <summary>
+        /// Brings the signed-in teacher's school into the local database: categories, behaviours, class behaviours and
+        /// detention groups through SyncDown and ApplicationDataManager; classes, pupils and class-pupil links written
+        /// as they come (the program's TeacherDataManager is not written yet).
+        /// </summary>
+        public static async Task DownloadSchoolAsync()
+        {
+            var download = new SyncDown(NewAuthenticationManager());
+            var settings = new ApplicationDataManager();
+            await settings.StoreBehaviourCategoriesAsync(await download.GetBehaviourCategoriesAsync());
+            await settings.StoreBehavioursAsync(await download.GetBehavioursAsync());
+            await settings.StoreClassBehavioursAsync((await download.GetDataAsync()).ClassBehaviours);
+            await settings.StoreDetentionGroupsAsync(await download.GetDetentionGroupsAsync());
+
+            using (var classes = new RepositoryFactory<Class>().GetRepository())
+            using (var pupils = new RepositoryFactory<Student>().GetRepository())
+            using (var links = new RepositoryFactory<ClassStudent>().GetRepository())
+            {
+                classes.AddAll(await download.GetClassesAsync());
+                pupils.AddAll(await download.GetPupilsAsync());
+                links.AddAll(await download.GetClassPupilAssocationsAsync());
+                await classes.CommitChangesAsync();
+                await pupils.CommitChangesAsync();
+                await links.CommitChangesAsync();
+            }
+        }
+
+        /// <summary>
+        /// Takes the server away, as a lost connection does
+        /// </summary>
+        public void Stop()
+        {
+            if (!_stopped)
+            {
+                _stopped = true;
+                _app.StopAsync().GetAwaiter().GetResult();
+                _app.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            }
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            Environment.SetEnvironmentVariable(WEB_API_URL_SETTING, _previousWebApiUrl);
+            Environment.SetEnvironmentVariable(TOKEN_ENDPOINT_SETTING, _previousTokenEndpoint);
+        }
+    }
+}
