@@ -922,6 +922,13 @@ namespace NorleLor.Logic.Functions
 
                 repo.AddAll(behaviours);
                 await repo.CommitChangesAsync();
+
+                // local classes have cohort 0: offer them the seeded behaviours (a sync replaces these rows)
+                using (IRepository<ClassBehaviour> classBehaviourRepo = new RepositoryFactory<ClassBehaviour>().GetRepository())
+                {
+                    classBehaviourRepo.AddAll(behaviours.Select(b => new ClassBehaviour { BehaviourId = b.Id }));
+                    await classBehaviourRepo.CommitChangesAsync();
+                }
             }
         }
 
