@@ -1,0 +1,112 @@
+using System;
+using System.Linq;
+using System.Security;
+using System.Threading.Tasks;
+using NorleLor.Logic.Functions;
+using NorleLor.Logic.IncidentReporting;
+using NorleLor.Logic.RemoteSignin;
+using NorleLor.Models.StandardModels;
+using NorleLor.Repository;
+
+namespace TracktItLights.Tests
+{
+    /// <summary>
+    /// The logic classes joined as VersionOneKernelSetupModule binds them, on the test's own database,
+    /// with a registered free teacher, seeded behaviours and a class of pupils when a test asks for them
+    /// </summary>
+    public abstract class LogicTestFolder : TestFolder
+    {
+        protected readonly UserRepositoryFactory UserRepositoryFactory;
+        protected readonly CredentialManager CredentialManager;
+        protected readonly AuthenticationManager AuthenticationManager;
+        protected readonly IncidentReportingManager IncidentReportingManager;
+        protected readonly StudentStateManager StudentStateManager;
+        protected readonly BehaviourManager BehaviourManager;
+        protected readonly ClassManager ClassManager;
+        protected readonly StudentManager StudentManager;
+
+        protected LogicTestFolder()
+        {
+            UserRepositoryFactory = new UserRepositoryFactory(new Hasher());
+            CredentialManager = new CredentialManager(UserRepositoryFactory);
+            AuthenticationManager = new AuthenticationManager(CredentialManager, UserRepositoryFactory);
+            IncidentReportingManager = new IncidentReportingManager(new IncidentDetails(AuthenticationManager, UserRepositoryFactory));
+            StudentStateManager = new StudentStateManager();
+            BehaviourManager = new BehaviourManager(AuthenticationManager, StudentStateManager, IncidentReportingManager);
+            ClassManager = new ClassManager();
+            StudentManager = new StudentManager();
+        }
+
+        protected static SecureString Secure(string text)
+        {
+            var secure = new SecureString();
+            foreach (var c in text) secure.AppendChar(c);
+            return secure;
+        }
+
+        /// <summary>
+        /// Registers the free teacher "ann" (password "apple", first pet "Rex") and gives the local user id, which is the teacher id
+        /// </summary>
+        protected Task<string> RegisterAsync()
+        {
+            return CredentialManager.CreateUserAsync("ann", "ann@school.example", "Hill School", Secure("apple"),
+                new[] { "First pet?" }, new[] { "Rex" });
+        }
+
+        /// <summary>
+        /// Seeds the default behaviours and gives the categories: green (0), orange (1), yellow (2), red (3)
+        /// </summary>
+        protected async Task<BehaviourCategory[]> SeedAsync()
+        {
+            await BehaviourManager.SetupAsync();
+            return (await BehaviourManager.GetCategoriesAsync()).OrderBy(c => c.Order).ToArray();
+        }
+
+        /// <summary>
+        /// Adds a local class with the named pupils in it
+        /// </summary>
+        protected async Task<(Class Class, Student[] Pupils)> AddClassAsync(string name, params string[] pupilNames)
+        {
+            var newClass = await ClassManager.AddAsync(name);
+            var pupils = new Student[pupilNames.Length];
+
+            for (var i = 0; i < pupilNames.Length; i++)
+            {
+                pupils[i] = await StudentManager.AddAsync(pupilNames[i], string.Empty, "Lee");
+                await ClassManager.AddStudentToClass(newClass.Id, pupils[i].Id);
+            }
+
+            return (newClass, pupils);
+        }
+
+        /// <summary>
+        /// The first active behaviour of the category that the class is offered
+        /// </summary>
+        protected async Task<Behaviour> OfferedAsync(BehaviourCategory category, Class inClass)
+        {
+            return (await BehaviourManager.GetActiveBehavioursAsync(category.Id, inClass.CohortId)).OrderBy(b => b.Order).First();
+        }
+
+        protected static async Task<Student> ReadPupilAsync(Guid id)
+        {
+            using (var repository = new RepositoryFactory<Student>().GetRepository())
+            {
+                return await repository.FindAsync(s => s.Id == id);
+            }
+        }
+
+        /// <summary>
+        /// Moves the time of a logged event (the logic stamps events with the present time)
+        /// </summary>
+        protected static async Task MoveEventAsync(Guid eventId, DateTime time)
+        {
+            using (var repository = new RepositoryFactory<Event>().GetRepository())
+            {
+                var e = await repository.FindAsync(x => x.Id == eventId);
+                e.Time = time;
+                repository.Update(e);
+                await repository.CommitChangesAsync();
+            }
+        }
+    }
+}
