@@ -1,0 +1,96 @@
+using System.Linq;
+using System.Threading.Tasks;
+using NorleLor.Logic.SpecialEvents;
+using NorleLor.Logic.SyncManagement;
+using NorleLor.Models.StandardModels;
+using Xunit;
+
+namespace TracktItLights.Tests
+{
+    /// <summary>
+    /// J9 (a class's pupils with their lights and points) and the rules of the lights: step-down and stars
+    /// </summary>
+    public class StudentStateTests : LogicTestFolder
+    {
+        private async Task<Student> CalculateStateAsync(Student pupil, Class room, BehaviourCategory[] categories)
+        {
+            var fresh = await ReadPupilAsync(pupil.Id);
+            await StudentStateManager.CalculateCurrentStudentState(fresh, categories, room.Id);
+            return fresh;
+        }
+
+        [Fact]
+        public async Task J9_AClassShowsItsPupilsWithTheirLightsAndPoints()
+        {
+            var teacherId = await RegisterAsync();
+            var categories = await SeedAsync();
+            var (room, pupils) = await AddClassAsync("7A", "Ann", "Bo");
+            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[0].Id }, await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId);
+            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[1].Id }, await OfferedAsync(categories[2], room), room.Id, categories[2], teacherId);
+
+            var shown = (await StudentManager.GetClassStudentsAsync(room.Id)).OrderBy(s => s.FirstName).ToArray();
+            await StudentStateManager.CalculateClassStudentPoints(shown, room.Id);
+            foreach (var pupil in shown)
+            {
+                await StudentStateManager.CalculateCurrentStudentState(pupil, categories, room.Id);
+            }
+            var colours = (await StudentManager.GetStudentStatusAsync(shown.Select(s => s.Id))).ToDictionary(c => c.Item1, c => c.Item2);
+
+            Assert.Equal(new[] { "Ann", "Bo" }, shown.Select(s => s.FirstName));
+            Assert.Equal(new[] { 1, 0 }, shown.Select(s => s.Points));
+            Assert.Equal(new[] { 0, 2 }, shown.Select(s => s.State));
+            Assert.Equal((uint)0xFFFFFF, colours[pupils[0].Id]);
+            Assert.Equal(categories[2].Colour, colours[pupils[1].Id]);
+        }
+
+        [Fact]
+        public async Task APositiveBehaviourStepsTheLightDownUnlessStepDownIsSwitchedOff()
+        {
+            var teacherId = await RegisterAsync();
+            var categories = await SeedAsync();
+            var (room, pupils) = await AddClassAsync("7A", "Ann", "Bo");
+            var green = await OfferedAsync(categories[0], room);
+            var red = await OfferedAsync(categories[3], room);
+
+            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[0].Id }, red, room.Id, categories[3], teacherId);
+            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[0].Id }, green, room.Id, categories[0], teacherId);
+            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[0].Id }, green, room.Id, categories[0], teacherId);
+
+            Assert.Equal(1, (await ReadPupilAsync(pupils[0].Id)).State);
+            Assert.Equal(1, (await CalculateStateAsync(pupils[0], room, categories)).State);
+
+            await new ApplicationDataManager().StoreBehaviourStepDownModeAsync(true);
+            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[1].Id }, red, room.Id, categories[3], teacherId);
+            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[1].Id }, green, room.Id, categories[0], teacherId);
+
+            Assert.Equal(3, (await CalculateStateAsync(pupils[1], room, categories)).State);
+        }
+
+        [Fact]
+        public async Task AStarClearsTheLightAndLastsUntilTheNextNegativeBehaviour()
+        {
+            var teacherId = await RegisterAsync();
+            var categories = await SeedAsync();
+            var (room, pupils) = await AddClassAsync("7A", "Ann");
+            var ann = new[] { pupils[0].Id };
+            var star = (await BehaviourManager.GetActiveBehavioursAsync(categories[0].Id, room.CohortId)).Single(b => SpecialBehaviourIds.Ids.Contains(b.Id));
+
+            await BehaviourManager.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[2], room), room.Id, categories[2], teacherId);
+            await BehaviourManager.SetStudentBehaviourAsync(ann, star, room.Id, categories[0], teacherId);
+            await BehaviourManager.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId);
+
+            var starred = await ReadPupilAsync(ann[0]);
+            Assert.True(starred.IsStar);
+            Assert.Equal(0, starred.State);
+            Assert.Equal(11, starred.Points);
+            Assert.True((await CalculateStateAsync(pupils[0], room, categories)).IsStar);
+
+            await BehaviourManager.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[1], room), room.Id, categories[1], teacherId);
+
+            Assert.False((await ReadPupilAsync(ann[0])).IsStar);
+            var calculated = await CalculateStateAsync(pupils[0], room, categories);
+            Assert.False(calculated.IsStar);
+            Assert.Equal(1, calculated.State);
+        }
+    }
+}
