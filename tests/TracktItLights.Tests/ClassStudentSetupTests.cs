@@ -1,0 +1,78 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using NorleLor.Logic.Excel;
+using NorleLor.Models.StandardModels;
+using NorleLor.Repository;
+using Xunit;
+
+namespace TracktItLights.Tests
+{
+    /// <summary>
+    /// J14: classes and pupils set up locally through ClassManager, StudentManager and the spreadsheet import
+    /// </summary>
+    public class ClassStudentSetupTests : LogicTestFolder
+    {
+        /// <summary>
+        /// Writes a spreadsheet with one pupil a row (first name, middle names, last name), its text in the shared string table as Excel keeps it
+        /// </summary>
+        private string WriteSpreadsheet(params string[][] rows)
+        {
+            var fileName = Path.Combine(Folder, "pupils.xlsx");
+            var texts = rows.SelectMany(r => r).Distinct().ToList();
+
+            using (var document = SpreadsheetDocument.Create(fileName, SpreadsheetDocumentType.Workbook))
+            {
+                var workbook = document.AddWorkbookPart();
+                workbook.Workbook = new Workbook();
+                var strings = workbook.AddNewPart<SharedStringTablePart>();
+                strings.SharedStringTable = new SharedStringTable(texts.Select(t => new SharedStringItem(new Text(t))));
+                var sheet = workbook.AddNewPart<WorksheetPart>();
+                sheet.Worksheet = new Worksheet(new SheetData(rows.Select(r => new Row(r.Select(t =>
+                    new Cell { DataType = CellValues.SharedString, CellValue = new CellValue(texts.IndexOf(t).ToString()) })))));
+                workbook.Workbook.AppendChild(new Sheets(new Sheet { Id = workbook.GetIdOfPart(sheet), SheetId = 1, Name = "Pupils" }));
+            }
+
+            return fileName;
+        }
+
+        [Fact]
+        public async Task J14_ClassesAndPupilsAreAddedRenamedDeletedAndImported()
+        {
+            var room = await ClassManager.AddAsync("7A");
+            Assert.True(await ClassManager.EditAsync(room.Id, " 7B "));
+            var ann = await StudentManager.AddAsync("Ann", null, "Lee");
+            Assert.True(await StudentManager.EditAsync(ann.Id, "Anne", "May", "Lee"));
+
+            Assert.True(await ClassManager.AddStudentToClass(room.Id, ann.Id));
+            Assert.False(await ClassManager.AddStudentToClass(room.Id, ann.Id));
+            Assert.Equal("Anne May Lee", (await StudentManager.GetClassStudentsAsync(room.Id))
+                .Select(s => $"{s.FirstName} {s.MiddleNames} {s.LastName}").Single());
+            Assert.True(await ClassManager.GetHasClassesAndStudentsAsync());
+
+            foreach (var (first, middle, last) in ReadOpen.Read(WriteSpreadsheet(new[] { "Bo", "Ray", "Hill" }, new[] { "Cy", "Fox" })))
+            {
+                Assert.True(await ClassManager.AddStudentToClass(room.Id, (await StudentManager.AddAsync(first, middle, last)).Id));
+            }
+            Assert.Equal(new[] { "Anne Lee", "Bo Hill", "Cy Fox" }, (await StudentManager.GetClassStudentsAsync(room.Id))
+                .Select(s => $"{s.FirstName} {s.LastName}").OrderBy(n => n));
+
+            Assert.True(await StudentManager.RemoveAllAsync(new[] { ann.Id }));
+            Assert.Equal(2, (await StudentManager.GetClassStudentsAsync(room.Id)).Count());
+            Assert.True(await ClassManager.DeleteAsync(room.Id));
+            Assert.Empty(await ClassManager.GetClassesAsync());
+
+            var demo = await ClassManager.GenerateDemoClassAsync();
+            Assert.Equal("Demo Class", (await ClassManager.GetClassesAsync()).Single().Name);
+            Assert.True(await ClassManager.DeleteAsync(demo.Id));
+            using (var repository = new RepositoryFactory<Class>().GetRepository())
+            {
+                Assert.Equal(new[] { "7B" }, (await repository.AllAsync()).Select(c => c.Name));
+            }
+        }
+    }
+}
