@@ -1,0 +1,82 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using NorleLor.Logic.Reporting;
+using Xunit;
+
+namespace TracktItLights.Tests
+{
+    /// <summary>
+    /// J18: the pie, bar, spline and event-log figures of ReportManager for logged behaviours, and the date ranges they keep to
+    /// </summary>
+    public class ReportManagerTests : LogicTestFolder
+    {
+        private static readonly DateTime Wednesday = new DateTime(2026, 12, 9);
+
+        private readonly ReportManager _reportManager = new ReportManager();
+
+        [Fact]
+        public async Task J18_TheFiguresCountTheLoggedBehaviours()
+        {
+            var teacherId = await RegisterAsync();
+            var categories = await SeedAsync();
+            var (room, pupils) = await AddClassAsync("7A", "Ann", "Bo");
+            var logged = new[]
+            {
+                await BehaviourManager.SetStudentBehaviourAsync(pupils.Select(p => p.Id).ToArray(), await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId),
+                await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[1].Id }, await OfferedAsync(categories[2], room), room.Id, categories[2], teacherId),
+                await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[0].Id }, await OfferedAsync(categories[3], room), room.Id, categories[3], teacherId),
+                await BehaviourManager.ClearStudentColourBehaviourAsync(pupils[0].Id, room.Id)
+            };
+            for (var i = 0; i < logged.Length; i++)
+            {
+                await MoveEventAsync(logged[i].Id, Wednesday.AddHours(12).AddMinutes(i));
+            }
+
+            var pie = (await _reportManager.GetPieReport(Wednesday, Wednesday, room, Guid.Empty)).ToDictionary(p => p.Title, p => p.Value);
+            var bars = (await _reportManager.GetBarChart(Wednesday, Wednesday, room, Guid.Empty)).ToArray();
+            var spline = (await _reportManager.GenerateSplineChartData(Wednesday, Wednesday, room, new Guid[0], true, Guid.Empty)).ToArray();
+            var log = (await _reportManager.GetEventLogAsync(Wednesday, Wednesday, room.Id, new Guid[0])).ToArray();
+
+            Assert.Equal(categories.Select(c => c.Name).OrderBy(n => n), pie.Keys.OrderBy(n => n));
+            Assert.Equal(new[] { 2, 0, 1, 1 }, categories.Select(c => pie[c.Name]));
+
+            var counted = bars.SelectMany(g => g.BarItems).Single(b => b.Positive.Sum() + b.Negative.Sum() > 0);
+            Assert.Same(counted, bars.Last().BarItems.Last());
+            Assert.Equal(new[] { 2 }, counted.Positive);
+            Assert.Equal(new[] { 0, 1, 1 }, counted.Negative);
+            Assert.Equal(categories.Skip(1).Select(c => c.Colour), counted.NColours);
+
+            Assert.Equal(18, spline.Length);
+            Assert.Contains(spline, s => s.Item3 > 0);
+
+            Assert.Equal(new[] { "Ann Lee", "Ann Lee", "Bo Lee", "Bo Lee" }, log.Select(l => l.StudentName).OrderBy(n => n));
+            Assert.Equal(2, log.Count(l => l.IsPositive));
+        }
+
+        [Fact]
+        public async Task ReportsKeepToTheirDatesAndToSchoolDays()
+        {
+            var teacherId = await RegisterAsync();
+            var categories = await SeedAsync();
+            var (room, pupils) = await AddClassAsync("7A", "Ann");
+            var ann = new[] { pupils[0].Id };
+            var saturday = Wednesday.AddDays(3);
+            // green on the Wednesday, orange on the Saturday, yellow before and red within the four weeks a short range reaches back
+            var days = new[] { Wednesday, saturday, Wednesday.AddDays(-37), Wednesday.AddDays(-22) };
+            for (var i = 0; i < days.Length; i++)
+            {
+                var logged = await BehaviourManager.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[i], room), room.Id, categories[i], teacherId);
+                await MoveEventAsync(logged.Id, days[i].AddHours(12));
+            }
+
+            var fourWeeks = await _reportManager.GetEventLogAsync(Wednesday, saturday, room.Id, new Guid[0]);
+            var oneDay = await _reportManager.GetEventLogAsync(Wednesday, Wednesday, room.Id, new Guid[0]);
+            var pupilPie = await _reportManager.GetPieReport(Wednesday, saturday, ann, Guid.Empty);
+
+            Assert.Equal(new[] { 0, 3 }, fourWeeks.Select(l => l.CategoryOrder).OrderBy(o => o));
+            Assert.Equal(categories[0].Id, oneDay.Single().CategoryId);
+            Assert.Equal(new[] { 1, 0, 0, 0 }, categories.Select(c => pupilPie.Single(p => p.Title == c.Name).Value));
+        }
+    }
+}
