@@ -28,9 +28,10 @@ namespace TracktItLights.Tests
                 await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[0].Id }, await OfferedAsync(categories[3], room), room.Id, categories[3], teacherId),
                 await BehaviourManager.ClearStudentColourBehaviourAsync(pupils[0].Id, room.Id)
             };
+            // at local noon: the day spline counts the school hours in local time
             for (var i = 0; i < logged.Length; i++)
             {
-                await MoveEventAsync(logged[i].Id, Wednesday.AddHours(12).AddMinutes(i));
+                await MoveEventAsync(logged[i].Id, Wednesday.AddHours(12).AddMinutes(i).ToUniversalTime());
             }
 
             var pie = (await _reportManager.GetPieReport(Wednesday, Wednesday, room, Guid.Empty)).ToDictionary(p => p.Title, p => p.Value);
