@@ -29,7 +29,7 @@ namespace TracktItLights.Wpf
         }
         private void OnForgotPasswordClicked(object sender, RoutedEventArgs e)
         {
-            Process.Start(Constants.FORGOT_PASSWORD_URL);
+            Process.Start(new ProcessStartInfo(Constants.FORGOT_PASSWORD_URL) { UseShellExecute = true });
         }
     }
 }

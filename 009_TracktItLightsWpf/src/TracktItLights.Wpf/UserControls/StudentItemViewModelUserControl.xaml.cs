@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using TracktItLights.ViewModels.ItemViewModels;
+using NorleLor.ViewModels.ItemViewModels;
 using TracktItLights.Wpf.Converters;
 using System.Windows.Media.Animation;
 using System;
