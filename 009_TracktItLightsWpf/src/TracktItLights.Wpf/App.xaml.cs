@@ -35,6 +35,7 @@ namespace TracktItLights.Wpf
                 {
                     _mainWindow = new MainWindow { DataContext = _viewModel };
                     MainWindow = _mainWindow;
+                    ShutdownMode = ShutdownMode.OnMainWindowClose;
                 }
                 _mainWindow.Show();
                 CloseWindow(_loginWindow);
