@@ -1,3 +1,5 @@
+using System.Threading.Tasks;
+
 namespace NorleLor.ViewModels.Interfaces
 {
     /// <summary>
@@ -5,5 +7,6 @@ namespace NorleLor.ViewModels.Interfaces
     /// </summary>
     public interface IClassViewModel
     {
+        Task SetupAsync();
     }
 }
