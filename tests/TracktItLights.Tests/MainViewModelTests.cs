@@ -1,0 +1,256 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using NorleLor.Logic.DetentionManagement;
+using NorleLor.Logic.Functions;
+using NorleLor.Logic.IncidentReporting;
+using NorleLor.Logic.RemoteSignin;
+using NorleLor.Logic.SpecialEvents;
+using NorleLor.Logic.SyncTime;
+using NorleLor.MessageCentre;
+using NorleLor.MessageCentre.Interfaces;
+using NorleLor.Models.StandardModels;
+using NorleLor.Repository;
+using NorleLor.ViewModels;
+using NorleLor.ViewModels.ExtendedWindowViewModels;
+using NorleLor.ViewModels.Interfaces;
+using NorleLor.ViewModels.Interfaces.ExpandedWindowInterfaces;
+using NorleLor.ViewModels.ItemViewModels;
+using NorleLor.ViewModels.VMMessage;
+using Xunit;
+
+namespace TracktItLights.Tests
+{
+    /// <summary>
+    /// The main window's panes after a free login: the class list, the pupils' tiles and the extended pane,
+    /// with the logic classes the DI module binds, joined through the message centre.
+    /// </summary>
+    public class MainViewModelTests : TestFolder
+    {
+        /// <summary>
+        /// Stands under the main window's interface (its own class needs the sync manager) and keeps what is sent to it.
+        /// </summary>
+        private class MainWindow : IMessageSubscriber
+        {
+            public readonly List<object> Messages = new List<object>();
+
+            public MainWindow()
+            {
+                ((ISubscribe)MessageCentreFactory.GetMessageCentre()).Subscribe(this, typeof(IPrimaryCompositeViewModel));
+            }
+
+            public void Receive<T>(IMessage<T> message)
+            {
+                Messages.Add(message.Value);
+            }
+
+            public Task ReceiveAsync<T>(IMessage<T> message)
+            {
+                Receive(message);
+                return Task.CompletedTask;
+            }
+        }
+
+        /// <summary>
+        /// Stands in for the panels whose view models are written elsewhere.
+        /// </summary>
+        private class Panel : IReportViewModel, IStarOfDayViewModel, ISettingsViewModel, IClassStudentSetupViewModel, ITeacherSetupViewModel
+        {
+            public void ClearReports(bool clearLoggedEvents = true) { }
+            public void GetDefaultClassReport() { }
+            public Task SetupAsync() => Task.CompletedTask;
+            public Task CloseAsync() => Task.CompletedTask;
+            public void SetClass() { }
+            public bool GetDataState() => false;
+            public void Cancel() { }
+            public Task SaveAsync() => Task.CompletedTask;
+            public Task GenerateDemoClassAsync() => Task.CompletedTask;
+            public void SelectClass() { }
+            public void Setup() { }
+        }
+
+        private readonly BehaviourManager _behaviours;
+        private readonly ClassViewModel _classes;
+        private readonly StudentViewModel _pupils;
+        private readonly ExtendedCompositeViewModel _extended;
+        private readonly MainWindow _mainWindow;
+        private Class _class;
+        private Student _ann, _ben;
+        private BehaviourCategory _greens, _oranges;
+        private string _teacherId;
+
+        public MainViewModelTests()
+        {
+            var users = new UserRepositoryFactory(new Hasher());
+            var authenticate = new AuthenticationManager(new CredentialManager(users), users);
+            var incidentDetails = new IncidentDetails(authenticate, users);
+            var incidents = new IncidentReportingManager(incidentDetails);
+            _behaviours = new BehaviourManager(authenticate, new StudentStateManager(), incidents);
+
+            _classes = new ClassViewModel(new ClassManager());
+            _pupils = new StudentViewModel(new StudentManager(), new StudentStateManager(), _behaviours, _behaviours);
+            _extended = new ExtendedCompositeViewModel(new AdminViewModel(incidents, incidentDetails, incidents, authenticate),
+                new Panel(), new Panel(), new BehaviourViewModel(_behaviours, null, new BookedDetentionsManager(authenticate)),
+                new BehaviourCustomisationViewModel(_behaviours), new Panel(), new MessageViewModel(), new Panel(),
+                new PasswordManageViewModel(new SyncTimeService()), new Panel(), _behaviours, _behaviours, incidentDetails);
+            _mainWindow = new MainWindow();
+        }
+
+        private static async Task Until(Func<bool> condition)
+        {
+            for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
+            Assert.True(condition());
+        }
+
+        /// <summary>
+        /// A teacher registered and logged in (free), a class 7B with Ann and Ben and an empty class 8C; the panes set up as after the login.
+        /// </summary>
+        private async Task LogInAsync(Func<Task> history = null)
+        {
+            _teacherId = await new CredentialManager(new UserRepositoryFactory(new Hasher()))
+                .CreateUserAsync("teacher", new System.Net.NetworkCredential("", "apple").SecurePassword);
+            _pupils.LoggedInUserId = _teacherId;
+
+            var classManager = new ClassManager();
+            var studentManager = new StudentManager();
+            _class = await classManager.AddAsync("7B");
+            await classManager.AddAsync("8C");
+            _ann = await studentManager.AddAsync("Ann", "", "Ash");
+            _ben = await studentManager.AddAsync("Ben", "", "Birch");
+            await classManager.AddStudentToClass(_class.Id, _ann.Id);
+            await classManager.AddStudentToClass(_class.Id, _ben.Id);
+
+            await _extended.SetupAsync();
+            var categories = await _behaviours.GetCategoriesAsync();
+            _greens = categories.Single(c => c.Name == "Greens");
+            _oranges = categories.Single(c => c.Name == "Oranges");
+            if (history != null) await history();
+
+            await new VerticalCompositeViewModel(_classes, _pupils).SetupAsync();
+            _classes.SelectedClass = _classes.Classes.Single(c => c.Id == _class.Id);
+            await Until(() => Tile(_ann) != null && !_pupils.IsBusy);
+        }
+
+        private StudentItemViewModel Tile(Student student)
+        {
+            return _pupils.Students.FirstOrDefault(s => s.Student.Id == student.Id);
+        }
+
+        private async Task<Behaviour> BehaviourAsync(BehaviourCategory category)
+        {
+            return (await _behaviours.GetBehavioursAsync(category.Id)).OrderBy(b => b.Order).First();
+        }
+
+        private static void SendFromBehaviours<T>(T value)
+        {
+            MessageCentreFactory.GetMessageCentre().Send(new ViewModelMessage<T>
+            {
+                To = typeof(IStudentViewModel),
+                Value = value,
+                From = typeof(IBehaviourViewModel)
+            });
+        }
+
+        [Fact]
+        public async Task SelectingAClassShowsEachPupilsLightAndPoints()
+        {
+            await LogInAsync(async () =>
+            {
+                var green = await BehaviourAsync(_greens);
+                await _behaviours.SetStudentBehaviourAsync(new[] { _ann.Id }, green, _class.Id, _greens, _teacherId);
+                await _behaviours.SetStudentBehaviourAsync(new[] { _ann.Id, _ben.Id }, green, _class.Id, _greens, _teacherId);
+                await _behaviours.SetStudentBehaviourAsync(new[] { _ben.Id }, await BehaviourAsync(_oranges), _class.Id, _oranges, _teacherId);
+            });
+
+            Assert.Equal(new[] { "Ann", "Ben" }, _pupils.Students.Select(s => s.Student.FirstName));
+            Assert.Equal(2, Tile(_ann).TotalPoints);
+            Assert.False(Tile(_ann).HasColour);
+            Assert.Equal(1, Tile(_ben).TotalPoints);
+            Assert.True(Tile(_ben).HasColour);
+            Assert.Equal(_oranges.Colour, Tile(_ben).Colour);
+
+            _classes.SelectedClass = _classes.Classes.Single(c => c.Name == "8C");
+            await Until(() => !_pupils.Students.Any());
+        }
+
+        [Fact]
+        public async Task ABehaviourChosenForTheSelectedPupilsIsLoggedShownAndSynced()
+        {
+            await LogInAsync();
+            var talking = await BehaviourAsync(_oranges);
+            Tile(_ann).IsSelected = true;
+            Tile(_ben).IsSelected = true;
+
+            // As the behaviours send it when one is chosen and the panel closes
+            SendFromBehaviours(Tuple.Create(talking, _oranges, false));
+            await Until(() => _mainWindow.Messages.Contains(2));
+
+            using (var repo = new RepositoryFactory<AppliedBehaviour>().GetRepository())
+            {
+                var logged = await repo.FindAllAsync(a => a.BehaviourId == talking.Id);
+                Assert.Equal(new[] { _ann.Id, _ben.Id }.OrderBy(i => i), logged.Select(a => a.StudentId).OrderBy(i => i));
+            }
+            Assert.All(new[] { Tile(_ann), Tile(_ben) }, t =>
+            {
+                Assert.Equal(_oranges.Colour, t.Colour);
+                Assert.False(t.IsSelected);
+            });
+            var shown = (Tuple<Behaviour, BehaviourCategory>)_mainWindow.Messages.First();
+            Assert.Equal(talking.Id, shown.Item1.Id);
+            Assert.Equal(_oranges.Id, shown.Item2.Id);
+        }
+
+        [Fact]
+        public async Task DetentionsAreBookedForTheSelectedPupils()
+        {
+            await LogInAsync();
+            var detention = new Behaviour { Id = Guid.NewGuid(), BehaviourCategoryId = _oranges.Id, Name = "Detention", IsActive = true, IsDetention = true };
+            var afterSchool = new BehaviourDetentionGroup { Id = Guid.NewGuid(), BehaviourId = detention.Id, Name = "After school", IsDaySelection = true };
+            using (var repo = new RepositoryFactory<Behaviour>().GetRepository())
+            {
+                repo.Add(detention);
+                await repo.CommitChangesAsync();
+            }
+            Tile(_ben).IsSelected = true;
+            var day = DateTime.UtcNow.Date.AddDays(1);
+
+            SendFromBehaviours(0);
+            Assert.True(_pupils.IsLocked);
+            SendFromBehaviours(Tuple.Create(afterSchool, detention, _oranges, day, false, true));
+            await Until(() => _mainWindow.Messages.Count(m => m.Equals(2)) == 1);
+            SendFromBehaviours(Tuple.Create((BehaviourDetentionGroup)null, detention, _oranges, DateTime.MinValue, false));
+            await Until(() => _mainWindow.Messages.Count(m => m.Equals(2)) == 2);
+
+            Assert.False(_pupils.IsLocked);
+            Assert.True(Tile(_ben).IsSelected);
+            using (var repo = new RepositoryFactory<AppliedDetention>().GetRepository())
+            {
+                var booked = (await repo.FindAllAsync(d => d.StudentId == _ben.Id)).ToList();
+                Assert.Equal(2, booked.Count);
+                Assert.Contains(booked, d => d.DetentionGroupId == afterSchool.Id && d.SelectedDate == day);
+                Assert.Contains(booked, d => d.DetentionGroupId == Guid.Empty);
+            }
+        }
+
+        [Fact]
+        public async Task ClearingAPupilsColourCanBeUndone()
+        {
+            await LogInAsync(async () =>
+                await _behaviours.SetStudentBehaviourAsync(new[] { _ben.Id }, await BehaviourAsync(_oranges), _class.Id, _oranges, _teacherId));
+            Assert.True(Tile(_ben).HasColour);
+
+            Tile(_ben).ClearBehaviourCommand.Execute(null);
+            await Until(() => !Tile(_ben).HasColour && _mainWindow.Messages.Contains(2));
+
+            _extended.UndoCommand.Execute(null);
+            await Until(() => Tile(_ben).HasColour);
+
+            Assert.Equal(_oranges.Colour, Tile(_ben).Colour);
+            using (var repo = new RepositoryFactory<AppliedBehaviour>().GetRepository())
+            {
+                Assert.Empty(await repo.FindAllAsync(a => a.BehaviourId == SpecialEventIds.Ids[0]));
+            }
+        }
+    }
+}
