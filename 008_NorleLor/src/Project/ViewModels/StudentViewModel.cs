@@ -220,13 +220,20 @@ namespace NorleLor.ViewModels
         }
 
         /// <summary>
-        /// Hands the selected pupils and their class to the behaviours, which log on them.
+        /// Hands the selected pupils and their class to the behaviours, which log on them, and to the report, which reports on them.
         /// </summary>
         private void SendSelectedStudents()
         {
             _sendMessage.Send(new ViewModelMessage<Tuple<IEnumerable<StudentItemViewModel>, Class>>
             {
                 To = typeof(IBehaviourViewModel),
+                Value = new Tuple<IEnumerable<StudentItemViewModel>, Class>(GetSelectedStudents(), _selectedClass),
+                From = typeof(IStudentViewModel)
+            });
+
+            _sendMessage.Send(new ViewModelMessage<Tuple<IEnumerable<StudentItemViewModel>, Class>>
+            {
+                To = typeof(IReportViewModel),
                 Value = new Tuple<IEnumerable<StudentItemViewModel>, Class>(GetSelectedStudents(), _selectedClass),
                 From = typeof(IStudentViewModel)
             });

@@ -26,7 +26,8 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
     /// Reports over a date range for the class selected in the class list, or for pupils of it: the pie, bar and spline charts,
     /// the logged events and the count of each behaviour category; printed to PDF, and a star certificate asked of the main window.
     /// The class list is told the date range and whether the whole class is reported; it hands the class to the pupils,
-    /// which send the class with the pupils chosen (a Tuple of IEnumerable of StudentItemViewModel and Class) to this report.
+    /// which send the class with the pupils selected (a Tuple of IEnumerable of StudentItemViewModel and Class) to this report;
+    /// from the report's first message to the class list until the reports are cleared, the report follows them.
     /// </summary>
     public class ReportViewModel : BaseViewModel, IReportViewModel, IMessageSubscriber
     {
@@ -46,6 +47,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
         private DateTime _from;
         private DateTime _to;
         private bool _wholeClass = true;
+        private bool _isReporting;
         private IEnumerable<StandardComboBoxViewModel> _dateRanges;
         private StandardComboBoxViewModel _selectedDateRange;
         private IEnumerable<ReportBehaviourCategoryItemViewModel> _categories;
@@ -144,6 +146,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 _wholeClass = value;
                 OnPropertyChanged("WholeClass");
                 SendReportMessage(2);
+                GetReportFireAndForget();
             }
         }
 
@@ -436,6 +439,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
 
         public void ClearReports(bool clearLoggedEvents = true)
         {
+            _isReporting = false;
             PieItems = null;
             BarItems = null;
             SplineItems = null;
@@ -476,6 +480,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
 
         private void SendReportMessage(int code)
         {
+            _isReporting = true;
             _sendMessage.Send(new ViewModelMessage<Tuple<int, DateTime, DateTime, bool>>
             {
                 To = typeof(IClassViewModel),
@@ -501,7 +506,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
 
         private async Task GetReportAsync()
         {
-            if (SelectedClass == null)
+            if (SelectedClass == null || !_isReporting)
                 return;
 
             IsBusy = true;
