@@ -483,6 +483,11 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
             Pupils = new ObservableCollection<Student>(pupils.OrderBy(p => p.LastName).ThenBy(p => p.FirstName));
         }
 
+        private async void GetClassesFireAndForget(Guid selectedClassId)
+        {
+            await GetClassesAsync(selectedClassId);
+        }
+
         private async Task GetClassesAsync(Guid selectedClassId)
         {
             var classes = await _getClasses.GetClassesAsync();
@@ -555,9 +560,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
             if (!(message is ViewModelMessage<Tuple<int, Class>> m) || m.Value.Item1 != 0 || m.Value.Item2 == null)
                 return;
 
-            var selectedClass = Classes?.FirstOrDefault(c => c.Id == m.Value.Item2.Id);
-            if (selectedClass != null)
-                SelectedClass = selectedClass;
+            GetClassesFireAndForget(m.Value.Item2.Id);
         }
 
         public Task ReceiveAsync<T>(IMessage<T> message)
