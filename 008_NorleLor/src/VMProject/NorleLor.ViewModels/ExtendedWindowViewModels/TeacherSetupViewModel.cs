@@ -471,7 +471,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
         }
 
         /// <summary>
-        /// Clears what was searched, chosen and entered on the panel.
+        /// Clears what was searched, chosen and entered on the panel, and gets the classes and years again.
         /// </summary>
         public void Setup()
         {
@@ -481,6 +481,12 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
             SelectedClass = null;
             NewClassName = string.Empty;
             NewClassPupils = new ObservableCollection<WebPupil>();
+            SetupFireAndForget();
+        }
+
+        private async void SetupFireAndForget()
+        {
+            await SetupAsync();
         }
 
         private async Task GetClassesAsync()
