@@ -57,39 +57,6 @@ namespace TracktItLights.Tests
             }
         }
 
-        /// <summary>
-        /// Stands for the pupils' view model in report mode: answers the class list's report messages with the class and
-        /// the pupils chosen, as the report expects them.
-        /// </summary>
-        private class ReportPupils : IMessageSubscriber
-        {
-            public IEnumerable<StudentItemViewModel> Chosen = new StudentItemViewModel[0];
-
-            public ReportPupils()
-            {
-                ((ISubscribe)MessageCentreFactory.GetMessageCentre()).Subscribe(this, typeof(IStudentViewModel));
-            }
-
-            public void Receive<T>(IMessage<T> message)
-            {
-                if (!(message.Value is Tuple<int, Class, DateTime, DateTime, bool> report) || report.Item1 == 1 || report.Item1 == 4)
-                    return;
-
-                MessageCentreFactory.GetMessageCentre().Send(new ViewModelMessage<Tuple<IEnumerable<StudentItemViewModel>, Class>>
-                {
-                    To = typeof(IReportViewModel),
-                    Value = Tuple.Create(Chosen, report.Item2),
-                    From = typeof(IStudentViewModel)
-                });
-            }
-
-            public Task ReceiveAsync<T>(IMessage<T> message)
-            {
-                Receive(message);
-                return Task.CompletedTask;
-            }
-        }
-
         private static BehaviourManager NewBehaviourManager()
         {
             var users = new UserRepositoryFactory(new Hasher());
@@ -167,12 +134,11 @@ namespace TracktItLights.Tests
 
             vm.SelectClass();
 
-            Assert.Equal(stored.Id, vm.SelectedClass.Id);
-            await Until(() => vm.Pupils.Count == 3);
+            await Until(() => vm.SelectedClass.Id == stored.Id && vm.Pupils.Count == 3);
         }
 
         [Fact]
-        public async Task ReportCountsTheClassesAndThePupilsLoggedEvents()
+        public async Task ReportCountsTheLoggedEventsOfTheClassAndThenOfTheSelectedPupil()
         {
             var behaviours = NewBehaviourManager();
             await behaviours.SetupAsync();
@@ -206,13 +172,13 @@ namespace TracktItLights.Tests
                 await repo.CommitChangesAsync();
             }
             var classList = new ClassViewModel(classes);
+            var pupils = new StudentViewModel(students, new StudentStateManager(), behaviours, behaviours);
             await classList.SetupAsync();
-            var pupils = new ReportPupils();
             var reports = new ReportManager();
             var report = new ReportViewModel(reports, reports, reports, reports, behaviours, null, new ReportPrintManager());
 
             report.SelectedDateRange = report.DateRanges.Single(r => r.Text == "This week");
-            await Until(() => report.LoggedEvents != null && !report.IsBusy);
+            await Until(() => report.LoggedEvents != null && !report.IsBusy && pupils.Students.Count == 2 && !pupils.IsBusy);
 
             Assert.Equal(new[] { 2, 1, 0, 0 }, report.PieItems.OrderBy(p => p.Title).Select(p => p.Value));
             Assert.Equal(2, report.BarItems.SelectMany(g => g).Sum(b => b.Positive.Sum()));
@@ -220,12 +186,11 @@ namespace TracktItLights.Tests
             Assert.Equal(new[] { "Ann Lee", "Bob Hill", "Bob Hill" }, report.LoggedEvents.Select(e => e.EventLogReport.StudentName).OrderBy(n => n));
             Assert.Equal(new[] { 2, 1, 0, 0 }, report.Categories.Select(c => c.TotalCount));
 
-            pupils.Chosen = new[] { new StudentItemViewModel { Student = bob } };
-            report.ClearReports();
             report.WholeClass = false;
-            await Until(() => report.LoggedEvents != null && !report.IsBusy);
+            await Until(() => !report.IsBusy);
+            pupils.Students.Single(s => s.Student.Id == bob.Id).IsSelected = true;
+            await Until(() => report.PupilName == "Bob Hill" && !report.IsBusy);
 
-            Assert.Equal("Bob Hill", report.PupilName);
             Assert.Equal(new[] { 1, 1, 0, 0 }, report.PieItems.OrderBy(p => p.Title).Select(p => p.Value));
             Assert.Equal(new[] { 1, 1, 0, 0 }, report.Categories.Select(c => c.TotalCount));
         }
