@@ -13,6 +13,7 @@ using NorleLor.Logic.RemoteSignin;
 using NorleLor.Logic.Reporting;
 using NorleLor.Logic.SpecialEvents;
 using NorleLor.Logic.SyncManagement;
+using NorleLor.Logic.TeacherManagement;
 using NorleLor.MessageCentre;
 using NorleLor.MessageCentre.Interfaces;
 using NorleLor.Models.StandardModels;
@@ -137,12 +138,19 @@ namespace TracktItLights.Tests
             await Until(() => vm.SelectedClass.Id == stored.Id && vm.Pupils.Count == 3);
         }
 
-        [Fact]
-        public async Task ReportCountsTheLoggedEventsOfTheClassAndThenOfTheSelectedPupil()
+        private BehaviourManager _behaviours;
+        private Class _seven;
+        private Student _ann, _bob;
+        private BehaviourCategory _green, _orange;
+
+        /// <summary>
+        /// The default behaviours, and a class 7B with Ann Lee and Bob Hill.
+        /// </summary>
+        private async Task SetUpClassAsync()
         {
-            var behaviours = NewBehaviourManager();
-            await behaviours.SetupAsync();
-            // behaviour icons load as WPF images: the behaviours reported here have none, so the report gets no image manager
+            _behaviours = NewBehaviourManager();
+            await _behaviours.SetupAsync();
+            // behaviour icons load as WPF images: the behaviours reported here have none
             using (var repo = new RepositoryFactory<Behaviour>().GetRepository())
             {
                 var all = (await repo.AllAsync()).ToList();
@@ -150,19 +158,34 @@ namespace TracktItLights.Tests
                 repo.UpdateRange(all);
                 await repo.CommitChangesAsync();
             }
+            var categories = (await _behaviours.GetCategoriesAsync()).ToList();
+            _green = categories.Single(c => c.IsPositive);
+            _orange = categories.Single(c => c.Order == 1);
+
             var classes = new ClassManager();
             var students = new StudentManager();
-            var seven = await classes.AddAsync("7B");
-            var ann = await students.AddAsync("Ann", "", "Lee");
-            var bob = await students.AddAsync("Bob", "", "Hill");
-            await classes.AddStudentToClass(seven.Id, ann.Id);
-            await classes.AddStudentToClass(seven.Id, bob.Id);
-            var categories = (await behaviours.GetCategoriesAsync()).ToList();
-            var green = categories.Single(c => c.IsPositive);
-            var orange = categories.Single(c => c.Order == 1);
-            var teacher = Guid.NewGuid().ToString();
-            await behaviours.SetStudentBehaviourAsync(new[] { ann.Id, bob.Id }, (await behaviours.GetBehavioursAsync(green.Id)).First(b => !SpecialBehaviourIds.Ids.Contains(b.Id)), seven.Id, green, teacher);
-            await behaviours.SetStudentBehaviourAsync(new[] { bob.Id }, (await behaviours.GetBehavioursAsync(orange.Id)).First(), seven.Id, orange, teacher);
+            _seven = await classes.AddAsync("7B");
+            _ann = await students.AddAsync("Ann", "", "Lee");
+            _bob = await students.AddAsync("Bob", "", "Hill");
+            await classes.AddStudentToClass(_seven.Id, _ann.Id);
+            await classes.AddStudentToClass(_seven.Id, _bob.Id);
+        }
+
+        /// <summary>
+        /// Logs the category's first behaviour (not the star) on the pupils in 7B.
+        /// </summary>
+        private async Task LogAsync(BehaviourCategory category, params Student[] pupils)
+        {
+            var behaviour = (await _behaviours.GetBehavioursAsync(category.Id)).First(b => !SpecialBehaviourIds.Ids.Contains(b.Id));
+            await _behaviours.SetStudentBehaviourAsync(pupils.Select(p => p.Id).ToArray(), behaviour, _seven.Id, category, Guid.NewGuid().ToString());
+        }
+
+        [Fact]
+        public async Task ReportCountsTheLoggedEventsOfTheClassAndThenOfTheSelectedPupil()
+        {
+            await SetUpClassAsync();
+            await LogAsync(_green, _ann, _bob);
+            await LogAsync(_orange, _bob);
             // the events fall on the last school day: the event log leaves weekends out
             using (var repo = new RepositoryFactory<Event>().GetRepository())
             {
@@ -171,11 +194,12 @@ namespace TracktItLights.Tests
                 repo.UpdateRange(events);
                 await repo.CommitChangesAsync();
             }
-            var classList = new ClassViewModel(classes);
-            var pupils = new StudentViewModel(students, new StudentStateManager(), behaviours, behaviours);
+            var students = new StudentManager();
+            var classList = new ClassViewModel(new ClassManager());
+            var pupils = new StudentViewModel(students, new StudentStateManager(), _behaviours, _behaviours);
             await classList.SetupAsync();
             var reports = new ReportManager();
-            var report = new ReportViewModel(reports, reports, reports, reports, behaviours, null, new ReportPrintManager());
+            var report = new ReportViewModel(reports, reports, reports, reports, _behaviours, new ImageManager(), new ReportPrintManager());
 
             report.SelectedDateRange = report.DateRanges.Single(r => r.Text == "This week");
             await Until(() => report.LoggedEvents != null && !report.IsBusy && pupils.Students.Count == 2 && !pupils.IsBusy);
@@ -188,11 +212,43 @@ namespace TracktItLights.Tests
 
             report.WholeClass = false;
             await Until(() => !report.IsBusy);
-            pupils.Students.Single(s => s.Student.Id == bob.Id).IsSelected = true;
+            pupils.Students.Single(s => s.Student.Id == _bob.Id).IsSelected = true;
             await Until(() => report.PupilName == "Bob Hill" && !report.IsBusy);
 
             Assert.Equal(new[] { 1, 1, 0, 0 }, report.PieItems.OrderBy(p => p.Title).Select(p => p.Value));
             Assert.Equal(new[] { 1, 1, 0, 0 }, report.Categories.Select(c => c.TotalCount));
+        }
+
+        [Fact]
+        public async Task StarIsThePupilWithTheMostPointsAndTheReportAsksForTheirCertificate()
+        {
+            await SetUpClassAsync();
+            await LogAsync(_green, _ann, _bob);
+            await LogAsync(_green, _bob);
+            var students = new StudentManager();
+            var classList = new ClassViewModel(new ClassManager());
+            await classList.SetupAsync();
+            var vm = new StarOfDayViewModel(new PointsManager(students, new StudentStateManager()), students);
+
+            await vm.SetupAsync();
+
+            Assert.Equal(_seven.Id, vm.SelectedClass.Id);
+            Assert.Equal(new[] { "Bob 2", "Ann 1" }, vm.Pupils.Select(p => $"{p.FirstName} {p.Points}"));
+            Assert.Equal(_bob.Id, vm.StarPupils.Single().Id);
+
+            var primary = new Receiver(typeof(IPrimaryCompositeViewModel));
+            var pupils = new StudentViewModel(students, new StudentStateManager(), _behaviours, _behaviours);
+            var reports = new ReportManager();
+            var report = new ReportViewModel(reports, reports, reports, reports, _behaviours, new ImageManager(), new ReportPrintManager());
+            report.GetDefaultClassReport();
+            report.WholeClass = false;
+            await Until(() => pupils.Students.Count == 2 && !pupils.IsBusy);
+            pupils.Students.Single(s => s.Student.Id == _bob.Id).IsSelected = true;
+            await Until(() => report.PupilName == "Bob Hill");
+
+            report.PrintCertificateCommand.Execute(true);
+
+            Assert.Equal(Tuple.Create(typeof(IReportViewModel), (object)Tuple.Create(true, "Bob Hill", "7B", DateTime.Today.ToString("d MMMM yyyy"))), primary.Messages.Single());
         }
 
         [Fact]
@@ -217,6 +273,50 @@ namespace TracktItLights.Tests
             Assert.True(again.IsDisableBehaviourStepDown);
             Assert.False(again.IsConsolidateAllPupilEvents);
             Assert.Equal(2, primary.Messages.Count);
+        }
+    }
+
+    /// <summary>
+    /// The school edition's class setup panel against the web API stand-in, signed in as the login screen does
+    /// </summary>
+    public class TeacherSetupViewModelTests : TestFolder, IClassFixture<WebApiStandIn>
+    {
+        public TeacherSetupViewModelTests(WebApiStandIn server)
+        {
+            server.Store.Reset();
+        }
+
+        private static async Task Until(Func<bool> condition)
+        {
+            for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public async Task ClassOfTheSchoolAndAPupilAreAssignedForATimeAndGivenBack()
+        {
+            Assert.NotEmpty(await WebApiStandIn.SignInAsync());
+            var teachers = new TeacherManager(WebApiStandIn.NewAuthenticationManager());
+            var vm = new TeacherSetupViewModel(teachers, teachers, teachers, teachers, teachers, teachers);
+            await vm.SetupAsync();
+            Assert.Equal(new[] { "7 Maths", "7A" }, vm.Classes.Select(c => c.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "Year 7", "Year 8" }, vm.Years.Select(y => y.Name).OrderBy(n => n));
+
+            vm.AssignClassCommand.Execute(vm.AllClasses.Single(c => c.Name == "8B"));
+            await Until(() => vm.Classes.Count() == 3 && !vm.IsBusy);
+            vm.SelectedClass = vm.Classes.Single(c => c.Name == "8B");
+            Assert.True(vm.SelectedClass.IsTemp);
+            await Until(() => vm.ClassPupils?.Count() == 3);
+            vm.Search = "shah";
+            vm.SearchCommand.Execute(null);
+            await Until(() => vm.Pupils?.Count() == 1 && !vm.IsBusy);
+            vm.AssignPupilCommand.Execute(vm.Pupils.Single());
+            await Until(() => vm.ClassPupils.Count() == 4 && !vm.IsBusy);
+
+            vm.RemovePupilCommand.Execute(vm.ClassPupils.Single(p => p.FirstName == "Dev"));
+            await Until(() => vm.ClassPupils.Count() == 3 && !vm.IsBusy);
+            vm.RemoveClassCommand.Execute(vm.SelectedClass);
+            await Until(() => vm.Classes.Count() == 2 && !vm.IsBusy);
         }
     }
 }
