@@ -572,6 +572,8 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
         #region Printing
         private static string SaveXpsDocument(FixedDocument document)
         {
+            if (document == null) return null;
+
             var documentPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "tempBrarivanReportXPSDocument.xps");
 
             if (File.Exists(documentPath)) File.Delete(documentPath);
