@@ -92,8 +92,16 @@ namespace NorleLor.DI.StandardSetup
             Bind<IHttpGetPupils>().To<SyncDown>();
             Bind<IHttpGetClasses>().To<SyncDown>();
             Bind<IHttpGetClassPupils>().To<SyncDown>();
+            Bind<IHttpGetEvents>().To<SyncDown>();
+            Bind<IHttpGetBehaviours>().To<SyncDown>();
+            Bind<IHttpGetBehaviourCategories>().To<SyncDown>();
+            Bind<IHttpGetIcons>().To<SyncDown>();
+            Bind<ISyncError>().To<SyncDown>();
             Bind<IHttpUploadEvents>().To<SyncUp>();
             Bind<IHttpUploadAppliedBehaviours>().To<SyncUp>();
+            Bind<IHttpUploadPupils>().To<SyncUp>();
+            Bind<IHttpUploadIncidentReports>().To<SyncUp>();
+            Bind<IClearUploads>().To<SyncUp>();
             Bind<ISyncManager>().To<SyncManager>();
             Bind<IStoreTeacherData>().To<TeacherDataManager>();
             Bind<IStoreApplicationSettings>().To<ApplicationDataManager>();
