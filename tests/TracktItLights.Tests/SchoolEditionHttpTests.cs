@@ -130,7 +130,7 @@ namespace TracktItLights.Tests
         public async Task UploadedRedIncidentReportIsListedAsCompletedAndUpdated()
         {
             var teacherId = await SignInAsync();
-            await DownloadSchoolAsync();
+            Assert.True(await NewSyncManager().GetInitData());
             await LogAsync("Bullying", teacherId, ClassNamed("7A").Id, PupilNamed("Ann"));
             var upload = new SyncUp(NewAuthenticationManager());
             Assert.True(await upload.UploadCompletedIncidentReportsAsync());
@@ -168,7 +168,7 @@ namespace TracktItLights.Tests
         public async Task OverviewCountsTheUploadedEvents()
         {
             var teacherId = await SignInAsync();
-            await DownloadSchoolAsync();
+            Assert.True(await NewSyncManager().GetInitData());
             await LogAsync("Working hard", teacherId, ClassNamed("7A").Id, PupilNamed("Ann"), PupilNamed("Bo"));
             await LogAsync("Talking", teacherId, ClassNamed("7A").Id, PupilNamed("Cara"));
             await LogAsync("Working hard", teacherId, ClassNamed("7 Maths").Id, PupilNamed("Ann"));

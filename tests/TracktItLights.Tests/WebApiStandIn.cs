@@ -6,8 +6,9 @@ using Microsoft.AspNetCore.Builder;
 using NorleLor.Logic.Functions;
 using NorleLor.Logic.RemoteSignin;
 using NorleLor.Logic.SyncManagement;
-using NorleLor.Models.StandardModels;
+using NorleLor.Logic.SyncTime;
 using NorleLor.Repository;
+using NorleLor.ViewModels.SyncManager;
 using NorleLor.WebApi.StandIn;
 
 namespace TracktItLights.Tests
@@ -91,30 +92,14 @@ namespace TracktItLights.Tests
         }
 
         /// <summary>
-        /// Brings the signed-in teacher's school into the local database: categories, behaviours, class behaviours and
-        /// detention groups through SyncDown and ApplicationDataManager; classes, pupils and class-pupil links written
-        /// as they come (the program's TeacherDataManager is not written yet).
+        /// The SyncManager as the DI module binds it (with the given SyncDown, to hear its connection checks)
         /// </summary>
-        public static async Task DownloadSchoolAsync()
+        public static SyncManager NewSyncManager(SyncDown download = null)
         {
-            var download = new SyncDown(NewAuthenticationManager());
-            var settings = new ApplicationDataManager();
-            await settings.StoreBehaviourCategoriesAsync(await download.GetBehaviourCategoriesAsync());
-            await settings.StoreBehavioursAsync(await download.GetBehavioursAsync());
-            await settings.StoreClassBehavioursAsync((await download.GetDataAsync()).ClassBehaviours);
-            await settings.StoreDetentionGroupsAsync(await download.GetDetentionGroupsAsync());
-
-            using (var classes = new RepositoryFactory<Class>().GetRepository())
-            using (var pupils = new RepositoryFactory<Student>().GetRepository())
-            using (var links = new RepositoryFactory<ClassStudent>().GetRepository())
-            {
-                classes.AddAll(await download.GetClassesAsync());
-                pupils.AddAll(await download.GetPupilsAsync());
-                links.AddAll(await download.GetClassPupilAssocationsAsync());
-                await classes.CommitChangesAsync();
-                await pupils.CommitChangesAsync();
-                await links.CommitChangesAsync();
-            }
+            download = download ?? new SyncDown(NewAuthenticationManager());
+            var upload = new SyncUp(NewAuthenticationManager());
+            return new SyncManager(download, download, download, download, download, upload, upload, upload, upload,
+                new TeacherDataManager(), new ApplicationDataManager(), new SyncTimeService());
         }
 
         /// <summary>
