@@ -81,6 +81,11 @@ namespace Ninject
         {
             return (T)root.Resolve(typeof(T));
         }
+
+        public static object Get(this IResolutionRoot root, Type service, params IParameter[] parameters)
+        {
+            return root.Resolve(service);
+        }
     }
 }
 

@@ -1,7 +1,9 @@
 // Stand-in for the Ninject package (not served by the package registry): modules and binding syntax,
 // with only the members the DI part calls.
 using System;
+using System.Collections.Generic;
 using Ninject.Activation;
+using Ninject.Planning.Bindings;
 using Ninject.Syntax;
 
 namespace Ninject.Modules
@@ -15,6 +17,8 @@ namespace Ninject.Modules
     {
         private StandardKernel _kernel;
 
+        public ICollection<IBinding> Bindings { get; } = new List<IBinding>();
+
         public abstract void Load();
 
         public void OnLoad(IKernel kernel)
@@ -25,12 +29,18 @@ namespace Ninject.Modules
 
         public IBindingToSyntax<T> Bind<T>()
         {
-            return new Binding<T>(_kernel, typeof(T));
+            return Add(new Binding<T>(_kernel, typeof(T)));
         }
 
         public IBindingToSyntax<object> Bind(params Type[] services)
         {
-            return new Binding<object>(_kernel, services[0]);
+            return Add(new Binding<object>(_kernel, services[0]));
+        }
+
+        private Binding<T> Add<T>(Binding<T> binding)
+        {
+            Bindings.Add(binding);
+            return binding;
         }
     }
 
@@ -53,18 +63,21 @@ namespace Ninject.Modules
         }
     }
 
-    internal class Binding<T> : IBindingToSyntax<T>, IBindingInSyntax<T>
+    internal class Binding<T> : IBindingToSyntax<T>, IBindingInSyntax<T>, IBinding
     {
         private readonly Binding _binding = new Binding();
 
         public Binding(StandardKernel kernel, Type service)
         {
+            Service = service;
             _binding.Provider = context => kernel.Create(service);
             kernel.AddBinding(service, _binding);
             Kernel = kernel;
         }
 
         private StandardKernel Kernel { get; set; }
+
+        public Type Service { get; private set; }
 
         public IBindingInSyntax<T> To<TImplementation>() where TImplementation : T
         {
@@ -82,6 +95,14 @@ namespace Ninject.Modules
         {
             _binding.IsSingleton = true;
         }
+    }
+}
+
+namespace Ninject.Planning.Bindings
+{
+    public interface IBinding
+    {
+        Type Service { get; }
     }
 }
 

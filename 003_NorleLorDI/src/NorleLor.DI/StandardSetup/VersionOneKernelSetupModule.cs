@@ -45,19 +45,19 @@ namespace NorleLor.DI.StandardSetup
             #region ViewModels
 
             Bind<IVerticalCompositeViewModel>().To<VerticalCompositeViewModel>();
-            Bind<IStudentViewModel>().To<StudentViewModel>();
-            Bind<IClassViewModel>().To<ClassViewModel>();
-            Bind<IPrimaryCompositeViewModel>().To<MainWindowCompositeViewModel>();
+            Bind<IStudentViewModel>().To<StudentViewModel>().InSingletonScope();
+            Bind<IClassViewModel>().To<ClassViewModel>().InSingletonScope();
+            Bind<IPrimaryCompositeViewModel>().To<MainWindowCompositeViewModel>().InSingletonScope();
             Bind<ILoginViewModel>().To<LoginViewModel>();
-            Bind<IExtendedCompositeViewModel>().To<ExtendedCompositeViewModel>();
-            Bind<IReportViewModel>().To<ReportViewModel>();
+            Bind<IExtendedCompositeViewModel>().To<ExtendedCompositeViewModel>().InSingletonScope();
+            Bind<IReportViewModel>().To<ReportViewModel>().InSingletonScope();
             Bind<IAdminViewModel>().To<AdminViewModel>();
-            Bind<IStarOfDayViewModel>().To<StarOfDayViewModel>();
+            Bind<IStarOfDayViewModel>().To<StarOfDayViewModel>().InSingletonScope();
             Bind<IBehaviourCustomisationViewModel>().To<BehaviourCustomisationViewModel>();
-            Bind<IBehaviourViewModel>().To<BehaviourViewModel>();
+            Bind<IBehaviourViewModel>().To<BehaviourViewModel>().InSingletonScope();
             Bind<ISettingsViewModel>().To<SettingsViewModel>();
             Bind<IMessageViewModel>().To<MessageViewModel>();
-            Bind<IClassStudentSetupViewModel>().To<ClassStudentSetupViewModel>();
+            Bind<IClassStudentSetupViewModel>().To<ClassStudentSetupViewModel>().InSingletonScope();
             Bind<IPasswordManageViewModel>().To<PasswordManageViewModel>();
 
             #endregion
@@ -84,6 +84,7 @@ namespace NorleLor.DI.StandardSetup
             Bind<IPieReport>().To<ReportManager>();
             Bind<IChartReport>().To<ReportManager>();
             Bind<ISplineReport>().To<ReportManager>();
+            Bind<IEventLog>().To<ReportManager>();
             Bind<ICreatePrintReport>().To<ReportPrintManager>();
             Bind<ILoginUser>().To<CredentialManager>();
             Bind<ICreateUser>().To<CredentialManager>();
@@ -105,6 +106,7 @@ namespace NorleLor.DI.StandardSetup
             Bind<ISyncManager>().To<SyncManager>();
             Bind<IStoreTeacherData>().To<TeacherDataManager>();
             Bind<IStoreApplicationSettings>().To<ApplicationDataManager>();
+            Bind<IGetApplicationSettings>().To<ApplicationDataManager>();
             Bind<ICreateIncidentReport>().To<IncidentReportingManager>();
             Bind<IGetIncidentReports>().To<IncidentReportingManager>();
             Bind<IGetIncidentDetails>().To<IncidentDetails>();
@@ -118,6 +120,8 @@ namespace NorleLor.DI.StandardSetup
             Bind<IGetPupilsBySearch>().To<TeacherManager>();
             Bind<IAssignPupilToClassTemporaryAssociation>().To<TeacherManager>();
             Bind<IAssignClassToTeacherTemporary>().To<TeacherManager>();
+            Bind<IGetTeacherYears>().To<TeacherManager>();
+            Bind<ICreateTemporaryClass>().To<TeacherManager>();
             Bind<IUserLoginLogging>().To<UserLoggingManager>();
             Bind<IGetPupilBookedDetentions>().To<BookedDetentionsManager>();
             Bind<IGetPupilPoints>().To<PointsManager>();

@@ -61,6 +61,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
 
                 _standardOnTop = value;
                 OnPropertyChanged("StandardOnTop");
+                _sendMessage.Send(new ViewModelMessage<Tuple<int, bool>> { To = typeof(IPrimaryCompositeViewModel), Value = new Tuple<int, bool>(1, value), From = typeof(IPasswordManageViewModel) });
             }
         }
         #endregion
