@@ -436,6 +436,10 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 await ClassStudentSetupViewModel.SaveAsync();
                 RefreshClasses();
             }
+            else if (Equals(SelectedView, SettingsViewModel))
+            {
+                SettingsViewModel.SetClass();
+            }
         }
 
         private async void OnCancel()
