@@ -1,13 +1,14 @@
 using System.Windows;
 using NorleLor.DI;
 using NorleLor.ViewModels;
+using NorleLor.ViewModels.ExtendedWindowViewModels;
 using TracktItLights.Wpf.DocumentCreation;
 
 namespace TracktItLights.Wpf
 {
     /// <summary>
     /// Interaction logic for App.xaml: the start of the program. It takes the primary view model, opens the
-    /// window each of its events stands for, hands it the certificate generator and then sets it up.
+    /// window each of its events stands for, hands it the certificate and report generators and then sets it up.
     /// </summary>
     public partial class App : Application
     {
@@ -67,6 +68,7 @@ namespace TracktItLights.Wpf
             _viewModel.OnTopChangedHandler += (s, args) => _viewModel.IsAlwaysOnTop = args.Value;
 
             _viewModel.XpsCertificateGenerator(CertificateGenerator.CreateStarCertificate);
+            ((ReportViewModel)((ExtendedCompositeViewModel)_viewModel.ExtendedViewModel).ReportViewModel).XpsReportGenerator(ReportGenerator.CreateReport);
             CertificateGenerator.SetTextBlockStyle((Style)FindResource("CertificateTextBlockStyle"));
 
             _viewModel.Setup();
