@@ -53,7 +53,7 @@ namespace NorleLor.Logic.Printing {
                     else {
                         return true;
                     }
-                    System.Diagnostics.Process.Start(saveFile.FileName);
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(saveFile.FileName) { UseShellExecute = true });
                     if (File.Exists(xpsFileName))
                         File.Delete(xpsFileName);
                     return true;
