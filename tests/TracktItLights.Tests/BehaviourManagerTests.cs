@@ -1,10 +1,12 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using NorleLor.Logic.DetentionManagement;
+using Ninject;
+using NorleLor.Logic.DetentionManagement.Interfaces;
+using NorleLor.Logic.Functions.Interfaces;
+using NorleLor.Logic.IncidentReporting.Interfaces;
 using NorleLor.Logic.SpecialEvents;
-using NorleLor.Logic.SyncManagement;
-using NorleLor.Models.IncidentReporting;
+using NorleLor.Logic.SyncManagement.Interfaces;
 using NorleLor.Models.StandardModels;
 using NorleLor.Repository;
 using Xunit;
@@ -25,7 +27,8 @@ namespace TracktItLights.Tests
             var ids = pupils.Select(p => p.Id).ToArray();
 
             var green = await OfferedAsync(categories[0], room);
-            var logged = await BehaviourManager.SetStudentBehaviourAsync(ids, green, room.Id, categories[0], teacherId);
+            var behaviours = Kernel.Get<ISetStudentBehaviour>();
+            var logged = await behaviours.SetStudentBehaviourAsync(ids, green, room.Id, categories[0], teacherId);
 
             Assert.Equal(Guid.Parse(teacherId), logged.TeacherId);
             Assert.Equal(room.Id, logged.ClassId);
@@ -38,10 +41,10 @@ namespace TracktItLights.Tests
             Assert.Equal(1, (await ReadPupilAsync(ids[1])).Points);
 
             var red = await OfferedAsync(categories[3], room);
-            await BehaviourManager.SetStudentBehaviourAsync(ids, red, room.Id, categories[3], teacherId);
+            await behaviours.SetStudentBehaviourAsync(ids, red, room.Id, categories[3], teacherId);
 
             Assert.Equal(3, (await ReadPupilAsync(ids[0])).State);
-            var reports = (await IncidentReportingManager.GetIncidentReportsAsync()).ToArray();
+            var reports = (await Kernel.Get<IGetIncidentReports>().GetIncidentReportsAsync()).ToArray();
             Assert.Equal(ids.OrderBy(i => i), reports.Select(r => r.PupilId).OrderBy(i => i));
             Assert.Equal("Ann Lee", reports.Single(r => r.PupilId == ids[0]).Name);
         }
@@ -53,12 +56,13 @@ namespace TracktItLights.Tests
             var (room, pupils) = await AddClassAsync("7A", "Ann", "Bo");
             var detention = new Behaviour { Id = Guid.NewGuid(), Name = "Detention", IsDetention = true, IsActive = true };
             var group = new BehaviourDetentionGroup { Id = Guid.NewGuid(), BehaviourId = detention.Id, Name = "After school", IsDaySelection = true, IsLunchAfternoonSelection = true };
-            await new ApplicationDataManager().StoreDetentionGroupsAsync(new[] { group });
+            await Kernel.Get<IStoreApplicationSettings>().StoreDetentionGroupsAsync(new[] { group });
             var day = new DateTime(2027, 1, 13);
+            var behaviours = Kernel.Get<ISetStudentBehaviour>();
 
-            var standard = await BehaviourManager.SetStudentStandardDetentionAsync(new[] { pupils[0].Id }, detention, room.Id, teacherId);
-            var offered = (await BehaviourManager.GetDetentionGroupsAsync(detention.Id)).Single();
-            var booked = await BehaviourManager.SetStudentDetentionAsync(new[] { pupils[1].Id }, offered, detention, room.Id, teacherId, day, true);
+            var standard = await behaviours.SetStudentStandardDetentionAsync(new[] { pupils[0].Id }, detention, room.Id, teacherId);
+            var offered = (await Kernel.Get<IGetBehaviours>().GetDetentionGroupsAsync(detention.Id)).Single();
+            var booked = await behaviours.SetStudentDetentionAsync(new[] { pupils[1].Id }, offered, detention, room.Id, teacherId, day, true);
 
             Assert.True(standard.IsDetention && booked.IsDetention);
             using (var repository = new RepositoryFactory<AppliedDetention>().GetRepository())
@@ -68,7 +72,7 @@ namespace TracktItLights.Tests
                 Assert.Equal(pupils[1].Id, afterSchool.StudentId);
                 Assert.True(afterSchool.IsAfternoon && !afterSchool.IsLunch);
             }
-            Assert.Equal(new[] { day }, await new BookedDetentionsManager(AuthenticationManager)
+            Assert.Equal(new[] { day }, await Kernel.Get<IGetPupilBookedDetentions>()
                 .GetPupilsBookedDetentionDatesFromLocalDataAsync(pupils.Select(p => p.Id), group.Id));
         }
 
@@ -79,22 +83,24 @@ namespace TracktItLights.Tests
             var categories = await SeedAsync();
             var (room, pupils) = await AddClassAsync("7A", "Ann");
             var ann = new[] { pupils[0].Id };
-            await BehaviourManager.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId);
-            await BehaviourManager.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[2], room), room.Id, categories[2], teacherId);
+            var behaviours = Kernel.Get<ISetStudentBehaviour>();
+            var students = Kernel.Get<IGetStudents>();
+            await behaviours.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId);
+            await behaviours.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[2], room), room.Id, categories[2], teacherId);
 
-            await BehaviourManager.ClearStudentColourBehaviourAsync(ann[0], room.Id);
+            await behaviours.ClearStudentColourBehaviourAsync(ann[0], room.Id);
 
             Assert.Equal(0, (await ReadPupilAsync(ann[0])).State);
-            Assert.Equal((uint)0xFFFFFF, (await StudentManager.GetStudentStatusAsync(ann)).Single().Item2);
+            Assert.Equal((uint)0xFFFFFF, (await students.GetStudentStatusAsync(ann)).Single().Item2);
             Assert.Equal(1, (await ReadPupilAsync(ann[0])).Points);
 
-            await BehaviourManager.ClearStudentBehaviourAsync(ann, room.Id);
-            var afterReset = await StudentManager.GetClassStudentsAsync(room.Id);
-            await StudentStateManager.CalculateClassStudentPoints(afterReset, room.Id);
+            await behaviours.ClearStudentBehaviourAsync(ann, room.Id);
+            var afterReset = await students.GetClassStudentsAsync(room.Id);
+            await Kernel.Get<ICalculateStudentState>().CalculateClassStudentPoints(afterReset, room.Id);
             Assert.Equal(0, afterReset.Single().Points);
 
-            var red = await BehaviourManager.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[3], room), room.Id, categories[3], teacherId);
-            await BehaviourManager.UndoLastEventAsync(red.Id);
+            var red = await behaviours.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[3], room), room.Id, categories[3], teacherId);
+            await behaviours.UndoLastEventAsync(red.Id);
 
             using (var events = new RepositoryFactory<Event>().GetRepository())
             using (var applied = new RepositoryFactory<AppliedBehaviour>().GetRepository())
@@ -102,7 +108,7 @@ namespace TracktItLights.Tests
                 Assert.Null(await events.FindAsync(e => e.Id == red.Id));
                 Assert.Empty(await applied.FindAllAsync(a => a.EventId == red.Id));
             }
-            Assert.Empty(await IncidentReportingManager.GetIncidentReportsAsync());
+            Assert.Empty(await Kernel.Get<IGetIncidentReports>().GetIncidentReportsAsync());
         }
 
         [Fact]
@@ -110,7 +116,8 @@ namespace TracktItLights.Tests
         {
             var categories = await SeedAsync();
             var (room, _) = await AddClassAsync("7A");
-            var greens = (await BehaviourManager.GetBehavioursAsync(categories[0].Id)).ToArray();
+            var behaviours = Kernel.Get<IGetBehaviourCategories>();
+            var greens = (await behaviours.GetBehavioursAsync(categories[0].Id)).ToArray();
 
             Assert.Equal(new[] { 0, 1, 2, 3 }, categories.Select(c => c.Order));
             Assert.Equal(9, greens.Length);
@@ -118,12 +125,12 @@ namespace TracktItLights.Tests
 
             var switchedOff = greens.First();
             switchedOff.IsActive = false;
-            Assert.True(await BehaviourManager.SetBehavioursAsync(new[] { switchedOff }));
+            Assert.True(await behaviours.SetBehavioursAsync(new[] { switchedOff }));
 
-            var offered = await BehaviourManager.GetActiveBehavioursAsync(categories[0].Id, room.CohortId);
+            var offered = await behaviours.GetActiveBehavioursAsync(categories[0].Id, room.CohortId);
             Assert.Equal(8, offered.Count());
             Assert.DoesNotContain(offered, b => b.Id == switchedOff.Id);
-            Assert.Equal(9, (await BehaviourManager.GetBehavioursAsync(categories[0].Id)).Count());
+            Assert.Equal(9, (await behaviours.GetBehavioursAsync(categories[0].Id)).Count());
         }
     }
 }

@@ -5,7 +5,9 @@ using System.Threading.Tasks;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using Ninject;
 using NorleLor.Logic.Excel;
+using NorleLor.Logic.Functions.Interfaces;
 using NorleLor.Models.StandardModels;
 using NorleLor.Repository;
 using Xunit;
@@ -43,32 +45,37 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task J14_ClassesAndPupilsAreAddedRenamedDeletedAndImported()
         {
-            var room = await ClassManager.AddAsync("7A");
-            Assert.True(await ClassManager.EditAsync(room.Id, " 7B "));
-            var ann = await StudentManager.AddAsync("Ann", null, "Lee");
-            Assert.True(await StudentManager.EditAsync(ann.Id, "Anne", "May", "Lee"));
+            var addClass = Kernel.Get<IAddClass>();
+            var getClasses = Kernel.Get<IGetClasses>();
+            var deleteClass = Kernel.Get<IDeleteClass>();
+            var addStudent = Kernel.Get<IAddStudent>();
+            var getStudents = Kernel.Get<IGetStudents>();
+            var room = await addClass.AddAsync("7A");
+            Assert.True(await Kernel.Get<IEditClass>().EditAsync(room.Id, " 7B "));
+            var ann = await addStudent.AddAsync("Ann", null, "Lee");
+            Assert.True(await Kernel.Get<IEditStudent>().EditAsync(ann.Id, "Anne", "May", "Lee"));
 
-            Assert.True(await ClassManager.AddStudentToClass(room.Id, ann.Id));
-            Assert.False(await ClassManager.AddStudentToClass(room.Id, ann.Id));
-            Assert.Equal("Anne May Lee", (await StudentManager.GetClassStudentsAsync(room.Id))
+            Assert.True(await addClass.AddStudentToClass(room.Id, ann.Id));
+            Assert.False(await addClass.AddStudentToClass(room.Id, ann.Id));
+            Assert.Equal("Anne May Lee", (await getStudents.GetClassStudentsAsync(room.Id))
                 .Select(s => $"{s.FirstName} {s.MiddleNames} {s.LastName}").Single());
-            Assert.True(await ClassManager.GetHasClassesAndStudentsAsync());
+            Assert.True(await getClasses.GetHasClassesAndStudentsAsync());
 
             foreach (var (first, middle, last) in ReadOpen.Read(WriteSpreadsheet(new[] { "Bo", "Ray", "Hill" }, new[] { "Cy", "Fox" })))
             {
-                Assert.True(await ClassManager.AddStudentToClass(room.Id, (await StudentManager.AddAsync(first, middle, last)).Id));
+                Assert.True(await addClass.AddStudentToClass(room.Id, (await addStudent.AddAsync(first, middle, last)).Id));
             }
-            Assert.Equal(new[] { "Anne Lee", "Bo Hill", "Cy Fox" }, (await StudentManager.GetClassStudentsAsync(room.Id))
+            Assert.Equal(new[] { "Anne Lee", "Bo Hill", "Cy Fox" }, (await getStudents.GetClassStudentsAsync(room.Id))
                 .Select(s => $"{s.FirstName} {s.LastName}").OrderBy(n => n));
 
-            Assert.True(await StudentManager.RemoveAllAsync(new[] { ann.Id }));
-            Assert.Equal(2, (await StudentManager.GetClassStudentsAsync(room.Id)).Count());
-            Assert.True(await ClassManager.DeleteAsync(room.Id));
-            Assert.Empty(await ClassManager.GetClassesAsync());
+            Assert.True(await Kernel.Get<IDeleteStudent>().RemoveAllAsync(new[] { ann.Id }));
+            Assert.Equal(2, (await getStudents.GetClassStudentsAsync(room.Id)).Count());
+            Assert.True(await deleteClass.DeleteAsync(room.Id));
+            Assert.Empty(await getClasses.GetClassesAsync());
 
-            var demo = await ClassManager.GenerateDemoClassAsync();
-            Assert.Equal("Demo Class", (await ClassManager.GetClassesAsync()).Single().Name);
-            Assert.True(await ClassManager.DeleteAsync(demo.Id));
+            var demo = await addClass.GenerateDemoClassAsync();
+            Assert.Equal("Demo Class", (await getClasses.GetClassesAsync()).Single().Name);
+            Assert.True(await deleteClass.DeleteAsync(demo.Id));
             using (var repository = new RepositoryFactory<Class>().GetRepository())
             {
                 Assert.Equal(new[] { "7B" }, (await repository.AllAsync()).Select(c => c.Name));

@@ -2,25 +2,29 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Ninject;
+using NorleLor.Logic.Functions.Interfaces;
 using Xunit;
 
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// J1, J2, J4 and J5 (the free edition's local account) through CredentialManager
+    /// J1, J2, J4 and J5 (the free edition's local account) through CredentialManager, taken as the login screen takes it
+    /// (ILoginUser, and as ICreateUser and IResetPassword)
     /// </summary>
     public class CredentialManagerTests : LogicTestFolder
     {
         [Fact]
         public async Task J1_RegisteringAFreeAccountKeepsTheTeacherAndTheRegistration()
         {
-            Assert.False(CredentialManager.DoUsersExist());
+            var credentials = Kernel.Get<ILoginUser>();
+            Assert.False(((ICreateUser)credentials).DoUsersExist());
 
             var id = await RegisterAsync();
 
             Assert.True(Guid.TryParseExact(id, "D", out _));
-            Assert.True(CredentialManager.DoUsersExist());
-            Assert.Equal("ann", CredentialManager.GetFirstFoundUserName());
+            Assert.True(((ICreateUser)credentials).DoUsersExist());
+            Assert.Equal("ann", credentials.GetFirstFoundUserName());
             Assert.Equal("ann@school.example;Hill School",
                 File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "registrationdetails.txt")));
         }
@@ -29,37 +33,42 @@ namespace TracktItLights.Tests
         public async Task J2_FreeLoginTakesThePasswordOnly()
         {
             var id = await RegisterAsync();
+            var credentials = Kernel.Get<ILoginUser>();
 
-            Assert.Equal(id, await CredentialManager.LoginUserAsync("ann", Secure("apple")));
-            Assert.Equal(string.Empty, await CredentialManager.LoginUserAsync("ann", Secure("pear")));
+            Assert.Equal(id, await credentials.LoginUserAsync("ann", Secure("apple")));
+            Assert.Equal(string.Empty, await credentials.LoginUserAsync("ann", Secure("pear")));
         }
 
         [Fact]
         public async Task J4_TheRightAnswerResetsAForgottenPassword()
         {
             await RegisterAsync();
+            var credentials = Kernel.Get<ILoginUser>();
+            var reset = (IResetPassword)credentials;
 
-            Assert.True(await CredentialManager.DoesUserExist("ann"));
-            var questions = (await CredentialManager.GetQuestionsAsync("ann")).ToArray();
+            Assert.True(await credentials.DoesUserExist("ann"));
+            var questions = (await reset.GetQuestionsAsync("ann")).ToArray();
             Assert.Equal("First pet?", questions.Single().Question);
 
-            Assert.False(CredentialManager.CheckAnswersAsync(questions, new[] { "Max" }).Item2);
-            var check = CredentialManager.CheckAnswersAsync(questions, new[] { "Rex" });
+            Assert.False(reset.CheckAnswersAsync(questions, new[] { "Max" }).Item2);
+            var check = reset.CheckAnswersAsync(questions, new[] { "Rex" });
             Assert.True(check.Item2);
             Assert.Null(check.Item1);
 
-            Assert.True(await CredentialManager.ResetPasswordAsync(Secure("banana"), "ann"));
-            Assert.False(string.IsNullOrEmpty(await CredentialManager.LoginUserAsync("ann", Secure("banana"))));
+            Assert.True(await reset.ResetPasswordAsync(Secure("banana"), "ann"));
+            Assert.False(string.IsNullOrEmpty(await credentials.LoginUserAsync("ann", Secure("banana"))));
         }
 
         [Fact]
         public async Task J5_ThePasswordIsChangedOnlyWithTheCurrentOne()
         {
             var id = await RegisterAsync();
+            var credentials = Kernel.Get<ILoginUser>();
+            var reset = (IResetPassword)credentials;
 
-            Assert.False(await CredentialManager.ChangePasswordAsync(id, Secure("wrong"), Secure("cherry")));
-            Assert.True(await CredentialManager.ChangePasswordAsync(id, Secure("apple"), Secure("cherry")));
-            Assert.Equal(id, await CredentialManager.LoginUserAsync("ann", Secure("cherry")));
+            Assert.False(await reset.ChangePasswordAsync(id, Secure("wrong"), Secure("cherry")));
+            Assert.True(await reset.ChangePasswordAsync(id, Secure("apple"), Secure("cherry")));
+            Assert.Equal(id, await credentials.LoginUserAsync("ann", Secure("cherry")));
         }
     }
 }

@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Ninject;
+using NorleLor.Logic.Functions.Interfaces;
+using NorleLor.Logic.IncidentReporting.Interfaces;
 using NorleLor.Models.IncidentReporting;
 using Xunit;
 
@@ -18,27 +21,28 @@ namespace TracktItLights.Tests
             var categories = await SeedAsync();
             var (room, pupils) = await AddClassAsync("7A", "Ann");
             var red = await OfferedAsync(categories[3], room);
-            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[0].Id }, red, room.Id, categories[3], teacherId);
-            var report = (await IncidentReportingManager.GetIncidentReportsAsync()).Single();
+            await Kernel.Get<ISetStudentBehaviour>().SetStudentBehaviourAsync(new[] { pupils[0].Id }, red, room.Id, categories[3], teacherId);
+            var reports = Kernel.Get<IGetIncidentReports>();
+            var report = (await reports.GetIncidentReportsAsync()).Single();
 
-            Assert.True(await IncidentReportingManager.PupilExists(report));
-            var log = await IncidentReportingManager.GenerateEventLog(report);
+            Assert.True(await reports.PupilExists(report));
+            var log = await reports.GenerateEventLog(report);
             Assert.Equal(red.Name, log.BehaviourName);
             Assert.Equal("Ann Lee", log.StudentName);
 
             var location = Guid.NewGuid();
             report.Location = location;
-            report.Comment = IncidentReportingManager.CommentsToJson(new IncidentReportComments { IncidentComment = "Threw a chair" });
-            Assert.True(await IncidentReportingManager.SaveIncidentReportAsync(report));
-            Assert.True(await IncidentReportingManager.CompleteIncidentReport(report.Id));
+            report.Comment = reports.CommentsToJson(new IncidentReportComments { IncidentComment = "Threw a chair" });
+            Assert.True(await reports.SaveIncidentReportAsync(report));
+            Assert.True(await reports.CompleteIncidentReport(report.Id));
 
-            var saved = (await IncidentReportingManager.GetIncidentReportsAsync()).Single();
+            var saved = (await reports.GetIncidentReportsAsync()).Single();
             Assert.Equal(location, saved.Location);
-            Assert.Equal("Threw a chair", IncidentReportingManager.GetCommentsFromJason(saved.Comment).IncidentComment);
+            Assert.Equal("Threw a chair", reports.GetCommentsFromJason(saved.Comment).IncidentComment);
             Assert.True(saved.IsComplete);
 
-            await IncidentReportingManager.DeleteReportAsync(report.Id);
-            Assert.Empty(await IncidentReportingManager.GetIncidentReportsAsync());
+            await reports.DeleteReportAsync(report.Id);
+            Assert.Empty(await reports.GetIncidentReportsAsync());
         }
 
         [Fact]
@@ -49,12 +53,13 @@ namespace TracktItLights.Tests
             var (room, pupils) = await AddClassAsync("7A", "Ann");
             var ann = new[] { pupils[0].Id };
             var yellow = await OfferedAsync(categories[2], room);
-            await BehaviourManager.SetStudentBehaviourAsync(ann, yellow, room.Id, categories[2], teacherId);
-            await BehaviourManager.ClearStudentColourBehaviourAsync(ann[0], room.Id);
-            await BehaviourManager.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[3], room), room.Id, categories[3], teacherId);
+            var behaviours = Kernel.Get<ISetStudentBehaviour>();
+            await behaviours.SetStudentBehaviourAsync(ann, yellow, room.Id, categories[2], teacherId);
+            await behaviours.ClearStudentColourBehaviourAsync(ann[0], room.Id);
+            await behaviours.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[3], room), room.Id, categories[3], teacherId);
 
-            var report = (await IncidentReportingManager.GetIncidentReportsAsync()).Single();
-            var leadUp = (await new NorleLor.Logic.IncidentReporting.IncidentDetails(AuthenticationManager, UserRepositoryFactory).GetLeadUpDetails(report)).ToArray();
+            var report = (await Kernel.Get<IGetIncidentReports>().GetIncidentReportsAsync()).Single();
+            var leadUp = (await Kernel.Get<IGetIncidentDetails>().GetLeadUpDetails(report)).ToArray();
 
             Assert.Equal(yellow.Name, leadUp.Single().BehaviourName);
             Assert.Equal(categories[2].Name, leadUp.Single().CategoryName);

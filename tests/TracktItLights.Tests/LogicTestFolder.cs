@@ -2,41 +2,19 @@ using System;
 using System.Linq;
 using System.Security;
 using System.Threading.Tasks;
-using NorleLor.Logic.Functions;
-using NorleLor.Logic.IncidentReporting;
-using NorleLor.Logic.RemoteSignin;
+using Ninject;
+using NorleLor.Logic.Functions.Interfaces;
 using NorleLor.Models.StandardModels;
 using NorleLor.Repository;
 
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// The logic classes joined as VersionOneKernelSetupModule binds them, on the test's own database,
-    /// with a registered free teacher, seeded behaviours and a class of pupils when a test asks for them
+    /// The test's own database with a registered free teacher, seeded behaviours and a class of pupils when a test asks for
+    /// them, made through the logic classes of the test's kernel
     /// </summary>
     public abstract class LogicTestFolder : TestFolder
     {
-        protected readonly UserRepositoryFactory UserRepositoryFactory;
-        protected readonly CredentialManager CredentialManager;
-        protected readonly AuthenticationManager AuthenticationManager;
-        protected readonly IncidentReportingManager IncidentReportingManager;
-        protected readonly StudentStateManager StudentStateManager;
-        protected readonly BehaviourManager BehaviourManager;
-        protected readonly ClassManager ClassManager;
-        protected readonly StudentManager StudentManager;
-
-        protected LogicTestFolder()
-        {
-            UserRepositoryFactory = new UserRepositoryFactory(new Hasher());
-            CredentialManager = new CredentialManager(UserRepositoryFactory);
-            AuthenticationManager = new AuthenticationManager(CredentialManager, UserRepositoryFactory);
-            IncidentReportingManager = new IncidentReportingManager(new IncidentDetails(AuthenticationManager, UserRepositoryFactory));
-            StudentStateManager = new StudentStateManager();
-            BehaviourManager = new BehaviourManager(AuthenticationManager, StudentStateManager, IncidentReportingManager);
-            ClassManager = new ClassManager();
-            StudentManager = new StudentManager();
-        }
-
         protected static SecureString Secure(string text)
         {
             var secure = new SecureString();
@@ -49,7 +27,7 @@ namespace TracktItLights.Tests
         /// </summary>
         protected Task<string> RegisterAsync()
         {
-            return CredentialManager.CreateUserAsync("ann", "ann@school.example", "Hill School", Secure("apple"),
+            return Kernel.Get<ICreateUser>().CreateUserAsync("ann", "ann@school.example", "Hill School", Secure("apple"),
                 new[] { "First pet?" }, new[] { "Rex" });
         }
 
@@ -58,8 +36,9 @@ namespace TracktItLights.Tests
         /// </summary>
         protected async Task<BehaviourCategory[]> SeedAsync()
         {
-            await BehaviourManager.SetupAsync();
-            return (await BehaviourManager.GetCategoriesAsync()).OrderBy(c => c.Order).ToArray();
+            var behaviours = Kernel.Get<IGetBehaviourCategories>();
+            await behaviours.SetupAsync();
+            return (await behaviours.GetCategoriesAsync()).OrderBy(c => c.Order).ToArray();
         }
 
         /// <summary>
@@ -67,13 +46,15 @@ namespace TracktItLights.Tests
         /// </summary>
         protected async Task<(Class Class, Student[] Pupils)> AddClassAsync(string name, params string[] pupilNames)
         {
-            var newClass = await ClassManager.AddAsync(name);
+            var classes = Kernel.Get<IAddClass>();
+            var students = Kernel.Get<IAddStudent>();
+            var newClass = await classes.AddAsync(name);
             var pupils = new Student[pupilNames.Length];
 
             for (var i = 0; i < pupilNames.Length; i++)
             {
-                pupils[i] = await StudentManager.AddAsync(pupilNames[i], string.Empty, "Lee");
-                await ClassManager.AddStudentToClass(newClass.Id, pupils[i].Id);
+                pupils[i] = await students.AddAsync(pupilNames[i], string.Empty, "Lee");
+                await classes.AddStudentToClass(newClass.Id, pupils[i].Id);
             }
 
             return (newClass, pupils);
@@ -84,7 +65,7 @@ namespace TracktItLights.Tests
         /// </summary>
         protected async Task<Behaviour> OfferedAsync(BehaviourCategory category, Class inClass)
         {
-            return (await BehaviourManager.GetActiveBehavioursAsync(category.Id, inClass.CohortId)).OrderBy(b => b.Order).First();
+            return (await Kernel.Get<IGetBehaviours>().GetActiveBehavioursAsync(category.Id, inClass.CohortId)).OrderBy(b => b.Order).First();
         }
 
         protected static async Task<Student> ReadPupilAsync(Guid id)

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using NorleLor.Logic.DetentionManagement;
-using NorleLor.Logic.Functions;
-using NorleLor.Logic.IncidentReporting;
-using NorleLor.Logic.RemoteSignin;
+using Ninject;
+using NorleLor.Logic.Functions.Interfaces;
 using NorleLor.Logic.SpecialEvents;
-using NorleLor.Logic.SyncTime;
 using NorleLor.MessageCentre;
 using NorleLor.MessageCentre.Interfaces;
 using NorleLor.Models.StandardModels;
@@ -23,13 +20,15 @@ using Xunit;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// The main window's panes after a free login: the class list, the pupils' tiles and the extended pane,
-    /// with the logic classes the DI module binds, joined through the message centre.
+    /// The main window's panes after a free login: the class list, the pupils' tiles and the extended pane with its panels,
+    /// taken from the kernel with the logic classes it binds, joined through the message centre.
     /// </summary>
     public class MainViewModelTests : TestFolder
     {
         /// <summary>
-        /// Stands under the main window's interface (its own class needs the sync manager) and keeps what is sent to it.
+        /// Stands under the main window's interface and keeps what is sent to it: the tests hear there the pupils' last word
+        /// after logging (the request to sync in thirty seconds, which the main window's own class turns into a change of
+        /// a sync timer that it keeps to itself).
         /// </summary>
         private class MainWindow : IMessageSubscriber
         {
@@ -52,25 +51,6 @@ namespace TracktItLights.Tests
             }
         }
 
-        /// <summary>
-        /// Stands in for the panels whose view models are written elsewhere.
-        /// </summary>
-        private class Panel : IReportViewModel, IStarOfDayViewModel, ISettingsViewModel, IClassStudentSetupViewModel, ITeacherSetupViewModel
-        {
-            public void ClearReports(bool clearLoggedEvents = true) { }
-            public void GetDefaultClassReport() { }
-            public Task SetupAsync() => Task.CompletedTask;
-            public Task CloseAsync() => Task.CompletedTask;
-            public void SetClass() { }
-            public bool GetDataState() => false;
-            public void Cancel() { }
-            public Task SaveAsync() => Task.CompletedTask;
-            public Task GenerateDemoClassAsync() => Task.CompletedTask;
-            public void SelectClass() { }
-            public void Setup() { }
-        }
-
-        private readonly BehaviourManager _behaviours;
         private readonly ClassViewModel _classes;
         private readonly StudentViewModel _pupils;
         private readonly ExtendedCompositeViewModel _extended;
@@ -82,18 +62,9 @@ namespace TracktItLights.Tests
 
         public MainViewModelTests()
         {
-            var users = new UserRepositoryFactory(new Hasher());
-            var authenticate = new AuthenticationManager(new CredentialManager(users), users);
-            var incidentDetails = new IncidentDetails(authenticate, users);
-            var incidents = new IncidentReportingManager(incidentDetails);
-            _behaviours = new BehaviourManager(authenticate, new StudentStateManager(), incidents);
-
-            _classes = new ClassViewModel(new ClassManager());
-            _pupils = new StudentViewModel(new StudentManager(), new StudentStateManager(), _behaviours, _behaviours);
-            _extended = new ExtendedCompositeViewModel(new AdminViewModel(incidents, incidentDetails, incidents, authenticate),
-                new Panel(), new Panel(), new BehaviourViewModel(_behaviours, null, new BookedDetentionsManager(authenticate)),
-                new BehaviourCustomisationViewModel(_behaviours), new Panel(), new MessageViewModel(), new Panel(),
-                new PasswordManageViewModel(new SyncTimeService()), new Panel(), _behaviours, _behaviours, incidentDetails);
+            _classes = (ClassViewModel)Kernel.Get<IClassViewModel>();
+            _pupils = (StudentViewModel)Kernel.Get<IStudentViewModel>();
+            _extended = (ExtendedCompositeViewModel)Kernel.Get<IExtendedCompositeViewModel>();
             _mainWindow = new MainWindow();
         }
 
@@ -108,12 +79,12 @@ namespace TracktItLights.Tests
         /// </summary>
         private async Task LogInAsync(Func<Task> history = null)
         {
-            _teacherId = await new CredentialManager(new UserRepositoryFactory(new Hasher()))
+            _teacherId = await Kernel.Get<ICreateUser>()
                 .CreateUserAsync("teacher", new System.Net.NetworkCredential("", "apple").SecurePassword);
             _pupils.LoggedInUserId = _teacherId;
 
-            var classManager = new ClassManager();
-            var studentManager = new StudentManager();
+            var classManager = Kernel.Get<IAddClass>();
+            var studentManager = Kernel.Get<IAddStudent>();
             _class = await classManager.AddAsync("7B");
             await classManager.AddAsync("8C");
             _ann = await studentManager.AddAsync("Ann", "", "Ash");
@@ -122,12 +93,12 @@ namespace TracktItLights.Tests
             await classManager.AddStudentToClass(_class.Id, _ben.Id);
 
             await _extended.SetupAsync();
-            var categories = await _behaviours.GetCategoriesAsync();
+            var categories = await Kernel.Get<IGetBehaviourCategories>().GetCategoriesAsync();
             _greens = categories.Single(c => c.Name == "Greens");
             _oranges = categories.Single(c => c.Name == "Oranges");
             if (history != null) await history();
 
-            await new VerticalCompositeViewModel(_classes, _pupils).SetupAsync();
+            await Kernel.Get<IVerticalCompositeViewModel>().SetupAsync();
             _classes.SelectedClass = _classes.Classes.Single(c => c.Id == _class.Id);
             await Until(() => Tile(_ann) != null && !_pupils.IsBusy);
         }
@@ -139,7 +110,7 @@ namespace TracktItLights.Tests
 
         private async Task<Behaviour> BehaviourAsync(BehaviourCategory category)
         {
-            return (await _behaviours.GetBehavioursAsync(category.Id)).OrderBy(b => b.Order).First();
+            return (await Kernel.Get<IGetBehaviours>().GetBehavioursAsync(category.Id)).OrderBy(b => b.Order).First();
         }
 
         private static void SendFromBehaviours<T>(T value)
@@ -157,10 +128,11 @@ namespace TracktItLights.Tests
         {
             await LogInAsync(async () =>
             {
+                var behaviours = Kernel.Get<ISetStudentBehaviour>();
                 var green = await BehaviourAsync(_greens);
-                await _behaviours.SetStudentBehaviourAsync(new[] { _ann.Id }, green, _class.Id, _greens, _teacherId);
-                await _behaviours.SetStudentBehaviourAsync(new[] { _ann.Id, _ben.Id }, green, _class.Id, _greens, _teacherId);
-                await _behaviours.SetStudentBehaviourAsync(new[] { _ben.Id }, await BehaviourAsync(_oranges), _class.Id, _oranges, _teacherId);
+                await behaviours.SetStudentBehaviourAsync(new[] { _ann.Id }, green, _class.Id, _greens, _teacherId);
+                await behaviours.SetStudentBehaviourAsync(new[] { _ann.Id, _ben.Id }, green, _class.Id, _greens, _teacherId);
+                await behaviours.SetStudentBehaviourAsync(new[] { _ben.Id }, await BehaviourAsync(_oranges), _class.Id, _oranges, _teacherId);
             });
 
             Assert.Equal(new[] { "Ann", "Ben" }, _pupils.Students.Select(s => s.Student.FirstName));
@@ -237,7 +209,7 @@ namespace TracktItLights.Tests
         public async Task ClearingAPupilsColourCanBeUndone()
         {
             await LogInAsync(async () =>
-                await _behaviours.SetStudentBehaviourAsync(new[] { _ben.Id }, await BehaviourAsync(_oranges), _class.Id, _oranges, _teacherId));
+                await Kernel.Get<ISetStudentBehaviour>().SetStudentBehaviourAsync(new[] { _ben.Id }, await BehaviourAsync(_oranges), _class.Id, _oranges, _teacherId));
             Assert.True(Tile(_ben).HasColour);
 
             Tile(_ben).ClearBehaviourCommand.Execute(null);

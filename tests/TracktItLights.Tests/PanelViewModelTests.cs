@@ -6,13 +6,9 @@ using System.Threading.Tasks;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Tuple = System.Tuple;
-using NorleLor.Logic.Functions;
-using NorleLor.Logic.IncidentReporting;
-using NorleLor.Logic.Printing;
-using NorleLor.Logic.RemoteSignin;
-using NorleLor.Logic.Reporting;
+using Ninject;
+using NorleLor.Logic.Functions.Interfaces;
 using NorleLor.Logic.SpecialEvents;
-using NorleLor.Logic.SyncManagement;
 using NorleLor.Logic.TeacherManagement;
 using NorleLor.MessageCentre;
 using NorleLor.MessageCentre.Interfaces;
@@ -22,20 +18,19 @@ using NorleLor.ViewModels;
 using NorleLor.ViewModels.ExtendedWindowViewModels;
 using NorleLor.ViewModels.Interfaces;
 using NorleLor.ViewModels.Interfaces.ExpandedWindowInterfaces;
-using NorleLor.ViewModels.ItemViewModels;
-using NorleLor.ViewModels.VMMessage;
 using Xunit;
 
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// The panels of the extended view (class setup, reports, stars, settings) doing their jobs with the logic classes the DI module binds,
-    /// joined through the message centre as the program joins them.
+    /// The panels of the extended view (class setup, reports, stars, settings) doing their jobs, taken from the kernel with the
+    /// logic classes it binds, joined through the message centre as the program joins them.
     /// </summary>
     public class PanelViewModelTests : TestFolder
     {
         /// <summary>
-        /// Stands under the interface of a view model that is not written yet and keeps what is sent to it.
+        /// Stands under the main window's interface and keeps what is sent to it (the main window's own class prints the
+        /// certificate asked for through WPF's XPS documents).
         /// </summary>
         private class Receiver : IMessageSubscriber
         {
@@ -56,13 +51,6 @@ namespace TracktItLights.Tests
                 Receive(message);
                 return Task.CompletedTask;
             }
-        }
-
-        private static BehaviourManager NewBehaviourManager()
-        {
-            var users = new UserRepositoryFactory(new Hasher());
-            var authenticate = new AuthenticationManager(new CredentialManager(users), users);
-            return new BehaviourManager(authenticate, new StudentStateManager(), new IncidentReportingManager(new IncidentDetails(authenticate, users)));
         }
 
         private static async Task Until(Func<bool> condition)
@@ -105,9 +93,7 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task ClassIsSetUpWithPupilsImportedFromASpreadsheet()
         {
-            var classes = new ClassManager();
-            var students = new StudentManager();
-            var vm = new ClassStudentSetupViewModel(classes, classes, classes, classes, students, students, students, students);
+            var vm = (ClassStudentSetupViewModel)Kernel.Get<IClassStudentSetupViewModel>();
             await vm.SetupAsync();
 
             vm.NewClassCommand.Execute(null);
@@ -120,16 +106,16 @@ namespace TracktItLights.Tests
             await vm.SaveAsync();
 
             Assert.False(vm.GetDataState());
-            var stored = (await classes.GetClassesAsync()).Single();
+            var stored = (await Kernel.Get<IGetClasses>().GetClassesAsync()).Single();
             Assert.Equal("7B", stored.Name);
-            var pupils = (await students.GetClassStudentsAsync(stored.Id)).Select(s => $"{s.FirstName}|{s.MiddleNames}|{s.LastName}");
+            var pupils = (await Kernel.Get<IGetStudents>().GetClassStudentsAsync(stored.Id)).Select(s => $"{s.FirstName}|{s.MiddleNames}|{s.LastName}");
             Assert.Equal(new[] { "Ann|Marie|Lee", "Bob||Smith", "Cat||Jones" }, pupils.OrderBy(p => p));
 
             vm.NewClassCommand.Execute(null);
             vm.ClassName = "8C";
             await vm.SaveAsync();
             Assert.Equal("8C", vm.SelectedClass.Name);
-            var classList = new ClassViewModel(classes);
+            var classList = (ClassViewModel)Kernel.Get<IClassViewModel>();
             await classList.SetupAsync();
             classList.SelectedClass = classList.Classes.Single(c => c.Name == "7B");
 
@@ -138,7 +124,6 @@ namespace TracktItLights.Tests
             await Until(() => vm.SelectedClass.Id == stored.Id && vm.Pupils.Count == 3);
         }
 
-        private BehaviourManager _behaviours;
         private Class _seven;
         private Student _ann, _bob;
         private BehaviourCategory _green, _orange;
@@ -148,8 +133,8 @@ namespace TracktItLights.Tests
         /// </summary>
         private async Task SetUpClassAsync()
         {
-            _behaviours = NewBehaviourManager();
-            await _behaviours.SetupAsync();
+            var behaviours = Kernel.Get<IGetBehaviourCategories>();
+            await behaviours.SetupAsync();
             // behaviour icons load as WPF images: the behaviours reported here have none
             using (var repo = new RepositoryFactory<Behaviour>().GetRepository())
             {
@@ -158,12 +143,12 @@ namespace TracktItLights.Tests
                 repo.UpdateRange(all);
                 await repo.CommitChangesAsync();
             }
-            var categories = (await _behaviours.GetCategoriesAsync()).ToList();
+            var categories = (await behaviours.GetCategoriesAsync()).ToList();
             _green = categories.Single(c => c.IsPositive);
             _orange = categories.Single(c => c.Order == 1);
 
-            var classes = new ClassManager();
-            var students = new StudentManager();
+            var classes = Kernel.Get<IAddClass>();
+            var students = Kernel.Get<IAddStudent>();
             _seven = await classes.AddAsync("7B");
             _ann = await students.AddAsync("Ann", "", "Lee");
             _bob = await students.AddAsync("Bob", "", "Hill");
@@ -176,8 +161,8 @@ namespace TracktItLights.Tests
         /// </summary>
         private async Task LogAsync(BehaviourCategory category, params Student[] pupils)
         {
-            var behaviour = (await _behaviours.GetBehavioursAsync(category.Id)).First(b => !SpecialBehaviourIds.Ids.Contains(b.Id));
-            await _behaviours.SetStudentBehaviourAsync(pupils.Select(p => p.Id).ToArray(), behaviour, _seven.Id, category, Guid.NewGuid().ToString());
+            var behaviour = (await Kernel.Get<IGetBehaviours>().GetBehavioursAsync(category.Id)).First(b => !SpecialBehaviourIds.Ids.Contains(b.Id));
+            await Kernel.Get<ISetStudentBehaviour>().SetStudentBehaviourAsync(pupils.Select(p => p.Id).ToArray(), behaviour, _seven.Id, category, Guid.NewGuid().ToString());
         }
 
         [Fact]
@@ -194,12 +179,10 @@ namespace TracktItLights.Tests
                 repo.UpdateRange(events);
                 await repo.CommitChangesAsync();
             }
-            var students = new StudentManager();
-            var classList = new ClassViewModel(new ClassManager());
-            var pupils = new StudentViewModel(students, new StudentStateManager(), _behaviours, _behaviours);
+            var classList = (ClassViewModel)Kernel.Get<IClassViewModel>();
+            var pupils = (StudentViewModel)Kernel.Get<IStudentViewModel>();
             await classList.SetupAsync();
-            var reports = new ReportManager();
-            var report = new ReportViewModel(reports, reports, reports, reports, _behaviours, new ImageManager(), new ReportPrintManager());
+            var report = (ReportViewModel)Kernel.Get<IReportViewModel>();
 
             report.SelectedDateRange = report.DateRanges.Single(r => r.Text == "This week");
             await Until(() => report.LoggedEvents != null && !report.IsBusy && pupils.Students.Count == 2 && !pupils.IsBusy);
@@ -225,10 +208,9 @@ namespace TracktItLights.Tests
             await SetUpClassAsync();
             await LogAsync(_green, _ann, _bob);
             await LogAsync(_green, _bob);
-            var students = new StudentManager();
-            var classList = new ClassViewModel(new ClassManager());
+            var classList = (ClassViewModel)Kernel.Get<IClassViewModel>();
             await classList.SetupAsync();
-            var vm = new StarOfDayViewModel(new PointsManager(students, new StudentStateManager()), students);
+            var vm = (StarOfDayViewModel)Kernel.Get<IStarOfDayViewModel>();
 
             await vm.SetupAsync();
 
@@ -237,9 +219,8 @@ namespace TracktItLights.Tests
             Assert.Equal(_bob.Id, vm.StarPupils.Single().Id);
 
             var primary = new Receiver(typeof(IPrimaryCompositeViewModel));
-            var pupils = new StudentViewModel(students, new StudentStateManager(), _behaviours, _behaviours);
-            var reports = new ReportManager();
-            var report = new ReportViewModel(reports, reports, reports, reports, _behaviours, new ImageManager(), new ReportPrintManager());
+            var pupils = (StudentViewModel)Kernel.Get<IStudentViewModel>();
+            var report = (ReportViewModel)Kernel.Get<IReportViewModel>();
             report.GetDefaultClassReport();
             report.WholeClass = false;
             await Until(() => pupils.Students.Count == 2 && !pupils.IsBusy);
@@ -254,8 +235,10 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task SettingIsSavedAndReadBackAndAlwaysOnTopReachesTheMainWindow()
         {
-            var primary = new Receiver(typeof(IPrimaryCompositeViewModel));
-            var vm = new SettingsViewModel(new ApplicationDataManager(), new ApplicationDataManager());
+            var primary = (MainWindowCompositeViewModel)Kernel.Get<IPrimaryCompositeViewModel>();
+            var onTop = new List<bool>();
+            primary.OnTopChangedHandler += (s, e) => onTop.Add(e.Value);
+            var vm = (SettingsViewModel)((ExtendedCompositeViewModel)primary.ExtendedViewModel).SettingsViewModel;
             await vm.SetupAsync();
             Assert.False(vm.AlwaysOnTop);
 
@@ -263,16 +246,17 @@ namespace TracktItLights.Tests
             vm.IsDisableBehaviourStepDown = true;
             Assert.True(vm.GetDataState());
             vm.SetClass();
-            await Until(() => primary.Messages.Any());
+            await Until(() => onTop.Any());
 
             Assert.False(vm.GetDataState());
-            Assert.Equal(Tuple.Create(typeof(ISettingsViewModel), (object)Tuple.Create(1, true)), primary.Messages.Single());
-            var again = new SettingsViewModel(new ApplicationDataManager(), new ApplicationDataManager());
+            Assert.Equal(new[] { true }, onTop);
+            // the settings panel of the next start reads them back and puts the main window on top again
+            var again = (SettingsViewModel)Kernel.Get<ISettingsViewModel>();
             await again.SetupAsync();
             Assert.True(again.AlwaysOnTop);
             Assert.True(again.IsDisableBehaviourStepDown);
             Assert.False(again.IsConsolidateAllPupilEvents);
-            Assert.Equal(2, primary.Messages.Count);
+            Assert.Equal(new[] { true, true }, onTop);
         }
     }
 

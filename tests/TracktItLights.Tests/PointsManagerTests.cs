@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading.Tasks;
-using NorleLor.Logic.Functions;
+using Ninject;
+using NorleLor.Logic.Functions.Interfaces;
 using NorleLor.Logic.SpecialEvents;
 using Xunit;
 
@@ -11,23 +12,19 @@ namespace TracktItLights.Tests
     /// </summary>
     public class PointsManagerTests : LogicTestFolder
     {
-        private PointsManager CreatePointsManager()
-        {
-            return new PointsManager(StudentManager, StudentStateManager);
-        }
-
         [Fact]
         public async Task J20_EachPupilOfTheClassHasThePointsOfTheirBehaviours()
         {
             var teacherId = await RegisterAsync();
             var categories = await SeedAsync();
             var (room, pupils) = await AddClassAsync("7A", "Ann", "Bo", "Cy");
-            var star = (await BehaviourManager.GetBehavioursAsync(categories[0].Id)).Single(b => SpecialBehaviourIds.Ids.Contains(b.Id));
-            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[0].Id, pupils[1].Id }, await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId);
-            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[0].Id }, star, room.Id, categories[0], teacherId);
-            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[1].Id }, await OfferedAsync(categories[3], room), room.Id, categories[3], teacherId);
+            var star = (await Kernel.Get<IGetBehaviours>().GetBehavioursAsync(categories[0].Id)).Single(b => SpecialBehaviourIds.Ids.Contains(b.Id));
+            var behaviours = Kernel.Get<ISetStudentBehaviour>();
+            await behaviours.SetStudentBehaviourAsync(new[] { pupils[0].Id, pupils[1].Id }, await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId);
+            await behaviours.SetStudentBehaviourAsync(new[] { pupils[0].Id }, star, room.Id, categories[0], teacherId);
+            await behaviours.SetStudentBehaviourAsync(new[] { pupils[1].Id }, await OfferedAsync(categories[3], room), room.Id, categories[3], teacherId);
 
-            var points = (await CreatePointsManager().GetPupilPointsMyClassIdAsync(room.Id)).ToDictionary(p => p.Id, p => p.Points);
+            var points = (await Kernel.Get<IGetPupilPoints>().GetPupilPointsMyClassIdAsync(room.Id)).ToDictionary(p => p.Id, p => p.Points);
 
             Assert.Equal(new[] { 11, 1, 0 }, pupils.Select(p => points[p.Id]));
         }
@@ -38,19 +35,22 @@ namespace TracktItLights.Tests
             var teacherId = await RegisterAsync();
             var categories = await SeedAsync();
             var (maths, pupils) = await AddClassAsync("Maths", "Ann");
-            var art = await ClassManager.AddAsync("Art");
-            await ClassManager.AddStudentToClass(art.Id, pupils[0].Id);
+            var classes = Kernel.Get<IAddClass>();
+            var art = await classes.AddAsync("Art");
+            await classes.AddStudentToClass(art.Id, pupils[0].Id);
             var ann = new[] { pupils[0].Id };
             var green = await OfferedAsync(categories[0], maths);
+            var behaviours = Kernel.Get<ISetStudentBehaviour>();
 
-            await BehaviourManager.SetStudentBehaviourAsync(ann, green, maths.Id, categories[0], teacherId);
-            await BehaviourManager.ClearStudentBehaviourAsync(ann, maths.Id);
-            await BehaviourManager.SetStudentBehaviourAsync(ann, green, maths.Id, categories[0], teacherId);
-            await BehaviourManager.SetStudentBehaviourAsync(ann, green, art.Id, categories[0], teacherId);
-            await BehaviourManager.SetStudentBehaviourAsync(ann, green, art.Id, categories[0], teacherId);
+            await behaviours.SetStudentBehaviourAsync(ann, green, maths.Id, categories[0], teacherId);
+            await behaviours.ClearStudentBehaviourAsync(ann, maths.Id);
+            await behaviours.SetStudentBehaviourAsync(ann, green, maths.Id, categories[0], teacherId);
+            await behaviours.SetStudentBehaviourAsync(ann, green, art.Id, categories[0], teacherId);
+            await behaviours.SetStudentBehaviourAsync(ann, green, art.Id, categories[0], teacherId);
 
-            Assert.Equal(1, (await CreatePointsManager().GetPupilPointsMyClassIdAsync(maths.Id)).Single().Points);
-            Assert.Equal(2, (await CreatePointsManager().GetPupilPointsMyClassIdAsync(art.Id)).Single().Points);
+            var points = Kernel.Get<IGetPupilPoints>();
+            Assert.Equal(1, (await points.GetPupilPointsMyClassIdAsync(maths.Id)).Single().Points);
+            Assert.Equal(2, (await points.GetPupilPointsMyClassIdAsync(art.Id)).Single().Points);
         }
     }
 }

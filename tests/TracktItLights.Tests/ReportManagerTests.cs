@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using NorleLor.Logic.Reporting;
+using Ninject;
+using NorleLor.Logic.Functions.Interfaces;
+using NorleLor.Logic.Reporting.Interfaces;
 using Xunit;
 
 namespace TracktItLights.Tests
@@ -13,20 +15,19 @@ namespace TracktItLights.Tests
     {
         private static readonly DateTime Wednesday = new DateTime(2026, 12, 9);
 
-        private readonly ReportManager _reportManager = new ReportManager();
-
         [Fact]
         public async Task J18_TheFiguresCountTheLoggedBehaviours()
         {
             var teacherId = await RegisterAsync();
             var categories = await SeedAsync();
             var (room, pupils) = await AddClassAsync("7A", "Ann", "Bo");
+            var behaviours = Kernel.Get<ISetStudentBehaviour>();
             var logged = new[]
             {
-                await BehaviourManager.SetStudentBehaviourAsync(pupils.Select(p => p.Id).ToArray(), await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId),
-                await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[1].Id }, await OfferedAsync(categories[2], room), room.Id, categories[2], teacherId),
-                await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[0].Id }, await OfferedAsync(categories[3], room), room.Id, categories[3], teacherId),
-                await BehaviourManager.ClearStudentColourBehaviourAsync(pupils[0].Id, room.Id)
+                await behaviours.SetStudentBehaviourAsync(pupils.Select(p => p.Id).ToArray(), await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId),
+                await behaviours.SetStudentBehaviourAsync(new[] { pupils[1].Id }, await OfferedAsync(categories[2], room), room.Id, categories[2], teacherId),
+                await behaviours.SetStudentBehaviourAsync(new[] { pupils[0].Id }, await OfferedAsync(categories[3], room), room.Id, categories[3], teacherId),
+                await behaviours.ClearStudentColourBehaviourAsync(pupils[0].Id, room.Id)
             };
             // at local noon: the day spline counts the school hours in local time
             for (var i = 0; i < logged.Length; i++)
@@ -34,10 +35,10 @@ namespace TracktItLights.Tests
                 await MoveEventAsync(logged[i].Id, Wednesday.AddHours(12).AddMinutes(i).ToUniversalTime());
             }
 
-            var pie = (await _reportManager.GetPieReport(Wednesday, Wednesday, room, Guid.Empty)).ToDictionary(p => p.Title, p => p.Value);
-            var bars = (await _reportManager.GetBarChart(Wednesday, Wednesday, room, Guid.Empty)).ToArray();
-            var spline = (await _reportManager.GenerateSplineChartData(Wednesday, Wednesday, room, new Guid[0], true, Guid.Empty)).ToArray();
-            var log = (await _reportManager.GetEventLogAsync(Wednesday, Wednesday, room.Id, new Guid[0])).ToArray();
+            var pie = (await Kernel.Get<IPieReport>().GetPieReport(Wednesday, Wednesday, room, Guid.Empty)).ToDictionary(p => p.Title, p => p.Value);
+            var bars = (await Kernel.Get<IChartReport>().GetBarChart(Wednesday, Wednesday, room, Guid.Empty)).ToArray();
+            var spline = (await Kernel.Get<ISplineReport>().GenerateSplineChartData(Wednesday, Wednesday, room, new Guid[0], true, Guid.Empty)).ToArray();
+            var log = (await Kernel.Get<IEventLog>().GetEventLogAsync(Wednesday, Wednesday, room.Id, new Guid[0])).ToArray();
 
             Assert.Equal(categories.Select(c => c.Name).OrderBy(n => n), pie.Keys.OrderBy(n => n));
             Assert.Equal(new[] { 2, 0, 1, 1 }, categories.Select(c => pie[c.Name]));
@@ -65,15 +66,17 @@ namespace TracktItLights.Tests
             var saturday = Wednesday.AddDays(3);
             // green on the Wednesday, orange on the Saturday, yellow before and red within the four weeks a short range reaches back
             var days = new[] { Wednesday, saturday, Wednesday.AddDays(-37), Wednesday.AddDays(-22) };
+            var behaviours = Kernel.Get<ISetStudentBehaviour>();
             for (var i = 0; i < days.Length; i++)
             {
-                var logged = await BehaviourManager.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[i], room), room.Id, categories[i], teacherId);
+                var logged = await behaviours.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[i], room), room.Id, categories[i], teacherId);
                 await MoveEventAsync(logged.Id, days[i].AddHours(12));
             }
 
-            var fourWeeks = await _reportManager.GetEventLogAsync(Wednesday, saturday, room.Id, new Guid[0]);
-            var oneDay = await _reportManager.GetEventLogAsync(Wednesday, Wednesday, room.Id, new Guid[0]);
-            var pupilPie = await _reportManager.GetPieReport(Wednesday, saturday, ann, Guid.Empty);
+            var eventLog = Kernel.Get<IEventLog>();
+            var fourWeeks = await eventLog.GetEventLogAsync(Wednesday, saturday, room.Id, new Guid[0]);
+            var oneDay = await eventLog.GetEventLogAsync(Wednesday, Wednesday, room.Id, new Guid[0]);
+            var pupilPie = await Kernel.Get<IPieReport>().GetPieReport(Wednesday, saturday, ann, Guid.Empty);
 
             Assert.Equal(new[] { 0, 3 }, fourWeeks.Select(l => l.CategoryOrder).OrderBy(o => o));
             Assert.Equal(categories[0].Id, oneDay.Single().CategoryId);

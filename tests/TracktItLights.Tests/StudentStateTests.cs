@@ -1,7 +1,9 @@
 using System.Linq;
 using System.Threading.Tasks;
+using Ninject;
+using NorleLor.Logic.Functions.Interfaces;
 using NorleLor.Logic.SpecialEvents;
-using NorleLor.Logic.SyncManagement;
+using NorleLor.Logic.SyncManagement.Interfaces;
 using NorleLor.Models.StandardModels;
 using Xunit;
 
@@ -15,7 +17,7 @@ namespace TracktItLights.Tests
         private async Task<Student> CalculateStateAsync(Student pupil, Class room, BehaviourCategory[] categories)
         {
             var fresh = await ReadPupilAsync(pupil.Id);
-            await StudentStateManager.CalculateCurrentStudentState(fresh, categories, room.Id);
+            await Kernel.Get<ICalculateStudentState>().CalculateCurrentStudentState(fresh, categories, room.Id);
             return fresh;
         }
 
@@ -25,16 +27,19 @@ namespace TracktItLights.Tests
             var teacherId = await RegisterAsync();
             var categories = await SeedAsync();
             var (room, pupils) = await AddClassAsync("7A", "Ann", "Bo");
-            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[0].Id }, await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId);
-            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[1].Id }, await OfferedAsync(categories[2], room), room.Id, categories[2], teacherId);
+            var behaviours = Kernel.Get<ISetStudentBehaviour>();
+            var students = Kernel.Get<IGetStudents>();
+            var studentState = Kernel.Get<ICalculateStudentState>();
+            await behaviours.SetStudentBehaviourAsync(new[] { pupils[0].Id }, await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId);
+            await behaviours.SetStudentBehaviourAsync(new[] { pupils[1].Id }, await OfferedAsync(categories[2], room), room.Id, categories[2], teacherId);
 
-            var shown = (await StudentManager.GetClassStudentsAsync(room.Id)).OrderBy(s => s.FirstName).ToArray();
-            await StudentStateManager.CalculateClassStudentPoints(shown, room.Id);
+            var shown = (await students.GetClassStudentsAsync(room.Id)).OrderBy(s => s.FirstName).ToArray();
+            await studentState.CalculateClassStudentPoints(shown, room.Id);
             foreach (var pupil in shown)
             {
-                await StudentStateManager.CalculateCurrentStudentState(pupil, categories, room.Id);
+                await studentState.CalculateCurrentStudentState(pupil, categories, room.Id);
             }
-            var colours = (await StudentManager.GetStudentStatusAsync(shown.Select(s => s.Id))).ToDictionary(c => c.Item1, c => c.Item2);
+            var colours = (await students.GetStudentStatusAsync(shown.Select(s => s.Id))).ToDictionary(c => c.Item1, c => c.Item2);
 
             Assert.Equal(new[] { "Ann", "Bo" }, shown.Select(s => s.FirstName));
             Assert.Equal(new[] { 1, 0 }, shown.Select(s => s.Points));
@@ -51,17 +56,18 @@ namespace TracktItLights.Tests
             var (room, pupils) = await AddClassAsync("7A", "Ann", "Bo");
             var green = await OfferedAsync(categories[0], room);
             var red = await OfferedAsync(categories[3], room);
+            var behaviours = Kernel.Get<ISetStudentBehaviour>();
 
-            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[0].Id }, red, room.Id, categories[3], teacherId);
-            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[0].Id }, green, room.Id, categories[0], teacherId);
-            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[0].Id }, green, room.Id, categories[0], teacherId);
+            await behaviours.SetStudentBehaviourAsync(new[] { pupils[0].Id }, red, room.Id, categories[3], teacherId);
+            await behaviours.SetStudentBehaviourAsync(new[] { pupils[0].Id }, green, room.Id, categories[0], teacherId);
+            await behaviours.SetStudentBehaviourAsync(new[] { pupils[0].Id }, green, room.Id, categories[0], teacherId);
 
             Assert.Equal(1, (await ReadPupilAsync(pupils[0].Id)).State);
             Assert.Equal(1, (await CalculateStateAsync(pupils[0], room, categories)).State);
 
-            await new ApplicationDataManager().StoreBehaviourStepDownModeAsync(true);
-            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[1].Id }, red, room.Id, categories[3], teacherId);
-            await BehaviourManager.SetStudentBehaviourAsync(new[] { pupils[1].Id }, green, room.Id, categories[0], teacherId);
+            await Kernel.Get<IStoreApplicationSettings>().StoreBehaviourStepDownModeAsync(true);
+            await behaviours.SetStudentBehaviourAsync(new[] { pupils[1].Id }, red, room.Id, categories[3], teacherId);
+            await behaviours.SetStudentBehaviourAsync(new[] { pupils[1].Id }, green, room.Id, categories[0], teacherId);
 
             Assert.Equal(3, (await CalculateStateAsync(pupils[1], room, categories)).State);
         }
@@ -73,11 +79,12 @@ namespace TracktItLights.Tests
             var categories = await SeedAsync();
             var (room, pupils) = await AddClassAsync("7A", "Ann");
             var ann = new[] { pupils[0].Id };
-            var star = (await BehaviourManager.GetActiveBehavioursAsync(categories[0].Id, room.CohortId)).Single(b => SpecialBehaviourIds.Ids.Contains(b.Id));
+            var star = (await Kernel.Get<IGetBehaviours>().GetActiveBehavioursAsync(categories[0].Id, room.CohortId)).Single(b => SpecialBehaviourIds.Ids.Contains(b.Id));
+            var behaviours = Kernel.Get<ISetStudentBehaviour>();
 
-            await BehaviourManager.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[2], room), room.Id, categories[2], teacherId);
-            await BehaviourManager.SetStudentBehaviourAsync(ann, star, room.Id, categories[0], teacherId);
-            await BehaviourManager.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId);
+            await behaviours.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[2], room), room.Id, categories[2], teacherId);
+            await behaviours.SetStudentBehaviourAsync(ann, star, room.Id, categories[0], teacherId);
+            await behaviours.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId);
 
             var starred = await ReadPupilAsync(ann[0]);
             Assert.True(starred.IsStar);
@@ -85,7 +92,7 @@ namespace TracktItLights.Tests
             Assert.Equal(11, starred.Points);
             Assert.True((await CalculateStateAsync(pupils[0], room, categories)).IsStar);
 
-            await BehaviourManager.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[1], room), room.Id, categories[1], teacherId);
+            await behaviours.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[1], room), room.Id, categories[1], teacherId);
 
             Assert.False((await ReadPupilAsync(ann[0])).IsStar);
             var calculated = await CalculateStateAsync(pupils[0], room, categories);

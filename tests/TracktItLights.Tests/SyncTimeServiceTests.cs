@@ -1,7 +1,8 @@
 using System;
 using System.Threading.Tasks;
-using NorleLor.Logic.SyncManagement;
-using NorleLor.Logic.SyncTime;
+using Ninject;
+using NorleLor.Logic.SyncManagement.Interfaces;
+using NorleLor.Logic.SyncTime.Interfaces;
 using Xunit;
 
 namespace TracktItLights.Tests
@@ -14,12 +15,12 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task J22_TheLastSyncTimeIsSetAndRead()
         {
-            var syncTime = new SyncTimeService();
-            await new ApplicationDataManager().StoreBehaviourStepDownModeAsync(false);
+            var syncTime = Kernel.Get<IGetSyncTime>();
+            await Kernel.Get<IStoreApplicationSettings>().StoreBehaviourStepDownModeAsync(false);
             Assert.Equal(DateTime.MinValue, await syncTime.GetLastSyncTimeAsync());
 
             var before = DateTime.UtcNow;
-            await syncTime.SetLastSyncTimeAsync();
+            await Kernel.Get<ISetSyncTime>().SetLastSyncTimeAsync();
             var last = await syncTime.GetLastSyncTimeAsync();
 
             Assert.InRange(last, before, DateTime.UtcNow);

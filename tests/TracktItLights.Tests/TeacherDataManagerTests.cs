@@ -1,7 +1,8 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using NorleLor.Logic.SyncManagement;
+using Ninject;
+using NorleLor.Logic.SyncManagement.Interfaces;
 using NorleLor.Models.StandardModels;
 using NorleLor.Repository;
 using Xunit;
@@ -13,8 +14,6 @@ namespace TracktItLights.Tests
     /// </summary>
     public class TeacherDataManagerTests : TestFolder
     {
-        private readonly TeacherDataManager _store = new TeacherDataManager();
-
         private static async Task<T[]> AllAsync<T>() where T : class, new()
         {
             using (var repository = new RepositoryFactory<T>().GetRepository())
@@ -26,11 +25,12 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task StoringReplacesTheClassesAndCheckingKeepsThePupilsInStep()
         {
+            var store = Kernel.Get<IStoreTeacherData>();
             var ann = new Student { Id = Guid.NewGuid(), FirstName = "Ann", LastName = "Lee" };
             var bo = new Student { Id = Guid.NewGuid(), FirstName = "Bo", LastName = "Lee" };
-            await _store.StoreClassesAsync(new[] { new Class { Id = Guid.NewGuid(), Name = "Old" } });
-            await _store.StoreClassesAsync(new[] { new Class { Id = Guid.NewGuid(), Name = "7A", CohortId = 7 } });
-            await _store.StorePupilsAsync(new[] { ann, bo });
+            await store.StoreClassesAsync(new[] { new Class { Id = Guid.NewGuid(), Name = "Old" } });
+            await store.StoreClassesAsync(new[] { new Class { Id = Guid.NewGuid(), Name = "7A", CohortId = 7 } });
+            await store.StorePupilsAsync(new[] { ann, bo });
             using (var repository = new RepositoryFactory<Student>().GetRepository())
             {
                 var stored = await repository.FindAsync(s => s.Id == ann.Id);
@@ -39,8 +39,8 @@ namespace TracktItLights.Tests
             }
 
             var cy = new Student { Id = Guid.NewGuid(), FirstName = "Cy", LastName = "Fox" };
-            await _store.StoreAndCheckPupilsAsync(new[] { new Student { Id = ann.Id, FirstName = "Anne", LastName = "Lee" }, cy });
-            await _store.StoreAndCheckPupilsAsync(null);
+            await store.StoreAndCheckPupilsAsync(new[] { new Student { Id = ann.Id, FirstName = "Anne", LastName = "Lee" }, cy });
+            await store.StoreAndCheckPupilsAsync(null);
 
             Assert.Equal(7, (await AllAsync<Class>()).Single().CohortId);
             var pupils = (await AllAsync<Student>()).OrderBy(s => s.FirstName).ToArray();
@@ -51,25 +51,26 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task EventsComeBeforeTheirBehavioursAndReplaceTheirDayOnlyWhenAsked()
         {
+            var store = Kernel.Get<IStoreTeacherData>();
             var day = new DateTime(2026, 12, 9, 12, 0, 0);
             var local = new Event { Id = Guid.NewGuid(), Time = day };
             var downloaded = new Event { Id = Guid.NewGuid(), Time = day.AddHours(1) };
             var pupilId = Guid.NewGuid();
-            await _store.StoreEventsAsync(new[] { local });
-            await _store.StoreAppliedBehavioursAsync(new[] { new AppliedBehaviour { Id = Guid.NewGuid(), EventId = local.Id, StudentId = pupilId } });
+            await store.StoreEventsAsync(new[] { local });
+            await store.StoreAppliedBehavioursAsync(new[] { new AppliedBehaviour { Id = Guid.NewGuid(), EventId = local.Id, StudentId = pupilId } });
 
-            await _store.StoreEventsAsync(new[] { local, downloaded });
+            await store.StoreEventsAsync(new[] { local, downloaded });
             var applied = new AppliedBehaviour { Id = Guid.NewGuid(), EventId = downloaded.Id, Event = downloaded, StudentId = pupilId };
             var orphan = new AppliedBehaviour { Id = Guid.NewGuid(), EventId = Guid.NewGuid(), StudentId = pupilId };
-            await _store.StoreAppliedBehavioursAsync(new[] { applied, orphan });
-            await _store.StoreAppliedDetentionsAsync(new[] { new AppliedDetention { Id = Guid.NewGuid(), EventId = downloaded.Id, StudentId = pupilId, SelectedDate = day } });
+            await store.StoreAppliedBehavioursAsync(new[] { applied, orphan });
+            await store.StoreAppliedDetentionsAsync(new[] { new AppliedDetention { Id = Guid.NewGuid(), EventId = downloaded.Id, StudentId = pupilId, SelectedDate = day } });
 
             Assert.Equal(2, (await AllAsync<Event>()).Length);
             Assert.Equal(2, (await AllAsync<AppliedBehaviour>()).Length);
             Assert.Single(await AllAsync<AppliedDetention>());
 
-            await _store.StoreEventsAsync(new[] { downloaded }, true);
-            await _store.StoreAppliedBehavioursAsync(new[] { applied }, true);
+            await store.StoreEventsAsync(new[] { downloaded }, true);
+            await store.StoreAppliedBehavioursAsync(new[] { applied }, true);
 
             Assert.Equal(new[] { downloaded.Id }, (await AllAsync<Event>()).Select(e => e.Id));
             Assert.Equal(new[] { applied.Id }, (await AllAsync<AppliedBehaviour>()).Select(a => a.Id));

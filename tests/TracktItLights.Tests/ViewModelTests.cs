@@ -3,15 +3,13 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
-using NorleLor.Logic.Functions;
-using NorleLor.Logic.IncidentReporting;
-using NorleLor.Logic.RemoteSignin;
-using NorleLor.Logic.SyncManagement;
-using NorleLor.Logic.SyncTime;
+using Ninject;
+using NorleLor.Logic.Functions.Interfaces;
+using NorleLor.Logic.SyncManagement.Interfaces;
+using NorleLor.Logic.SyncTime.Interfaces;
 using NorleLor.MessageCentre;
 using NorleLor.MessageCentre.Interfaces;
 using NorleLor.Models.StandardModels;
-using NorleLor.Repository;
 using NorleLor.ViewModels;
 using NorleLor.ViewModels.ExtendedWindowViewModels;
 using NorleLor.ViewModels.Interfaces;
@@ -21,13 +19,13 @@ using Xunit;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// The view models' jobs that need no WPF at run time, with the logic classes the DI module binds,
+    /// The view models' jobs that need no WPF at run time, taken from the kernel with the logic classes it binds,
     /// joined through the message centre as the program joins them.
     /// </summary>
     public class ViewModelTests : TestFolder
     {
         /// <summary>
-        /// Stands under the interface of a view model that is not written yet and keeps what is sent to it.
+        /// Stands under the pupils' interface, to hear what the class list sends them, and keeps what is sent to it.
         /// </summary>
         private class Receiver : IMessageSubscriber
         {
@@ -56,30 +54,22 @@ namespace TracktItLights.Tests
             Assert.True(condition());
         }
 
-        private static BehaviourManager NewBehaviourManager()
-        {
-            var users = new UserRepositoryFactory(new Hasher());
-            var authenticate = new AuthenticationManager(new CredentialManager(users), users);
-            return new BehaviourManager(authenticate, new StudentStateManager(), new IncidentReportingManager(new IncidentDetails(authenticate, users)));
-        }
-
         [Fact]
         public async Task BehaviourCustomisationSeedsTheDefaultsAndSavesADeactivatedBehaviour()
         {
-            var extended = new Receiver(typeof(IExtendedCompositeViewModel));
-            var vm = new BehaviourCustomisationViewModel(NewBehaviourManager());
+            var extended = (ExtendedCompositeViewModel)Kernel.Get<IExtendedCompositeViewModel>();
+            var vm = (BehaviourCustomisationViewModel)extended.BehaviourCustomisationViewModel;
 
             await vm.SetupAsync();
-            await Until(() => vm.Behaviours != null && !vm.IsBusy);
+            await Until(() => vm.Behaviours != null && !vm.IsBusy && extended.BehaviourCategories.Count == 4);
 
-            Assert.Equal(Tuple.Create(typeof(IBehaviourCustomisationViewModel), (object)true), extended.Messages.Single());
             var item = vm.Behaviours.First(b => b.IsActive);
             vm.SetBehaviourCommand.Execute(item);
             Assert.True(vm.GetDataState());
             await vm.SaveAsync();
 
             Assert.False(vm.GetDataState());
-            var saved = await NewBehaviourManager().GetBehavioursAsync(vm.SelectedCategory.Id);
+            var saved = await Kernel.Get<IGetBehaviours>().GetBehavioursAsync(vm.SelectedCategory.Id);
             Assert.False(saved.Single(b => b.Id == item.Behaviour.Id).IsActive);
             Assert.Equal(vm.Behaviours.Count - 1, saved.Count(b => b.IsActive));
         }
@@ -87,11 +77,11 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task ClassListSendsTheSelectedClassToThePupils()
         {
-            var classes = new ClassManager();
+            var classes = Kernel.Get<IAddClass>();
             await classes.AddAsync("7B");
             await classes.AddAsync("8C");
             var pupils = new Receiver(typeof(IStudentViewModel));
-            var vm = new ClassViewModel(classes);
+            var vm = (ClassViewModel)Kernel.Get<IClassViewModel>();
 
             await vm.SetupAsync();
 
@@ -112,9 +102,9 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task AccountPanelShowsTheLastSyncTime()
         {
-            await new ApplicationDataManager().StoreBehaviourStepDownModeAsync(false);
-            await new SyncTimeService().SetLastSyncTimeAsync();
-            var vm = new PasswordManageViewModel(new SyncTimeService());
+            await Kernel.Get<IStoreApplicationSettings>().StoreBehaviourStepDownModeAsync(false);
+            await Kernel.Get<ISetSyncTime>().SetLastSyncTimeAsync();
+            var vm = (PasswordManageViewModel)Kernel.Get<IPasswordManageViewModel>();
 
             vm.Refresh();
             await Until(() => vm.LastSyncDate != null);
