@@ -9,7 +9,6 @@ using Tuple = System.Tuple;
 using Ninject;
 using NorleLor.Logic.Functions.Interfaces;
 using NorleLor.Logic.SpecialEvents;
-using NorleLor.Logic.TeacherManagement;
 using NorleLor.MessageCentre;
 using NorleLor.MessageCentre.Interfaces;
 using NorleLor.Models.StandardModels;
@@ -279,9 +278,8 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task ClassOfTheSchoolAndAPupilAreAssignedForATimeAndGivenBack()
         {
-            Assert.NotEmpty(await WebApiStandIn.SignInAsync());
-            var teachers = new TeacherManager(WebApiStandIn.NewAuthenticationManager());
-            var vm = new TeacherSetupViewModel(teachers, teachers, teachers, teachers, teachers, teachers);
+            Assert.NotEmpty(await WebApiStandIn.SignInAsync(Kernel));
+            var vm = (TeacherSetupViewModel)Kernel.Get<ITeacherSetupViewModel>();
             await vm.SetupAsync();
             Assert.Equal(new[] { "7 Maths", "7A" }, vm.Classes.Select(c => c.Name).OrderBy(n => n));
             Assert.Equal(new[] { "Year 7", "Year 8" }, vm.Years.Select(y => y.Name).OrderBy(n => n));

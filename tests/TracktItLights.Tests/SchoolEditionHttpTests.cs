@@ -1,17 +1,20 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using NorleLor.Logic.DetentionManagement;
-using NorleLor.Logic.Functions;
-using NorleLor.Logic.IncidentReporting;
-using NorleLor.Logic.Logging;
-using NorleLor.Logic.Reporting;
-using NorleLor.Logic.SyncManagement;
-using NorleLor.Logic.TeacherManagement;
+using Ninject;
+using NorleLor.Logic.DetentionManagement.Interfaces;
+using NorleLor.Logic.Functions.Interfaces;
+using NorleLor.Logic.IncidentReporting.Interfaces;
+using NorleLor.Logic.Logging.Interfaces;
+using NorleLor.Logic.RemoteSignin.Interfaces;
+using NorleLor.Logic.Reporting.Interfaces;
+using NorleLor.Logic.SyncManagement.Interfaces;
+using NorleLor.Logic.TeacherManagement.Interfaces;
 using NorleLor.Models.IncidentReporting;
 using NorleLor.Models.StandardModels;
 using NorleLor.Repository;
+using NorleLor.Repository.Interfaces;
+using NorleLor.ViewModels.SyncManager.Interfaces;
 using NorleLor.WebApi.StandIn;
 using Xunit;
 using static TracktItLights.Tests.WebApiStandIn;
@@ -19,8 +22,8 @@ using static TracktItLights.Tests.WebApiStandIn;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// The school edition's jobs over HTTP, through the logic classes as the DI module binds them, against the web API
-    /// and sign-in stand-in
+    /// The school edition's jobs over HTTP, through the logic classes taken from the kernel, against the web API and
+    /// sign-in stand-in
     /// </summary>
     public class SchoolEditionHttpTests : TestFolder, IClassFixture<WebApiStandIn>
     {
@@ -36,13 +39,6 @@ namespace TracktItLights.Tests
 
         private Student PupilNamed(string firstName) => _server.Store.Data.Students.Single(s => s.FirstName == firstName);
 
-        private static BehaviourManager NewBehaviourManager()
-        {
-            var authenticate = NewAuthenticationManager();
-            return new BehaviourManager(authenticate, new StudentStateManager(),
-                new IncidentReportingManager(new IncidentDetails(authenticate, new UserRepositoryFactory(new Hasher()))));
-        }
-
         private static async Task<Tuple<Behaviour, BehaviourCategory>> LocalBehaviourAsync(string name)
         {
             using (var behaviours = new RepositoryFactory<Behaviour>().GetRepository())
@@ -53,29 +49,29 @@ namespace TracktItLights.Tests
             }
         }
 
-        private static async Task LogAsync(string behaviourName, string teacherId, Guid classId, params Student[] pupils)
+        private async Task LogAsync(string behaviourName, string teacherId, Guid classId, params Student[] pupils)
         {
             var behaviour = await LocalBehaviourAsync(behaviourName);
-            Assert.NotNull(await NewBehaviourManager().SetStudentBehaviourAsync(pupils.Select(p => p.Id).ToArray(), behaviour.Item1, classId, behaviour.Item2, teacherId));
+            Assert.NotNull(await Kernel.Get<ISetStudentBehaviour>().SetStudentBehaviourAsync(pupils.Select(p => p.Id).ToArray(), behaviour.Item1, classId, behaviour.Item2, teacherId));
         }
 
         [Fact]
         public async Task SchoolSignInStoresTheTokensAndTeacherIdAndRefreshesAnExpiredToken()
         {
-            var teacherId = await SignInAsync();
+            var teacherId = await SignInAsync(Kernel);
 
             Assert.Equal(_server.Store.Data.Users.Single(u => u.UserName == TEACHER).TeacherId.ToString("D"), teacherId);
-            var users = new UserRepositoryFactory(new Hasher());
+            var users = Kernel.Get<IUserRepositoryFactory>();
             var tokens = await users.GetRepository().GetUserTokensAsync();
             Assert.False(string.IsNullOrEmpty(tokens.AccessToken));
             Assert.False(string.IsNullOrEmpty(tokens.RefreshToken));
             Assert.True(tokens.TokenExpiry > DateTime.UtcNow);
 
             await users.GetRepository().UpdateUserTokensAsync(tokens.AccessToken, tokens.RefreshToken, DateTime.UtcNow.AddMinutes(-1));
-            var authenticate = NewAuthenticationManager();
+            var authenticate = Kernel.Get<IAuthenticate>();
             await authenticate.SetupAccessTokensAsync();
 
-            Assert.Equal(2, (await new TeacherManager(authenticate).GetTeacherClassesAsync()).Count());
+            Assert.Equal(2, (await Kernel.Get<IGetTeacherClassesAsync>().GetTeacherClassesAsync()).Count());
             var refreshed = await users.GetRepository().GetUserTokensAsync();
             Assert.NotEqual(tokens.AccessToken, refreshed.AccessToken);
             Assert.NotEqual(tokens.RefreshToken, refreshed.RefreshToken);
@@ -86,21 +82,21 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task UserWhoIsNotAnActiveTeacherIsRefusedTheSchoolEdition()
         {
-            Assert.True(await NewAuthenticationManager().AuthenticateAsync(EXPIRED_TEACHER, Secure(PASSWORD)));
+            Assert.True(await Kernel.Get<IAuthenticate>().AuthenticateAsync(EXPIRED_TEACHER, Secure(PASSWORD)));
 
-            Assert.Equal(string.Empty, await new CredentialManager(new UserRepositoryFactory(new Hasher())).LoginUserAsync(EXPIRED_TEACHER, Secure(PASSWORD), false));
+            Assert.Equal(string.Empty, await Kernel.Get<ILoginUser>().LoginUserAsync(EXPIRED_TEACHER, Secure(PASSWORD), false));
         }
 
         [Fact]
         public async Task TemporaryClassIsCreatedWithItsPupilsAndShownAmongTheTeachersClasses()
         {
-            await SignInAsync();
-            var teachers = new TeacherManager(NewAuthenticationManager());
-            var year = (await teachers.GetTeacherYearsAsync()).Single(y => y.Name == "Year 7");
-            var found = (await teachers.GetPupilsBySearchAsync("lee")).ToList();
+            await SignInAsync(Kernel);
+            var teachers = Kernel.Get<IGetTeacherClassesAsync>();
+            var year = (await Kernel.Get<IGetTeacherYears>().GetTeacherYearsAsync()).Single(y => y.Name == "Year 7");
+            var found = (await Kernel.Get<IGetPupilsBySearch>().GetPupilsBySearchAsync("lee")).ToList();
 
             Assert.Equal(new[] { "Ann", "Bo" }, found.Select(p => p.FirstName));
-            Assert.True(await teachers.CreateTemporaryClassAsync("Lee catch-up", year.Id, found.Select(p => p.Id)));
+            Assert.True(await Kernel.Get<ICreateTemporaryClass>().CreateTemporaryClassAsync("Lee catch-up", year.Id, found.Select(p => p.Id)));
 
             var created = (await teachers.GetTeacherClassesAsync()).Single(c => c.Name == "Lee catch-up");
             Assert.True(created.IsTemp);
@@ -111,16 +107,16 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task BookedDetentionDatesComeBackForTheGroup()
         {
-            var teacherId = await SignInAsync();
-            var download = new SyncDown(NewAuthenticationManager());
+            var teacherId = await SignInAsync(Kernel);
+            var download = Kernel.Get<IHttpGetBehaviours>();
             var group = (await download.GetDetentionGroupsAsync()).Single(g => g.IsDaySelection);
             var detention = (await download.GetDetentionBehavioursAsync()).Single();
             var day = DateTime.Today.AddDays(3);
 
-            Assert.NotNull(await NewBehaviourManager().SetStudentDetentionAsync(new[] { PupilNamed("Ann").Id }, group, detention, ClassNamed("7A").Id, teacherId, day));
-            Assert.True(await new SyncUp(NewAuthenticationManager()).UploadDataAsync());
+            Assert.NotNull(await Kernel.Get<ISetStudentBehaviour>().SetStudentDetentionAsync(new[] { PupilNamed("Ann").Id }, group, detention, ClassNamed("7A").Id, teacherId, day));
+            Assert.True(await Kernel.Get<IHttpUploadAppliedBehaviours>().UploadDataAsync());
 
-            var detentions = new BookedDetentionsManager(NewAuthenticationManager());
+            var detentions = Kernel.Get<IGetPupilBookedDetentions>();
             Assert.False(await detentions.GetIsSchoolAllowedMultipleDetentionsAsync());
             Assert.Equal(new[] { day }, await detentions.GetPupilsBookedDetentionDatesAsync(new[] { PupilNamed("Ann").Id, PupilNamed("Bo").Id }, group.Id));
             Assert.Empty(await detentions.GetPupilsBookedDetentionDatesAsync(new[] { PupilNamed("Bo").Id }, group.Id));
@@ -129,36 +125,36 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task UploadedRedIncidentReportIsListedAsCompletedAndUpdated()
         {
-            var teacherId = await SignInAsync();
-            Assert.True(await NewSyncManager().GetInitData());
+            var teacherId = await SignInAsync(Kernel);
+            Assert.True(await Kernel.Get<ISyncManager>().GetInitData());
             await LogAsync("Bullying", teacherId, ClassNamed("7A").Id, PupilNamed("Ann"));
-            var upload = new SyncUp(NewAuthenticationManager());
-            Assert.True(await upload.UploadCompletedIncidentReportsAsync());
-            await upload.ClearCompleteIncidentReports();
+            Assert.True(await Kernel.Get<IHttpUploadIncidentReports>().UploadCompletedIncidentReportsAsync());
+            await Kernel.Get<IClearUploads>().ClearCompleteIncidentReports();
 
-            var verbs = NewAuthenticationManager();
-            var reports = new IncidentReportingManager(new IncidentDetails(verbs, new UserRepositoryFactory(new Hasher())));
-            var report = (await reports.GetCompletedIncidentReportsAsync(verbs)).Single();
+            // as the admin view takes them
+            var verbs = Kernel.Get<IHttpVerbs>();
+            var reports = Kernel.Get<IGetIncidentReports>();
+            var details = Kernel.Get<IGetIncidentDetails>();
+            var report = (await Kernel.Get<IGetCompletedIncidentReports>().GetCompletedIncidentReportsAsync(verbs)).Single();
             Assert.Equal("Ann Lee", report.Name);
             Assert.Equal("Bullying", report.Incident.Name);
             Assert.Equal("#CC1E1C", report.Incident.Colour);
             Assert.Equal("Alex Morgan", report.Teacher.Name);
-            Assert.Equal(1, await new IncidentDetails(verbs, new UserRepositoryFactory(new Hasher())).GetOutstandingIncidentCount());
+            Assert.Equal(1, await details.GetOutstandingIncidentCount());
 
             var update = new UpdateIncidentReport { Id = report.Id, Comments = "{\"GeneralComment\":\"Spoke to parents\"}", LocationId = _server.Store.Data.Locations[0].Id };
             Assert.True(await reports.UpdateCompletedIncidentReportAsync(verbs, update));
             Assert.False(await reports.UpdateCompletedIncidentReportAsync(verbs, update));
-            Assert.Empty(await reports.GetCompletedIncidentReportsAsync(verbs));
-            Assert.Equal(0, await new IncidentDetails(verbs, new UserRepositoryFactory(new Hasher())).GetOutstandingIncidentCount());
+            Assert.Empty(await Kernel.Get<IGetCompletedIncidentReports>().GetCompletedIncidentReportsAsync(verbs));
+            Assert.Equal(0, await details.GetOutstandingIncidentCount());
         }
 
         [Fact]
         public async Task FreeRegistrationUsageLogReachesTheServer()
         {
-            var credentials = new CredentialManager(new UserRepositoryFactory(new Hasher()));
-            await credentials.CreateUserAsync("ann", "ann@school.example", "Hill School", Secure("apple"), new[] { "First pet?" }, new[] { "Rex" });
+            await Kernel.Get<ICreateUser>().CreateUserAsync("ann", "ann@school.example", "Hill School", Secure("apple"), new[] { "First pet?" }, new[] { "Rex" });
 
-            Assert.True(await new UserLoggingManager(NewAuthenticationManager()).LogUserLoginFree("ann"));
+            Assert.True(await Kernel.Get<IUserLoginLogging>().LogUserLoginFree("ann"));
 
             var entry = _server.Store.LoginLog.Single();
             Assert.Equal(new[] { "free", "ann", "ann@school.example", Environment.MachineName }, new[] { entry.Kind, entry.UserName, entry.Email, entry.MachineId });
@@ -167,14 +163,14 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task OverviewCountsTheUploadedEvents()
         {
-            var teacherId = await SignInAsync();
-            Assert.True(await NewSyncManager().GetInitData());
+            var teacherId = await SignInAsync(Kernel);
+            Assert.True(await Kernel.Get<ISyncManager>().GetInitData());
             await LogAsync("Working hard", teacherId, ClassNamed("7A").Id, PupilNamed("Ann"), PupilNamed("Bo"));
             await LogAsync("Talking", teacherId, ClassNamed("7A").Id, PupilNamed("Cara"));
             await LogAsync("Working hard", teacherId, ClassNamed("7 Maths").Id, PupilNamed("Ann"));
-            Assert.True(await new SyncUp(NewAuthenticationManager()).UploadDataAsync());
+            Assert.True(await Kernel.Get<IHttpUploadAppliedBehaviours>().UploadDataAsync());
 
-            var overview = new HttpReportingManager(NewAuthenticationManager());
+            var overview = Kernel.Get<IHttpGetOverview>();
             DateTime from = DateTime.UtcNow.AddDays(-1), to = DateTime.UtcNow.AddDays(1);
             var classId = ClassNamed("7A").Id;
             var pie = (await overview.GetClassAsync(classId, 0, from, to)).Single().Reports.Single().PieItems;
@@ -191,22 +187,22 @@ namespace TracktItLights.Tests
         {
             using (var server = new WebApiStandIn())
             {
-                await SignInAsync();
-                var users = new UserRepositoryFactory(new Hasher());
+                await SignInAsync(Kernel);
+                var users = Kernel.Get<IUserRepositoryFactory>();
                 var tokens = await users.GetRepository().GetUserTokensAsync();
                 server.Stop();
 
-                var verbs = NewAuthenticationManager();
+                var verbs = Kernel.Get<IHttpVerbs>();
                 Assert.False(await verbs.HasLoginServiceConnctionAsync());
                 Assert.False(await verbs.HasConnectionAsync());
-                Assert.Null(await new TeacherManager(verbs).GetTeacherClassesAsync());
-                Assert.False(await new TeacherManager(verbs).AssignClassToTeacherTemporaryAsync(Guid.NewGuid()));
-                Assert.Null(await new IncidentReportingManager(new IncidentDetails(verbs, users)).GetCompletedIncidentReportsAsync(verbs));
+                Assert.Null(await Kernel.Get<IGetTeacherClassesAsync>().GetTeacherClassesAsync());
+                Assert.False(await Kernel.Get<IAssignClassToTeacherTemporary>().AssignClassToTeacherTemporaryAsync(Guid.NewGuid()));
+                Assert.Null(await Kernel.Get<IGetCompletedIncidentReports>().GetCompletedIncidentReportsAsync(verbs));
                 Assert.True((await new HttpRepositoryFactory().GetRepository().RefreshTokenAsync(tokens.RefreshToken)).NoConnection);
 
                 await users.GetRepository().UpdateUserTokensAsync(tokens.AccessToken, tokens.RefreshToken, DateTime.UtcNow.AddMinutes(-1));
-                await verbs.SetupAccessTokensAsync();
-                Assert.Null(await new TeacherManager(verbs).GetTeacherYearsAsync());
+                await Kernel.Get<IAuthenticate>().SetupAccessTokensAsync();
+                Assert.Null(await Kernel.Get<IGetTeacherYears>().GetTeacherYearsAsync());
                 Assert.Equal(tokens.AccessToken, (await users.GetRepository().GetUserTokensAsync()).AccessToken);
             }
         }
@@ -214,8 +210,8 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task WrongPasswordIsRefusedAndNoLocalUserIsMade()
         {
-            Assert.False(await NewAuthenticationManager().AuthenticateAsync(TEACHER, Secure("wrong")));
-            Assert.False(new CredentialManager(new UserRepositoryFactory(new Hasher())).DoUsersExist());
+            Assert.False(await Kernel.Get<IAuthenticate>().AuthenticateAsync(TEACHER, Secure("wrong")));
+            Assert.False(Kernel.Get<ICreateUser>().DoUsersExist());
         }
     }
 }

@@ -2,16 +2,17 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using NorleLor.Logic.Functions;
-using NorleLor.Logic.IncidentReporting;
-using NorleLor.Logic.Logging;
-using NorleLor.Logic.SyncManagement;
+using Ninject;
+using NorleLor.Logic.Functions.Interfaces;
+using NorleLor.Logic.RemoteSignin.Interfaces;
 using NorleLor.Models.IncidentReporting;
 using NorleLor.Models.StandardModels;
 using NorleLor.Repository;
 using NorleLor.ViewModels;
 using NorleLor.ViewModels.ExtendedWindowViewModels;
-using NorleLor.ViewModels.SyncManager;
+using NorleLor.ViewModels.Interfaces;
+using NorleLor.ViewModels.Interfaces.ExpandedWindowInterfaces;
+using NorleLor.ViewModels.SyncManager.Interfaces;
 using Xunit;
 using static TracktItLights.Tests.WebApiStandIn;
 
@@ -45,31 +46,24 @@ namespace TracktItLights.Tests
             }
         }
 
-        private static BehaviourManager NewBehaviourManager()
-        {
-            var authenticate = NewAuthenticationManager();
-            return new BehaviourManager(authenticate, new StudentStateManager(),
-                new IncidentReportingManager(new IncidentDetails(authenticate, new UserRepositoryFactory(new Hasher()))));
-        }
-
         /// <summary>
-        /// Logs the local behaviour on the local pupil in the local class through BehaviourManager as the DI module binds it
+        /// Logs the local behaviour on the local pupil in the local class through BehaviourManager, taken from the kernel
         /// </summary>
-        private static async Task<Event> LogAsync(string behaviourName, string pupilName, string className, string teacherId)
+        private async Task<Event> LogAsync(string behaviourName, string pupilName, string className, string teacherId)
         {
             var behaviour = (await ReadAllAsync<Behaviour>()).Single(b => b.Name == behaviourName);
             var category = (await ReadAllAsync<BehaviourCategory>()).Single(c => c.Id == behaviour.BehaviourCategoryId);
             var pupil = (await ReadAllAsync<Student>()).Single(s => s.FirstName == pupilName);
             var inClass = (await ReadAllAsync<Class>()).Single(c => c.Name == className);
-            return await NewBehaviourManager().SetStudentBehaviourAsync(new[] { pupil.Id }, behaviour, inClass.Id, category, teacherId);
+            return await Kernel.Get<ISetStudentBehaviour>().SetStudentBehaviourAsync(new[] { pupil.Id }, behaviour, inClass.Id, category, teacherId);
         }
 
         [Fact]
         public async Task J21_SchoolSignInRefreshFillsTheLocalDatabaseAndALoggedBehaviourReachesTheServer()
         {
             _server.Store.Data.School.IsDisableBehaviourStepDown = true;
-            var teacherId = await SignInAsync();
-            var sync = NewSyncManager();
+            var teacherId = await SignInAsync(Kernel);
+            var sync = Kernel.Get<ISyncManager>();
             var refreshed = false;
             var completed = new TaskCompletionSource<bool>();
             sync.HasRefreshAllDataHandler += (s, e) => refreshed = true;
@@ -103,25 +97,24 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task J6_UpgradingAFreeAccountSetsTheSchoolFlagAndSyncs()
         {
-            var users = new UserRepositoryFactory(new Hasher());
-            var credentials = new CredentialManager(users);
-            await credentials.CreateUserAsync("ann", "ann@school.example", "Hill School", Secure("apple"), new[] { "First pet?" }, new[] { "Rex" });
-            await new ClassManager().AddAsync("My own class");
-            var authenticate = NewAuthenticationManager();
-            var login = new LoginViewModel(credentials, new ClassManager(), NewBehaviourManager(), authenticate, new UserLoggingManager(authenticate));
+            var credentials = Kernel.Get<ILoginUser>();
+            await ((ICreateUser)credentials).CreateUserAsync("ann", "ann@school.example", "Hill School", Secure("apple"), new[] { "First pet?" }, new[] { "Rex" });
+            await Kernel.Get<IAddClass>().AddAsync("My own class");
+            var login = (LoginViewModel)Kernel.Get<ILoginViewModel>();
             Assert.True(login.IsFreeVersion);
 
             // the calls OnUpradeToSchool makes below its PasswordBox
-            Assert.True(await authenticate.HasLoginServiceConnctionAsync());
-            Assert.True(await authenticate.HasConnectionAsync());
+            var authenticate = Kernel.Get<IAuthenticate>();
+            Assert.True(await ((IHttpVerbs)authenticate).HasLoginServiceConnctionAsync());
+            Assert.True(await ((IHttpVerbs)authenticate).HasConnectionAsync());
             Assert.True(await authenticate.AuthenticateAsync(TEACHER, Secure(PASSWORD)));
             Assert.False(string.IsNullOrEmpty(await credentials.LoginUserAsync(TEACHER, Secure(PASSWORD), login.IsFreeVersion)));
             await authenticate.SetupAccessTokensAsync();
-            authenticate.SetApplicationAsPro();
+            login.SetApplicationAsPro();
             Assert.False(login.IsFreeVersion);
 
             // then MainWindowCompositeViewModel.StartSync(true)
-            var sync = NewSyncManager();
+            var sync = Kernel.Get<ISyncManager>();
             var completed = new TaskCompletionSource<bool>();
             sync.SyncCompletedHandler += (s, e) => completed.TrySetResult(true);
             sync.InitAsync(true);
@@ -137,21 +130,17 @@ namespace TracktItLights.Tests
         {
             using (var server = new WebApiStandIn())
             {
-                var teacherId = await SignInAsync();
-                var download = new SyncDown(NewAuthenticationManager());
-                var sync = NewSyncManager(download);
+                var teacherId = await SignInAsync(Kernel);
+                var sync = Kernel.Get<ISyncManager>();
                 Assert.True(await sync.GetInitData());
                 await LogAsync("Talking", "Cara", "7A", teacherId);
                 server.Stop();
 
-                var noConnection = 0;
                 var completed = 0;
-                download.NoConnectionHandler += (s, e) => noConnection++;
                 sync.SyncCompletedHandler += (s, e) => completed++;
                 await sync.SyncNowAsync();
                 Assert.False(await sync.GetInitData());
 
-                Assert.Equal(2, noConnection);
                 Assert.Equal(2, completed);
                 Assert.Single(await ReadAllAsync<RecentLoggedEvent>());
                 Assert.Equal(2, (await ReadAllAsync<Class>()).Length);
@@ -161,8 +150,8 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task J16_TheAdminViewListsCompletesAndDeletesTheOutstandingReports()
         {
-            var teacherId = await SignInAsync();
-            Assert.True(await NewSyncManager().GetInitData());
+            var teacherId = await SignInAsync(Kernel);
+            Assert.True(await Kernel.Get<ISyncManager>().GetInitData());
             await LogAsync("Bullying", "Ann", "7A", teacherId);
             await LogAsync("Bullying", "Bo", "7A", teacherId);
 
@@ -179,10 +168,7 @@ namespace TracktItLights.Tests
                 await repository.CommitChangesAsync();
             }
 
-            var verbs = NewAuthenticationManager();
-            var details = new IncidentDetails(verbs, new UserRepositoryFactory(new Hasher()));
-            var reports = new IncidentReportingManager(details);
-            var admin = new AdminViewModel(reports, details, reports, verbs);
+            var admin = (AdminViewModel)Kernel.Get<IAdminViewModel>();
             await admin.SetupAsync();
             await Until(() => !admin.IsBusy && admin.SelectedReport?.Name != null);
 

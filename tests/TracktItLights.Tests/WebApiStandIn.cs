@@ -3,12 +3,9 @@ using System.Linq;
 using System.Security;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
-using NorleLor.Logic.Functions;
-using NorleLor.Logic.RemoteSignin;
-using NorleLor.Logic.SyncManagement;
-using NorleLor.Logic.SyncTime;
-using NorleLor.Repository;
-using NorleLor.ViewModels.SyncManager;
+using Ninject;
+using NorleLor.Logic.Functions.Interfaces;
+using NorleLor.Logic.RemoteSignin.Interfaces;
 using NorleLor.WebApi.StandIn;
 
 namespace TracktItLights.Tests
@@ -17,7 +14,7 @@ namespace TracktItLights.Tests
     /// Starts the web API and sign-in stand-in (stubs/WebApi) in this process on a free port of 127.0.0.1 with a fresh
     /// copy of its school (stubs/WebApi/school.json), and points the program at it (NORLELOR_WEB_API_URL,
     /// NORLELOR_TOKEN_ENDPOINT) until it is disposed. Use it as <c>IClassFixture&lt;WebApiStandIn&gt;</c> on a
-    /// <see cref="TestFolder"/> test class, then <see cref="SignInAsync"/> in each test; <see cref="Stop"/> takes the
+    /// <see cref="TestFolder"/> test class, then <see cref="SignInAsync"/> with the test's kernel in each test; <see cref="Stop"/> takes the
     /// server away, <see cref="SchoolStore.Reset"/> on <see cref="Store"/> gives the school back as loaded.
     /// </summary>
     public sealed class WebApiStandIn : IDisposable
@@ -58,29 +55,21 @@ namespace TracktItLights.Tests
         }
 
         /// <summary>
-        /// The AuthenticationManager (IAuthenticate, IHttpVerbs) as the DI module binds it
-        /// </summary>
-        public static AuthenticationManager NewAuthenticationManager()
-        {
-            var users = new UserRepositoryFactory(new Hasher());
-            return new AuthenticationManager(new CredentialManager(users), users);
-        }
-
-        /// <summary>
         /// Signs in to the school edition the way the login screen does (probe, /status, AuthenticateAsync, the local
-        /// login for the teacher id, SetupAccessTokensAsync) and marks the program as the school edition as the upgrade
-        /// does (SetApplicationAsPro). Returns the teacher id, empty when the sign-in is refused.
+        /// login for the teacher id, SetupAccessTokensAsync) with the logic classes of the test's kernel, and marks the
+        /// program as the school edition as the upgrade does (SetApplicationAsPro). Returns the teacher id, empty when the
+        /// sign-in is refused.
         /// </summary>
-        public static async Task<string> SignInAsync(string userName = TEACHER, string password = PASSWORD)
+        public static async Task<string> SignInAsync(IKernel kernel)
         {
-            var authenticate = NewAuthenticationManager();
-            if (!await authenticate.HasLoginServiceConnctionAsync() || !await authenticate.HasConnectionAsync() ||
-                !await authenticate.AuthenticateAsync(userName, Secure(password)))
+            var authenticate = kernel.Get<IAuthenticate>();
+            if (!await ((IHttpVerbs)authenticate).HasLoginServiceConnctionAsync() || !await ((IHttpVerbs)authenticate).HasConnectionAsync() ||
+                !await authenticate.AuthenticateAsync(TEACHER, Secure(PASSWORD)))
             {
                 return string.Empty;
             }
 
-            var teacherId = await new CredentialManager(new UserRepositoryFactory(new Hasher())).LoginUserAsync(userName, Secure(password), false);
+            var teacherId = await kernel.Get<ILoginUser>().LoginUserAsync(TEACHER, Secure(PASSWORD), false);
             if (string.IsNullOrEmpty(teacherId))
             {
                 return string.Empty;
@@ -89,17 +78,6 @@ namespace TracktItLights.Tests
             await authenticate.SetupAccessTokensAsync();
             authenticate.SetApplicationAsPro();
             return teacherId;
-        }
-
-        /// <summary>
-        /// The SyncManager as the DI module binds it (with the given SyncDown, to hear its connection checks)
-        /// </summary>
-        public static SyncManager NewSyncManager(SyncDown download = null)
-        {
-            download = download ?? new SyncDown(NewAuthenticationManager());
-            var upload = new SyncUp(NewAuthenticationManager());
-            return new SyncManager(download, download, download, download, download, upload, upload, upload, upload,
-                new TeacherDataManager(), new ApplicationDataManager(), new SyncTimeService());
         }
 
         /// <summary>
