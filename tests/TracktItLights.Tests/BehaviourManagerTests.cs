@@ -2,11 +2,9 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Ninject;
-using NorleLor.Logic.DetentionManagement.Interfaces;
 using NorleLor.Logic.Functions.Interfaces;
 using NorleLor.Logic.IncidentReporting.Interfaces;
 using NorleLor.Logic.SpecialEvents;
-using NorleLor.Logic.SyncManagement.Interfaces;
 using NorleLor.Models.StandardModels;
 using NorleLor.Repository;
 using Xunit;
@@ -14,68 +12,10 @@ using Xunit;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// J10 to J13 (logging behaviours and detentions, clearing them, customising them) through BehaviourManager
+    /// J12 and J13 (clearing behaviours, customising them) through BehaviourManager
     /// </summary>
     public class BehaviourManagerTests : LogicTestFolder
     {
-        [Fact]
-        public async Task J10_ABehaviourIsLoggedOnTwoPupilsAndARedOneMakesIncidentReports()
-        {
-            var teacherId = await RegisterAsync();
-            var categories = await SeedAsync();
-            var (room, pupils) = await AddClassAsync("7A", "Ann", "Bo");
-            var ids = pupils.Select(p => p.Id).ToArray();
-
-            var green = await OfferedAsync(categories[0], room);
-            var behaviours = Kernel.Get<ISetStudentBehaviour>();
-            var logged = await behaviours.SetStudentBehaviourAsync(ids, green, room.Id, categories[0], teacherId);
-
-            Assert.Equal(Guid.Parse(teacherId), logged.TeacherId);
-            Assert.Equal(room.Id, logged.ClassId);
-            using (var repository = new RepositoryFactory<AppliedBehaviour>().GetRepository())
-            {
-                var applied = await repository.FindAllAsync(a => a.EventId == logged.Id);
-                Assert.Equal(ids.OrderBy(i => i), applied.Select(a => a.StudentId).OrderBy(i => i));
-                Assert.All(applied, a => Assert.Equal(green.Id, a.BehaviourId));
-            }
-            Assert.Equal(1, (await ReadPupilAsync(ids[1])).Points);
-
-            var red = await OfferedAsync(categories[3], room);
-            await behaviours.SetStudentBehaviourAsync(ids, red, room.Id, categories[3], teacherId);
-
-            Assert.Equal(3, (await ReadPupilAsync(ids[0])).State);
-            var reports = (await Kernel.Get<IGetIncidentReports>().GetIncidentReportsAsync()).ToArray();
-            Assert.Equal(ids.OrderBy(i => i), reports.Select(r => r.PupilId).OrderBy(i => i));
-            Assert.Equal("Ann Lee", reports.Single(r => r.PupilId == ids[0]).Name);
-        }
-
-        [Fact]
-        public async Task J11_AStandardDetentionAndAGroupDetentionOnAChosenDayAreBooked()
-        {
-            var teacherId = await RegisterAsync();
-            var (room, pupils) = await AddClassAsync("7A", "Ann", "Bo");
-            var detention = new Behaviour { Id = Guid.NewGuid(), Name = "Detention", IsDetention = true, IsActive = true };
-            var group = new BehaviourDetentionGroup { Id = Guid.NewGuid(), BehaviourId = detention.Id, Name = "After school", IsDaySelection = true, IsLunchAfternoonSelection = true };
-            await Kernel.Get<IStoreApplicationSettings>().StoreDetentionGroupsAsync(new[] { group });
-            var day = new DateTime(2027, 1, 13);
-            var behaviours = Kernel.Get<ISetStudentBehaviour>();
-
-            var standard = await behaviours.SetStudentStandardDetentionAsync(new[] { pupils[0].Id }, detention, room.Id, teacherId);
-            var offered = (await Kernel.Get<IGetBehaviours>().GetDetentionGroupsAsync(detention.Id)).Single();
-            var booked = await behaviours.SetStudentDetentionAsync(new[] { pupils[1].Id }, offered, detention, room.Id, teacherId, day, true);
-
-            Assert.True(standard.IsDetention && booked.IsDetention);
-            using (var repository = new RepositoryFactory<AppliedDetention>().GetRepository())
-            {
-                Assert.Equal(Guid.Empty, (await repository.FindAsync(d => d.EventId == standard.Id)).DetentionGroupId);
-                var afterSchool = await repository.FindAsync(d => d.EventId == booked.Id);
-                Assert.Equal(pupils[1].Id, afterSchool.StudentId);
-                Assert.True(afterSchool.IsAfternoon && !afterSchool.IsLunch);
-            }
-            Assert.Equal(new[] { day }, await Kernel.Get<IGetPupilBookedDetentions>()
-                .GetPupilsBookedDetentionDatesFromLocalDataAsync(pupils.Select(p => p.Id), group.Id));
-        }
-
         [Fact]
         public async Task J12_AColourIsClearedThePointsResetAndTheLastEventUndone()
         {

@@ -3,8 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Ninject;
+using NorleLor.Logic.DetentionManagement.Interfaces;
 using NorleLor.Logic.Functions.Interfaces;
+using NorleLor.Logic.IncidentReporting.Interfaces;
 using NorleLor.Logic.SpecialEvents;
+using NorleLor.Logic.SyncManagement.Interfaces;
 using NorleLor.MessageCentre;
 using NorleLor.MessageCentre.Interfaces;
 using NorleLor.Models.StandardModels;
@@ -57,7 +60,7 @@ namespace TracktItLights.Tests
         private readonly MainWindow _mainWindow;
         private Class _class;
         private Student _ann, _ben;
-        private BehaviourCategory _greens, _oranges;
+        private BehaviourCategory _greens, _oranges, _reds;
         private string _teacherId;
 
         public MainViewModelTests()
@@ -96,6 +99,7 @@ namespace TracktItLights.Tests
             var categories = await Kernel.Get<IGetBehaviourCategories>().GetCategoriesAsync();
             _greens = categories.Single(c => c.Name == "Greens");
             _oranges = categories.Single(c => c.Name == "Oranges");
+            _reds = categories.Single(c => c.Name == "Reds");
             if (history != null) await history();
 
             await Kernel.Get<IVerticalCompositeViewModel>().SetupAsync();
@@ -150,27 +154,31 @@ namespace TracktItLights.Tests
         public async Task ABehaviourChosenForTheSelectedPupilsIsLoggedShownAndSynced()
         {
             await LogInAsync();
-            var talking = await BehaviourAsync(_oranges);
+            var bullying = await BehaviourAsync(_reds);
             Tile(_ann).IsSelected = true;
             Tile(_ben).IsSelected = true;
 
             // As the behaviours send it when one is chosen and the panel closes
-            SendFromBehaviours(Tuple.Create(talking, _oranges, false));
+            SendFromBehaviours(Tuple.Create(bullying, _reds, false));
             await Until(() => _mainWindow.Messages.Contains(2));
 
             using (var repo = new RepositoryFactory<AppliedBehaviour>().GetRepository())
             {
-                var logged = await repo.FindAllAsync(a => a.BehaviourId == talking.Id);
+                var logged = await repo.FindAllAsync(a => a.BehaviourId == bullying.Id);
                 Assert.Equal(new[] { _ann.Id, _ben.Id }.OrderBy(i => i), logged.Select(a => a.StudentId).OrderBy(i => i));
             }
             Assert.All(new[] { Tile(_ann), Tile(_ben) }, t =>
             {
-                Assert.Equal(_oranges.Colour, t.Colour);
+                Assert.Equal(_reds.Colour, t.Colour);
                 Assert.False(t.IsSelected);
             });
             var shown = (Tuple<Behaviour, BehaviourCategory>)_mainWindow.Messages.First();
-            Assert.Equal(talking.Id, shown.Item1.Id);
-            Assert.Equal(_oranges.Id, shown.Item2.Id);
+            Assert.Equal(bullying.Id, shown.Item1.Id);
+            Assert.Equal(_reds.Id, shown.Item2.Id);
+            // a red behaviour makes an incident report for each pupil
+            var reports = (await Kernel.Get<IGetIncidentReports>().GetIncidentReportsAsync()).ToArray();
+            Assert.Equal(new[] { _ann.Id, _ben.Id }.OrderBy(i => i), reports.Select(r => r.PupilId).OrderBy(i => i));
+            Assert.Equal("Ann Ash", reports.Single(r => r.PupilId == _ann.Id).Name);
         }
 
         [Fact]
@@ -178,18 +186,23 @@ namespace TracktItLights.Tests
         {
             await LogInAsync();
             var detention = new Behaviour { Id = Guid.NewGuid(), BehaviourCategoryId = _oranges.Id, Name = "Detention", IsActive = true, IsDetention = true };
-            var afterSchool = new BehaviourDetentionGroup { Id = Guid.NewGuid(), BehaviourId = detention.Id, Name = "After school", IsDaySelection = true };
             using (var repo = new RepositoryFactory<Behaviour>().GetRepository())
             {
                 repo.Add(detention);
                 await repo.CommitChangesAsync();
             }
+            // the school's detention groups, stored as the sync stores them and offered as the behaviours panel offers them
+            await Kernel.Get<IStoreApplicationSettings>().StoreDetentionGroupsAsync(new[]
+            {
+                new BehaviourDetentionGroup { Id = Guid.NewGuid(), BehaviourId = detention.Id, Name = "After school", IsDaySelection = true, IsLunchAfternoonSelection = true }
+            });
+            var afterSchool = (await Kernel.Get<IGetBehaviours>().GetDetentionGroupsAsync(detention.Id)).Single();
             Tile(_ben).IsSelected = true;
             var day = DateTime.UtcNow.Date.AddDays(1);
 
             SendFromBehaviours(0);
             Assert.True(_pupils.IsLocked);
-            SendFromBehaviours(Tuple.Create(afterSchool, detention, _oranges, day, false, true));
+            SendFromBehaviours(Tuple.Create(afterSchool, detention, _oranges, day, true, true));
             await Until(() => _mainWindow.Messages.Count(m => m.Equals(2)) == 1);
             SendFromBehaviours(Tuple.Create((BehaviourDetentionGroup)null, detention, _oranges, DateTime.MinValue, false));
             await Until(() => _mainWindow.Messages.Count(m => m.Equals(2)) == 2);
@@ -200,9 +213,15 @@ namespace TracktItLights.Tests
             {
                 var booked = (await repo.FindAllAsync(d => d.StudentId == _ben.Id)).ToList();
                 Assert.Equal(2, booked.Count);
-                Assert.Contains(booked, d => d.DetentionGroupId == afterSchool.Id && d.SelectedDate == day);
+                Assert.Contains(booked, d => d.DetentionGroupId == afterSchool.Id && d.SelectedDate == day && d.IsAfternoon && !d.IsLunch);
                 Assert.Contains(booked, d => d.DetentionGroupId == Guid.Empty);
             }
+            using (var repo = new RepositoryFactory<Event>().GetRepository())
+            {
+                Assert.Equal(2, (await repo.FindAllAsync(e => e.IsDetention)).Count());
+            }
+            Assert.Equal(new[] { day }, await Kernel.Get<IGetPupilBookedDetentions>()
+                .GetPupilsBookedDetentionDatesFromLocalDataAsync(new[] { _ann.Id, _ben.Id }, afterSchool.Id));
         }
 
         [Fact]
