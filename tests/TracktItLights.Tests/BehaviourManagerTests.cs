@@ -1,10 +1,8 @@
-using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Ninject;
 using NorleLor.Logic.Functions.Interfaces;
 using NorleLor.Logic.IncidentReporting.Interfaces;
-using NorleLor.Logic.SpecialEvents;
 using NorleLor.Models.StandardModels;
 using NorleLor.Repository;
 using Xunit;
@@ -12,7 +10,7 @@ using Xunit;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// J12 and J13 (clearing behaviours, customising them) through BehaviourManager
+    /// J12 (clearing a colour, resetting the points, undoing the last event) through BehaviourManager
     /// </summary>
     public class BehaviourManagerTests : LogicTestFolder
     {
@@ -49,28 +47,6 @@ namespace TracktItLights.Tests
                 Assert.Empty(await applied.FindAllAsync(a => a.EventId == red.Id));
             }
             Assert.Empty(await Kernel.Get<IGetIncidentReports>().GetIncidentReportsAsync());
-        }
-
-        [Fact]
-        public async Task J13_TheSeededDefaultsAreOfferedUntilOneIsSwitchedOff()
-        {
-            var categories = await SeedAsync();
-            var (room, _) = await AddClassAsync("7A");
-            var behaviours = Kernel.Get<IGetBehaviourCategories>();
-            var greens = (await behaviours.GetBehavioursAsync(categories[0].Id)).ToArray();
-
-            Assert.Equal(new[] { 0, 1, 2, 3 }, categories.Select(c => c.Order));
-            Assert.Equal(9, greens.Length);
-            Assert.Contains(greens, b => SpecialBehaviourIds.Ids.Contains(b.Id));
-
-            var switchedOff = greens.First();
-            switchedOff.IsActive = false;
-            Assert.True(await behaviours.SetBehavioursAsync(new[] { switchedOff }));
-
-            var offered = await behaviours.GetActiveBehavioursAsync(categories[0].Id, room.CohortId);
-            Assert.Equal(8, offered.Count());
-            Assert.DoesNotContain(offered, b => b.Id == switchedOff.Id);
-            Assert.Equal(9, (await behaviours.GetBehavioursAsync(categories[0].Id)).Count());
         }
     }
 }

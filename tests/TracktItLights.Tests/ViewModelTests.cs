@@ -63,15 +63,20 @@ namespace TracktItLights.Tests
             await vm.SetupAsync();
             await Until(() => vm.Behaviours != null && !vm.IsBusy && extended.BehaviourCategories.Count == 4);
 
+            Assert.Equal(new[] { 0, 1, 2, 3 }, extended.BehaviourCategories.Select(c => c.Order));
             var item = vm.Behaviours.First(b => b.IsActive);
             vm.SetBehaviourCommand.Execute(item);
             Assert.True(vm.GetDataState());
             await vm.SaveAsync();
 
             Assert.False(vm.GetDataState());
-            var saved = await Kernel.Get<IGetBehaviours>().GetBehavioursAsync(vm.SelectedCategory.Id);
+            var behaviours = Kernel.Get<IGetBehaviours>();
+            var saved = await behaviours.GetBehavioursAsync(vm.SelectedCategory.Id);
             Assert.False(saved.Single(b => b.Id == item.Behaviour.Id).IsActive);
             Assert.Equal(vm.Behaviours.Count - 1, saved.Count(b => b.IsActive));
+            var offered = await behaviours.GetActiveBehavioursAsync(vm.SelectedCategory.Id, (await Kernel.Get<IAddClass>().AddAsync("7A")).CohortId);
+            Assert.Equal(vm.Behaviours.Count - 1, offered.Count());
+            Assert.DoesNotContain(offered, b => b.Id == item.Behaviour.Id);
         }
 
         [Fact]
