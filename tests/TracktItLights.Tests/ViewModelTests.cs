@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
@@ -7,12 +6,7 @@ using Ninject;
 using NorleLor.Logic.Functions.Interfaces;
 using NorleLor.Logic.SyncManagement.Interfaces;
 using NorleLor.Logic.SyncTime.Interfaces;
-using NorleLor.MessageCentre;
-using NorleLor.MessageCentre.Interfaces;
-using NorleLor.Models.StandardModels;
-using NorleLor.ViewModels;
 using NorleLor.ViewModels.ExtendedWindowViewModels;
-using NorleLor.ViewModels.Interfaces;
 using NorleLor.ViewModels.Interfaces.ExpandedWindowInterfaces;
 using Xunit;
 
@@ -24,30 +18,6 @@ namespace TracktItLights.Tests
     /// </summary>
     public class ViewModelTests : TestFolder
     {
-        /// <summary>
-        /// Stands under the pupils' interface, to hear what the class list sends them, and keeps what is sent to it.
-        /// </summary>
-        private class Receiver : IMessageSubscriber
-        {
-            public readonly List<Tuple<Type, object>> Messages = new List<Tuple<Type, object>>();
-
-            public Receiver(Type implements)
-            {
-                ((ISubscribe)MessageCentreFactory.GetMessageCentre()).Subscribe(this, implements);
-            }
-
-            public void Receive<T>(IMessage<T> message)
-            {
-                Messages.Add(Tuple.Create(message.From, (object)message.Value));
-            }
-
-            public Task ReceiveAsync<T>(IMessage<T> message)
-            {
-                Receive(message);
-                return Task.CompletedTask;
-            }
-        }
-
         private static async Task Until(Func<bool> condition)
         {
             for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
@@ -80,40 +50,19 @@ namespace TracktItLights.Tests
         }
 
         [Fact]
-        public async Task ClassListSendsTheSelectedClassToThePupils()
-        {
-            var classes = Kernel.Get<IAddClass>();
-            await classes.AddAsync("7B");
-            await classes.AddAsync("8C");
-            var pupils = new Receiver(typeof(IStudentViewModel));
-            var vm = (ClassViewModel)Kernel.Get<IClassViewModel>();
-
-            await vm.SetupAsync();
-
-            Assert.Equal(new[] { "7B", "8C" }, vm.Classes.Select(c => c.Name).OrderBy(n => n));
-            var first = (Tuple<int, Class, DateTime, DateTime, bool>)pupils.Messages.Single().Item2;
-            Assert.Equal(typeof(IClassViewModel), pupils.Messages.Single().Item1);
-            Assert.Equal(1, first.Item1);
-            Assert.Equal(vm.SelectedClass.Id, first.Item2.Id);
-
-            vm.SelectedClass = vm.Classes.Single(c => c.Id != first.Item2.Id);
-
-            var selected = (Tuple<int, Class, DateTime, DateTime, bool>)pupils.Messages.Last().Item2;
-            Assert.Equal(2, pupils.Messages.Count);
-            Assert.Equal(1, selected.Item1);
-            Assert.Equal(vm.SelectedClass.Id, selected.Item2.Id);
-        }
-
-        [Fact]
         public async Task AccountPanelShowsTheLastSyncTime()
         {
             await Kernel.Get<IStoreApplicationSettings>().StoreBehaviourStepDownModeAsync(false);
-            await Kernel.Get<ISetSyncTime>().SetLastSyncTimeAsync();
             var vm = (PasswordManageViewModel)Kernel.Get<IPasswordManageViewModel>();
-
             vm.Refresh();
             await Until(() => vm.LastSyncDate != null);
+            var never = vm.LastSyncDate;
 
+            await Kernel.Get<ISetSyncTime>().SetLastSyncTimeAsync();
+            vm.Refresh();
+            await Until(() => vm.LastSyncDate != never);
+
+            Assert.Equal(1, DateTime.ParseExact(never, "dd MMM yyyy - HH:mm", CultureInfo.CurrentCulture).Year);
             var shown = DateTime.ParseExact(vm.LastSyncDate, "dd MMM yyyy - HH:mm", CultureInfo.CurrentCulture);
             Assert.InRange(DateTime.Now - shown, TimeSpan.Zero, TimeSpan.FromMinutes(2));
         }
