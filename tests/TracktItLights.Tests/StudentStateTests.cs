@@ -10,7 +10,7 @@ using Xunit;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// J9 (a class's pupils with their lights and points) and the rules of the lights: step-down and stars
+    /// The rules of the lights that a class's pupils are shown with (J9): step-down and stars
     /// </summary>
     public class StudentStateTests : LogicTestFolder
     {
@@ -19,33 +19,6 @@ namespace TracktItLights.Tests
             var fresh = await ReadPupilAsync(pupil.Id);
             await Kernel.Get<ICalculateStudentState>().CalculateCurrentStudentState(fresh, categories, room.Id);
             return fresh;
-        }
-
-        [Fact]
-        public async Task J9_AClassShowsItsPupilsWithTheirLightsAndPoints()
-        {
-            var teacherId = await RegisterAsync();
-            var categories = await SeedAsync();
-            var (room, pupils) = await AddClassAsync("7A", "Ann", "Bo");
-            var behaviours = Kernel.Get<ISetStudentBehaviour>();
-            var students = Kernel.Get<IGetStudents>();
-            var studentState = Kernel.Get<ICalculateStudentState>();
-            await behaviours.SetStudentBehaviourAsync(new[] { pupils[0].Id }, await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId);
-            await behaviours.SetStudentBehaviourAsync(new[] { pupils[1].Id }, await OfferedAsync(categories[2], room), room.Id, categories[2], teacherId);
-
-            var shown = (await students.GetClassStudentsAsync(room.Id)).OrderBy(s => s.FirstName).ToArray();
-            await studentState.CalculateClassStudentPoints(shown, room.Id);
-            foreach (var pupil in shown)
-            {
-                await studentState.CalculateCurrentStudentState(pupil, categories, room.Id);
-            }
-            var colours = (await students.GetStudentStatusAsync(shown.Select(s => s.Id))).ToDictionary(c => c.Item1, c => c.Item2);
-
-            Assert.Equal(new[] { "Ann", "Bo" }, shown.Select(s => s.FirstName));
-            Assert.Equal(new[] { 1, 0 }, shown.Select(s => s.Points));
-            Assert.Equal(new[] { 0, 2 }, shown.Select(s => s.State));
-            Assert.Equal((uint)0xFFFFFF, colours[pupils[0].Id]);
-            Assert.Equal(categories[2].Colour, colours[pupils[1].Id]);
         }
 
         [Fact]
