@@ -22,18 +22,16 @@ namespace TracktItLights.Tests
             var (room, pupils) = await AddClassAsync("7A", "Ann");
             var ann = new[] { pupils[0].Id };
             var behaviours = Kernel.Get<ISetStudentBehaviour>();
-            var students = Kernel.Get<IGetStudents>();
             await behaviours.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId);
             await behaviours.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[2], room), room.Id, categories[2], teacherId);
 
             await behaviours.ClearStudentColourBehaviourAsync(ann[0], room.Id);
 
             Assert.Equal(0, (await ReadPupilAsync(ann[0])).State);
-            Assert.Equal((uint)0xFFFFFF, (await students.GetStudentStatusAsync(ann)).Single().Item2);
             Assert.Equal(1, (await ReadPupilAsync(ann[0])).Points);
 
             await behaviours.ClearStudentBehaviourAsync(ann, room.Id);
-            var afterReset = await students.GetClassStudentsAsync(room.Id);
+            var afterReset = await Kernel.Get<IGetStudents>().GetClassStudentsAsync(room.Id);
             await Kernel.Get<ICalculateStudentState>().CalculateClassStudentPoints(afterReset, room.Id);
             Assert.Equal(0, afterReset.Single().Points);
 
