@@ -125,7 +125,7 @@ namespace TracktItLights.Tests
 
         private Class _seven;
         private Student _ann, _bob;
-        private BehaviourCategory _green, _orange;
+        private BehaviourCategory _green, _orange, _red;
 
         /// <summary>
         /// The default behaviours, and a class 7B with Ann Lee and Bob Hill.
@@ -145,6 +145,7 @@ namespace TracktItLights.Tests
             var categories = (await behaviours.GetCategoriesAsync()).ToList();
             _green = categories.Single(c => c.IsPositive);
             _orange = categories.Single(c => c.Order == 1);
+            _red = categories.Single(c => c.Order == 3);
 
             var classes = Kernel.Get<IAddClass>();
             var students = Kernel.Get<IAddStudent>();
@@ -156,11 +157,11 @@ namespace TracktItLights.Tests
         }
 
         /// <summary>
-        /// Logs the category's first behaviour (not the star) on the pupils in 7B.
+        /// Logs the category's first behaviour (or else its special one, the star) on the pupils in 7B.
         /// </summary>
-        private async Task LogAsync(BehaviourCategory category, params Student[] pupils)
+        private async Task LogAsync(BehaviourCategory category, bool special, params Student[] pupils)
         {
-            var behaviour = (await Kernel.Get<IGetBehaviours>().GetBehavioursAsync(category.Id)).First(b => !SpecialBehaviourIds.Ids.Contains(b.Id));
+            var behaviour = (await Kernel.Get<IGetBehaviours>().GetBehavioursAsync(category.Id)).First(b => SpecialBehaviourIds.Ids.Contains(b.Id) == special);
             await Kernel.Get<ISetStudentBehaviour>().SetStudentBehaviourAsync(pupils.Select(p => p.Id).ToArray(), behaviour, _seven.Id, category, Guid.NewGuid().ToString());
         }
 
@@ -168,8 +169,8 @@ namespace TracktItLights.Tests
         public async Task ReportCountsTheLoggedEventsOfTheClassAndThenOfTheSelectedPupil()
         {
             await SetUpClassAsync();
-            await LogAsync(_green, _ann, _bob);
-            await LogAsync(_orange, _bob);
+            await LogAsync(_green, false, _ann, _bob);
+            await LogAsync(_orange, false, _bob);
             // the events fall on the last school day: the event log leaves weekends out
             using (var repo = new RepositoryFactory<Event>().GetRepository())
             {
@@ -205,17 +206,19 @@ namespace TracktItLights.Tests
         public async Task StarIsThePupilWithTheMostPointsAndTheReportAsksForTheirCertificate()
         {
             await SetUpClassAsync();
-            await LogAsync(_green, _ann, _bob);
-            await LogAsync(_green, _bob);
+            await LogAsync(_green, false, _ann, _bob);
+            await LogAsync(_green, true, _ann);
+            await LogAsync(_red, false, _bob);
             var classList = (ClassViewModel)Kernel.Get<IClassViewModel>();
             await classList.SetupAsync();
             var vm = (StarOfDayViewModel)Kernel.Get<IStarOfDayViewModel>();
 
             await vm.SetupAsync();
 
+            // the star behaviour is worth ten points and a red behaviour none
             Assert.Equal(_seven.Id, vm.SelectedClass.Id);
-            Assert.Equal(new[] { "Bob 2", "Ann 1" }, vm.Pupils.Select(p => $"{p.FirstName} {p.Points}"));
-            Assert.Equal(_bob.Id, vm.StarPupils.Single().Id);
+            Assert.Equal(new[] { "Ann 11", "Bob 1" }, vm.Pupils.Select(p => $"{p.FirstName} {p.Points}"));
+            Assert.Equal(_ann.Id, vm.StarPupils.Single().Id);
 
             var primary = new Receiver(typeof(IPrimaryCompositeViewModel));
             var pupils = (StudentViewModel)Kernel.Get<IStudentViewModel>();
@@ -223,12 +226,12 @@ namespace TracktItLights.Tests
             report.GetDefaultClassReport();
             report.WholeClass = false;
             await Until(() => pupils.Students.Count == 2 && !pupils.IsBusy);
-            pupils.Students.Single(s => s.Student.Id == _bob.Id).IsSelected = true;
-            await Until(() => report.PupilName == "Bob Hill");
+            pupils.Students.Single(s => s.Student.Id == _ann.Id).IsSelected = true;
+            await Until(() => report.PupilName == "Ann Lee");
 
             report.PrintCertificateCommand.Execute(true);
 
-            Assert.Equal(Tuple.Create(typeof(IReportViewModel), (object)Tuple.Create(true, "Bob Hill", "7B", DateTime.Today.ToString("d MMMM yyyy"))), primary.Messages.Single());
+            Assert.Equal(Tuple.Create(typeof(IReportViewModel), (object)Tuple.Create(true, "Ann Lee", "7B", DateTime.Today.ToString("d MMMM yyyy"))), primary.Messages.Single());
         }
 
         [Fact]

@@ -2,33 +2,15 @@ using System.Linq;
 using System.Threading.Tasks;
 using Ninject;
 using NorleLor.Logic.Functions.Interfaces;
-using NorleLor.Logic.SpecialEvents;
 using Xunit;
 
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// J20: the pupils' points that the star of the day and of the week are chosen by, through PointsManager
+    /// The rule of the pupils' points that the star of the day and of the week are chosen by (J20), through PointsManager
     /// </summary>
     public class PointsManagerTests : LogicTestFolder
     {
-        [Fact]
-        public async Task J20_EachPupilOfTheClassHasThePointsOfTheirBehaviours()
-        {
-            var teacherId = await RegisterAsync();
-            var categories = await SeedAsync();
-            var (room, pupils) = await AddClassAsync("7A", "Ann", "Bo", "Cy");
-            var star = (await Kernel.Get<IGetBehaviours>().GetBehavioursAsync(categories[0].Id)).Single(b => SpecialBehaviourIds.Ids.Contains(b.Id));
-            var behaviours = Kernel.Get<ISetStudentBehaviour>();
-            await behaviours.SetStudentBehaviourAsync(new[] { pupils[0].Id, pupils[1].Id }, await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId);
-            await behaviours.SetStudentBehaviourAsync(new[] { pupils[0].Id }, star, room.Id, categories[0], teacherId);
-            await behaviours.SetStudentBehaviourAsync(new[] { pupils[1].Id }, await OfferedAsync(categories[3], room), room.Id, categories[3], teacherId);
-
-            var points = (await Kernel.Get<IGetPupilPoints>().GetPupilPointsMyClassIdAsync(room.Id)).ToDictionary(p => p.Id, p => p.Points);
-
-            Assert.Equal(new[] { 11, 1, 0 }, pupils.Select(p => points[p.Id]));
-        }
-
         [Fact]
         public async Task PointsCountInTheirOwnClassAndSinceTheLastReset()
         {
