@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using NorleLor.Logic.DetentionManagement;
-using NorleLor.Logic.Functions;
-using NorleLor.Logic.IncidentReporting;
-using NorleLor.Logic.RemoteSignin;
+using Ninject;
+using NorleLor.Logic.DetentionManagement.Interfaces;
+using NorleLor.Logic.Functions.Interfaces;
+using NorleLor.Logic.IncidentReporting.Interfaces;
 using NorleLor.Logic.SpecialEvents;
-using NorleLor.Logic.SyncTime;
+using NorleLor.Logic.SyncManagement.Interfaces;
 using NorleLor.MessageCentre;
 using NorleLor.MessageCentre.Interfaces;
 using NorleLor.Models.StandardModels;
@@ -23,13 +23,15 @@ using Xunit;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// The main window's panes after a free login: the class list, the pupils' tiles and the extended pane,
-    /// with the logic classes the DI module binds, joined through the message centre.
+    /// The main window's panes after a free login: the class list, the pupils' tiles and the extended pane with its panels,
+    /// taken from the kernel with the logic classes it binds, joined through the message centre.
     /// </summary>
     public class MainViewModelTests : TestFolder
     {
         /// <summary>
-        /// Stands under the main window's interface (its own class needs the sync manager) and keeps what is sent to it.
+        /// Stands under the main window's interface and keeps what is sent to it: the tests hear there the pupils' last word
+        /// after logging (the request to sync in thirty seconds, which the main window's own class turns into a change of
+        /// a sync timer that it keeps to itself).
         /// </summary>
         private class MainWindow : IMessageSubscriber
         {
@@ -52,48 +54,20 @@ namespace TracktItLights.Tests
             }
         }
 
-        /// <summary>
-        /// Stands in for the panels whose view models are written elsewhere.
-        /// </summary>
-        private class Panel : IReportViewModel, IStarOfDayViewModel, ISettingsViewModel, IClassStudentSetupViewModel, ITeacherSetupViewModel
-        {
-            public void ClearReports(bool clearLoggedEvents = true) { }
-            public void GetDefaultClassReport() { }
-            public Task SetupAsync() => Task.CompletedTask;
-            public Task CloseAsync() => Task.CompletedTask;
-            public void SetClass() { }
-            public bool GetDataState() => false;
-            public void Cancel() { }
-            public Task SaveAsync() => Task.CompletedTask;
-            public Task GenerateDemoClassAsync() => Task.CompletedTask;
-            public void SelectClass() { }
-            public void Setup() { }
-        }
-
-        private readonly BehaviourManager _behaviours;
         private readonly ClassViewModel _classes;
         private readonly StudentViewModel _pupils;
         private readonly ExtendedCompositeViewModel _extended;
         private readonly MainWindow _mainWindow;
         private Class _class;
         private Student _ann, _ben;
-        private BehaviourCategory _greens, _oranges;
+        private BehaviourCategory _greens, _oranges, _reds;
         private string _teacherId;
 
         public MainViewModelTests()
         {
-            var users = new UserRepositoryFactory(new Hasher());
-            var authenticate = new AuthenticationManager(new CredentialManager(users), users);
-            var incidentDetails = new IncidentDetails(authenticate, users);
-            var incidents = new IncidentReportingManager(incidentDetails);
-            _behaviours = new BehaviourManager(authenticate, new StudentStateManager(), incidents);
-
-            _classes = new ClassViewModel(new ClassManager());
-            _pupils = new StudentViewModel(new StudentManager(), new StudentStateManager(), _behaviours, _behaviours);
-            _extended = new ExtendedCompositeViewModel(new AdminViewModel(incidents, incidentDetails, incidents, authenticate),
-                new Panel(), new Panel(), new BehaviourViewModel(_behaviours, null, new BookedDetentionsManager(authenticate)),
-                new BehaviourCustomisationViewModel(_behaviours), new Panel(), new MessageViewModel(), new Panel(),
-                new PasswordManageViewModel(new SyncTimeService()), new Panel(), _behaviours, _behaviours, incidentDetails);
+            _classes = (ClassViewModel)Kernel.Get<IClassViewModel>();
+            _pupils = (StudentViewModel)Kernel.Get<IStudentViewModel>();
+            _extended = (ExtendedCompositeViewModel)Kernel.Get<IExtendedCompositeViewModel>();
             _mainWindow = new MainWindow();
         }
 
@@ -108,12 +82,12 @@ namespace TracktItLights.Tests
         /// </summary>
         private async Task LogInAsync(Func<Task> history = null)
         {
-            _teacherId = await new CredentialManager(new UserRepositoryFactory(new Hasher()))
+            _teacherId = await Kernel.Get<ICreateUser>()
                 .CreateUserAsync("teacher", new System.Net.NetworkCredential("", "apple").SecurePassword);
             _pupils.LoggedInUserId = _teacherId;
 
-            var classManager = new ClassManager();
-            var studentManager = new StudentManager();
+            var classManager = Kernel.Get<IAddClass>();
+            var studentManager = Kernel.Get<IAddStudent>();
             _class = await classManager.AddAsync("7B");
             await classManager.AddAsync("8C");
             _ann = await studentManager.AddAsync("Ann", "", "Ash");
@@ -122,12 +96,13 @@ namespace TracktItLights.Tests
             await classManager.AddStudentToClass(_class.Id, _ben.Id);
 
             await _extended.SetupAsync();
-            var categories = await _behaviours.GetCategoriesAsync();
+            var categories = await Kernel.Get<IGetBehaviourCategories>().GetCategoriesAsync();
             _greens = categories.Single(c => c.Name == "Greens");
             _oranges = categories.Single(c => c.Name == "Oranges");
+            _reds = categories.Single(c => c.Name == "Reds");
             if (history != null) await history();
 
-            await new VerticalCompositeViewModel(_classes, _pupils).SetupAsync();
+            await Kernel.Get<IVerticalCompositeViewModel>().SetupAsync();
             _classes.SelectedClass = _classes.Classes.Single(c => c.Id == _class.Id);
             await Until(() => Tile(_ann) != null && !_pupils.IsBusy);
         }
@@ -139,7 +114,7 @@ namespace TracktItLights.Tests
 
         private async Task<Behaviour> BehaviourAsync(BehaviourCategory category)
         {
-            return (await _behaviours.GetBehavioursAsync(category.Id)).OrderBy(b => b.Order).First();
+            return (await Kernel.Get<IGetBehaviours>().GetBehavioursAsync(category.Id)).OrderBy(b => b.Order).First();
         }
 
         private static void SendFromBehaviours<T>(T value)
@@ -157,10 +132,11 @@ namespace TracktItLights.Tests
         {
             await LogInAsync(async () =>
             {
+                var behaviours = Kernel.Get<ISetStudentBehaviour>();
                 var green = await BehaviourAsync(_greens);
-                await _behaviours.SetStudentBehaviourAsync(new[] { _ann.Id }, green, _class.Id, _greens, _teacherId);
-                await _behaviours.SetStudentBehaviourAsync(new[] { _ann.Id, _ben.Id }, green, _class.Id, _greens, _teacherId);
-                await _behaviours.SetStudentBehaviourAsync(new[] { _ben.Id }, await BehaviourAsync(_oranges), _class.Id, _oranges, _teacherId);
+                await behaviours.SetStudentBehaviourAsync(new[] { _ann.Id }, green, _class.Id, _greens, _teacherId);
+                await behaviours.SetStudentBehaviourAsync(new[] { _ann.Id, _ben.Id }, green, _class.Id, _greens, _teacherId);
+                await behaviours.SetStudentBehaviourAsync(new[] { _ben.Id }, await BehaviourAsync(_oranges), _class.Id, _oranges, _teacherId);
             });
 
             Assert.Equal(new[] { "Ann", "Ben" }, _pupils.Students.Select(s => s.Student.FirstName));
@@ -178,27 +154,31 @@ namespace TracktItLights.Tests
         public async Task ABehaviourChosenForTheSelectedPupilsIsLoggedShownAndSynced()
         {
             await LogInAsync();
-            var talking = await BehaviourAsync(_oranges);
+            var bullying = await BehaviourAsync(_reds);
             Tile(_ann).IsSelected = true;
             Tile(_ben).IsSelected = true;
 
             // As the behaviours send it when one is chosen and the panel closes
-            SendFromBehaviours(Tuple.Create(talking, _oranges, false));
+            SendFromBehaviours(Tuple.Create(bullying, _reds, false));
             await Until(() => _mainWindow.Messages.Contains(2));
 
             using (var repo = new RepositoryFactory<AppliedBehaviour>().GetRepository())
             {
-                var logged = await repo.FindAllAsync(a => a.BehaviourId == talking.Id);
+                var logged = await repo.FindAllAsync(a => a.BehaviourId == bullying.Id);
                 Assert.Equal(new[] { _ann.Id, _ben.Id }.OrderBy(i => i), logged.Select(a => a.StudentId).OrderBy(i => i));
             }
             Assert.All(new[] { Tile(_ann), Tile(_ben) }, t =>
             {
-                Assert.Equal(_oranges.Colour, t.Colour);
+                Assert.Equal(_reds.Colour, t.Colour);
                 Assert.False(t.IsSelected);
             });
             var shown = (Tuple<Behaviour, BehaviourCategory>)_mainWindow.Messages.First();
-            Assert.Equal(talking.Id, shown.Item1.Id);
-            Assert.Equal(_oranges.Id, shown.Item2.Id);
+            Assert.Equal(bullying.Id, shown.Item1.Id);
+            Assert.Equal(_reds.Id, shown.Item2.Id);
+            // a red behaviour makes an incident report for each pupil
+            var reports = (await Kernel.Get<IGetIncidentReports>().GetIncidentReportsAsync()).ToArray();
+            Assert.Equal(new[] { _ann.Id, _ben.Id }.OrderBy(i => i), reports.Select(r => r.PupilId).OrderBy(i => i));
+            Assert.Equal("Ann Ash", reports.Single(r => r.PupilId == _ann.Id).Name);
         }
 
         [Fact]
@@ -206,18 +186,23 @@ namespace TracktItLights.Tests
         {
             await LogInAsync();
             var detention = new Behaviour { Id = Guid.NewGuid(), BehaviourCategoryId = _oranges.Id, Name = "Detention", IsActive = true, IsDetention = true };
-            var afterSchool = new BehaviourDetentionGroup { Id = Guid.NewGuid(), BehaviourId = detention.Id, Name = "After school", IsDaySelection = true };
             using (var repo = new RepositoryFactory<Behaviour>().GetRepository())
             {
                 repo.Add(detention);
                 await repo.CommitChangesAsync();
             }
+            // the school's detention groups, stored as the sync stores them and offered as the behaviours panel offers them
+            await Kernel.Get<IStoreApplicationSettings>().StoreDetentionGroupsAsync(new[]
+            {
+                new BehaviourDetentionGroup { Id = Guid.NewGuid(), BehaviourId = detention.Id, Name = "After school", IsDaySelection = true, IsLunchAfternoonSelection = true }
+            });
+            var afterSchool = (await Kernel.Get<IGetBehaviours>().GetDetentionGroupsAsync(detention.Id)).Single();
             Tile(_ben).IsSelected = true;
             var day = DateTime.UtcNow.Date.AddDays(1);
 
             SendFromBehaviours(0);
             Assert.True(_pupils.IsLocked);
-            SendFromBehaviours(Tuple.Create(afterSchool, detention, _oranges, day, false, true));
+            SendFromBehaviours(Tuple.Create(afterSchool, detention, _oranges, day, true, true));
             await Until(() => _mainWindow.Messages.Count(m => m.Equals(2)) == 1);
             SendFromBehaviours(Tuple.Create((BehaviourDetentionGroup)null, detention, _oranges, DateTime.MinValue, false));
             await Until(() => _mainWindow.Messages.Count(m => m.Equals(2)) == 2);
@@ -228,16 +213,22 @@ namespace TracktItLights.Tests
             {
                 var booked = (await repo.FindAllAsync(d => d.StudentId == _ben.Id)).ToList();
                 Assert.Equal(2, booked.Count);
-                Assert.Contains(booked, d => d.DetentionGroupId == afterSchool.Id && d.SelectedDate == day);
+                Assert.Contains(booked, d => d.DetentionGroupId == afterSchool.Id && d.SelectedDate == day && d.IsAfternoon && !d.IsLunch);
                 Assert.Contains(booked, d => d.DetentionGroupId == Guid.Empty);
             }
+            using (var repo = new RepositoryFactory<Event>().GetRepository())
+            {
+                Assert.Equal(2, (await repo.FindAllAsync(e => e.IsDetention)).Count());
+            }
+            Assert.Equal(new[] { day }, await Kernel.Get<IGetPupilBookedDetentions>()
+                .GetPupilsBookedDetentionDatesFromLocalDataAsync(new[] { _ann.Id, _ben.Id }, afterSchool.Id));
         }
 
         [Fact]
         public async Task ClearingAPupilsColourCanBeUndone()
         {
             await LogInAsync(async () =>
-                await _behaviours.SetStudentBehaviourAsync(new[] { _ben.Id }, await BehaviourAsync(_oranges), _class.Id, _oranges, _teacherId));
+                await Kernel.Get<ISetStudentBehaviour>().SetStudentBehaviourAsync(new[] { _ben.Id }, await BehaviourAsync(_oranges), _class.Id, _oranges, _teacherId));
             Assert.True(Tile(_ben).HasColour);
 
             Tile(_ben).ClearBehaviourCommand.Execute(null);

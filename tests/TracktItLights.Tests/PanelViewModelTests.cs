@@ -6,14 +6,9 @@ using System.Threading.Tasks;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Tuple = System.Tuple;
-using NorleLor.Logic.Functions;
-using NorleLor.Logic.IncidentReporting;
-using NorleLor.Logic.Printing;
-using NorleLor.Logic.RemoteSignin;
-using NorleLor.Logic.Reporting;
+using Ninject;
+using NorleLor.Logic.Functions.Interfaces;
 using NorleLor.Logic.SpecialEvents;
-using NorleLor.Logic.SyncManagement;
-using NorleLor.Logic.TeacherManagement;
 using NorleLor.MessageCentre;
 using NorleLor.MessageCentre.Interfaces;
 using NorleLor.Models.StandardModels;
@@ -22,20 +17,19 @@ using NorleLor.ViewModels;
 using NorleLor.ViewModels.ExtendedWindowViewModels;
 using NorleLor.ViewModels.Interfaces;
 using NorleLor.ViewModels.Interfaces.ExpandedWindowInterfaces;
-using NorleLor.ViewModels.ItemViewModels;
-using NorleLor.ViewModels.VMMessage;
 using Xunit;
 
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// The panels of the extended view (class setup, reports, stars, settings) doing their jobs with the logic classes the DI module binds,
-    /// joined through the message centre as the program joins them.
+    /// The panels of the extended view (class setup, reports, stars, settings) doing their jobs, taken from the kernel with the
+    /// logic classes it binds, joined through the message centre as the program joins them.
     /// </summary>
     public class PanelViewModelTests : TestFolder
     {
         /// <summary>
-        /// Stands under the interface of a view model that is not written yet and keeps what is sent to it.
+        /// Stands under the main window's interface and keeps what is sent to it (the main window's own class prints the
+        /// certificate asked for through WPF's XPS documents).
         /// </summary>
         private class Receiver : IMessageSubscriber
         {
@@ -56,13 +50,6 @@ namespace TracktItLights.Tests
                 Receive(message);
                 return Task.CompletedTask;
             }
-        }
-
-        private static BehaviourManager NewBehaviourManager()
-        {
-            var users = new UserRepositoryFactory(new Hasher());
-            var authenticate = new AuthenticationManager(new CredentialManager(users), users);
-            return new BehaviourManager(authenticate, new StudentStateManager(), new IncidentReportingManager(new IncidentDetails(authenticate, users)));
         }
 
         private static async Task Until(Func<bool> condition)
@@ -105,9 +92,7 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task ClassIsSetUpWithPupilsImportedFromASpreadsheet()
         {
-            var classes = new ClassManager();
-            var students = new StudentManager();
-            var vm = new ClassStudentSetupViewModel(classes, classes, classes, classes, students, students, students, students);
+            var vm = (ClassStudentSetupViewModel)Kernel.Get<IClassStudentSetupViewModel>();
             await vm.SetupAsync();
 
             vm.NewClassCommand.Execute(null);
@@ -120,16 +105,16 @@ namespace TracktItLights.Tests
             await vm.SaveAsync();
 
             Assert.False(vm.GetDataState());
-            var stored = (await classes.GetClassesAsync()).Single();
+            var stored = (await Kernel.Get<IGetClasses>().GetClassesAsync()).Single();
             Assert.Equal("7B", stored.Name);
-            var pupils = (await students.GetClassStudentsAsync(stored.Id)).Select(s => $"{s.FirstName}|{s.MiddleNames}|{s.LastName}");
+            var pupils = (await Kernel.Get<IGetStudents>().GetClassStudentsAsync(stored.Id)).Select(s => $"{s.FirstName}|{s.MiddleNames}|{s.LastName}");
             Assert.Equal(new[] { "Ann|Marie|Lee", "Bob||Smith", "Cat||Jones" }, pupils.OrderBy(p => p));
 
             vm.NewClassCommand.Execute(null);
             vm.ClassName = "8C";
             await vm.SaveAsync();
             Assert.Equal("8C", vm.SelectedClass.Name);
-            var classList = new ClassViewModel(classes);
+            var classList = (ClassViewModel)Kernel.Get<IClassViewModel>();
             await classList.SetupAsync();
             classList.SelectedClass = classList.Classes.Single(c => c.Name == "7B");
 
@@ -138,18 +123,17 @@ namespace TracktItLights.Tests
             await Until(() => vm.SelectedClass.Id == stored.Id && vm.Pupils.Count == 3);
         }
 
-        private BehaviourManager _behaviours;
         private Class _seven;
         private Student _ann, _bob;
-        private BehaviourCategory _green, _orange;
+        private BehaviourCategory _green, _orange, _red;
 
         /// <summary>
         /// The default behaviours, and a class 7B with Ann Lee and Bob Hill.
         /// </summary>
         private async Task SetUpClassAsync()
         {
-            _behaviours = NewBehaviourManager();
-            await _behaviours.SetupAsync();
+            var behaviours = Kernel.Get<IGetBehaviourCategories>();
+            await behaviours.SetupAsync();
             // behaviour icons load as WPF images: the behaviours reported here have none
             using (var repo = new RepositoryFactory<Behaviour>().GetRepository())
             {
@@ -158,12 +142,13 @@ namespace TracktItLights.Tests
                 repo.UpdateRange(all);
                 await repo.CommitChangesAsync();
             }
-            var categories = (await _behaviours.GetCategoriesAsync()).ToList();
+            var categories = (await behaviours.GetCategoriesAsync()).ToList();
             _green = categories.Single(c => c.IsPositive);
             _orange = categories.Single(c => c.Order == 1);
+            _red = categories.Single(c => c.Order == 3);
 
-            var classes = new ClassManager();
-            var students = new StudentManager();
+            var classes = Kernel.Get<IAddClass>();
+            var students = Kernel.Get<IAddStudent>();
             _seven = await classes.AddAsync("7B");
             _ann = await students.AddAsync("Ann", "", "Lee");
             _bob = await students.AddAsync("Bob", "", "Hill");
@@ -172,20 +157,20 @@ namespace TracktItLights.Tests
         }
 
         /// <summary>
-        /// Logs the category's first behaviour (not the star) on the pupils in 7B.
+        /// Logs the category's first behaviour (or else its special one, the star) on the pupils in 7B.
         /// </summary>
-        private async Task LogAsync(BehaviourCategory category, params Student[] pupils)
+        private async Task LogAsync(BehaviourCategory category, bool special, params Student[] pupils)
         {
-            var behaviour = (await _behaviours.GetBehavioursAsync(category.Id)).First(b => !SpecialBehaviourIds.Ids.Contains(b.Id));
-            await _behaviours.SetStudentBehaviourAsync(pupils.Select(p => p.Id).ToArray(), behaviour, _seven.Id, category, Guid.NewGuid().ToString());
+            var behaviour = (await Kernel.Get<IGetBehaviours>().GetBehavioursAsync(category.Id)).First(b => SpecialBehaviourIds.Ids.Contains(b.Id) == special);
+            await Kernel.Get<ISetStudentBehaviour>().SetStudentBehaviourAsync(pupils.Select(p => p.Id).ToArray(), behaviour, _seven.Id, category, Guid.NewGuid().ToString());
         }
 
         [Fact]
         public async Task ReportCountsTheLoggedEventsOfTheClassAndThenOfTheSelectedPupil()
         {
             await SetUpClassAsync();
-            await LogAsync(_green, _ann, _bob);
-            await LogAsync(_orange, _bob);
+            await LogAsync(_green, false, _ann, _bob);
+            await LogAsync(_orange, false, _bob);
             // the events fall on the last school day: the event log leaves weekends out
             using (var repo = new RepositoryFactory<Event>().GetRepository())
             {
@@ -194,12 +179,10 @@ namespace TracktItLights.Tests
                 repo.UpdateRange(events);
                 await repo.CommitChangesAsync();
             }
-            var students = new StudentManager();
-            var classList = new ClassViewModel(new ClassManager());
-            var pupils = new StudentViewModel(students, new StudentStateManager(), _behaviours, _behaviours);
+            var classList = (ClassViewModel)Kernel.Get<IClassViewModel>();
+            var pupils = (StudentViewModel)Kernel.Get<IStudentViewModel>();
             await classList.SetupAsync();
-            var reports = new ReportManager();
-            var report = new ReportViewModel(reports, reports, reports, reports, _behaviours, new ImageManager(), new ReportPrintManager());
+            var report = (ReportViewModel)Kernel.Get<IReportViewModel>();
 
             report.SelectedDateRange = report.DateRanges.Single(r => r.Text == "This week");
             await Until(() => report.LoggedEvents != null && !report.IsBusy && pupils.Students.Count == 2 && !pupils.IsBusy);
@@ -223,39 +206,41 @@ namespace TracktItLights.Tests
         public async Task StarIsThePupilWithTheMostPointsAndTheReportAsksForTheirCertificate()
         {
             await SetUpClassAsync();
-            await LogAsync(_green, _ann, _bob);
-            await LogAsync(_green, _bob);
-            var students = new StudentManager();
-            var classList = new ClassViewModel(new ClassManager());
+            await LogAsync(_green, false, _ann, _bob);
+            await LogAsync(_green, true, _ann);
+            await LogAsync(_red, false, _bob);
+            var classList = (ClassViewModel)Kernel.Get<IClassViewModel>();
             await classList.SetupAsync();
-            var vm = new StarOfDayViewModel(new PointsManager(students, new StudentStateManager()), students);
+            var vm = (StarOfDayViewModel)Kernel.Get<IStarOfDayViewModel>();
 
             await vm.SetupAsync();
 
+            // the star behaviour is worth ten points and a red behaviour none
             Assert.Equal(_seven.Id, vm.SelectedClass.Id);
-            Assert.Equal(new[] { "Bob 2", "Ann 1" }, vm.Pupils.Select(p => $"{p.FirstName} {p.Points}"));
-            Assert.Equal(_bob.Id, vm.StarPupils.Single().Id);
+            Assert.Equal(new[] { "Ann 11", "Bob 1" }, vm.Pupils.Select(p => $"{p.FirstName} {p.Points}"));
+            Assert.Equal(_ann.Id, vm.StarPupils.Single().Id);
 
             var primary = new Receiver(typeof(IPrimaryCompositeViewModel));
-            var pupils = new StudentViewModel(students, new StudentStateManager(), _behaviours, _behaviours);
-            var reports = new ReportManager();
-            var report = new ReportViewModel(reports, reports, reports, reports, _behaviours, new ImageManager(), new ReportPrintManager());
+            var pupils = (StudentViewModel)Kernel.Get<IStudentViewModel>();
+            var report = (ReportViewModel)Kernel.Get<IReportViewModel>();
             report.GetDefaultClassReport();
             report.WholeClass = false;
             await Until(() => pupils.Students.Count == 2 && !pupils.IsBusy);
-            pupils.Students.Single(s => s.Student.Id == _bob.Id).IsSelected = true;
-            await Until(() => report.PupilName == "Bob Hill");
+            pupils.Students.Single(s => s.Student.Id == _ann.Id).IsSelected = true;
+            await Until(() => report.PupilName == "Ann Lee");
 
             report.PrintCertificateCommand.Execute(true);
 
-            Assert.Equal(Tuple.Create(typeof(IReportViewModel), (object)Tuple.Create(true, "Bob Hill", "7B", DateTime.Today.ToString("d MMMM yyyy"))), primary.Messages.Single());
+            Assert.Equal(Tuple.Create(typeof(IReportViewModel), (object)Tuple.Create(true, "Ann Lee", "7B", DateTime.Today.ToString("d MMMM yyyy"))), primary.Messages.Single());
         }
 
         [Fact]
         public async Task SettingIsSavedAndReadBackAndAlwaysOnTopReachesTheMainWindow()
         {
-            var primary = new Receiver(typeof(IPrimaryCompositeViewModel));
-            var vm = new SettingsViewModel(new ApplicationDataManager(), new ApplicationDataManager());
+            var primary = (MainWindowCompositeViewModel)Kernel.Get<IPrimaryCompositeViewModel>();
+            var onTop = new List<bool>();
+            primary.OnTopChangedHandler += (s, e) => onTop.Add(e.Value);
+            var vm = (SettingsViewModel)((ExtendedCompositeViewModel)primary.ExtendedViewModel).SettingsViewModel;
             await vm.SetupAsync();
             Assert.False(vm.AlwaysOnTop);
 
@@ -263,16 +248,17 @@ namespace TracktItLights.Tests
             vm.IsDisableBehaviourStepDown = true;
             Assert.True(vm.GetDataState());
             vm.SetClass();
-            await Until(() => primary.Messages.Any());
+            await Until(() => onTop.Any());
 
             Assert.False(vm.GetDataState());
-            Assert.Equal(Tuple.Create(typeof(ISettingsViewModel), (object)Tuple.Create(1, true)), primary.Messages.Single());
-            var again = new SettingsViewModel(new ApplicationDataManager(), new ApplicationDataManager());
+            Assert.Equal(new[] { true }, onTop);
+            // the settings panel of the next start reads them back and puts the main window on top again
+            var again = (SettingsViewModel)Kernel.Get<ISettingsViewModel>();
             await again.SetupAsync();
             Assert.True(again.AlwaysOnTop);
             Assert.True(again.IsDisableBehaviourStepDown);
             Assert.False(again.IsConsolidateAllPupilEvents);
-            Assert.Equal(2, primary.Messages.Count);
+            Assert.Equal(new[] { true, true }, onTop);
         }
     }
 
@@ -295,9 +281,8 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task ClassOfTheSchoolAndAPupilAreAssignedForATimeAndGivenBack()
         {
-            Assert.NotEmpty(await WebApiStandIn.SignInAsync());
-            var teachers = new TeacherManager(WebApiStandIn.NewAuthenticationManager());
-            var vm = new TeacherSetupViewModel(teachers, teachers, teachers, teachers, teachers, teachers);
+            Assert.NotEmpty(await WebApiStandIn.SignInAsync(Kernel));
+            var vm = (TeacherSetupViewModel)Kernel.Get<ITeacherSetupViewModel>();
             await vm.SetupAsync();
             Assert.Equal(new[] { "7 Maths", "7A" }, vm.Classes.Select(c => c.Name).OrderBy(n => n));
             Assert.Equal(new[] { "Year 7", "Year 8" }, vm.Years.Select(y => y.Name).OrderBy(n => n));
