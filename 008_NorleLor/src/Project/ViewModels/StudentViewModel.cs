@@ -224,19 +224,17 @@ namespace NorleLor.ViewModels
         /// </summary>
         private void SendSelectedStudents()
         {
-            _sendMessage.Send(new ViewModelMessage<Tuple<IEnumerable<StudentItemViewModel>, Class>>
-            {
-                To = typeof(IBehaviourViewModel),
-                Value = new Tuple<IEnumerable<StudentItemViewModel>, Class>(GetSelectedStudents(), _selectedClass),
-                From = typeof(IStudentViewModel)
-            });
+            var selected = new Tuple<IEnumerable<StudentItemViewModel>, Class>(GetSelectedStudents(), _selectedClass);
 
-            _sendMessage.Send(new ViewModelMessage<Tuple<IEnumerable<StudentItemViewModel>, Class>>
+            foreach (var to in new[] { typeof(IBehaviourViewModel), typeof(IReportViewModel) })
             {
-                To = typeof(IReportViewModel),
-                Value = new Tuple<IEnumerable<StudentItemViewModel>, Class>(GetSelectedStudents(), _selectedClass),
-                From = typeof(IStudentViewModel)
-            });
+                _sendMessage.Send(new ViewModelMessage<Tuple<IEnumerable<StudentItemViewModel>, Class>>
+                {
+                    To = to,
+                    Value = selected,
+                    From = typeof(IStudentViewModel)
+                });
+            }
         }
 
         #endregion

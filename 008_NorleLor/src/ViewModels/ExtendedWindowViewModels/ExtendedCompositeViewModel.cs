@@ -248,6 +248,10 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
 
         #region Setup
 
+        /// <summary>
+        /// Sets up the panels that are read before they are opened; the admin, star of the day and school classes
+        /// panels are set up when they are opened.
+        /// </summary>
         public async Task SetupAsync()
         {
             // Seeds the default behaviours on the first run, before the traffic lights read them
@@ -255,9 +259,6 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
             await GetBehaviourCategoriesAsync();
             await ClassStudentSetupViewModel.SetupAsync();
             await SettingsViewModel.SetupAsync();
-            await StarOfDayViewModel.SetupAsync();
-            await TeacherSetupViewModel.SetupAsync();
-            await AdminViewModel.SetupAsync();
             await GetOutstandingReportCountAsync();
         }
 
