@@ -15,13 +15,6 @@ namespace TracktItLights.Tests
     /// </summary>
     public abstract class LogicTestFolder : TestFolder
     {
-        protected static SecureString Secure(string text)
-        {
-            var secure = new SecureString();
-            foreach (var c in text) secure.AppendChar(c);
-            return secure;
-        }
-
         /// <summary>
         /// Registers the free teacher "ann" (password "apple", first pet "Rex") and gives the local user id, which is the teacher id
         /// </summary>

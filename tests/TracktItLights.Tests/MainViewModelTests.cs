@@ -71,12 +71,6 @@ namespace TracktItLights.Tests
             _mainWindow = new MainWindow();
         }
 
-        private static async Task Until(Func<bool> condition)
-        {
-            for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
-            Assert.True(condition());
-        }
-
         /// <summary>
         /// A teacher registered and logged in (free), a class 7B with Ann and Ben and an empty class 8C; the panes set up as after the login.
         /// </summary>

@@ -52,12 +52,6 @@ namespace TracktItLights.Tests
             }
         }
 
-        private static async Task Until(Func<bool> condition)
-        {
-            for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
-            Assert.True(condition());
-        }
-
         /// <summary>
         /// Writes a workbook as a spreadsheet program does: one row per pupil, the names in the shared strings.
         /// </summary>
@@ -270,12 +264,6 @@ namespace TracktItLights.Tests
         public TeacherSetupViewModelTests(WebApiStandIn server)
         {
             server.Store.Reset();
-        }
-
-        private static async Task Until(Func<bool> condition)
-        {
-            for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
-            Assert.True(condition());
         }
 
         [Fact]

@@ -32,20 +32,6 @@ namespace TracktItLights.Tests
             _server.Store.Reset();
         }
 
-        private static async Task Until(Func<bool> condition)
-        {
-            for (var i = 0; i < 1000 && !condition(); i++) await Task.Delay(10);
-            Assert.True(condition());
-        }
-
-        private static async Task<T[]> ReadAllAsync<T>() where T : class, new()
-        {
-            using (var repository = new RepositoryFactory<T>().GetRepository())
-            {
-                return (await repository.AllAsync()).ToArray();
-            }
-        }
-
         /// <summary>
         /// Logs the local behaviour on the local pupil in the local class through BehaviourManager, taken from the kernel
         /// </summary>
@@ -170,20 +156,20 @@ namespace TracktItLights.Tests
 
             var admin = (AdminViewModel)Kernel.Get<IAdminViewModel>();
             await admin.SetupAsync();
-            await Until(() => !admin.IsBusy && admin.SelectedReport?.Name != null);
+            await Until(() => !admin.IsBusy && admin.SelectedReport?.Name != null, 1000);
 
             Assert.Equal(2, admin.OutstandingCount);
             var classroom = _server.Store.Data.Locations.Single(l => l.Name == "Classroom (in lesson)");
             Assert.Equal(classroom.Id, admin.SelectedReport.LocationId);
             var completing = admin.SelectedReport.ReportId;
             admin.CompleteReportCommand.Execute(null);
-            await Until(() => admin.OutstandingCount == 1 && !admin.IsBusy);
+            await Until(() => admin.OutstandingCount == 1 && !admin.IsBusy, 1000);
 
             var deleting = admin.OutstandingReports.Single();
             deleting.DeleteReportCommand.Execute(null);
             Assert.True(admin.ShowDeleteIncidentReportMessage);
             admin.ExecuteDeleteReportCommand.Execute(null);
-            await Until(() => admin.OutstandingCount == 0 && !admin.IsBusy);
+            await Until(() => admin.OutstandingCount == 0 && !admin.IsBusy, 1000);
 
             var left = (await ReadAllAsync<IncidentReport>()).Single();
             Assert.Equal(completing, left.Id);

@@ -14,14 +14,6 @@ namespace TracktItLights.Tests
     /// </summary>
     public class TeacherDataManagerTests : TestFolder
     {
-        private static async Task<T[]> AllAsync<T>() where T : class, new()
-        {
-            using (var repository = new RepositoryFactory<T>().GetRepository())
-            {
-                return (await repository.AllAsync()).ToArray();
-            }
-        }
-
         [Fact]
         public async Task StoringReplacesTheClassesAndCheckingKeepsThePupilsInStep()
         {
@@ -42,8 +34,8 @@ namespace TracktItLights.Tests
             await store.StoreAndCheckPupilsAsync(new[] { new Student { Id = ann.Id, FirstName = "Anne", LastName = "Lee" }, cy });
             await store.StoreAndCheckPupilsAsync(null);
 
-            Assert.Equal(7, (await AllAsync<Class>()).Single().CohortId);
-            var pupils = (await AllAsync<Student>()).OrderBy(s => s.FirstName).ToArray();
+            Assert.Equal(7, (await ReadAllAsync<Class>()).Single().CohortId);
+            var pupils = (await ReadAllAsync<Student>()).OrderBy(s => s.FirstName).ToArray();
             Assert.Equal(new[] { "Anne", "Cy" }, pupils.Select(s => s.FirstName));
             Assert.Equal(5, pupils[0].Points);
         }
@@ -65,15 +57,15 @@ namespace TracktItLights.Tests
             await store.StoreAppliedBehavioursAsync(new[] { applied, orphan });
             await store.StoreAppliedDetentionsAsync(new[] { new AppliedDetention { Id = Guid.NewGuid(), EventId = downloaded.Id, StudentId = pupilId, SelectedDate = day } });
 
-            Assert.Equal(2, (await AllAsync<Event>()).Length);
-            Assert.Equal(2, (await AllAsync<AppliedBehaviour>()).Length);
-            Assert.Single(await AllAsync<AppliedDetention>());
+            Assert.Equal(2, (await ReadAllAsync<Event>()).Length);
+            Assert.Equal(2, (await ReadAllAsync<AppliedBehaviour>()).Length);
+            Assert.Single(await ReadAllAsync<AppliedDetention>());
 
             await store.StoreEventsAsync(new[] { downloaded }, true);
             await store.StoreAppliedBehavioursAsync(new[] { applied }, true);
 
-            Assert.Equal(new[] { downloaded.Id }, (await AllAsync<Event>()).Select(e => e.Id));
-            Assert.Equal(new[] { applied.Id }, (await AllAsync<AppliedBehaviour>()).Select(a => a.Id));
+            Assert.Equal(new[] { downloaded.Id }, (await ReadAllAsync<Event>()).Select(e => e.Id));
+            Assert.Equal(new[] { applied.Id }, (await ReadAllAsync<AppliedBehaviour>()).Select(a => a.Id));
         }
     }
 }

@@ -1,8 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Security;
+using System.Threading.Tasks;
 using Ninject;
 using NorleLor.DI.StandardSetup;
 using NorleLor.MessageCentre;
+using NorleLor.Repository;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -35,6 +39,30 @@ namespace TracktItLights.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
             new MessageCentreFactory().Dispose();
             Kernel = new StandardKernel(new VersionOneKernelSetupModule());
+        }
+
+        internal static SecureString Secure(string text)
+        {
+            var secure = new SecureString();
+            foreach (var c in text) secure.AppendChar(c);
+            return secure;
+        }
+
+        /// <summary>
+        /// Waits for what the program does in the background, ten milliseconds a try
+        /// </summary>
+        protected static async Task Until(Func<bool> condition, int tries = 500)
+        {
+            for (var i = 0; i < tries && !condition(); i++) await Task.Delay(10);
+            Assert.True(condition());
+        }
+
+        protected static async Task<T[]> ReadAllAsync<T>() where T : class, new()
+        {
+            using (var repository = new RepositoryFactory<T>().GetRepository())
+            {
+                return (await repository.AllAsync()).ToArray();
+            }
         }
 
         public virtual void Dispose()

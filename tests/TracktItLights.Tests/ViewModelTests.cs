@@ -18,12 +18,6 @@ namespace TracktItLights.Tests
     /// </summary>
     public class ViewModelTests : TestFolder
     {
-        private static async Task Until(Func<bool> condition)
-        {
-            for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
-            Assert.True(condition());
-        }
-
         [Fact]
         public async Task BehaviourCustomisationSeedsTheDefaultsAndSavesADeactivatedBehaviour()
         {

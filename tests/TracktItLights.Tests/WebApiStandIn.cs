@@ -47,13 +47,6 @@ namespace TracktItLights.Tests
 
         public string Address { get; }
 
-        public static SecureString Secure(string text)
-        {
-            var secure = new SecureString();
-            foreach (var c in text) secure.AppendChar(c);
-            return secure;
-        }
-
         /// <summary>
         /// Signs in to the school edition the way the login screen does (probe, /status, AuthenticateAsync, the local
         /// login for the teacher id, SetupAccessTokensAsync) with the logic classes of the test's kernel, and marks the
@@ -64,12 +57,12 @@ namespace TracktItLights.Tests
         {
             var authenticate = kernel.Get<IAuthenticate>();
             if (!await ((IHttpVerbs)authenticate).HasLoginServiceConnctionAsync() || !await ((IHttpVerbs)authenticate).HasConnectionAsync() ||
-                !await authenticate.AuthenticateAsync(TEACHER, Secure(PASSWORD)))
+                !await authenticate.AuthenticateAsync(TEACHER, TestFolder.Secure(PASSWORD)))
             {
                 return string.Empty;
             }
 
-            var teacherId = await kernel.Get<ILoginUser>().LoginUserAsync(TEACHER, Secure(PASSWORD), false);
+            var teacherId = await kernel.Get<ILoginUser>().LoginUserAsync(TEACHER, TestFolder.Secure(PASSWORD), false);
             if (string.IsNullOrEmpty(teacherId))
             {
                 return string.Empty;
