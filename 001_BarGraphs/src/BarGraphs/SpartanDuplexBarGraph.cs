@@ -192,7 +192,7 @@ namespace BarGraphs
 
             
 
-            var uDivisor = borderHeight / maxValue;
+            var uDivisor = maxValue == 0 ? 0 : borderHeight / maxValue;
 
             foreach (var mainItem in ItemsSource)
             {

@@ -27,6 +27,11 @@ namespace TracktItLights.Wpf
             // Setup raises LoginWindowHandler at once, so every handler is attached first.
             _viewModel.LoginWindowHandler += (s, args) =>
             {
+                if (_loginWindow != null && _loginWindow.IsVisible)
+                {
+                    _loginWindow.Activate();
+                    return;
+                }
                 _loginWindow = new LoginWindow(_viewModel.LoginViewModel);
                 _loginWindow.Show();
             };
