@@ -86,7 +86,7 @@ namespace TracktItLights.Tests
         [Fact]
         public async Task ClassIsSetUpWithPupilsImportedFromASpreadsheet()
         {
-            var vm = (ClassStudentSetupViewModel)Kernel.Get<IClassStudentSetupViewModel>();
+            var vm = (ClassStudentSetupViewModel)((ExtendedCompositeViewModel)Kernel.Get<IExtendedCompositeViewModel>()).ClassStudentSetupViewModel;
             await vm.SetupAsync();
 
             vm.NewClassCommand.Execute(null);
@@ -115,6 +115,11 @@ namespace TracktItLights.Tests
             vm.SelectClass();
 
             await Until(() => vm.SelectedClass.Id == stored.Id && vm.Pupils.Count == 3);
+
+            // the class deleted leaves the class list, which selects the class left, and its pupils the pupils' tiles
+            var tiles = (StudentViewModel)Kernel.Get<IStudentViewModel>();
+            vm.DeleteClassCommand.Execute(null);
+            await Until(() => classList.Classes.Count == 1 && classList.SelectedClass.Name == "8C" && tiles.Students.Count == 0 && !tiles.IsBusy);
         }
 
         private Class _seven;
@@ -190,6 +195,9 @@ namespace TracktItLights.Tests
             report.WholeClass = false;
             await Until(() => !report.IsBusy);
             pupils.Students.Single(s => s.Student.Id == _bob.Id).IsSelected = true;
+            pupils.Students.Single(s => s.Student.Id == _ann.Id).IsSelected = true;
+            await Until(() => report.PupilName.Contains("Ann") && !report.IsBusy);
+            pupils.Students.Single(s => s.Student.Id == _ann.Id).IsSelected = false;
             await Until(() => report.PupilName == "Bob Hill" && !report.IsBusy);
 
             Assert.Equal(new[] { 1, 1, 0, 0 }, report.PieItems.OrderBy(p => p.Title).Select(p => p.Value));
@@ -234,7 +242,8 @@ namespace TracktItLights.Tests
             var primary = (MainWindowCompositeViewModel)Kernel.Get<IPrimaryCompositeViewModel>();
             var onTop = new List<bool>();
             primary.OnTopChangedHandler += (s, e) => onTop.Add(e.Value);
-            var vm = (SettingsViewModel)((ExtendedCompositeViewModel)primary.ExtendedViewModel).SettingsViewModel;
+            var extended = (ExtendedCompositeViewModel)primary.ExtendedViewModel;
+            var vm = (SettingsViewModel)extended.SettingsViewModel;
             await vm.SetupAsync();
             Assert.False(vm.AlwaysOnTop);
 
@@ -253,6 +262,14 @@ namespace TracktItLights.Tests
             Assert.True(again.IsDisableBehaviourStepDown);
             Assert.False(again.IsConsolidateAllPupilEvents);
             Assert.Equal(new[] { true, true }, onTop);
+
+            // an edit cancelled puts back the stored settings and closes the panel
+            extended.ShowViewCommand.Execute(vm);
+            vm.IsConsolidateAllPupilEvents = true;
+            extended.CancelCommand.Execute(null);
+            await Until(() => extended.SelectedView == null && !vm.IsConsolidateAllPupilEvents);
+            Assert.True(vm.IsDisableBehaviourStepDown);
+            Assert.False(vm.GetDataState());
         }
     }
 

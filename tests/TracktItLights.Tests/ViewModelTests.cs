@@ -30,6 +30,10 @@ namespace TracktItLights.Tests
             Assert.Equal(new[] { 0, 1, 2, 3 }, extended.BehaviourCategories.Select(c => c.Order));
             var item = vm.Behaviours.First(b => b.IsActive);
             vm.SetBehaviourCommand.Execute(item);
+            vm.Cancel();
+            Assert.True(item.IsActive);
+            Assert.False(vm.GetDataState());
+            vm.SetBehaviourCommand.Execute(item);
             Assert.True(vm.GetDataState());
             await vm.SaveAsync();
 

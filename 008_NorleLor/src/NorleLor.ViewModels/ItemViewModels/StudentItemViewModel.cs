@@ -157,10 +157,7 @@ namespace NorleLor.ViewModels.ItemViewModels
                 _isSelected = value;
                 OnPropertyChanged();
 
-                if (_isSelected)
-                {
-                    SendStudentSelectionChangedMessage();
-                }
+                SendStudentSelectionChangedMessage();
             }
         }
 

@@ -447,6 +447,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
         {
             if (Equals(SelectedView, BehaviourCustomisationViewModel)) BehaviourCustomisationViewModel.Cancel();
             else if (Equals(SelectedView, ClassStudentSetupViewModel)) ClassStudentSetupViewModel.Cancel();
+            else if (Equals(SelectedView, SettingsViewModel)) await SettingsViewModel.SetupAsync();
             else return;
 
             await CloseViewAsync();
@@ -523,6 +524,9 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 if (!(message is ViewModelMessage<bool>)) { return; }
                 GetBehaviourCategoriesFireAndForget();
             }
+
+            // A class has been deleted
+            if (message.From == typeof(IClassStudentSetupViewModel)) RefreshClasses();
 
             // A first time user has no classes or pupils yet
             if (message.From == typeof(ILoginViewModel))

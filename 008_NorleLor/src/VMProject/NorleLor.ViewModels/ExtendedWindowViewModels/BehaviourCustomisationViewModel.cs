@@ -313,6 +313,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
             }
 
             this.BehavioursToEdit.Clear();
+            this.IsEdited = false;
         }
 
         public async Task SaveAsync()

@@ -359,6 +359,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
             IsBusy = false;
 
             await GetClassesAsync(Guid.Empty);
+            _sendMessage.Send(new ViewModelMessage<int> { To = typeof(IExtendedCompositeViewModel), Value = 0, From = typeof(IClassStudentSetupViewModel) });
         }
 
         private void OnAddPupil()
