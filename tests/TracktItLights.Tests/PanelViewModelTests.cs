@@ -287,8 +287,10 @@ namespace TracktItLights.Tests
         public async Task ClassOfTheSchoolAndAPupilAreAssignedForATimeAndGivenBack()
         {
             Assert.NotEmpty(await WebApiStandIn.SignInAsync(Kernel));
-            var vm = (TeacherSetupViewModel)Kernel.Get<ITeacherSetupViewModel>();
-            await vm.SetupAsync();
+            var extended = (ExtendedCompositeViewModel)((MainWindowCompositeViewModel)Kernel.Get<IPrimaryCompositeViewModel>()).ExtendedViewModel;
+            var vm = (TeacherSetupViewModel)extended.TeacherSetupViewModel;
+            extended.ShowViewCommand.Execute(vm);
+            await Until(() => vm.Classes?.Count() == 2 && vm.Years?.Count() == 2 && !vm.IsBusy);
             Assert.Equal(new[] { "7 Maths", "7A" }, vm.Classes.Select(c => c.Name).OrderBy(n => n));
             Assert.Equal(new[] { "Year 7", "Year 8" }, vm.Years.Select(y => y.Name).OrderBy(n => n));
 
@@ -302,6 +304,12 @@ namespace TracktItLights.Tests
             await Until(() => vm.Pupils?.Count() == 1 && !vm.IsBusy);
             vm.AssignPupilCommand.Execute(vm.Pupils.Single());
             await Until(() => vm.ClassPupils.Count() == 4 && !vm.IsBusy);
+
+            // the panel closed, the class assigned is synced down and shown in the class list, which selects a class
+            var classList = (ClassViewModel)Kernel.Get<IClassViewModel>();
+            var tiles = (StudentViewModel)Kernel.Get<IStudentViewModel>();
+            extended.CloseViewCommand.Execute(null);
+            await Until(() => classList.Classes?.Any(c => c.Name == "8B") == true && tiles.Students.Count > 0 && !tiles.IsBusy, 1000);
 
             vm.RemovePupilCommand.Execute(vm.ClassPupils.Single(p => p.FirstName == "Dev"));
             await Until(() => vm.ClassPupils.Count() == 3 && !vm.IsBusy);

@@ -94,7 +94,8 @@ namespace TracktItLights.Tests
             Assert.True(await ((IHttpVerbs)authenticate).HasLoginServiceConnctionAsync());
             Assert.True(await ((IHttpVerbs)authenticate).HasConnectionAsync());
             Assert.True(await authenticate.AuthenticateAsync(TEACHER, Secure(PASSWORD)));
-            Assert.False(string.IsNullOrEmpty(await credentials.LoginUserAsync(TEACHER, Secure(PASSWORD), login.IsFreeVersion)));
+            login.LoggedInUserId = await credentials.LoginUserAsync(TEACHER, Secure(PASSWORD), false);
+            Assert.Equal(_server.Store.Data.Users.Single(u => u.UserName == TEACHER).TeacherId.ToString("D"), login.LoggedInUserId);
             await authenticate.SetupAccessTokensAsync();
             login.SetApplicationAsPro();
             Assert.False(login.IsFreeVersion);

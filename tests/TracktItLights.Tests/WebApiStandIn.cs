@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Ninject;
 using NorleLor.Logic.Functions.Interfaces;
+using NorleLor.Logic.Logging.Interfaces;
 using NorleLor.Logic.RemoteSignin.Interfaces;
 using NorleLor.WebApi.StandIn;
 
@@ -49,7 +50,7 @@ namespace TracktItLights.Tests
 
         /// <summary>
         /// Signs in to the school edition the way the login screen does (probe, /status, AuthenticateAsync, the local
-        /// login for the teacher id, SetupAccessTokensAsync) with the logic classes of the test's kernel, and marks the
+        /// login for the teacher id, SetupAccessTokensAsync, the usage log) with the logic classes of the test's kernel, and marks the
         /// program as the school edition as the upgrade does (SetApplicationAsPro). Returns the teacher id, empty when the
         /// sign-in is refused.
         /// </summary>
@@ -69,6 +70,7 @@ namespace TracktItLights.Tests
             }
 
             await authenticate.SetupAccessTokensAsync();
+            await kernel.Get<IUserLoginLogging>().LogUserLoginPremium(TEACHER);
             authenticate.SetApplicationAsPro();
             return teacherId;
         }

@@ -765,6 +765,7 @@ namespace NorleLor.ViewModels
                 else
                 {
                     await _authenticate.SetupAccessTokensAsync();
+                    await _logging.LogUserLoginPremium(UserName);
                     OnLoginPro(refreshAllData);
                 }
                 SendResult(true);
@@ -1082,7 +1083,7 @@ namespace NorleLor.ViewModels
             IsBusy = true;
             var userId =
                 await
-                    _credentialManager.LoginUserAsync(UpgradeUserName, pwdBox.SecurePassword, IsFreeVersion);
+                    _credentialManager.LoginUserAsync(UpgradeUserName, pwdBox.SecurePassword, false);
 
             await _authenticate.SetupAccessTokensAsync();
 

@@ -418,6 +418,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                     Value = 1,
                     From = typeof(IExtendedCompositeViewModel)
                 });
+                RefreshClasses();
             }
         }
 

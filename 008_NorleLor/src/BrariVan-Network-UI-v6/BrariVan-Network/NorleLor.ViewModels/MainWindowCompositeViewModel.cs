@@ -438,6 +438,7 @@ namespace NorleLor.ViewModels
                 {
                     OnLoginSuccess();
                     UpgradeToSchoolPropertyChanged();
+                    ExtendedViewModel.UpgradeToSchoolPropertyChanged();
                 }
 
                 
