@@ -66,7 +66,8 @@ namespace TracktItLights.Tests
             Assert.False(string.IsNullOrEmpty(tokens.AccessToken));
             Assert.False(string.IsNullOrEmpty(tokens.RefreshToken));
             Assert.True(tokens.TokenExpiry > DateTime.UtcNow);
-            Assert.Equal(new[] { "premium", TEACHER }, new[] { _server.Store.LoginLog.Single().Kind, _server.Store.LoginLog.Single().UserName });
+            var entry = _server.Store.LoginLog.Single();
+            Assert.Equal(new[] { "premium", TEACHER }, new[] { entry.Kind, entry.UserName });
 
             await users.GetRepository().UpdateUserTokensAsync(tokens.AccessToken, tokens.RefreshToken, DateTime.UtcNow.AddMinutes(-1));
             var authenticate = Kernel.Get<IAuthenticate>();
