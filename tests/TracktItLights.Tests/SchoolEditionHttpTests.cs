@@ -142,6 +142,7 @@ namespace TracktItLights.Tests
             Assert.Equal("Bullying", report.Incident.Name);
             Assert.Equal("#CC1E1C", report.Incident.Colour);
             Assert.Equal("Alex Morgan", report.Teacher.Name);
+            Assert.Equal(string.Empty, Newtonsoft.Json.JsonConvert.DeserializeObject<PhysicalReport>("{\"Length\":null}").Length);
             Assert.Equal(1, await details.GetOutstandingIncidentCount());
 
             var update = new UpdateIncidentReport { Id = report.Id, Comments = "{\"GeneralComment\":\"Spoke to parents\"}", LocationId = _server.Store.Data.Locations[0].Id };

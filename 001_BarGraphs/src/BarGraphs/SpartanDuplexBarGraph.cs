@@ -176,8 +176,8 @@ namespace BarGraphs
             var maxNVal = 0;
             foreach (var item in ItemsSource)
             {
-                var MaxPos = item.Max(p => p.Positive.Sum());
-                var MaxNeg = item.Max(p => p.Negative.Sum());
+                var MaxPos = item.Select(p => p.Positive.Sum()).DefaultIfEmpty().Max();
+                var MaxNeg = item.Select(p => p.Negative.Sum()).DefaultIfEmpty().Max();
 
                 if (MaxPos > maxVal)
                     maxVal = MaxPos;

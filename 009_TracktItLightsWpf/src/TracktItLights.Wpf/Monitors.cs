@@ -87,7 +87,7 @@ namespace TracktItLights.Wpf
 
         }
 
-        static bool MonitorEnumProc(IntPtr hMonitor, IntPtr hdcMonitor, DisplayDevicesMethods.RECT rect, IntPtr dwData)
+        static bool MonitorEnumProc(IntPtr hMonitor, IntPtr hdcMonitor, ref DisplayDevicesMethods.RECT rect, IntPtr dwData)
         {
             DisplayDevicesMethods.MONITORINFO mi = new DisplayDevicesMethods.MONITORINFO();
             

@@ -58,7 +58,7 @@ namespace TracktItLights.Wpf.DocumentCreation
                     AddBars(row, barItem.Positive, barItem.PColours);
                     row.Children.Add(new TextBlock() { Text = " | " });
                     AddBars(row, barItem.Negative, barItem.NColours);
-                    row.Children.Add(new TextBlock() { Text = $" {barItem.Positive.Sum()} | {string.Join(", ", barItem.Negative)}" });
+                    row.Children.Add(new TextBlock() { Text = $" {barItem.Positive.Sum()} | {barItem.Negative.Sum()}" });
                     rows.Add(row);
                 }
             }

@@ -43,6 +43,7 @@ namespace TracktItLights.Wpf.UserControls
 
         private void StudentItemViewModelUserControl_Loaded(object sender, RoutedEventArgs e)
         {
+            this._alertStoryboard = this.Resources["AlertStoryboard"] as Storyboard;
             this._viewModel = this.DataContext as StudentItemViewModel;
             if (this._viewModel == null) return;
             _viewModel.UpdatedHandler += _viewModel_UpdatedHandler;

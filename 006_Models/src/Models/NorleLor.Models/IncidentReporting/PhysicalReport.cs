@@ -29,10 +29,10 @@ namespace NorleLor.Models.IncidentReporting
             }
             set 
             {
-                if (Regex.IsMatch(value, "^[0-9]+$"))
+                if (Regex.IsMatch(value ?? "", "^[0-9]+$"))
                     _length = value;
                 else
-                    _length = Regex.Replace(value, "[^0-9]", "");
+                    _length = Regex.Replace(value ?? "", "[^0-9]", "");
             }
         }
 
