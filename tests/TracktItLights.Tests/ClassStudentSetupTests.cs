@@ -68,8 +68,13 @@ namespace TracktItLights.Tests
             Assert.Equal(new[] { "Anne Lee", "Bo Hill", "Cy Fox" }, (await getStudents.GetClassStudentsAsync(room.Id))
                 .Select(s => $"{s.FirstName} {s.LastName}").OrderBy(n => n));
 
+            Assert.Throws<FileNotFoundException>(() => ReadOpen.Read(Path.Combine(Folder, "missing.xlsx")));
+
             Assert.True(await Kernel.Get<IDeleteStudent>().RemoveAllAsync(new[] { ann.Id }));
             Assert.Equal(2, (await getStudents.GetClassStudentsAsync(room.Id)).Count());
+            var inNoClass = await addStudent.AddAsync("Dee", null, "Ng");
+            Assert.True(await Kernel.Get<IDeleteStudent>().RemoveAllAsync(new[] { inNoClass.Id }));
+            Assert.DoesNotContain(await ReadAllAsync<Student>(), s => s.Id == inNoClass.Id);
             Assert.True(await deleteClass.DeleteAsync(room.Id));
             Assert.Empty(await getClasses.GetClassesAsync());
 

@@ -5,6 +5,8 @@ using Ninject;
 using NorleLor.Logic.Functions.Interfaces;
 using NorleLor.Logic.IncidentReporting.Interfaces;
 using NorleLor.Models.IncidentReporting;
+using NorleLor.Models.StandardModels;
+using NorleLor.Repository;
 using Xunit;
 
 namespace TracktItLights.Tests
@@ -40,6 +42,13 @@ namespace TracktItLights.Tests
             Assert.Equal(location, saved.Location);
             Assert.Equal("Threw a chair", reports.GetCommentsFromJason(saved.Comment).IncidentComment);
             Assert.True(saved.IsComplete);
+
+            using (var students = new RepositoryFactory<Student>().GetRepository())
+            {
+                students.Delete(await students.FindAsync(s => s.Id == pupils[0].Id));
+                await students.CommitChangesAsync();
+            }
+            Assert.Null(await reports.GenerateEventLog(saved));
 
             await reports.DeleteReportAsync(report.Id);
             Assert.Empty(await reports.GetIncidentReportsAsync());

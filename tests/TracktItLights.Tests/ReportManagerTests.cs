@@ -81,6 +81,19 @@ namespace TracktItLights.Tests
             Assert.Equal(new[] { 0, 3 }, fourWeeks.Select(l => l.CategoryOrder).OrderBy(o => o));
             Assert.Equal(categories[0].Id, oneDay.Single().CategoryId);
             Assert.Equal(new[] { 1, 0, 0, 0 }, categories.Select(c => pupilPie.Single(p => p.Title == c.Name).Value));
+
+            // a range of over four weeks counts each week's days together: green on the Tuesday and on the Wednesday
+            var tuesday = await behaviours.SetStudentBehaviourAsync(ann, await OfferedAsync(categories[0], room), room.Id, categories[0], teacherId);
+            await MoveEventAsync(tuesday.Id, Wednesday.AddDays(-1).AddHours(12));
+            var weeks = await Kernel.Get<ISplineReport>().GenerateSplineChartData(Wednesday.AddDays(-60), Wednesday, room, new Guid[0], true, categories[0].Id, true);
+            Assert.Equal(2 * (await OfferedAsync(categories[0], room)).Points, weeks.Max(w => w.Item3));
+
+            // the classes of a range: none made after it, and one deleted in it only when asked for
+            var getClasses = Kernel.Get<IGetClasses>();
+            Assert.Empty(getClasses.GetClassesByDate(Wednesday.AddDays(-7), Wednesday.AddDays(-1)));
+            Assert.True(await Kernel.Get<IDeleteClass>().DeleteAsync(room.Id));
+            Assert.Single(getClasses.GetClassesByDate(Wednesday, DateTime.UtcNow));
+            Assert.Empty(getClasses.GetClassesByDate(Wednesday, DateTime.UtcNow, false));
         }
     }
 }

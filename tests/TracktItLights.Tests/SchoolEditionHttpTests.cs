@@ -206,6 +206,9 @@ namespace TracktItLights.Tests
                 await users.GetRepository().UpdateUserTokensAsync(tokens.AccessToken, tokens.RefreshToken, DateTime.UtcNow.AddMinutes(-1));
                 await Kernel.Get<IAuthenticate>().SetupAccessTokensAsync();
                 Assert.Null(await Kernel.Get<IGetTeacherYears>().GetTeacherYearsAsync());
+                Assert.False(await verbs.HttpPost(new { }, "/logging/premium"));
+                Assert.True(verbs.NoConnection);
+                await Kernel.Get<IHttpGetIcons>().DownloadIconsAsync();
                 Assert.Equal(tokens.AccessToken, (await users.GetRepository().GetUserTokensAsync()).AccessToken);
             }
         }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Ninject;
 using NorleLor.Logic.Functions.Interfaces;
+using NorleLor.Logic.IncidentReporting.Interfaces;
 using NorleLor.Logic.RemoteSignin.Interfaces;
 using NorleLor.Models.IncidentReporting;
 using NorleLor.Models.StandardModels;
@@ -154,6 +155,7 @@ namespace TracktItLights.Tests
 
                 await repository.CommitChangesAsync();
             }
+            Assert.Equal(2, await Kernel.Get<IGetIncidentDetails>().GetOutstandingIncidentCount());
 
             var admin = (AdminViewModel)Kernel.Get<IAdminViewModel>();
             await admin.SetupAsync();

@@ -159,7 +159,7 @@ namespace NorleLor.Logic.Functions
             {
                 DateTime _from = from.Date;
                 DateTime _to = to.Date.AddDays(1);
-                var classes = repo.FindAll(s => s.IsMarkedForDelete == false || s.MarkedForDeleteOn >= _from);
+                var classes = repo.FindAll(s => s.CreadedOn < _to && (s.IsMarkedForDelete == false || (includedDeleted && s.MarkedForDeleteOn >= _from)));
                 return classes;
             }
         }

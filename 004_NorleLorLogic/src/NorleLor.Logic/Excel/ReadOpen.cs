@@ -19,7 +19,7 @@ namespace NorleLor.Logic.Excel
                     var sheetData32 = document.WorkbookPart.Workbook.Descendants<Sheet>();
                     var sheetFirstIdSdk32 = sheetData32.First().Id;
 
-                    var sharedStrings = document.WorkbookPart.SharedStringTablePart.SharedStringTable;
+                    var sharedStrings = document.WorkbookPart.SharedStringTablePart?.SharedStringTable;
 
                     var firstSheet = document.WorkbookPart.GetPartById(sheetFirstIdSdk32);
                     var worksheetPart = firstSheet as WorksheetPart;
@@ -67,7 +67,7 @@ namespace NorleLor.Logic.Excel
             catch (Exception)
             {
 
-                return results;
+                throw;
             }
 
 

@@ -715,6 +715,9 @@ namespace NorleLor.Logic.Functions
                         {
                             student.AppliedBehaviourId = Guid.Empty;
                         }
+
+                        repo.UpdateRange(students);
+                        await repo.CommitChangesAsync();
                     }
                 }
             }
@@ -960,6 +963,7 @@ namespace NorleLor.Logic.Functions
 
                     if (entity == null || entity.IsUserEdited)
                     {
+                        ++count;
                         continue;
                     }
 
@@ -978,6 +982,7 @@ namespace NorleLor.Logic.Functions
 
                     if (entity == null || entity.IsUserEdited)
                     {
+                        ++count;
                         continue;
                     }
 
@@ -996,6 +1001,7 @@ namespace NorleLor.Logic.Functions
 
                     if (entity == null || entity.IsUserEdited)
                     {
+                        ++count;
                         continue;
                     }
 
@@ -1014,6 +1020,7 @@ namespace NorleLor.Logic.Functions
 
                     if (entity == null || entity.IsUserEdited)
                     {
+                        ++count;
                         continue;
                     }
 

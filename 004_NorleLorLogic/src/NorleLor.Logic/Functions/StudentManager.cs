@@ -178,9 +178,9 @@ namespace NorleLor.Logic.Functions
                 {
                     ClassStudent csFirst = classStudents.FirstOrDefault();
                     if (csFirst == null)
-                        return false;
+                        fullDelete = true;
 
-                    Guid classId = csFirst.ClassId;
+                    Guid classId = csFirst?.ClassId ?? Guid.Empty;
 
                     Class deletedClass = await classRepo.FindAsync(c => c.Id == classId);
                     if (deletedClass == null)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
 using NorleLor.Logic.Functions.Interfaces;
 using NorleLor.Logic.SpecialEvents;
 using NorleLor.Models.StandardModels;
@@ -56,6 +57,7 @@ namespace NorleLor.Logic.Functions
 
             // clear time for each student 
             DateTime earliestClearTime = DateTime.MinValue;
+            var studentClearTimes = new Dictionary<Guid, DateTime>();
 
             // for each student applied behaviour 
             IEnumerable<AppliedBehaviour> appliedBehaviours;
@@ -91,7 +93,10 @@ namespace NorleLor.Logic.Functions
                             events = await eventCsoped.FindAllAsync(e => e.ClassId == classId && eventIds.Any(eId => e.Id == eId));
                         }
 
-                        if (events.Any())
+                        studentClearTimes = clearBehaviours.Join(events, a => a.EventId, e => e.Id, (a, e) => new { a.StudentId, e.Time })
+                            .GroupBy(c => c.StudentId).ToDictionary(g => g.Key, g => g.Max(c => c.Time));
+                        // a pupil who was never cleared keeps all their behaviours
+                        if (events.Any() && studentIds.All(id => studentClearTimes.ContainsKey(id)))
                         {
                             earliestClearTime = events.OrderByDescending(e => e.Time.Ticks).Last().Time;
                         }
@@ -131,7 +136,7 @@ namespace NorleLor.Logic.Functions
                                           && a.Event.Time > earliestClearTime;
                 }
                 detentionQuery = repo.AsQueryable();
-                detentionQuery = detentionQuery.OrderByDescending(a => a.Event.Time).Where(detentionCondition);
+                detentionQuery = detentionQuery.Include(a => a.Event).OrderByDescending(a => a.Event.Time).Where(detentionCondition);
 
 
                 var processingDetentions = await repo.ExecuteQueryAsync(detentionQuery);
@@ -144,7 +149,7 @@ namespace NorleLor.Logic.Functions
                     int pointCalc = 0;
 
                     var studentApplications = processingApplications[student.Id];
-                    var studentDetentions = appliedDetentions[student.Id];
+                    var studentDetentions = appliedDetentions[student.Id].Where(d => !studentClearTimes.ContainsKey(student.Id) || d.Event.Time > studentClearTimes[student.Id]);
                     foreach (var behaviour in behaviours)
                     {
                         int bPoint = studentApplications.Count(a => a.BehaviourId == behaviour.Key) * behaviour.Value.Points;
@@ -377,6 +382,7 @@ namespace NorleLor.Logic.Functions
                         if (studentBehaviour == null)
                         {
                             student.State = 0;
+                            student.IsStar = containsStarBehaviour;
                             return;
                         }
                         var category = categories.FirstOrDefault(c =>
@@ -385,6 +391,7 @@ namespace NorleLor.Logic.Functions
                         if (category == null)
                         {
                             student.State = 0;
+                            student.IsStar = containsStarBehaviour;
                             return;
                         }
                         student.State = category.Order;

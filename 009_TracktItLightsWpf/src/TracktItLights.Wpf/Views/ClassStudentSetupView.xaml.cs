@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
@@ -24,7 +25,14 @@ namespace TracktItLights.Wpf.Views
             var openFile = new OpenFileDialog { DefaultExt = ".xlsx", Filter = "Spreadsheets (.xlsx)|*.xlsx" };
             if (openFile.ShowDialog() != true) return;
 
-            viewModel.ImportPupilsCommand.Execute(openFile.FileName);
+            try
+            {
+                viewModel.ImportPupilsCommand.Execute(openFile.FileName);
+            }
+            catch (Exception)
+            {
+                MessageBox.Show("The pupils could not be read from " + openFile.FileName + ".", "Import pupils");
+            }
         }
     }
 }

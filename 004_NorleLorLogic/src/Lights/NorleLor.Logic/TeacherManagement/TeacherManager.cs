@@ -37,7 +37,7 @@ namespace NorleLor.Logic.TeacherManagement
         }
         public async Task<IEnumerable<WebPupil>> GetPupilsBySearchAsync(string search)
         {
-            return await _verbs.HttpGet<IEnumerable<WebPupil>>("/class/pupils/search/" + search);
+            return await _verbs.HttpGet<IEnumerable<WebPupil>>("/class/pupils/search/" + Uri.EscapeDataString(search));
         }
         public async Task<bool> AssignPupilToClassTemporaryAsync(Guid classId, Guid pupilId)
         {

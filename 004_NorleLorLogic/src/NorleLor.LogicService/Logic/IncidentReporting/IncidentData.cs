@@ -16,7 +16,7 @@ namespace NorleLor.Logic.IncidentReporting
         {
             using (IRepository<IncidentReport> repo = new RepositoryFactory<IncidentReport>().GetRepository())
             {
-                return await repo.CountAsync(i => i.IsComplete);
+                return await repo.CountAsync(i => !i.IsComplete);
             }
         }
 

@@ -40,11 +40,9 @@ namespace NorleLor.Logic.Logging
 
         public async Task<bool> LogUserLoginPremium(string userName)
         {
-            await _httpClient.HttpPost(new {
+            return await _httpClient.HttpPost(new {
                 UserName = userName
             }, "/logging/premium");
-
-            return true;
         }
     }
 }

@@ -199,6 +199,8 @@ namespace NorleLor.Logic.RemoteSignin
             {
                 // Renew Tokens
                 UserTokens tokens = await httpRepo.RefreshTokenAsync(_refreshToken);
+                _noConnection = tokens.NoConnection;
+                _isError = tokens.IsError;
 
                 if (tokens.NoConnection)
                     return false;

@@ -240,6 +240,11 @@ namespace NorleLor.Logic.SyncManagement
         public async Task DownloadIconsAsync()
         {
             IEnumerable<string> icons = await _httpClient.HttpGet<IEnumerable<string>>("/icons");
+            if (icons == null)
+            {
+                return;
+            }
+
             var iconDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "icons");
 
             if (!Directory.Exists(iconDirectory))

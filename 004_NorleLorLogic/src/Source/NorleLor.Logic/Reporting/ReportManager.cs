@@ -660,8 +660,8 @@ namespace NorleLor.Logic.Reporting
 
             while (selectedDate.Date < to.Date)
             {
-                var group = groupedEvents.FirstOrDefault(g => g.Key >= selectedDate
-                   && g.Key <= selectedDate.AddDays(skipBy - 1).Date);
+                var group = groupedEvents.Where(g => g.Key >= selectedDate
+                   && g.Key <= selectedDate.AddDays(skipBy - 1).Date).SelectMany(g => g).ToArray();
                 var text = string.Empty;
                 var valueString = string.Empty;
 
@@ -676,7 +676,7 @@ namespace NorleLor.Logic.Reporting
                 {
                     valueString = selectedDate.ToString("MMM");
                 }
-                if (group != null)
+                if (group.Any())
                 {
                     var groupEventIds = group.Select(e => e.Id).ToArray();
                     var behs = appliedBehaviours.Where(a => groupEventIds.Contains(a.EventId));
@@ -815,7 +815,7 @@ namespace NorleLor.Logic.Reporting
     {
             var data = new List<Tuple<string, string, double>>();
             var now = DateTime.UtcNow;
-            var hourDifference = DateTime.Now.Hour - now.Hour;
+            var hourDifference = (int)TimeZoneInfo.Local.GetUtcOffset(now).TotalHours;
             var groupedEvents = events.GroupBy(e => e.Time.Hour);
             var rollingAvg = 0d;
             for (int i = 8; i < 17; i++)

@@ -251,10 +251,19 @@ namespace NorleLor.Logic.IncidentReporting {
             }
 
             Behaviour behaviour = await IncidentData.getBehaviourAsync(appliedBehaviour.BehaviourId);
+
+            if (behaviour == null) {
+                return null;
+            }
+
             BehaviourCategory category = await IncidentData.getBehaviourCategory(behaviour.BehaviourCategoryId);
             Event ev = await IncidentData.getEventAsync(appliedBehaviour.EventId);
 
             Student student = await IncidentData.getPupilAsync(report.PupilId);
+
+            if (category == null || ev == null || student == null) {
+                return null;
+            }
 
             return new EventLogReport() {
                 BehaviourName = behaviour.Name,
