@@ -37,6 +37,10 @@ namespace TracktItLights.Tests
 
             Assert.Equal(id, await credentials.LoginUserAsync("ann", Secure("apple")));
             Assert.Equal(string.Empty, await credentials.LoginUserAsync("ann", Secure("pear")));
+
+            // a school account that cannot be made leaves the free one in place
+            Assert.Equal(string.Empty, await ((ICreateUser)credentials).CreateUserAsync("not a name!", Secure("plum")));
+            Assert.Equal(id, await credentials.LoginUserAsync("ann", Secure("apple")));
         }
 
         [Fact]
@@ -49,6 +53,7 @@ namespace TracktItLights.Tests
             Assert.True(await credentials.DoesUserExist("ann"));
             var questions = (await reset.GetQuestionsAsync("ann")).ToArray();
             Assert.Equal("First pet?", questions.Single().Question);
+            Assert.Empty(await reset.GetQuestionsAsync("bob"));
 
             Assert.False(reset.CheckAnswersAsync(questions, new[] { "Max" }).Item2);
             var check = reset.CheckAnswersAsync(questions, new[] { "Rex" });

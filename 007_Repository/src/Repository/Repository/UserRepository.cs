@@ -27,6 +27,7 @@ namespace NorleLor.Repository
     {
         private UserManager<ApplicationUser> _userManager;
         private IHasher _hasher;
+        private ApplicationDbContext _context;
 
 
         /// <summary>
@@ -38,7 +39,7 @@ namespace NorleLor.Repository
 
             var passwordHasher = new PasswordHasher<ApplicationUser>();
 
-            var store = new UserStore<ApplicationUser>(new ApplicationDbContext());
+            var store = new UserStore<ApplicationUser>(_context = new ApplicationDbContext());
 
             // create the user manager ...
             var userValidators = new List<IUserValidator<ApplicationUser>>();
@@ -141,6 +142,15 @@ namespace NorleLor.Repository
 
             passToHash.Clear();
 
+            // the new user could not be made: put back the users there were
+            if (!result.Succeeded)
+            {
+                foreach (var extantUser in users)
+                {
+                    await _userManager.CreateAsync(extantUser).ConfigureAwait(false);
+                }
+            }
+
             return result.Succeeded ? user.Id : string.Empty;
         }
 
@@ -210,11 +220,14 @@ namespace NorleLor.Repository
             passToHash.Clear();
 
             // write the email address and schools name out to a file ...
-            File.WriteAllText(
-                Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.Personal),
-                    "registrationdetails.txt"),
-                emailAddress + ";" + schoolName);
+            if (result.Succeeded)
+            {
+                File.WriteAllText(
+                    Path.Combine(
+                        Environment.GetFolderPath(Environment.SpecialFolder.Personal),
+                        "registrationdetails.txt"),
+                    emailAddress + ";" + schoolName);
+            }
 
             // store the question answers in the database ...
             if (result.Succeeded)
@@ -301,6 +314,11 @@ namespace NorleLor.Repository
         public async Task<IEnumerable<PasswordQuestion>> GetQuestionsAsync(string userName, IRepository<PasswordQuestion> repo)
         {
             var user = await _userManager.FindByNameAsync(userName).ConfigureAwait(false);
+            if (user == null)
+            {
+                return new PasswordQuestion[0];
+            }
+
             var questions = await repo.FindAllAsync(pw => pw.UserId == user.Id).ConfigureAwait(false);
 
             return questions;
@@ -310,6 +328,11 @@ namespace NorleLor.Repository
         public async Task<bool> ResetPassword(string userName, SecureString password)
         {
             var user      = await _userManager.FindByNameAsync(userName).ConfigureAwait(false);
+            if (user == null)
+            {
+                return false;
+            }
+
             var token     = await _userManager.GeneratePasswordResetTokenAsync(user).ConfigureAwait(false);
             var pwPtr     = Marshal.SecureStringToBSTR(password);
             var result    = new System.Text.StringBuilder();
@@ -452,6 +475,7 @@ namespace NorleLor.Repository
             if (_userManager != null)
             {
                 _userManager.Dispose();
+                _context.Dispose();
                 _userManager = null;
                 _hasher = null;
             }
