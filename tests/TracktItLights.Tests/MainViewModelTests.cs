@@ -196,6 +196,9 @@ namespace TracktItLights.Tests
 
             SendFromBehaviours(0);
             Assert.True(_pupils.IsLocked);
+            Tile(_ben).IsSelected = false;
+            Tile(_ann).IsSelected = true;
+            await Until(() => Tile(_ben).IsSelected && !Tile(_ann).IsSelected);
             SendFromBehaviours(Tuple.Create(afterSchool, detention, _oranges, day, true, true));
             await Until(() => _mainWindow.Messages.Count(m => m.Equals(2)) == 1);
             SendFromBehaviours(Tuple.Create((BehaviourDetentionGroup)null, detention, _oranges, DateTime.MinValue, false));

@@ -1085,6 +1085,13 @@ namespace NorleLor.ViewModels
                 await
                     _credentialManager.LoginUserAsync(UpgradeUserName, pwdBox.SecurePassword, false);
 
+            if (string.IsNullOrEmpty(userId))
+            {
+                UpgradeError = "Either your account has expired if you're an external user; or, you need to be assigned a Teacher role to access the Interactive Whiteboard App.";
+                IsBusy = false;
+                return;
+            }
+
             await _authenticate.SetupAccessTokensAsync();
 
             IsBusy = false;
@@ -1333,11 +1340,12 @@ namespace NorleLor.ViewModels
         private void GetStartOnLogin()
         {
             var currentlySet = GetDoesStartUpKeyExists();
-            if (!currentlySet)
+            // on by default at the first start; after that it is what the user chose
+            if (!currentlySet && !((ICreateUser)_credentialManager).DoUsersExist())
             {
                 AddApplicationToCurrentUserStartup();
             }
-            _startOnLogin = currentlySet;
+            _startOnLogin = GetDoesStartUpKeyExists();
             DontStartOnLogin = !StartOnLogin;
         }
 

@@ -32,6 +32,7 @@ namespace NorleLor.ViewModels
         private Class _selectedClass;
         private ObservableCollection<StudentItemViewModel> _students;
         private bool _isLocked;
+        private List<StudentItemViewModel> _lockedSelection = new List<StudentItemViewModel>();
         private bool _showLockOverlay;
         private ICommand _resetCommand;
 
@@ -400,6 +401,7 @@ namespace NorleLor.ViewModels
                     switch (lockMessage.Value)
                     {
                         case 0: // Lock the selected pupils while a detention is booked
+                            _lockedSelection = GetSelectedStudents();
                             IsLocked = true;
                             break;
 
@@ -460,7 +462,7 @@ namespace NorleLor.ViewModels
                 // Selection changed: while a detention is booked the selection stays as it is
                 if (IsLocked)
                 {
-                    m.Value.Item2.IsSelected = false;
+                    m.Value.Item2.IsSelected = _lockedSelection.Contains(m.Value.Item2);
                     return;
                 }
 

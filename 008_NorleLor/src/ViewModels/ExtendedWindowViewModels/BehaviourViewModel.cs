@@ -260,8 +260,17 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
             if (IsBusy) return;
             IsBusy = true;
 
-            var behaviours = await this._behaviourManager.GetActiveBehavioursAsync(SelectedBehaviourCategory.Id,
-                _selectedClass.CohortId);
+            IEnumerable<Behaviour> behaviours;
+            try
+            {
+                behaviours = await this._behaviourManager.GetActiveBehavioursAsync(SelectedBehaviourCategory.Id,
+                    _selectedClass.CohortId);
+            }
+            catch (Exception)
+            {
+                IsBusy = false;
+                return;
+            }
 
             var tempBehaviours = new List<BehaviourItemViewModel>();
 

@@ -1079,6 +1079,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 var completedReports = CompletedReports.ToList();
                 completedReports.Remove(currentEditIReport);
                 CompletedReports = completedReports.ToArray();
+                CompletedCount = CompletedReports.Count();
 
                 await _sendMessage.SendAsync(new ViewModelMessage<int>
                 {

@@ -171,10 +171,12 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
             this.IsBusy = true;
 
             typedBehaviour.IsActive = !typedBehaviour.IsActive;
-            typedBehaviour.IsEdited = true;
-            IsEdited = true;
+            typedBehaviour.IsEdited = typedBehaviour.IsActive != typedBehaviour.Behaviour.IsActive;
 
-            BehavioursToEdit.Add(typedBehaviour);
+            BehavioursToEdit.Remove(typedBehaviour);
+            if (typedBehaviour.IsEdited)
+                BehavioursToEdit.Add(typedBehaviour);
+            IsEdited = BehavioursToEdit.Any();
 
             this.IsBusy = false;
         }
@@ -259,7 +261,8 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
 
             IsBusy = true;
 
-            var behaviours = await _behaviourManager.GetBehavioursAsync(SelectedCategory.Id);
+            var categoryId = SelectedCategory.Id;
+            var behaviours = await _behaviourManager.GetBehavioursAsync(categoryId);
             var returnedBehaviours = new List<EditBehaviourItemViewModel>();
 
             foreach (var behaviour in behaviours)
@@ -284,6 +287,10 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
             Behaviours = returnedBehaviours.OrderBy(vm => vm.Behaviour.Order).ToList();
 
             IsBusy = false;
+
+            // another category was chosen while these behaviours were read
+            if (SelectedCategory != null && SelectedCategory.Id != categoryId)
+                await GetBehavioursAsync();
         }
 
         private async Task SetupBehavioursAsync()

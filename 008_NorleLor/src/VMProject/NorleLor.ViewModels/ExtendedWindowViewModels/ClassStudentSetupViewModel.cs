@@ -480,7 +480,11 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 return;
             }
 
-            var pupils = await _getStudents.GetClassStudentsAsync(SelectedClass.Id);
+            var classId = SelectedClass.Id;
+            var pupils = await _getStudents.GetClassStudentsAsync(classId);
+            if (SelectedClass?.Id != classId)
+                return;
+
             Pupils = new ObservableCollection<Student>(pupils.OrderBy(p => p.LastName).ThenBy(p => p.FirstName));
         }
 

@@ -141,7 +141,15 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
         #region Async Methods
         private async void GetLastSyncFireAndForget()
         {
-            var syncTime = await _syncTime.GetLastSyncTimeAsync();
+            DateTime syncTime;
+            try
+            {
+                syncTime = await _syncTime.GetLastSyncTimeAsync();
+            }
+            catch (Exception)
+            {
+                return;
+            }
             LastSyncDate = syncTime.ToLocalTime().ToString("dd MMM yyyy - HH:mm");
         }
         #endregion

@@ -179,9 +179,18 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
 
             IsBusy = true;
 
-            await _storeSettings.StoreAlwaysOnTopAsync(AlwaysOnTop);
-            await _storeSettings.StoreBehaviourStepDownModeAsync(IsDisableBehaviourStepDown);
-            await _storeSettings.StoreIsConsolidatePupilEventsAsync(IsConsolidateAllPupilEvents);
+            try
+            {
+                await _storeSettings.StoreAlwaysOnTopAsync(AlwaysOnTop);
+                await _storeSettings.StoreBehaviourStepDownModeAsync(IsDisableBehaviourStepDown);
+                await _storeSettings.StoreIsConsolidatePupilEventsAsync(IsConsolidateAllPupilEvents);
+            }
+            catch (Exception)
+            {
+                // not stored: the edits stay, to be saved again
+                IsBusy = false;
+                return;
+            }
 
             IsEdited = false;
             IsBusy = false;

@@ -513,7 +513,10 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 return;
             }
 
-            ClassPupils = await _teacherClasses.GetClassPupilsAsync(SelectedClass.Id) ?? new WebPupil[0];
+            var classId = SelectedClass.Id;
+            var pupils = await _teacherClasses.GetClassPupilsAsync(classId) ?? new WebPupil[0];
+            if (SelectedClass?.Id == classId)
+                ClassPupils = pupils;
         }
 
         private async void GetYearPupilsFireAndForget()
