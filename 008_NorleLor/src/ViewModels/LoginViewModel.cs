@@ -34,6 +34,7 @@ namespace NorleLor.ViewModels
 
         private const string START_ON_WINDOWS_KEY = "StartUpOnLogin";
         private const string FIRST_TIME_RUN_KEY = "FirstTimeRun";
+        private const string ACCOUNT_EXPIRED_ERROR = "Either your account has expired if you're an external user; or, you need to be assigned a Teacher role to access the Interactive Whiteboard App.";
         private IGetClasses _getClasses;
         private ISend _sendMessage;
         private ILoginUser _credentialManager;
@@ -698,7 +699,7 @@ namespace NorleLor.ViewModels
 
                 if (string.IsNullOrEmpty(result.Trim()))
                 {
-                    SetError("Either your account has expired if you're an external user; or, you need to be assigned a Teacher role to access the Interactive Whiteboard App.");
+                    SetError(ACCOUNT_EXPIRED_ERROR);
                     IsBusy = false;
                     SendResult(false);
                     return;
@@ -1087,7 +1088,7 @@ namespace NorleLor.ViewModels
 
             if (string.IsNullOrEmpty(userId))
             {
-                UpgradeError = "Either your account has expired if you're an external user; or, you need to be assigned a Teacher role to access the Interactive Whiteboard App.";
+                UpgradeError = ACCOUNT_EXPIRED_ERROR;
                 IsBusy = false;
                 return;
             }
@@ -1344,8 +1345,9 @@ namespace NorleLor.ViewModels
             if (!currentlySet && !((ICreateUser)_credentialManager).DoUsersExist())
             {
                 AddApplicationToCurrentUserStartup();
+                currentlySet = GetDoesStartUpKeyExists();
             }
-            _startOnLogin = GetDoesStartUpKeyExists();
+            _startOnLogin = currentlySet;
             DontStartOnLogin = !StartOnLogin;
         }
 
