@@ -1,5 +1,5 @@
 // Stand-in for the data of the school's web API and identity server: the shape of school.json, which the
-// stand-in loads at start. Rows use the program's model classes (006_Models) and their property names;
+// stand-in loads at start. Rows use the program's model classes (NorleLor.Models) and their property names;
 // the few things the program never holds (users, teacher-class assignments, school flags) are declared here.
 using System;
 using System.Collections.Generic;
