@@ -391,7 +391,7 @@ namespace BarGraphs
                 PFirstStack.Children.Insert(0, PFirstLBorder);
                 NFirstStack.Children.Add(NFirstLBorder);
 
-                var lineX = divis * i;
+                var lineY = divis * i;
 
                 var bottomLine = new Line();
                 bottomLine.SnapsToDevicePixels = true;
@@ -399,8 +399,8 @@ namespace BarGraphs
 
                 bottomLine.Stroke = new SolidColorBrush(Colors.Black);
 
-                bottomLine.Y1 = lineX;
-                bottomLine.Y2 = lineX;
+                bottomLine.Y1 = lineY;
+                bottomLine.Y2 = lineY;
 
                 Binding XBinding = new Binding();
                 XBinding.Source = _backgroundMarkers;
@@ -413,10 +413,10 @@ namespace BarGraphs
                 topLine.X1 = 0;
                 topLine.Stroke = new SolidColorBrush(Colors.Black);
 
-                lineX = (lineX) + borderHeight;
+                lineY = (lineY) + borderHeight;
 
-                topLine.Y1 = lineX;
-                topLine.Y2 = lineX;
+                topLine.Y1 = lineY;
+                topLine.Y2 = lineY;
 
                 BindingOperations.SetBinding(topLine, Line.X2Property, XBinding);
 
