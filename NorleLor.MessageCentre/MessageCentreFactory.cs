@@ -14,7 +14,7 @@ namespace NorleLor.MessageCentre
                 _messageCentre = new MessageCentreCore();
             }
 
-            return (ISend) _messageCentre;
+            return _messageCentre;
         }
 
         public void Dispose()
