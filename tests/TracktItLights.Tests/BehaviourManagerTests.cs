@@ -12,7 +12,7 @@ using Xunit;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// J12 (clearing a colour, resetting the points, undoing the last event) through BehaviourManager
+    /// Clearing a colour, resetting the points and undoing the last event through BehaviourManager
     /// </summary>
     public class BehaviourManagerTests : LogicTestFolder
     {

@@ -15,7 +15,7 @@ using Xunit;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// J14: classes and pupils set up locally through ClassManager, StudentManager and the spreadsheet import
+    /// Classes and pupils set up locally through ClassManager, StudentManager and the spreadsheet import
     /// </summary>
     public class ClassStudentSetupTests : LogicTestFolder
     {

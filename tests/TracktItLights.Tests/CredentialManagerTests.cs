@@ -9,7 +9,7 @@ using Xunit;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// J1, J2, J4 and J5 (the free edition's local account) through CredentialManager, taken as the login screen takes it
+    /// The free edition's local account (registering, logging in, resetting and changing the password) through CredentialManager, taken as the login screen takes it
     /// (ILoginUser, and as ICreateUser and IResetPassword)
     /// </summary>
     public class CredentialManagerTests : LogicTestFolder

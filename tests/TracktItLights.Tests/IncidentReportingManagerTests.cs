@@ -12,7 +12,7 @@ using Xunit;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// J16: the local incident reports that red behaviours make, through IncidentReportingManager
+    /// The local incident reports that red behaviours make, through IncidentReportingManager
     /// </summary>
     public class IncidentReportingManagerTests : LogicTestFolder
     {

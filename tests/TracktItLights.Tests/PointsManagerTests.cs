@@ -7,7 +7,7 @@ using Xunit;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// The rule of the pupils' points that the star of the day and of the week are chosen by (J20), through PointsManager
+    /// The rule of the pupils' points that the star of the day and of the week are chosen by, through PointsManager
     /// </summary>
     public class PointsManagerTests : LogicTestFolder
     {

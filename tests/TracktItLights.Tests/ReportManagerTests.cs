@@ -9,7 +9,7 @@ using Xunit;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// J18: the pie, bar, spline and event-log figures of ReportManager for logged behaviours, and the date ranges they keep to
+    /// The pie, bar, spline and event-log figures of ReportManager for logged behaviours, and the date ranges they keep to
     /// </summary>
     public class ReportManagerTests : LogicTestFolder
     {

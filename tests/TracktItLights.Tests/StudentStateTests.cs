@@ -10,7 +10,7 @@ using Xunit;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// The rules of the lights that a class's pupils are shown with (J9): step-down and stars
+    /// The rules of the lights that a class's pupils are shown with: step-down and stars
     /// </summary>
     public class StudentStateTests : LogicTestFolder
     {

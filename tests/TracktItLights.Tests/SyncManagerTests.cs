@@ -20,8 +20,8 @@ using static TracktItLights.Tests.WebApiStandIn;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// The school edition's sync (J21), the upgrade that starts it (J6), a sync with no server, and the local incident
-    /// reports of the school edition (J16), against the web API and sign-in stand-in
+    /// The school edition's sync, the upgrade that starts it, a sync with no server, and the local incident
+    /// reports of the school edition, against the web API and sign-in stand-in
     /// </summary>
     public class SyncManagerTests : TestFolder, IClassFixture<WebApiStandIn>
     {
@@ -143,7 +143,7 @@ namespace TracktItLights.Tests
             await LogAsync("Bullying", "Ann", "7A", teacherId);
             await LogAsync("Bullying", "Bo", "7A", teacherId);
 
-            // a red behaviour's report is completed at once (L1); nothing in the program leaves one outstanding, so the
+            // a red behaviour's report is completed at once; nothing in the program leaves one outstanding, so the
             // test takes the two back to outstanding in the database
             using (var repository = new RepositoryFactory<IncidentReport>().GetRepository())
             {

@@ -10,7 +10,7 @@ using Xunit;
 namespace TracktItLights.Tests
 {
     /// <summary>
-    /// The downloaded teacher data (J21's store step) through TeacherDataManager
+    /// The downloaded teacher data (the store step of the sync) through TeacherDataManager
     /// </summary>
     public class TeacherDataManagerTests : TestFolder
     {
