@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TracktItLights.Tests
 {
-    public class UserRepositoryTests : TestFolder
+    public class RepositoryTests : TestFolder
     {
         [Fact]
         public async Task FindAsyncGivesTheMatchOrNull()
