@@ -17,7 +17,7 @@ namespace TracktItLights.Tests
     public class BehaviourManagerTests : LogicTestFolder
     {
         [Fact]
-        public async Task J12_AColourIsClearedThePointsResetAndTheLastEventUndone()
+        public async Task AColourIsClearedThePointsResetAndTheLastEventUndone()
         {
             var teacherId = await RegisterAsync();
             var categories = await SeedAsync();

@@ -43,7 +43,7 @@ namespace TracktItLights.Tests
         }
 
         [Fact]
-        public async Task J14_ClassesAndPupilsAreAddedRenamedDeletedAndImported()
+        public async Task ClassesAndPupilsAreAddedRenamedDeletedAndImported()
         {
             var addClass = Kernel.Get<IAddClass>();
             var getClasses = Kernel.Get<IGetClasses>();

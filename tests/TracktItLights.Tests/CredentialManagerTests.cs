@@ -15,7 +15,7 @@ namespace TracktItLights.Tests
     public class CredentialManagerTests : LogicTestFolder
     {
         [Fact]
-        public async Task J1_RegisteringAFreeAccountKeepsTheTeacherAndTheRegistration()
+        public async Task RegisteringAFreeAccountKeepsTheTeacherAndTheRegistration()
         {
             var credentials = Kernel.Get<ILoginUser>();
             Assert.False(((ICreateUser)credentials).DoUsersExist());
@@ -30,7 +30,7 @@ namespace TracktItLights.Tests
         }
 
         [Fact]
-        public async Task J2_FreeLoginTakesThePasswordOnly()
+        public async Task FreeLoginTakesThePasswordOnly()
         {
             var id = await RegisterAsync();
             var credentials = Kernel.Get<ILoginUser>();
@@ -44,7 +44,7 @@ namespace TracktItLights.Tests
         }
 
         [Fact]
-        public async Task J4_TheRightAnswerResetsAForgottenPassword()
+        public async Task TheRightAnswerResetsAForgottenPassword()
         {
             await RegisterAsync();
             var credentials = Kernel.Get<ILoginUser>();
@@ -65,7 +65,7 @@ namespace TracktItLights.Tests
         }
 
         [Fact]
-        public async Task J5_ThePasswordIsChangedOnlyWithTheCurrentOne()
+        public async Task ThePasswordIsChangedOnlyWithTheCurrentOne()
         {
             var id = await RegisterAsync();
             var credentials = Kernel.Get<ILoginUser>();

@@ -17,7 +17,7 @@ namespace TracktItLights.Tests
     public class IncidentReportingManagerTests : LogicTestFolder
     {
         [Fact]
-        public async Task J16_ALocalReportIsSavedCompletedAndDeleted()
+        public async Task ALocalReportIsSavedCompletedAndDeleted()
         {
             var teacherId = await RegisterAsync();
             var categories = await SeedAsync();

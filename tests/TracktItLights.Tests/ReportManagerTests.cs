@@ -16,7 +16,7 @@ namespace TracktItLights.Tests
         private static readonly DateTime Wednesday = new DateTime(2026, 12, 9);
 
         [Fact]
-        public async Task J18_TheFiguresCountTheLoggedBehaviours()
+        public async Task TheFiguresCountTheLoggedBehaviours()
         {
             var teacherId = await RegisterAsync();
             var categories = await SeedAsync();

@@ -46,7 +46,7 @@ namespace TracktItLights.Tests
         }
 
         [Fact]
-        public async Task J21_SchoolSignInRefreshFillsTheLocalDatabaseAndALoggedBehaviourReachesTheServer()
+        public async Task SchoolSignInRefreshFillsTheLocalDatabaseAndALoggedBehaviourReachesTheServer()
         {
             _server.Store.Data.School.IsDisableBehaviourStepDown = true;
             var teacherId = await SignInAsync(Kernel);
@@ -82,7 +82,7 @@ namespace TracktItLights.Tests
         }
 
         [Fact]
-        public async Task J6_UpgradingAFreeAccountSetsTheSchoolFlagAndSyncs()
+        public async Task UpgradingAFreeAccountSetsTheSchoolFlagAndSyncs()
         {
             var credentials = Kernel.Get<ILoginUser>();
             await ((ICreateUser)credentials).CreateUserAsync("ann", "ann@school.example", "Hill School", Secure("apple"), new[] { "First pet?" }, new[] { "Rex" });
@@ -136,7 +136,7 @@ namespace TracktItLights.Tests
         }
 
         [Fact]
-        public async Task J16_TheAdminViewListsCompletesAndDeletesTheOutstandingReports()
+        public async Task TheAdminViewListsCompletesAndDeletesTheOutstandingReports()
         {
             var teacherId = await SignInAsync(Kernel);
             Assert.True(await Kernel.Get<ISyncManager>().GetInitData());
