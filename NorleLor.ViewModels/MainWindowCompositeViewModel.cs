@@ -33,7 +33,7 @@ namespace NorleLor.ViewModels
         public event EventHandler<OnApplicationSettingChangedEventArgs> OnTopChangedHandler;
         public event EventHandler UpgradeAvailableHandler;
         public event EventHandler UpgradeToSchoolHandler;
-        public event EventHandler UpgradeToSchooSuccessfulHandler;
+        public event EventHandler UpgradeToSchoolSuccessfulHandler;
 
         private DispatcherTimer _logoutTimer;
         private readonly ILoginUser _credentialManager;
@@ -141,13 +141,13 @@ namespace NorleLor.ViewModels
             IVerticalCompositeViewModel verticalViewModel, 
             Interfaces.ExpandedWindowInterfaces.IExtendedCompositeViewModel extendedViewModel, 
             ILoginViewModel loginViewModel,
-            ILoginUser credentialManger,
+            ILoginUser credentialManager,
             ICreatePrintReport createPrint,
             ISyncManager syncManager,
             IAuthenticate authenticate)
         {
             IsLock = true;
-            _credentialManager = credentialManger;
+            _credentialManager = credentialManager;
             _printReport = createPrint;
             _syncManager = syncManager;
             _authenticate = authenticate;
@@ -402,7 +402,7 @@ namespace NorleLor.ViewModels
 
         private void OnUpgradeToSchoolSuccessful()
         {
-            UpgradeToSchooSuccessfulHandler?.Invoke(null, EventArgs.Empty);
+            UpgradeToSchoolSuccessfulHandler?.Invoke(null, EventArgs.Empty);
         }
 
         private void PrintCertificate(bool isDay, string pupilName, string className, string date)

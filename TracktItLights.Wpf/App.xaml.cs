@@ -56,7 +56,7 @@ namespace TracktItLights.Wpf
                 _upgradeToSchoolWindow = new UpgradeToSchoolWindow(_viewModel.LoginViewModel);
                 _upgradeToSchoolWindow.Show();
             };
-            _viewModel.UpgradeToSchooSuccessfulHandler += (s, args) => CloseWindow(_upgradeToSchoolWindow);
+            _viewModel.UpgradeToSchoolSuccessfulHandler += (s, args) => CloseWindow(_upgradeToSchoolWindow);
             _viewModel.ChangePasswordHandler += (s, args) =>
             {
                 _changePasswordWindow = new ChangePasswordWindow { DataContext = _viewModel.LoginViewModel, Owner = _mainWindow };
