@@ -38,7 +38,7 @@ namespace NorleLor.ViewModels
                 }
         }
 
-        private Class _previewClass;
+        private Class _previousClass;
         private bool _isAsyncSelectClass;
         private Class _selectedClass;
         public Class SelectedClass
@@ -64,7 +64,7 @@ namespace NorleLor.ViewModels
                     {
                         if (_selectedClass != null)
                         {
-                            _previewClass = value;
+                            _previousClass = value;
                         }
                         SelectClass();
                     }
@@ -100,9 +100,9 @@ namespace NorleLor.ViewModels
             IsBusy = false;
 
             _isAsyncSelectClass = true;
-            if (_previewClass != null)
+            if (_previousClass != null)
             {
-                var foundClass = Classes.FirstOrDefault(c => c.Id == _previewClass.Id);
+                var foundClass = Classes.FirstOrDefault(c => c.Id == _previousClass.Id);
                 if (foundClass != null)
                 {
                     SelectedClass = foundClass;
@@ -129,9 +129,9 @@ namespace NorleLor.ViewModels
             Classes = new ObservableCollection<Class>(classesEnumerable);
             IsBusy = false;
 
-            if (_previewClass != null)
+            if (_previousClass != null)
             {
-                var foundClass = Classes.FirstOrDefault(c => c.Id == _previewClass.Id);
+                var foundClass = Classes.FirstOrDefault(c => c.Id == _previousClass.Id);
                 if (foundClass != null)
                 {
                     SelectedClass = foundClass;
@@ -152,12 +152,12 @@ namespace NorleLor.ViewModels
             if (IsBusy) { return; }
             IsBusy = true;
 
-            var sc = SelectedClass;
+            var selectedClass = SelectedClass;
             var classesEnumerable = _getClasses.GetClassesByDate(from, to, true);
             Classes = new ObservableCollection<Class>(classesEnumerable);
             IsBusy = false;
 
-            SelectedClass = Classes.FirstOrDefault(c => c.Id == sc.Id);
+            SelectedClass = Classes.FirstOrDefault(c => c.Id == selectedClass.Id);
         }
 
         private void SelectClass()
