@@ -25,7 +25,7 @@ namespace NorleLor.ViewModels.ItemViewModels
                 }
 
                 _student = value;
-                OnPropertyChanged(nameof(ConcatedName));
+                OnPropertyChanged(nameof(FullName));
                 OnPropertyChanged();
             }
 
@@ -190,7 +190,7 @@ namespace NorleLor.ViewModels.ItemViewModels
 
 
         // Properties
-        public string ConcatedName
+        public string FullName
             => string.Format("{0} {1} {2}", Student.FirstName, Student.MiddleNames, Student.LastName);
 
         // Public functions
