@@ -733,7 +733,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 }
                 else
                 {
-                    var viewModel = new IncidentReportViewModel(outstanding, _incidentDetails, DeleteReportAsync)
+                    var viewModel = new IncidentReportViewModel(outstanding, _incidentDetails, DeleteReport)
                     {
                         EventLogReport = eventLogReport
                     };
@@ -765,7 +765,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 ViewEnabled = OutstandingCount + CompletedCount > 0;
         }
 
-        private void DeleteReportAsync(IncidentReportViewModel reportViewModel)
+        private void DeleteReport(IncidentReportViewModel reportViewModel)
         {
             if (reportViewModel == null)
                 return;
@@ -921,7 +921,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 generalIncidentReport.Trigger = report.Settings.TriggerId;
                 generalIncidentReport.ActionTaken = report.Settings.ActionId;
 
-                var incidentReportViewModel = new IncidentReportViewModel(generalIncidentReport, _incidentDetails, DeleteReportAsync);
+                var incidentReportViewModel = new IncidentReportViewModel(generalIncidentReport, _incidentDetails, DeleteReport);
 
                 DateTime time;
 
