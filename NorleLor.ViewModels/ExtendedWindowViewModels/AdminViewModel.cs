@@ -39,7 +39,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
         private bool _loadingData;
         private bool _showDeleteIncidentReportMessage;
         private string _message;
-        private int _outStandingCount;
+        private int _outstandingCount;
         private int _completedCount;
         private bool _showOffline;
         private IEnumerable<Location> _locations;
@@ -190,11 +190,11 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
 
         public int OutstandingCount
         {
-            get => _outStandingCount;
+            get => _outstandingCount;
             private set
             {
-                if (_outStandingCount == value) return;
-                _outStandingCount = value;
+                if (_outstandingCount == value) return;
+                _outstandingCount = value;
                 OnPropertyChanged("OutstandingCount");
             }
         }
