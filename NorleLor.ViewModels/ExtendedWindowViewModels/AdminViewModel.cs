@@ -1074,10 +1074,10 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
 
             if (result)
             {
-                var currentEditIReport = SelectedReport;
+                var currentEditReport = SelectedReport;
                 SelectedReport = null;
                 var completedReports = CompletedReports.ToList();
-                completedReports.Remove(currentEditIReport);
+                completedReports.Remove(currentEditReport);
                 CompletedReports = completedReports.ToArray();
                 CompletedCount = CompletedReports.Count();
 
