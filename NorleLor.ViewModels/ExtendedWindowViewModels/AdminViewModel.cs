@@ -39,7 +39,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
         private bool _loadingData;
         private bool _showDeleteIncidentReportMessage;
         private string _message;
-        private int _outStandingCount;
+        private int _outstandingCount;
         private int _completedCount;
         private bool _showOffline;
         private IEnumerable<Location> _locations;
@@ -190,11 +190,11 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
 
         public int OutstandingCount
         {
-            get => _outStandingCount;
+            get => _outstandingCount;
             private set
             {
-                if (_outStandingCount == value) return;
-                _outStandingCount = value;
+                if (_outstandingCount == value) return;
+                _outstandingCount = value;
                 OnPropertyChanged("OutstandingCount");
             }
         }
@@ -733,7 +733,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 }
                 else
                 {
-                    var viewModel = new IncidentReportViewModel(outstanding, _incidentDetails, DeleteReportAsync)
+                    var viewModel = new IncidentReportViewModel(outstanding, _incidentDetails, DeleteReport)
                     {
                         EventLogReport = eventLogReport
                     };
@@ -765,7 +765,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 ViewEnabled = OutstandingCount + CompletedCount > 0;
         }
 
-        private void DeleteReportAsync(IncidentReportViewModel reportViewModel)
+        private void DeleteReport(IncidentReportViewModel reportViewModel)
         {
             if (reportViewModel == null)
                 return;
@@ -921,7 +921,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 generalIncidentReport.Trigger = report.Settings.TriggerId;
                 generalIncidentReport.ActionTaken = report.Settings.ActionId;
 
-                var incidentReportViewModel = new IncidentReportViewModel(generalIncidentReport, _incidentDetails, DeleteReportAsync);
+                var incidentReportViewModel = new IncidentReportViewModel(generalIncidentReport, _incidentDetails, DeleteReport);
 
                 DateTime time;
 
@@ -1074,10 +1074,10 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
 
             if (result)
             {
-                var currentEditIReport = SelectedReport;
+                var currentEditReport = SelectedReport;
                 SelectedReport = null;
                 var completedReports = CompletedReports.ToList();
-                completedReports.Remove(currentEditIReport);
+                completedReports.Remove(currentEditReport);
                 CompletedReports = completedReports.ToArray();
                 CompletedCount = CompletedReports.Count();
 
