@@ -31,7 +31,7 @@ namespace NorleLor.Logic.Functions
         /// </summary>
         /// <param name="classId">Id of the class</param>
         /// <returns>The id of each pupil with the pupil's points</returns>
-        public async Task<IEnumerable<Point>> GetPupilPointsMyClassIdAsync(Guid classId)
+        public async Task<IEnumerable<Point>> GetPupilPointsByClassIdAsync(Guid classId)
         {
             var students = await _getStudents.GetClassStudentsAsync(classId);
 

@@ -120,7 +120,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
 
             IsBusy = true;
 
-            var points = await _getPupilPoints.GetPupilPointsMyClassIdAsync(SelectedClass.Id);
+            var points = await _getPupilPoints.GetPupilPointsByClassIdAsync(SelectedClass.Id);
             var pupils = await _getStudents.GetClassStudentsAsync(SelectedClass.Id) ?? new Student[0];
 
             foreach (var pupil in pupils)

@@ -31,8 +31,8 @@ namespace TracktItLights.Tests
             await behaviours.SetStudentBehaviourAsync(ann, green, art.Id, categories[0], teacherId);
 
             var points = Kernel.Get<IGetPupilPoints>();
-            Assert.Equal(1, (await points.GetPupilPointsMyClassIdAsync(maths.Id)).Single().Points);
-            Assert.Equal(2, (await points.GetPupilPointsMyClassIdAsync(art.Id)).Single().Points);
+            Assert.Equal(1, (await points.GetPupilPointsByClassIdAsync(maths.Id)).Single().Points);
+            Assert.Equal(2, (await points.GetPupilPointsByClassIdAsync(art.Id)).Single().Points);
         }
     }
 }

@@ -7,6 +7,6 @@ namespace NorleLor.Logic.Functions.Interfaces
 {
     public interface IGetPupilPoints
     {
-        Task<IEnumerable<Point>> GetPupilPointsMyClassIdAsync(Guid classId);
+        Task<IEnumerable<Point>> GetPupilPointsByClassIdAsync(Guid classId);
     }
 }
