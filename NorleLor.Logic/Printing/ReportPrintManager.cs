@@ -28,11 +28,11 @@ namespace NorleLor.Logic.Printing {
         }
 
         public bool CreateReportAsync(string className, string studentName, DateTime dateFrom, DateTime dateTo,
-            IEnumerable<PieArcItem> pieReport, IEnumerable<IEnumerable<DuplexBarItem>> barRerpot,
+            IEnumerable<PieArcItem> pieReport, IEnumerable<IEnumerable<DuplexBarItem>> barReport,
             Func<string, string, DateTime, DateTime, IEnumerable<PieArcItem>, IEnumerable<IEnumerable<DuplexBarItem>>, FixedDocument> xpsDocumentGenerator,
             Func<FixedDocument, string> xpsDocumentSaver) {
 
-            var xpsDocument = xpsDocumentGenerator?.Invoke(className, studentName, dateFrom, dateTo, pieReport, barRerpot);
+            var xpsDocument = xpsDocumentGenerator?.Invoke(className, studentName, dateFrom, dateTo, pieReport, barReport);
             var xpsFile = xpsDocumentSaver?.Invoke(xpsDocument);
 
             return ExportAndSaveToPdf(xpsFile, "");
