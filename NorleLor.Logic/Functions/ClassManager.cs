@@ -153,13 +153,13 @@ namespace NorleLor.Logic.Functions
             }
         }
 
-        public IEnumerable<Class> GetClassesByDate(DateTime from, DateTime to, bool includedDeleted = true)
+        public IEnumerable<Class> GetClassesByDate(DateTime from, DateTime to, bool includeDeleted = true)
         {
             using (IRepository<Class> repo = new RepositoryFactory<Class>().GetRepository())
             {
                 DateTime _from = from.Date;
                 DateTime _to = to.Date.AddDays(1);
-                var classes = repo.FindAll(s => s.CreadedOn < _to && (s.IsMarkedForDelete == false || (includedDeleted && s.MarkedForDeleteOn >= _from)));
+                var classes = repo.FindAll(s => s.CreadedOn < _to && (s.IsMarkedForDelete == false || (includeDeleted && s.MarkedForDeleteOn >= _from)));
                 return classes;
             }
         }

@@ -5,6 +5,6 @@ namespace NorleLor.Logic.Functions.Interfaces
 {
     public interface IEditStudent
     {
-        Task<bool> EditAsync(Guid studentId, string firstName, string middlesNames, string lastName);
+        Task<bool> EditAsync(Guid studentId, string firstName, string middleNames, string lastName);
     }
 }

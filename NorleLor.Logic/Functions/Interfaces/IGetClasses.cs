@@ -14,7 +14,7 @@ namespace NorleLor.Logic.Functions.Interfaces
 
         Task<IEnumerable<Class>> GetClassesAsync();
 
-        IEnumerable<Class> GetClassesByDate(DateTime from, DateTime to, bool includedDeleted = true);
+        IEnumerable<Class> GetClassesByDate(DateTime from, DateTime to, bool includeDeleted = true);
 
         Task<bool> GetHasClassesAndStudentsAsync();
     }
