@@ -48,9 +48,9 @@ namespace NorleLor.Logic.Functions
             // get all behaviours 
             using (var repo = new RepositoryFactory<Behaviour>().GetRepository())
             {
-                var alBehaviours = await repo.AllAsync();
-                behaviours = alBehaviours.Where(b => !b.IsDetention).ToDictionary(b => b.Id, b => b);
-                detentionBehaviours = alBehaviours.Where(b => b.IsDetention).ToDictionary(b => b.Id, b => b);
+                var allBehaviours = await repo.AllAsync();
+                behaviours = allBehaviours.Where(b => !b.IsDetention).ToDictionary(b => b.Id, b => b);
+                detentionBehaviours = allBehaviours.Where(b => b.IsDetention).ToDictionary(b => b.Id, b => b);
             }
 
             var studentIds = students.Select(s => s.Id);
@@ -80,17 +80,17 @@ namespace NorleLor.Logic.Functions
                 var clearBehaviours = await repo.FindAllAsync(whereCondition);
                 if (clearBehaviours.Any())
                 {
-                    using (var eventCsoped = eventRepo.GetRepository())
+                    using (var eventScoped = eventRepo.GetRepository())
                     {
                         var eventIds = clearBehaviours.Select(a => a.EventId);
                         IEnumerable<Event> events;
                         if (existingClass.IsRegGroup || isConsolidatePupilEvents)
                         {
-                            events = await eventCsoped.FindAllAsync(e => eventIds.Any(eId => e.Id == eId));
+                            events = await eventScoped.FindAllAsync(e => eventIds.Any(eId => e.Id == eId));
                         }
                         else
                         {
-                            events = await eventCsoped.FindAllAsync(e => e.ClassId == classId && eventIds.Any(eId => e.Id == eId));
+                            events = await eventScoped.FindAllAsync(e => e.ClassId == classId && eventIds.Any(eId => e.Id == eId));
                         }
 
                         studentClearTimes = clearBehaviours.Join(events, a => a.EventId, e => e.Id, (a, e) => new { a.StudentId, e.Time })
@@ -262,10 +262,10 @@ namespace NorleLor.Logic.Functions
                 var lastClearEvents = studentAppliedBehaviours.Where(a => a.BehaviourId == Guid.Empty);
                 if (lastClearEvents.Any())
                 {
-                    using (var eventCsoped = new RepositoryFactory<Event>().GetRepository())
+                    using (var eventScoped = new RepositoryFactory<Event>().GetRepository())
                     {
                         var eventIds = lastClearEvents.Select(a => a.EventId);
-                        var events = await eventCsoped.FindAllAsync(e => eventIds.Contains(e.Id));
+                        var events = await eventScoped.FindAllAsync(e => eventIds.Contains(e.Id));
                         lastClearTime = events.OrderByDescending(e => e.Time).First().Time;
                     }
                 }
@@ -296,10 +296,10 @@ namespace NorleLor.Logic.Functions
                     .Select(a => a.EventId);
                 if (lastStarBehaviourEventIds.Any())
                 {
-                    using (var eventCsoped = new RepositoryFactory<Event>().GetRepository())
+                    using (var eventScoped = new RepositoryFactory<Event>().GetRepository())
                     {
-                        var lastStarEvents = await eventCsoped.ExecuteQueryAsync(
-                            eventCsoped.AsQueryable().OrderByDescending(e => e.Time).Where(
+                        var lastStarEvents = await eventScoped.ExecuteQueryAsync(
+                            eventScoped.AsQueryable().OrderByDescending(e => e.Time).Where(
                                 e => lastStarBehaviourEventIds.Contains(e.Id)).Take(1));
                         var lastStarEvent = lastStarEvents.FirstOrDefault();
                         hasStarApplications = true;
@@ -333,11 +333,11 @@ namespace NorleLor.Logic.Functions
                 }
             }
 
-            using (var behaviourCsoped = new RepositoryFactory<Behaviour>().GetRepository())
+            using (var behaviourScoped = new RepositoryFactory<Behaviour>().GetRepository())
             {
                 var lastAppliedBehaviourIds = lastAppliedBehaviours
                     .Select(a => a.BehaviourId).Distinct();
-                var behaviours = await behaviourCsoped.FindAllAsync(b => lastAppliedBehaviourIds.Any(id => b.Id == id));
+                var behaviours = await behaviourScoped.FindAllAsync(b => lastAppliedBehaviourIds.Any(id => b.Id == id));
                 studentBehaviours = behaviours.ToArray();
 
                 if (hasStarApplications)
