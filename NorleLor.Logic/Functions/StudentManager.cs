@@ -302,8 +302,8 @@ namespace NorleLor.Logic.Functions
                 }
                 else
                 {
-                    Guid behaviourId = behaviours.FirstOrDefault(b => b.Id == a.BehaviourId).BehaviourCategoryId;
-                    BehaviourCategory c = categories.FirstOrDefault(x => x.Id == behaviourId);
+                    Guid categoryId = behaviours.FirstOrDefault(b => b.Id == a.BehaviourId).BehaviourCategoryId;
+                    BehaviourCategory c = categories.FirstOrDefault(x => x.Id == categoryId);
 
                     if (c.ShowColour)
                         colour = c.Colour;
