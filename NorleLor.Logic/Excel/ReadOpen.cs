@@ -16,12 +16,12 @@ namespace NorleLor.Logic.Excel
             {
                 using (var document = SpreadsheetDocument.Open(fileName, false))
                 {
-                    var sheetData32 = document.WorkbookPart.Workbook.Descendants<Sheet>();
-                    var sheetFirstIdSdk32 = sheetData32.First().Id;
+                    var sheets = document.WorkbookPart.Workbook.Descendants<Sheet>();
+                    var firstSheetId = sheets.First().Id;
 
                     var sharedStrings = document.WorkbookPart.SharedStringTablePart?.SharedStringTable;
 
-                    var firstSheet = document.WorkbookPart.GetPartById(sheetFirstIdSdk32);
+                    var firstSheet = document.WorkbookPart.GetPartById(firstSheetId);
                     var worksheetPart = firstSheet as WorksheetPart;
 
                     var rows = worksheetPart.Worksheet.Descendants<Row>().Select(r => r);
