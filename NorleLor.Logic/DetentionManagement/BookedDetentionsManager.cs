@@ -27,23 +27,22 @@ namespace NorleLor.Logic.DetentionManagement
         public async Task<IEnumerable<DateTime>> GetPupilsBookedDetentionDatesAsync(IEnumerable<Guid> pupilIds, Guid detentionGroupId)
         {
             //this will look at the central database
-            var dates = await _verbs.HttpPost<IEnumerable<DateTime>>(pupilIds, $"/settings/existingpupildetentions/{detentionGroupId}");
-            return dates;
+            return await _verbs.HttpPost<IEnumerable<DateTime>>(pupilIds, $"/settings/existingpupildetentions/{detentionGroupId}");
         }
 
         public async Task<IEnumerable<DateTime>> GetPupilsBookedDetentionDatesFromLocalDataAsync(IEnumerable<Guid> pupilIds, Guid detentionGroupId)
         {
             using (IRepository<AppliedDetention> repo = new RepositoryFactory<AppliedDetention>().GetRepository())
             {
-                var dates = await repo.FindAllAsync(d =>
+                var detentions = await repo.FindAllAsync(d =>
                  d.DetentionGroupId == detentionGroupId && pupilIds.Contains(d.StudentId));
 
-                if (!dates.Any())
+                if (!detentions.Any())
                 {
                     return new DateTime[0];
                 }
 
-                return dates.Select(d => d.SelectedDate);
+                return detentions.Select(d => d.SelectedDate);
             }
         }
 
