@@ -139,8 +139,7 @@ namespace NorleLor.Logic.Functions
         {
             using(IRepository<Class> repo = new RepositoryFactory<Class>().GetRepository())
             {
-                var classes = await repo.FindAllAsync(c => c.IsMarkedForDelete == false);
-                return classes;
+                return await repo.FindAllAsync(c => c.IsMarkedForDelete == false);
             }
         }
 
@@ -148,8 +147,7 @@ namespace NorleLor.Logic.Functions
         {
             using (IRepository<Class> repo = new RepositoryFactory<Class>().GetRepository())
             {
-                var classes = repo.FindAll(c => c.IsMarkedForDelete == false);
-                return classes;
+                return repo.FindAll(c => c.IsMarkedForDelete == false);
             }
         }
 
@@ -159,8 +157,7 @@ namespace NorleLor.Logic.Functions
             {
                 DateTime _from = from.Date;
                 DateTime _to = to.Date.AddDays(1);
-                var classes = repo.FindAll(s => s.CreadedOn < _to && (s.IsMarkedForDelete == false || (includeDeleted && s.MarkedForDeleteOn >= _from)));
-                return classes;
+                return repo.FindAll(s => s.CreadedOn < _to && (s.IsMarkedForDelete == false || (includeDeleted && s.MarkedForDeleteOn >= _from)));
             }
         }
 
