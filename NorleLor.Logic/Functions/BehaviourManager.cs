@@ -277,7 +277,7 @@ namespace NorleLor.Logic.Functions
                 TeacherId = Guid.Empty
             };
 
-            bool stepDownBehaviour = false;
+            bool isDisableBehaviourStepDown = false;
 
             using (IRepository<SchoolSetting> repo = new RepositoryFactory<SchoolSetting>().GetRepository())
             {
@@ -285,11 +285,11 @@ namespace NorleLor.Logic.Functions
 
                 if (setting.Any())
                 {
-                    stepDownBehaviour = setting.First().IsDisableBehaviourStepDown;
+                    isDisableBehaviourStepDown = setting.First().IsDisableBehaviourStepDown;
                 }
                 else
                 {
-                    stepDownBehaviour = false;
+                    isDisableBehaviourStepDown = false;
                 }
             }
 
@@ -350,7 +350,7 @@ namespace NorleLor.Logic.Functions
                         student.State = category.Order;
                         students.Add(student);
 
-                        if (stepDownBehaviour)
+                        if (isDisableBehaviourStepDown)
                         {
                             student.AppliedBehaviourId = behaviour.Id;
                         }
@@ -687,7 +687,7 @@ namespace NorleLor.Logic.Functions
                 await repo.AllAsync();
             }
 
-            bool stepDownBehaviour = false;
+            bool isDisableBehaviourStepDown = false;
 
             using (IRepository<SchoolSetting> repo = new RepositoryFactory<SchoolSetting>().GetRepository())
             {
@@ -695,15 +695,15 @@ namespace NorleLor.Logic.Functions
 
                 if (setting.Any())
                 {
-                    stepDownBehaviour = setting.First().IsDisableBehaviourStepDown;
+                    isDisableBehaviourStepDown = setting.First().IsDisableBehaviourStepDown;
                 }
                 else
                 {
-                    stepDownBehaviour = false;
+                    isDisableBehaviourStepDown = false;
                 }
             }
 
-            if (stepDownBehaviour)
+            if (isDisableBehaviourStepDown)
             {
                 using (IRepository<Student> repo = new RepositoryFactory<Student>().GetRepository())
                 {
