@@ -862,7 +862,7 @@ namespace NorleLor.Logic.Functions
 
                 behaviours.Add(new Behaviour
                 {
-                    Id = new Guid("00000000-0000-0000-0000-000000000002"),
+                    Id = SpecialBehaviourIds.Ids[0],
                     BehaviourCategoryId = greenCatId,
                     Name = "Exceed Expectations",
                     Points = 10,
