@@ -826,7 +826,7 @@ namespace NorleLor.ViewModels
             IsBusy = true;
 
             var answers = Questions.Select(q => q.Answer).ToArray();
-            var result = ((IResetPassword)_credentialManager).CheckAnswersAsync(_passwordQuestions.ToArray(), answers);
+            var result = ((IResetPassword)_credentialManager).CheckAnswers(_passwordQuestions.ToArray(), answers);
 
             IsBusy = false;
             if (!result.Item2)

@@ -119,7 +119,7 @@ namespace NorleLor.Logic.Functions
         /// <param name="questions">The questions</param>
         /// <param name="answers">The answers, in the order of the questions</param>
         /// <returns>False when no answer is right; otherwise true, with the last question answered wrongly or null when all are right</returns>
-        public Tuple<PasswordQuestion, bool> CheckAnswersAsync(PasswordQuestion[] questions, string[] answers)
+        public Tuple<PasswordQuestion, bool> CheckAnswers(PasswordQuestion[] questions, string[] answers)
         {
             PasswordQuestion wrongQuestion = null;
             bool anyRight = false;

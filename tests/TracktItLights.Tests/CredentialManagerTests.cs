@@ -55,8 +55,8 @@ namespace TracktItLights.Tests
             Assert.Equal("First pet?", questions.Single().Question);
             Assert.Empty(await reset.GetQuestionsAsync("bob"));
 
-            Assert.False(reset.CheckAnswersAsync(questions, new[] { "Max" }).Item2);
-            var check = reset.CheckAnswersAsync(questions, new[] { "Rex" });
+            Assert.False(reset.CheckAnswers(questions, new[] { "Max" }).Item2);
+            var check = reset.CheckAnswers(questions, new[] { "Rex" });
             Assert.True(check.Item2);
             Assert.Null(check.Item1);
 

@@ -10,7 +10,7 @@ namespace NorleLor.Logic.Functions.Interfaces
     {
         Task<IEnumerable<PasswordQuestion>> GetQuestionsAsync(string userId);
 
-        Tuple<PasswordQuestion, bool> CheckAnswersAsync(PasswordQuestion[] questions, string[] answers);
+        Tuple<PasswordQuestion, bool> CheckAnswers(PasswordQuestion[] questions, string[] answers);
 
         Task<bool> ResetPasswordAsync(SecureString newPassword, string loggedInUserId);
 
