@@ -27,7 +27,7 @@ namespace NorleLor.Logic.Printing {
             return ExportAndSaveToPdf(xpsFile, "Certificate-" + pupilName + "-" + date + "-" + certificateType);
         }
 
-        public bool CreateReportAsync(string className, string studentName, DateTime dateFrom, DateTime dateTo,
+        public bool CreateReport(string className, string studentName, DateTime dateFrom, DateTime dateTo,
             IEnumerable<PieArcItem> pieReport, IEnumerable<IEnumerable<DuplexBarItem>> barReport,
             Func<string, string, DateTime, DateTime, IEnumerable<PieArcItem>, IEnumerable<IEnumerable<DuplexBarItem>>, FixedDocument> xpsDocumentGenerator,
             Func<FixedDocument, string> xpsDocumentSaver) {

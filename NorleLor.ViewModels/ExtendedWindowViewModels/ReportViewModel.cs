@@ -400,7 +400,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 return;
 
             IsBusy = true;
-            _printReport.CreateReportAsync(SelectedClass.Name, PupilName, From, To, PieItems, BarItems, _reportGenerator, SaveXpsDocument);
+            _printReport.CreateReport(SelectedClass.Name, PupilName, From, To, PieItems, BarItems, _reportGenerator, SaveXpsDocument);
             IsBusy = false;
         }
 

@@ -8,6 +8,6 @@ namespace NorleLor.Logic.Printing.Interfaces
 {
     public interface ICreatePrintReport
     {
-        bool CreateReportAsync(string className, string studentName, DateTime dateFrom, DateTime dateTo, IEnumerable<PieArcItem> pieReport, IEnumerable<IEnumerable<DuplexBarItem>> barReport, System.Func<string,string,DateTime,DateTime,IEnumerable<PieArcItem>,IEnumerable<IEnumerable<DuplexBarItem>>,FixedDocument> xpsDocumentGenerator, System.Func<FixedDocument,string> xpsDocumentSaver);
+        bool CreateReport(string className, string studentName, DateTime dateFrom, DateTime dateTo, IEnumerable<PieArcItem> pieReport, IEnumerable<IEnumerable<DuplexBarItem>> barReport, System.Func<string,string,DateTime,DateTime,IEnumerable<PieArcItem>,IEnumerable<IEnumerable<DuplexBarItem>>,FixedDocument> xpsDocumentGenerator, System.Func<FixedDocument,string> xpsDocumentSaver);
     }
 }
