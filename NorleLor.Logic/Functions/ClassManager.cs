@@ -139,8 +139,7 @@ namespace NorleLor.Logic.Functions
         {
             using(IRepository<Class> repo = new RepositoryFactory<Class>().GetRepository())
             {
-                var classes = await repo.FindAllAsync(c => c.IsMarkedForDelete == false);
-                return classes;
+                return await repo.FindAllAsync(c => c.IsMarkedForDelete == false);
             }
         }
 
@@ -148,19 +147,17 @@ namespace NorleLor.Logic.Functions
         {
             using (IRepository<Class> repo = new RepositoryFactory<Class>().GetRepository())
             {
-                var classes = repo.FindAll(c => c.IsMarkedForDelete == false);
-                return classes;
+                return repo.FindAll(c => c.IsMarkedForDelete == false);
             }
         }
 
-        public IEnumerable<Class> GetClassesByDate(DateTime from, DateTime to, bool includedDeleted = true)
+        public IEnumerable<Class> GetClassesByDate(DateTime from, DateTime to, bool includeDeleted = true)
         {
             using (IRepository<Class> repo = new RepositoryFactory<Class>().GetRepository())
             {
                 DateTime _from = from.Date;
                 DateTime _to = to.Date.AddDays(1);
-                var classes = repo.FindAll(s => s.CreadedOn < _to && (s.IsMarkedForDelete == false || (includedDeleted && s.MarkedForDeleteOn >= _from)));
-                return classes;
+                return repo.FindAll(s => s.CreadedOn < _to && (s.IsMarkedForDelete == false || (includeDeleted && s.MarkedForDeleteOn >= _from)));
             }
         }
 

@@ -27,12 +27,12 @@ namespace NorleLor.Logic.Printing {
             return ExportAndSaveToPdf(xpsFile, "Certificate-" + pupilName + "-" + date + "-" + certificateType);
         }
 
-        public bool CreateReportAsync(string className, string studentName, DateTime dateFrom, DateTime dateTo,
-            IEnumerable<PieArcItem> pieReport, IEnumerable<IEnumerable<DuplexBarItem>> barRerpot,
+        public bool CreateReport(string className, string studentName, DateTime dateFrom, DateTime dateTo,
+            IEnumerable<PieArcItem> pieReport, IEnumerable<IEnumerable<DuplexBarItem>> barReport,
             Func<string, string, DateTime, DateTime, IEnumerable<PieArcItem>, IEnumerable<IEnumerable<DuplexBarItem>>, FixedDocument> xpsDocumentGenerator,
             Func<FixedDocument, string> xpsDocumentSaver) {
 
-            var xpsDocument = xpsDocumentGenerator?.Invoke(className, studentName, dateFrom, dateTo, pieReport, barRerpot);
+            var xpsDocument = xpsDocumentGenerator?.Invoke(className, studentName, dateFrom, dateTo, pieReport, barReport);
             var xpsFile = xpsDocumentSaver?.Invoke(xpsDocument);
 
             return ExportAndSaveToPdf(xpsFile, "");
