@@ -35,9 +35,9 @@ namespace TracktItLights.Wpf.UserControls
         public override void OnApplyTemplate()
         {
             base.OnApplyTemplate();
-            var x = this.Resources["AlertStoryboard"] as Storyboard;
-            if (x == null) return;
-            this._alertStoryboard = x;
+            var storyboard = this.Resources["AlertStoryboard"] as Storyboard;
+            if (storyboard == null) return;
+            this._alertStoryboard = storyboard;
         }
 
         private void StudentItemViewModelUserControl_Loaded(object sender, RoutedEventArgs e)
