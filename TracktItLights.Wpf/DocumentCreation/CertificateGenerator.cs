@@ -37,24 +37,24 @@ namespace TracktItLights.Wpf.DocumentCreation
                 Source = new BitmapImage(new Uri($@"pack://application:,,,/TracktItLights.Wpf;component/Resources/{filename}")),
             };
 
-            var academicYearText = new TextBlock();
+            var classNameText = new TextBlock();
             var pupilNameText = new TextBlock();
             var dateText = new TextBlock();
 
-            academicYearText.Style = _textBlockStyle;
+            classNameText.Style = _textBlockStyle;
             pupilNameText.Style = _textBlockStyle;
             dateText.Style = _textBlockStyle;
 
-            academicYearText.Text = className;
+            classNameText.Text = className;
             pupilNameText.Text = pupilName;
             dateText.Text = date;
 
             pupilNameText.Margin = new Thickness(200, 340, 0, 0);
             dateText.Margin = new Thickness(275, 500, 0, 0);
-            academicYearText.Margin = new Thickness(275, 590, 0, 0);
+            classNameText.Margin = new Thickness(275, 590, 0, 0);
 
             fixedPage.Children.Add(image);
-            fixedPage.Children.Add(academicYearText);
+            fixedPage.Children.Add(classNameText);
             fixedPage.Children.Add(pupilNameText);
             fixedPage.Children.Add(dateText);
 
