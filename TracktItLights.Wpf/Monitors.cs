@@ -79,9 +79,9 @@ namespace TracktItLights.Wpf
             Screens = new List<Screen>();
             DisplayDevicesMethods.EnumMonitorsDelegate proc = new DisplayDevicesMethods.EnumMonitorsDelegate(MonitorEnumProc);
 
-            IntPtr hMonitorInfo = IntPtr.Zero;
+            IntPtr clipRect = IntPtr.Zero;
             IntPtr hdcMonitorInfo = IntPtr.Zero;
-            DisplayDevicesMethods.EnumDisplayMonitors(hdcMonitorInfo, hMonitorInfo, proc, IntPtr.Zero);
+            DisplayDevicesMethods.EnumDisplayMonitors(hdcMonitorInfo, clipRect, proc, IntPtr.Zero);
 
             return Screens;
 
