@@ -39,8 +39,7 @@ namespace TracktItLights.Wpf
             var src = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), ICON_FOLDER, behaviour.Icon);
             if (File.Exists(src))
             {
-                var imgFromFile = new BitmapImage(new Uri(src));
-                Image = imgFromFile;
+                Image = new BitmapImage(new Uri(src));
             }
             InitializeComponent();
 
