@@ -74,7 +74,7 @@ namespace NorleLor.Repository
                 new Logger<UserManager<ApplicationUser>>(new LoggerFactory()));
 
             // need to do this if using user manager to reset password ...
-            var tempProvider = new DataProtectorTokenProvider<ApplicationUser>(new BrariVanDataProtectorpProvider(), Options.Create(new DataProtectionTokenProviderOptions()), new Logger<DataProtectorTokenProvider<ApplicationUser>>(new LoggerFactory()));
+            var tempProvider = new DataProtectorTokenProvider<ApplicationUser>(new BrariVanDataProtectorProvider(), Options.Create(new DataProtectionTokenProviderOptions()), new Logger<DataProtectorTokenProvider<ApplicationUser>>(new LoggerFactory()));
             
             _userManager.RegisterTokenProvider(TokenOptions.DefaultProvider, tempProvider);
         }

@@ -7,7 +7,7 @@ namespace NorleLor.Repository.Functions
     /// but it implements the interface so that we can use the mechanism provided by the ASP.NET security
     /// framework
     /// </summary>
-    internal class BrariVanDataProtectorpProvider : IDataProtectionProvider
+    internal class BrariVanDataProtectorProvider : IDataProtectionProvider
     {
         public IDataProtector CreateProtector(string purpose)
         {
