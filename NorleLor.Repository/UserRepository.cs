@@ -54,13 +54,13 @@ namespace NorleLor.Repository
 
             var passwordOptions = new PasswordOptions { RequireDigit = false, RequiredLength = 3, RequireLowercase = false, RequireNonAlphanumeric = false, RequireUppercase = false };
 
-            var configOptionss = new List<IConfigureOptions<IdentityOptions>>();
+            var configOptionsList = new List<IConfigureOptions<IdentityOptions>>();
 
             var configOptions = new ConfigureOptions<IdentityOptions>(o => o.Password = passwordOptions);
 
-            configOptionss.Add(configOptions);
+            configOptionsList.Add(configOptions);
 
-            IOptions<IdentityOptions> options = new OptionsManager<IdentityOptions>(new OptionsFactory<IdentityOptions>(configOptionss, new IPostConfigureOptions<IdentityOptions>[] { }));
+            IOptions<IdentityOptions> options = new OptionsManager<IdentityOptions>(new OptionsFactory<IdentityOptions>(configOptionsList, new IPostConfigureOptions<IdentityOptions>[] { }));
 
             _userManager = new UserManager<ApplicationUser>(
                 store,
@@ -74,9 +74,9 @@ namespace NorleLor.Repository
                 new Logger<UserManager<ApplicationUser>>(new LoggerFactory()));
 
             // need to do this if using user manager to reset password ...
-            var tempProvider = new DataProtectorTokenProvider<ApplicationUser>(new BrariVanDataProtectorProvider(), Options.Create(new DataProtectionTokenProviderOptions()), new Logger<DataProtectorTokenProvider<ApplicationUser>>(new LoggerFactory()));
+            var tokenProvider = new DataProtectorTokenProvider<ApplicationUser>(new BrariVanDataProtectorProvider(), Options.Create(new DataProtectionTokenProviderOptions()), new Logger<DataProtectorTokenProvider<ApplicationUser>>(new LoggerFactory()));
             
-            _userManager.RegisterTokenProvider(TokenOptions.DefaultProvider, tempProvider);
+            _userManager.RegisterTokenProvider(TokenOptions.DefaultProvider, tokenProvider);
         }
 
 
