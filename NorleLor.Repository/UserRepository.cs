@@ -335,17 +335,17 @@ namespace NorleLor.Repository
 
             var token     = await _userManager.GeneratePasswordResetTokenAsync(user).ConfigureAwait(false);
             var pwPtr     = Marshal.SecureStringToBSTR(password);
-            var result    = new System.Text.StringBuilder();
+            var passToHash = new System.Text.StringBuilder();
 
-            result.Append(Marshal.PtrToStringBSTR(pwPtr));
+            passToHash.Append(Marshal.PtrToStringBSTR(pwPtr));
 
             Marshal.ZeroFreeBSTR(pwPtr);
 
-            var successfull = await _userManager.ResetPasswordAsync(user, token, result.ToString()).ConfigureAwait(false);
+            var resetResult = await _userManager.ResetPasswordAsync(user, token, passToHash.ToString()).ConfigureAwait(false);
 
-            result.Clear();
+            passToHash.Clear();
 
-            return successfull.Succeeded;
+            return resetResult.Succeeded;
         }
 
 
