@@ -305,7 +305,7 @@ namespace NorleLor.Repository
         }
 
         
-        public bool CheckAnswerAsync(PasswordQuestion question, string answer)
+        public bool CheckAnswer(PasswordQuestion question, string answer)
         {
             return ((ICheckHash)_hasher).Check(answer, question.Answer);
         }

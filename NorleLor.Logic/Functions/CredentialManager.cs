@@ -128,7 +128,7 @@ namespace NorleLor.Logic.Functions
             {
                 for (int i = 0; i < questions.Length; i++)
                 {
-                    if (repo.CheckAnswerAsync(questions[i], answers[i]))
+                    if (repo.CheckAnswer(questions[i], answers[i]))
                     {
                         anyRight = true;
                     }

@@ -99,7 +99,7 @@ namespace NorleLor.Repository.Interfaces
 
         IEnumerable<PasswordQuestion> CreateQuestions(string[] questions, string[] answers, ApplicationUser user);
 
-        bool CheckAnswerAsync(PasswordQuestion question, string answer);
+        bool CheckAnswer(PasswordQuestion question, string answer);
 
         Task<IEnumerable<PasswordQuestion>> GetQuestionsAsync(string userName, IRepository<PasswordQuestion> repo);
 
