@@ -56,7 +56,7 @@ namespace NorleLor.Repository
             return data;
         }
 
-        public async Task<bool> HttpGetLogicServiceStatusAsync()
+        public async Task<bool> HttpGetLoginServiceStatusAsync()
         {
             return await HttpManager.GetIsLoginServiceAvailableAsync();
         }

@@ -188,7 +188,7 @@ namespace NorleLor.Logic.RemoteSignin
         {
             using (IHttpRepository httpRepo = new HttpRepositoryFactory().GetRepository())
             {
-                return await httpRepo.HttpGetLogicServiceStatusAsync();
+                return await httpRepo.HttpGetLoginServiceStatusAsync();
             }
         }
 

@@ -20,6 +20,6 @@ namespace NorleLor.Repository.Interfaces
         Task<T> HttpPost<T>(string accessToken, object data, string url);
         Task<bool> HttpPostNoAuthentication(object data, string url);
         Task<bool> HttpDelete(string accessToken, string url);
-        Task<bool> HttpGetLogicServiceStatusAsync();
+        Task<bool> HttpGetLoginServiceStatusAsync();
     }
 }
