@@ -80,10 +80,10 @@ namespace NorleLor.Repository
             T obj = null;
             if (_dbContext != null)
             {
-                var obj2 = await _dbContext.Set<T>().FirstOrDefaultAsync(predicate);
-                if (obj2 != null)
+                var entity = await _dbContext.Set<T>().FirstOrDefaultAsync(predicate);
+                if (entity != null)
                 {
-                    return obj2;
+                    return entity;
                 }
             }
 
