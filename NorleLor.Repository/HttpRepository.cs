@@ -39,8 +39,7 @@ namespace NorleLor.Repository
 
         public async Task<bool> HttpDelete(string accessToken, string url)
         {
-            var returnData = await HttpManager.DeleteAsync(accessToken, url);
-            return returnData;
+            return await HttpManager.DeleteAsync(accessToken, url);
         }
 
         public async Task<T> HttpGet<T>(string accessToken, string url)
@@ -52,8 +51,7 @@ namespace NorleLor.Repository
 
         public async Task<byte[]> HttpGet(string accessToken, string url)
         {
-            var data = await HttpManager.GetOctetStreamAsync(accessToken, url);
-            return data;
+            return await HttpManager.GetOctetStreamAsync(accessToken, url);
         }
 
         public async Task<bool> HttpGetLoginServiceStatusAsync()
@@ -63,27 +61,23 @@ namespace NorleLor.Repository
 
         public async Task<bool> HttpPost(string accessToken, object data, string url)
         {
-            var returnData = await HttpManager.PostAsync(accessToken, data, url);
-            return returnData;
+            return await HttpManager.PostAsync(accessToken, data, url);
         }
 
         public async Task<T> HttpPost<T>(string accessToken, object data, string url)
         {
-            var returnData = await HttpManager.PostAsync<T>(accessToken, data, url);
-            return returnData;
+            return await HttpManager.PostAsync<T>(accessToken, data, url);
         }
 
         public async Task<bool> HttpPostNoAuthentication(object data, string url)
         {
-            var returnData = await HttpManager.PostAsync(data, url);
-            return returnData;
+            return await HttpManager.PostAsync(data, url);
         }
 
 
         public async Task<bool> HttpPut(string accessToken, object data, string url)
         {
-            var returnData = await HttpManager.PostAsync(accessToken, data, url);
-            return returnData;
+            return await HttpManager.PostAsync(accessToken, data, url);
         }
 
         public async Task<UserTokens> RefreshTokenAsync(string refreshToken)

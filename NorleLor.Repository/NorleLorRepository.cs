@@ -41,8 +41,7 @@ namespace NorleLor.Repository
         {
             if (_dbContext != null)
             {
-                var data = await _dbContext.Set< T >().ToArrayAsync();
-                return data;
+                return await _dbContext.Set< T >().ToArrayAsync();
             }
             return new T[] { };
         }
@@ -71,8 +70,7 @@ namespace NorleLor.Repository
 
         public async  Task<IEnumerable<T>> ExecuteQueryAsync(IQueryable<T> query)
         {
-            var data = await query.ToArrayAsync();
-            return data;
+            return await query.ToArrayAsync();
         }
 
         public async Task<T> FindAsync(System.Linq.Expressions.Expression<Func<T, bool>> predicate)
@@ -121,14 +119,12 @@ namespace NorleLor.Repository
 
         public async Task<bool> AnyAsync()
         {
-            var check = await _dbContext.Set<T>().AnyAsync();
-            return check;
+            return await _dbContext.Set<T>().AnyAsync();
         }
 
         public async Task<int> CountAsync(System.Linq.Expressions.Expression<Func<T, bool>> predicate)
         {
-            var check = await _dbContext.Set<T>().CountAsync(predicate);
-            return check;
+            return await _dbContext.Set<T>().CountAsync(predicate);
         }
     }
 }

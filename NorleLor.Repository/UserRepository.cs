@@ -319,9 +319,7 @@ namespace NorleLor.Repository
                 return new PasswordQuestion[0];
             }
 
-            var questions = await repo.FindAllAsync(pw => pw.UserId == user.Id).ConfigureAwait(false);
-
-            return questions;
+            return await repo.FindAllAsync(pw => pw.UserId == user.Id).ConfigureAwait(false);
         }
 
 
