@@ -54,13 +54,13 @@ namespace NorleLor.Repository
 
             var passwordOptions = new PasswordOptions { RequireDigit = false, RequiredLength = 3, RequireLowercase = false, RequireNonAlphanumeric = false, RequireUppercase = false };
 
-            var configOptionss = new List<IConfigureOptions<IdentityOptions>>();
+            var configOptionsList = new List<IConfigureOptions<IdentityOptions>>();
 
             var configOptions = new ConfigureOptions<IdentityOptions>(o => o.Password = passwordOptions);
 
-            configOptionss.Add(configOptions);
+            configOptionsList.Add(configOptions);
 
-            IOptions<IdentityOptions> options = new OptionsManager<IdentityOptions>(new OptionsFactory<IdentityOptions>(configOptionss, new IPostConfigureOptions<IdentityOptions>[] { }));
+            IOptions<IdentityOptions> options = new OptionsManager<IdentityOptions>(new OptionsFactory<IdentityOptions>(configOptionsList, new IPostConfigureOptions<IdentityOptions>[] { }));
 
             _userManager = new UserManager<ApplicationUser>(
                 store,
@@ -74,9 +74,9 @@ namespace NorleLor.Repository
                 new Logger<UserManager<ApplicationUser>>(new LoggerFactory()));
 
             // need to do this if using user manager to reset password ...
-            var tempProvider = new DataProtectorTokenProvider<ApplicationUser>(new BrariVanDataProtectorpProvider(), Options.Create(new DataProtectionTokenProviderOptions()), new Logger<DataProtectorTokenProvider<ApplicationUser>>(new LoggerFactory()));
+            var tokenProvider = new DataProtectorTokenProvider<ApplicationUser>(new BrariVanDataProtectorProvider(), Options.Create(new DataProtectionTokenProviderOptions()), new Logger<DataProtectorTokenProvider<ApplicationUser>>(new LoggerFactory()));
             
-            _userManager.RegisterTokenProvider(TokenOptions.DefaultProvider, tempProvider);
+            _userManager.RegisterTokenProvider(TokenOptions.DefaultProvider, tokenProvider);
         }
 
 
@@ -305,7 +305,7 @@ namespace NorleLor.Repository
         }
 
         
-        public bool CheckAnswerAsync(PasswordQuestion question, string answer)
+        public bool CheckAnswer(PasswordQuestion question, string answer)
         {
             return ((ICheckHash)_hasher).Check(answer, question.Answer);
         }
@@ -319,9 +319,7 @@ namespace NorleLor.Repository
                 return new PasswordQuestion[0];
             }
 
-            var questions = await repo.FindAllAsync(pw => pw.UserId == user.Id).ConfigureAwait(false);
-
-            return questions;
+            return await repo.FindAllAsync(pw => pw.UserId == user.Id).ConfigureAwait(false);
         }
 
 
@@ -335,17 +333,17 @@ namespace NorleLor.Repository
 
             var token     = await _userManager.GeneratePasswordResetTokenAsync(user).ConfigureAwait(false);
             var pwPtr     = Marshal.SecureStringToBSTR(password);
-            var result    = new System.Text.StringBuilder();
+            var passToHash = new System.Text.StringBuilder();
 
-            result.Append(Marshal.PtrToStringBSTR(pwPtr));
+            passToHash.Append(Marshal.PtrToStringBSTR(pwPtr));
 
             Marshal.ZeroFreeBSTR(pwPtr);
 
-            var successfull = await _userManager.ResetPasswordAsync(user, token, result.ToString()).ConfigureAwait(false);
+            var resetResult = await _userManager.ResetPasswordAsync(user, token, passToHash.ToString()).ConfigureAwait(false);
 
-            result.Clear();
+            passToHash.Clear();
 
-            return successfull.Succeeded;
+            return resetResult.Succeeded;
         }
 
 
