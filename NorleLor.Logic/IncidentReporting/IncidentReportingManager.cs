@@ -231,9 +231,9 @@ namespace NorleLor.Logic.IncidentReporting {
         }
 
         /// <summary>
-        /// Gets the phyiscal dropdowns asynchronous.
+        /// Gets the physical dropdowns asynchronous.
         /// </summary>
-        public async Task<IEnumerable<PhysicalRestraintDropdownItem>> GetPhyscalDropdownsAsync() {
+        public async Task<IEnumerable<PhysicalRestraintDropdownItem>> GetPhysicalDropdownsAsync() {
             using (var repo = new RepositoryFactory<PhysicalRestraintDropdownItem>().GetRepository())
                 return await repo.AllAsync();
         }

@@ -880,7 +880,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
             var triggers = await _reportManager.GetTriggersAsync();
             var motives = await _reportManager.GetMotivesAsync();
             var actions = await _reportManager.GetActionsAsync();
-            var physicalDropdowns = await _reportManager.GetPhyscalDropdownsAsync();
+            var physicalDropdowns = await _reportManager.GetPhysicalDropdownsAsync();
             Locations = locations;
             Triggers = triggers;
             Motives = motives;

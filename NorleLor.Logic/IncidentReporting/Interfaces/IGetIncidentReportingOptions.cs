@@ -14,6 +14,6 @@ namespace NorleLor.Logic.IncidentReporting.Interfaces
 
         Task<IEnumerable<Location>> GetLocationsAsync();
 
-        Task<IEnumerable<PhysicalRestraintDropdownItem>> GetPhyscalDropdownsAsync();
+        Task<IEnumerable<PhysicalRestraintDropdownItem>> GetPhysicalDropdownsAsync();
     }
 }
