@@ -368,10 +368,10 @@ namespace NorleLor.Logic.IncidentReporting {
 
 
         /// <summary>
-        /// Gets the comments from jason.
+        /// Gets the comments from json.
         /// </summary>
         /// <param name="commentsJson">The comments json.</param>
-        public IncidentReportComments GetCommentsFromJason(string commentsJson) {
+        public IncidentReportComments GetCommentsFromJson(string commentsJson) {
             return JsonConvert.DeserializeObject<IncidentReportComments>(commentsJson);
         }
 

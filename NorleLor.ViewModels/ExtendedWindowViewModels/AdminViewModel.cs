@@ -959,7 +959,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                            report.DateOfIncident.ToLocalTime().ToShortTimeString()
                 };
 
-                var comments = _reportManager.GetCommentsFromJason(report.Comments);
+                var comments = _reportManager.GetCommentsFromJson(report.Comments);
 
                 incidentReportViewModel.LocationComment = comments.LocationComment;
                 incidentReportViewModel.MotiveComment = comments.MotiveComment;

@@ -40,7 +40,7 @@ namespace TracktItLights.Tests
 
             var saved = (await reports.GetIncidentReportsAsync()).Single();
             Assert.Equal(location, saved.Location);
-            Assert.Equal("Threw a chair", reports.GetCommentsFromJason(saved.Comment).IncidentComment);
+            Assert.Equal("Threw a chair", reports.GetCommentsFromJson(saved.Comment).IncidentComment);
             Assert.True(saved.IsComplete);
 
             using (var students = new RepositoryFactory<Student>().GetRepository())

@@ -13,7 +13,7 @@ namespace NorleLor.Logic.IncidentReporting.Interfaces
 
         Task<EventLogReport> GenerateEventLog(IncidentReport report);
 
-        IncidentReportComments GetCommentsFromJason(string commentsJson);
+        IncidentReportComments GetCommentsFromJson(string commentsJson);
 
         string CommentsToJson(IncidentReportComments comments);
     }
