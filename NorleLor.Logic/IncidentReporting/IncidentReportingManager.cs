@@ -94,20 +94,20 @@ namespace NorleLor.Logic.IncidentReporting {
 
             report.Incident = JsonConvert.SerializeObject(details);
 
-            var leadUPs = await IncidentData.getLastFourAppliedBehaviours(appliedBehaviour, pupilId);
+            var leadUps = await IncidentData.getLastFourAppliedBehaviours(appliedBehaviour, pupilId);
 
-            if (leadUPs.Any()) {
-                List<EventDetails> leaduPdetails = new List<EventDetails>();
+            if (leadUps.Any()) {
+                List<EventDetails> leadUpDetails = new List<EventDetails>();
 
-                foreach(var leadUp in leadUPs) {
+                foreach(var leadUp in leadUps) {
 
                     if(leadUp.BehaviourId == Guid.Empty || SpecialEventIds.Ids.Contains(leadUp.BehaviourId)) {
                         continue;
                     }
 
-                    var leadUPEv = await IncidentData.getEventAsync(leadUp.EventId);
+                    var leadUpEv = await IncidentData.getEventAsync(leadUp.EventId);
 
-                    if(leadUPEv == null) {
+                    if(leadUpEv == null) {
                         continue;
                     }
 
@@ -123,20 +123,20 @@ namespace NorleLor.Logic.IncidentReporting {
                         continue;
                     }
                     
-                    leaduPdetails.Add(new EventDetails() {
+                    leadUpDetails.Add(new EventDetails() {
                         BehaviourName = leadUpBehaviour.Name,
                         CategoryName = leadUpCat.Name,
-                        TimeOfEvent = leadUPEv.Time.ToString("HH:mm"),
-                        Time = leadUPEv.Time
+                        TimeOfEvent = leadUpEv.Time.ToString("HH:mm"),
+                        Time = leadUpEv.Time
                     });
                 }
 
-                report.LeadUpJson = JsonConvert.SerializeObject(leaduPdetails);
+                report.LeadUpJson = JsonConvert.SerializeObject(leadUpDetails);
             }
 
             StringBuilder leadUpId = new StringBuilder();
 
-            foreach(var lead in leadUPs) {
+            foreach(var lead in leadUps) {
                 leadUpId.Append($"{lead.Id};");
             }
 
