@@ -65,17 +65,17 @@ namespace NorleLor.Logic.IncidentReporting
 
         public IncidentReportComments DeserialiseComments(string comments)
         {
-            IncidentReportComments serialised = null;
+            IncidentReportComments deserialised = null;
             try
             {
-                serialised = JsonConvert.DeserializeObject<IncidentReportComments>(comments);
+                deserialised = JsonConvert.DeserializeObject<IncidentReportComments>(comments);
             }
             catch
             {
-                serialised = new IncidentReportComments();
+                deserialised = new IncidentReportComments();
             }
 
-            return serialised;
+            return deserialised;
         }
     }
 }
