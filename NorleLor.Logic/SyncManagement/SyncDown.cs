@@ -29,7 +29,7 @@ namespace NorleLor.Logic.SyncManagement
             return classes;
 
         }
-        public async Task<IEnumerable<ClassStudent>> GetClassPupilAssocationsAsync()
+        public async Task<IEnumerable<ClassStudent>> GetClassPupilAssociationsAsync()
         {
 
             IEnumerable<ClassStudent> classPupils = await _httpClient.HttpGet<IEnumerable<ClassStudent>>("/class/classpupils");

@@ -67,17 +67,17 @@ namespace NorleLor.Logic.SyncManagement
         /// <summary>
         /// Replace the local class/pupil associations with the downloaded ones
         /// </summary>
-        public Task StoreClassPupilAssocationsAsync(IEnumerable<ClassStudent> assocations)
+        public Task StoreClassPupilAssociationsAsync(IEnumerable<ClassStudent> associations)
         {
-            return ReplaceAsync(assocations);
+            return ReplaceAsync(associations);
         }
 
         /// <summary>
         /// Keep the local class/pupil associations in step with the downloaded ones
         /// </summary>
-        public Task StoreAndCheckPupilAssocationAsync(IEnumerable<ClassStudent> assocations)
+        public Task StoreAndCheckPupilAssociationAsync(IEnumerable<ClassStudent> associations)
         {
-            return CheckAsync(assocations, a => a.Id, (local, a) =>
+            return CheckAsync(associations, a => a.Id, (local, a) =>
             {
                 local.ClassId = a.ClassId;
                 local.StudentId = a.StudentId;

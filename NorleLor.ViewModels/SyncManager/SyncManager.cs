@@ -232,7 +232,7 @@ namespace NorleLor.ViewModels.SyncManager
                 await _storeSettings.StoreDetentionGroupsAsync(detentionGroups);
                 await _storeTeacherData.StoreClassesAsync(data.Classes);
                 await _storeTeacherData.StorePupilsAsync(data.Students);
-                await _storeTeacherData.StoreClassPupilAssocationsAsync(data.ClassStudents);
+                await _storeTeacherData.StoreClassPupilAssociationsAsync(data.ClassStudents);
             }
             else
             {
@@ -240,7 +240,7 @@ namespace NorleLor.ViewModels.SyncManager
                 await _storeSettings.CheckDetentionGroupIntegrity(detentionGroups);
                 await _storeTeacherData.StoreAndCheckClassesAsync(data.Classes);
                 await _storeTeacherData.StoreAndCheckPupilsAsync(data.Students);
-                await _storeTeacherData.StoreAndCheckPupilAssocationAsync(data.ClassStudents);
+                await _storeTeacherData.StoreAndCheckPupilAssociationAsync(data.ClassStudents);
             }
 
             await _storeSettings.StoreClassBehavioursAsync(data.ClassBehaviours);

@@ -6,6 +6,6 @@ namespace NorleLor.Logic.SyncManagement.Interfaces
 {
     public interface IHttpGetClassPupils
     {
-        Task<IEnumerable<ClassStudent>> GetClassPupilAssocationsAsync();
+        Task<IEnumerable<ClassStudent>> GetClassPupilAssociationsAsync();
     }
 }

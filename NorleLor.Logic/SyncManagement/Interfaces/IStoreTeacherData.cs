@@ -37,16 +37,16 @@ namespace NorleLor.Logic.SyncManagement.Interfaces
         /// <summary>
         /// Stores the class/pupil associations in the database
         /// </summary>
-        /// <param name="assocations">The class/pupil associations to store</param>
+        /// <param name="associations">The class/pupil associations to store</param>
         /// <returns></returns>
-        Task StoreClassPupilAssocationsAsync(IEnumerable<ClassStudent> assocations);
+        Task StoreClassPupilAssociationsAsync(IEnumerable<ClassStudent> associations);
 
         /// <summary>
         /// Stores and checks the class/pupil associations in the database
         /// </summary>
-        /// <param name="assocations">The class/pupil associations to store</param>
+        /// <param name="associations">The class/pupil associations to store</param>
         /// <returns></returns>
-        Task StoreAndCheckPupilAssocationAsync(IEnumerable<ClassStudent> assocations);
+        Task StoreAndCheckPupilAssociationAsync(IEnumerable<ClassStudent> associations);
 
         /// <summary>
         /// Store events to database
