@@ -21,7 +21,7 @@ namespace NorleLor.Logic.SyncManagement
         /// <summary>
         /// Store the gloabl behaviour cateogries
         /// </summary>
-        public async Task StoreBehaviourCategoriesAsync(IEnumerable<BehaviourCategory> categores)
+        public async Task StoreBehaviourCategoriesAsync(IEnumerable<BehaviourCategory> categories)
         {
             using (var repo = new RepositoryFactory<BehaviourCategory>().GetRepository())
             {
@@ -33,9 +33,9 @@ namespace NorleLor.Logic.SyncManagement
                     await repo.CommitChangesAsync();
                 }
 
-                if (categores != null && categores.Any())
+                if (categories != null && categories.Any())
                 {
-                    repo.AddAll(categores);
+                    repo.AddAll(categories);
                     await repo.CommitChangesAsync();
                 }              
             }

@@ -12,7 +12,7 @@ namespace NorleLor.Logic.SyncManagement.Interfaces
         /// Stores behaviour categories
         /// </summary>
         /// <returns></returns>
-        Task StoreBehaviourCategoriesAsync(IEnumerable<BehaviourCategory> categores);
+        Task StoreBehaviourCategoriesAsync(IEnumerable<BehaviourCategory> categories);
 
         /// <summary>
         /// Stores behaviours in the database
