@@ -105,8 +105,7 @@ namespace NorleLor.Logic.SyncManagement
         }
         public async Task<DownloadModel> GetDataAsync()
         {
-            DownloadModel data = await _httpClient.HttpGet<DownloadModel>("/applicationio/getapplicationdata");
-            return data;
+            return await _httpClient.HttpGet<DownloadModel>("/applicationio/getapplicationdata");
         }
 
 
@@ -117,11 +116,7 @@ namespace NorleLor.Logic.SyncManagement
         }
         public async Task<IEnumerable<AppliedDetention>> GetAppliedDetentionsAsync()
         {
-            IEnumerable<AppliedDetention> appliedDetentions;
-            appliedDetentions = await _httpClient.HttpGet<IEnumerable<AppliedDetention>>("/event/applieddetentions");
-
-
-            return appliedDetentions;
+            return await _httpClient.HttpGet<IEnumerable<AppliedDetention>>("/event/applieddetentions");
         }
         public event EventHandler NoConnectionHandler;
         public event EventHandler IsErrorHandler;
