@@ -60,7 +60,7 @@ namespace NorleLor.Logic.TeacherManagement
         {
             return await _verbs.HttpDelete($"/class/temp/class/assign/{classId}");
         }
-        public async Task<bool> RemovePupiltoClassTemporaryAsync(Guid classId, Guid pupilId)
+        public async Task<bool> RemovePupilToClassTemporaryAsync(Guid classId, Guid pupilId)
         {
             return await _verbs.HttpDelete($"/class/temp/pupil/assign/{classId}/{pupilId}");
         }

@@ -424,7 +424,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                 return;
 
             IsBusy = true;
-            await _assignPupil.RemovePupiltoClassTemporaryAsync(SelectedClass.Id, typedPupil.Id);
+            await _assignPupil.RemovePupilToClassTemporaryAsync(SelectedClass.Id, typedPupil.Id);
             IsBusy = false;
 
             await GetClassPupilsAsync();

@@ -6,6 +6,6 @@ namespace NorleLor.Logic.TeacherManagement.Interfaces
     public interface IAssignPupilToClassTemporaryAssociation
     {
         Task<bool> AssignPupilToClassTemporaryAsync(Guid classId, Guid pupilId);
-        Task<bool> RemovePupiltoClassTemporaryAsync(Guid classId, Guid pupilId);
+        Task<bool> RemovePupilToClassTemporaryAsync(Guid classId, Guid pupilId);
     }
 }
