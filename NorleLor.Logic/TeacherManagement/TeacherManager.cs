@@ -49,12 +49,11 @@ namespace NorleLor.Logic.TeacherManagement
         }
         public async Task<bool> AssignClassToTeacherTemporaryAsync(Guid classId)
         {
-            var verbs = _verbs;
             var param = new
             {
                 classId = classId
             };
-            return await verbs.HttpPost(param, "/class/temp/class/assign");
+            return await _verbs.HttpPost(param, "/class/temp/class/assign");
         }
         public async Task<bool> RemoveClassToTeacherTemporaryAsync(Guid classId)
         {
