@@ -162,8 +162,8 @@ namespace NorleLor.Logic.Reporting
             var dayDifference = (end - start).Days;
 
             var cats = categories.ToArray();
-            var eventsBehaviours = new Dictionary<Guid, Guid[]>();
-            var deviuvedBehaviours = new Dictionary<Guid, BehaviourCategory>();
+            var categoryBehaviourIds = new Dictionary<Guid, Guid[]>();
+            var behaviourCategories = new Dictionary<Guid, BehaviourCategory>();
             var appliedBehaviourForEvent = new Dictionary<Guid, AppliedBehaviour[]>();
 
             foreach (var ev in events)
@@ -176,10 +176,10 @@ namespace NorleLor.Logic.Reporting
             {
                 var ids = behaviours.Where(b => b.BehaviourCategoryId == cats[i].Id)
                     .Select(b => b.Id).ToArray();
-                eventsBehaviours.Add(cats[i].Id,
+                categoryBehaviourIds.Add(cats[i].Id,
                     ids);
 
-                foreach (var id in ids) deviuvedBehaviours.Add(id, cats[i]);
+                foreach (var id in ids) behaviourCategories.Add(id, cats[i]);
             }
 
             for (var i = dayDifference; i > 0; i--)
@@ -226,18 +226,18 @@ namespace NorleLor.Logic.Reporting
                         continue;
                     }
 
-                    var appliedBehaviours2 = new AppliedBehaviour[] { };
+                    var dayAppliedBehaviours = new AppliedBehaviour[] { };
 
                     foreach (Guid groupEventId in groupEventIds)
                     {
-                        var appliedBehaviours1 = appliedBehaviourForEvent[groupEventId];
-                        var rv = new AppliedBehaviour[appliedBehaviours2.Length + appliedBehaviours1.Length];
-                        appliedBehaviours2.CopyTo(rv, 0);
-                        appliedBehaviours1.CopyTo(rv, appliedBehaviours2.Length);
-                        appliedBehaviours2 = rv;
+                        var eventAppliedBehaviours = appliedBehaviourForEvent[groupEventId];
+                        var rv = new AppliedBehaviour[dayAppliedBehaviours.Length + eventAppliedBehaviours.Length];
+                        dayAppliedBehaviours.CopyTo(rv, 0);
+                        eventAppliedBehaviours.CopyTo(rv, dayAppliedBehaviours.Length);
+                        dayAppliedBehaviours = rv;
                     }
 
-                    var item2 = new DuplexBarItem();
+                    var barItem = new DuplexBarItem();
                     var pos = new[] { 0 };
                     var neg = new[] { 0, 0, 0 };
                     var pCols = new uint[1];
@@ -256,11 +256,11 @@ namespace NorleLor.Logic.Reporting
                         }
                     }
                     
-                    for (int k = 0; k < appliedBehaviours2.Length; k++)
+                    for (int k = 0; k < dayAppliedBehaviours.Length; k++)
                     {
-                        if(deviuvedBehaviours.ContainsKey(appliedBehaviours2[k].BehaviourId))
+                        if(behaviourCategories.ContainsKey(dayAppliedBehaviours[k].BehaviourId))
                         {
-                            var category = deviuvedBehaviours[appliedBehaviours2[k].BehaviourId];
+                            var category = behaviourCategories[dayAppliedBehaviours[k].BehaviourId];
                             if(category.IsPositive)
                             {
                                 pos[0]++;
@@ -271,13 +271,13 @@ namespace NorleLor.Logic.Reporting
                             }
                         }
                     }
-                    item2.Positive = pos;
-                    item2.Negative = neg;
-                    item2.PColours = pCols;
-                    item2.NColours = nCols;
-                    item2.Title = dayNames[(int)toDuplicateDate.DayOfWeek].First().ToString();
+                    barItem.Positive = pos;
+                    barItem.Negative = neg;
+                    barItem.PColours = pCols;
+                    barItem.NColours = nCols;
+                    barItem.Title = dayNames[(int)toDuplicateDate.DayOfWeek].First().ToString();
 
-                    barItems.Add(item2);
+                    barItems.Add(barItem);
 
                     toDuplicateDate = end.AddDays(-i + (j + 1));
                 }
@@ -380,9 +380,9 @@ namespace NorleLor.Logic.Reporting
                 {
                     return groups;
                 }
-                var behavioursInCetegory = behaviours.Where(b => b.BehaviourCategoryId == category.Id);
+                var behavioursInCategory = behaviours.Where(b => b.BehaviourCategoryId == category.Id);
 
-                foreach (var behaviour in behavioursInCetegory)
+                foreach (var behaviour in behavioursInCategory)
                 {
                     var item = new PieArcItem();
                     item.Colour = category.Colour;
@@ -399,8 +399,8 @@ namespace NorleLor.Logic.Reporting
                     var item = new PieArcItem();
                     item.Colour = category.Colour;
                     item.Title = category.Name;
-                    var behavioursInCetegory = behaviours.Where(b => b.BehaviourCategoryId == category.Id);
-                    foreach (var behaviour in behavioursInCetegory)
+                    var behavioursInCategory = behaviours.Where(b => b.BehaviourCategoryId == category.Id);
+                    foreach (var behaviour in behavioursInCategory)
                     {
                         var temp = appliedBehaviours.Count(a => a.BehaviourId == behaviour.Id);
                         item.Value += temp;
@@ -467,13 +467,13 @@ namespace NorleLor.Logic.Reporting
                 }
             }
 
-           var minutes= (_to - from).Days/30;
+           var months= (_to - from).Days/30;
 
             if (timeDifference.Days <= 28)
             {
                 return generateSplineChartByDate(_from, _to, events, appliedBehaviours, categories, behaviours, singleCategory);
             }
-                else if (timeDifference.Days > 28 && minutes<= 6)
+                else if (timeDifference.Days > 28 && months<= 6)
             {
                 return generateSplineChartByDateOver28DaysToOneYear(_from, _to, events, appliedBehaviours, categories, behaviours, singleCategory,7);
             }
@@ -537,13 +537,13 @@ namespace NorleLor.Logic.Reporting
                 }
             }
 
-            var minutes = (_to - from).Days / 30;
+            var months = (_to - from).Days / 30;
 
             if (timeDifference.Days <= 28)
             {
                 return generateSplineChartByDate(_from, _to, events, appliedBehaviours, categories, behaviours, singleCategory);
             }
-            else if (timeDifference.Days > 28 && minutes <= 6)
+            else if (timeDifference.Days > 28 && months <= 6)
             {
                 return generateSplineChartByDateOver28DaysToOneYear(_from, _to, events, appliedBehaviours, categories, behaviours, singleCategory, 7);
             }
@@ -649,12 +649,12 @@ namespace NorleLor.Logic.Reporting
                 return data;
             }
             var selectedDate = from;
-            var firstDayOfWeekutcoffset = calculateTimeDifferenceFromDay(DayOfWeek.Monday, selectedDate.Date)
+            var firstDayOfWeekOffset = calculateTimeDifferenceFromDay(DayOfWeek.Monday, selectedDate.Date)
                 * -1;
             var rollingAvg = 0d;
             //Need to calculate first day offset   
 
-            var skipBy = daySkip - firstDayOfWeekutcoffset;
+            var skipBy = daySkip - firstDayOfWeekOffset;
             bool skipStarted = true;
 
 
@@ -876,10 +876,10 @@ namespace NorleLor.Logic.Reporting
             var points = 0;
             foreach (var appliedB in appliedBehaviours)
             {
-                var temp = behaviours.FirstOrDefault(c => c.Id == appliedB.BehaviourId);
-                if (temp != null)
+                var behaviour = behaviours.FirstOrDefault(c => c.Id == appliedB.BehaviourId);
+                if (behaviour != null)
                 {
-                    points += temp.Points;
+                    points += behaviour.Points;
                 }
             }
 
@@ -915,16 +915,16 @@ namespace NorleLor.Logic.Reporting
             var isSameDate = @from.Date == to.Date;
             var isStudentClass = studentIds.Any();
 
-            IEnumerable<Tuple<string, string, double>> temp = null;
+            IEnumerable<Tuple<string, string, double>> data = null;
             if (isSameDate)
             {
                 if (isStudentClass)
                 {
-                    temp = await GetSplineDataForDayAsync(from, studentIds, categoryId, singleCategory);
+                    data = await GetSplineDataForDayAsync(from, studentIds, categoryId, singleCategory);
                 }
                 else
                 {
-                    temp = await GetSplineDataForDayAsync(from, selectedClass, categoryId, singleCategory);
+                    data = await GetSplineDataForDayAsync(from, selectedClass, categoryId, singleCategory);
                 }
             }
             else if (barChartResults)
@@ -932,21 +932,21 @@ namespace NorleLor.Logic.Reporting
                 if (isStudentClass)
                 {
 
-                    temp = await GenerateSplineChartDataByDate(from, to, selectedClass, studentIds, categoryId, singleCategory);
+                    data = await GenerateSplineChartDataByDate(from, to, selectedClass, studentIds, categoryId, singleCategory);
                 }
                 else
                 {
 
-                    temp = await GenerateSplineChartDataByDate(from, to, selectedClass, categoryId, singleCategory);
+                    data = await GenerateSplineChartDataByDate(from, to, selectedClass, categoryId, singleCategory);
                 }
             }
 
-            if(temp == null)
+            if(data == null)
             {
                 return new Tuple<string,string,double>[]{};
             }
 
-            return temp;
+            return data;
         }
 
         public async Task<Tuple<IEnumerable<PieArcItem>, IEnumerable<DuplexBarItemGroup>>> GetReportClassAsync(DateTime from, DateTime to, Class selectedClass, Guid categoryId, bool singleCategory = false)
