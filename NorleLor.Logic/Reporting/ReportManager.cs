@@ -145,7 +145,7 @@ namespace NorleLor.Logic.Reporting
         {
             //For some reason need to -1 the day to be able to get to the current week.
             var difference = DayOfWeek.Friday - endDate.AddDays(-1).DayOfWeek;
-            endDate = endDate.AddDays((int)difference);
+            endDate = endDate.AddDays(difference);
             return endDate;
         }
 
@@ -387,8 +387,7 @@ namespace NorleLor.Logic.Reporting
                     var item = new PieArcItem();
                     item.Colour = category.Colour;
                     item.Title = behaviour.Name;
-                    var temp = appliedBehaviours.Count(a => a.BehaviourId == behaviour.Id);
-                    item.Value += temp;
+                    item.Value += appliedBehaviours.Count(a => a.BehaviourId == behaviour.Id);
                     groups.Add(item);
                 }
             }
@@ -402,8 +401,7 @@ namespace NorleLor.Logic.Reporting
                     var behavioursInCategory = behaviours.Where(b => b.BehaviourCategoryId == category.Id);
                     foreach (var behaviour in behavioursInCategory)
                     {
-                        var temp = appliedBehaviours.Count(a => a.BehaviourId == behaviour.Id);
-                        item.Value += temp;
+                        item.Value += appliedBehaviours.Count(a => a.BehaviourId == behaviour.Id);
                     }
                     
                     groups.Add(item);
@@ -1132,7 +1130,7 @@ namespace NorleLor.Logic.Reporting
                 var categoryId = selectCategory != null ? selectCategory.Id : Guid.Empty;
                 var isPositive = selectCategory != null ? selectCategory.IsPositive : true;
                 var categoryOrder = selectCategory != null ? selectCategory.Order : 0;
-                var colour = selectCategory != null ? selectCategory.Colour :(uint)0xff2e80ab;
+                var colour = selectCategory != null ? selectCategory.Colour :0xff2e80ab;
                 var dateString = $"{eventTimeLocal.ToShortDateString()} {eventTimeLocal.ToShortTimeString()}";
 
                 foreach (var a in selectAppliedBehaviours)
