@@ -202,7 +202,7 @@ namespace NorleLor.Logic.Reporting
                         continue;
                     }
 
-                    if (toDuplicateDate.DayOfWeek == DayOfWeek.Saturday || toDuplicateDate.DayOfWeek == 0)
+                    if (toDuplicateDate.DayOfWeek == DayOfWeek.Saturday || toDuplicateDate.DayOfWeek == DayOfWeek.Sunday)
                     {
                         toDuplicateDate = end.AddDays(-i + (j + 1));
                         continue;
@@ -563,7 +563,7 @@ namespace NorleLor.Logic.Reporting
             var rollingAvg = 0d;
             while (selectedDate.Date < to.Date)
             {
-                if (selectedDate.DayOfWeek == DayOfWeek.Saturday || selectedDate.DayOfWeek == 0)
+                if (selectedDate.DayOfWeek == DayOfWeek.Saturday || selectedDate.DayOfWeek == DayOfWeek.Sunday)
                 {
                     selectedDate = selectedDate.AddDays(1);
                     continue;
