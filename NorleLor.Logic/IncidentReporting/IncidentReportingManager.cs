@@ -94,20 +94,20 @@ namespace NorleLor.Logic.IncidentReporting {
 
             report.Incident = JsonConvert.SerializeObject(details);
 
-            var leadUPs = await IncidentData.getLastFourAppliedBehaviours(appliedBehaviour, pupilId);
+            var leadUps = await IncidentData.getLastFourAppliedBehaviours(appliedBehaviour, pupilId);
 
-            if (leadUPs.Any()) {
-                List<EventDetails> leaduPdetails = new List<EventDetails>();
+            if (leadUps.Any()) {
+                List<EventDetails> leadUpDetails = new List<EventDetails>();
 
-                foreach(var leadUp in leadUPs) {
+                foreach(var leadUp in leadUps) {
 
                     if(leadUp.BehaviourId == Guid.Empty || SpecialEventIds.Ids.Contains(leadUp.BehaviourId)) {
                         continue;
                     }
 
-                    var leadUPEv = await IncidentData.getEventAsync(leadUp.EventId);
+                    var leadUpEv = await IncidentData.getEventAsync(leadUp.EventId);
 
-                    if(leadUPEv == null) {
+                    if(leadUpEv == null) {
                         continue;
                     }
 
@@ -123,20 +123,20 @@ namespace NorleLor.Logic.IncidentReporting {
                         continue;
                     }
                     
-                    leaduPdetails.Add(new EventDetails() {
+                    leadUpDetails.Add(new EventDetails() {
                         BehaviourName = leadUpBehaviour.Name,
                         CategoryName = leadUpCat.Name,
-                        TimeOfEvent = leadUPEv.Time.ToString("HH:mm"),
-                        Time = leadUPEv.Time
+                        TimeOfEvent = leadUpEv.Time.ToString("HH:mm"),
+                        Time = leadUpEv.Time
                     });
                 }
 
-                report.LeadUpJson = JsonConvert.SerializeObject(leaduPdetails);
+                report.LeadUpJson = JsonConvert.SerializeObject(leadUpDetails);
             }
 
             StringBuilder leadUpId = new StringBuilder();
 
-            foreach(var lead in leadUPs) {
+            foreach(var lead in leadUps) {
                 leadUpId.Append($"{lead.Id};");
             }
 
@@ -231,9 +231,9 @@ namespace NorleLor.Logic.IncidentReporting {
         }
 
         /// <summary>
-        /// Gets the phyiscal dropdowns asynchronous.
+        /// Gets the physical dropdowns asynchronous.
         /// </summary>
-        public async Task<IEnumerable<PhysicalRestraintDropdownItem>> GetPhyscalDropdownsAsync() {
+        public async Task<IEnumerable<PhysicalRestraintDropdownItem>> GetPhysicalDropdownsAsync() {
             using (var repo = new RepositoryFactory<PhysicalRestraintDropdownItem>().GetRepository())
                 return await repo.AllAsync();
         }
@@ -368,10 +368,10 @@ namespace NorleLor.Logic.IncidentReporting {
 
 
         /// <summary>
-        /// Gets the comments from jason.
+        /// Gets the comments from json.
         /// </summary>
         /// <param name="commentsJson">The comments json.</param>
-        public IncidentReportComments GetCommentsFromJason(string commentsJson) {
+        public IncidentReportComments GetCommentsFromJson(string commentsJson) {
             return JsonConvert.DeserializeObject<IncidentReportComments>(commentsJson);
         }
 

@@ -49,18 +49,17 @@ namespace NorleLor.Logic.TeacherManagement
         }
         public async Task<bool> AssignClassToTeacherTemporaryAsync(Guid classId)
         {
-            var verbs = _verbs;
             var param = new
             {
                 classId = classId
             };
-            return await verbs.HttpPost(param, "/class/temp/class/assign");
+            return await _verbs.HttpPost(param, "/class/temp/class/assign");
         }
         public async Task<bool> RemoveClassToTeacherTemporaryAsync(Guid classId)
         {
             return await _verbs.HttpDelete($"/class/temp/class/assign/{classId}");
         }
-        public async Task<bool> RemovePupiltoClassTemporaryAsync(Guid classId, Guid pupilId)
+        public async Task<bool> RemovePupilToClassTemporaryAsync(Guid classId, Guid pupilId)
         {
             return await _verbs.HttpDelete($"/class/temp/pupil/assign/{classId}/{pupilId}");
         }

@@ -880,7 +880,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
             var triggers = await _reportManager.GetTriggersAsync();
             var motives = await _reportManager.GetMotivesAsync();
             var actions = await _reportManager.GetActionsAsync();
-            var physicalDropdowns = await _reportManager.GetPhyscalDropdownsAsync();
+            var physicalDropdowns = await _reportManager.GetPhysicalDropdownsAsync();
             Locations = locations;
             Triggers = triggers;
             Motives = motives;
@@ -959,7 +959,7 @@ namespace NorleLor.ViewModels.ExtendedWindowViewModels
                            report.DateOfIncident.ToLocalTime().ToShortTimeString()
                 };
 
-                var comments = _reportManager.GetCommentsFromJason(report.Comments);
+                var comments = _reportManager.GetCommentsFromJson(report.Comments);
 
                 incidentReportViewModel.LocationComment = comments.LocationComment;
                 incidentReportViewModel.MotiveComment = comments.MotiveComment;
