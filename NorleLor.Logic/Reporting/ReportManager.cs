@@ -60,8 +60,7 @@ namespace NorleLor.Logic.Reporting
             {
                 if (singleCategory)
                 {
-                    var temp = await repo.FindAsync(c => c.Id == categoryId);
-                    categories = new[] { temp };
+                    categories = new[] { await repo.FindAsync(c => c.Id == categoryId) };
                 }
                 else
                 {
@@ -115,8 +114,7 @@ namespace NorleLor.Logic.Reporting
             {
                 if (singleCategory)
                 {
-                    var temp = await repo.FindAsync(c => c.Id == categoryId);
-                    categories = new[] { temp };
+                    categories = new[] { await repo.FindAsync(c => c.Id == categoryId) };
                 }
                 else
                 {
@@ -318,8 +316,7 @@ namespace NorleLor.Logic.Reporting
             {
                 if (singleCategory)
                 {
-                    var temp = await repo.FindAsync(c => c.Id == categoryId);
-                    categories = new[] { temp };
+                    categories = new[] { await repo.FindAsync(c => c.Id == categoryId) };
                 }
                 else
                 {
@@ -354,8 +351,7 @@ namespace NorleLor.Logic.Reporting
             {
                 if (singleCategory)
                 {
-                    var temp = await repo.FindAsync(c => c.Id == categoryId);
-                    categories = new[] { temp };
+                    categories = new[] { await repo.FindAsync(c => c.Id == categoryId) };
                 }
                 else
                 {
@@ -456,8 +452,7 @@ namespace NorleLor.Logic.Reporting
             {
                 if (singleCategory)
                 {
-                    var temp = await repo.FindAsync(c => c.Id == categoryId);
-                    categories = new[] { temp };
+                    categories = new[] { await repo.FindAsync(c => c.Id == categoryId) };
                 }
                 else
                 {
@@ -526,8 +521,7 @@ namespace NorleLor.Logic.Reporting
             {
                 if (singleCategory)
                 {
-                    var temp = await repo.FindAsync(c => c.Id == categoryId);
-                    categories = new[] { temp };
+                    categories = new[] { await repo.FindAsync(c => c.Id == categoryId) };
                 }
                 else
                 {
@@ -747,8 +741,7 @@ namespace NorleLor.Logic.Reporting
             {
                 if (singleCategory)
                 {
-                    var temp = await repo.FindAsync(c => c.Id == categoryId);
-                    categories = new[] { temp };
+                    categories = new[] { await repo.FindAsync(c => c.Id == categoryId) };
                 }
                 else
                 {
@@ -793,8 +786,7 @@ namespace NorleLor.Logic.Reporting
             {
                 if (singleCategory)
                 {
-                    var temp = await repo.FindAsync(c => c.Id == categoryId);
-                    categories = new[] { temp };
+                    categories = new[] { await repo.FindAsync(c => c.Id == categoryId) };
                 }
                 else
                 {
@@ -861,8 +853,8 @@ namespace NorleLor.Logic.Reporting
                     var total = CalculateAvg(singleCategory, rawPositives.Sum() + rawNegatives.Sum(), ref rollingAvg);
                     data.Add(new Tuple<string, string, double>(string.Empty, i + "h", total));
 
-                    var total2 = CalculateAvg(singleCategory, rawLastPositives.Sum() + rawLastNegatives.Sum(), ref rollingAvg);
-                    data.Add(new Tuple<string, string, double>(string.Empty, string.Empty, total2));
+                    var lastTotal = CalculateAvg(singleCategory, rawLastPositives.Sum() + rawLastNegatives.Sum(), ref rollingAvg);
+                    data.Add(new Tuple<string, string, double>(string.Empty, string.Empty, lastTotal));
                 }
             }
             return data;
@@ -996,8 +988,7 @@ namespace NorleLor.Logic.Reporting
             {
                 if (singleCategory)
                 {
-                    var temp = await repo.FindAsync(c => c.Id == categoryId);
-                    categories = new[] { temp };
+                    categories = new[] { await repo.FindAsync(c => c.Id == categoryId) };
                 }
                 else
                 {
