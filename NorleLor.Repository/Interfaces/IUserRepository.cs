@@ -45,11 +45,11 @@ namespace NorleLor.Repository.Interfaces
         /// <summary>
         /// Sets the access and refresh tokens for the user. Only call this after signing in and the server has returned a new accessToken
         /// </summary>
-        /// <param name="accessToen">The passed in server access token</param>
+        /// <param name="accessToken">The passed in server access token</param>
         /// <param name="refreshToken">The passed in server refresh token</param>
         /// <param name="expiry">The date the token expires</param>
         /// <returns>True, if the update was successful</returns>
-        Task<bool> UpdateUserTokensAsync(string accessToen, string refreshToken, DateTime expiry);
+        Task<bool> UpdateUserTokensAsync(string accessToken, string refreshToken, DateTime expiry);
         
         Task<UserTokens> GetUserTokensAsync();
 
