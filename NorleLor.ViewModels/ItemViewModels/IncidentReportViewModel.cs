@@ -18,7 +18,7 @@ namespace NorleLor.ViewModels.ItemViewModels
         // Manager
         private IncidentReport _report;
         private readonly IGetIncidentDetails _detailsManager;
-        private readonly Action<IncidentReportViewModel> _deleteReportAsync;
+        private readonly Action<IncidentReportViewModel> _deleteReport;
 
 
         // Report
@@ -462,11 +462,11 @@ namespace NorleLor.ViewModels.ItemViewModels
 
 
         // Constructor
-        public IncidentReportViewModel(IncidentReport report, IGetIncidentDetails detailsManager, Action<IncidentReportViewModel> deleteReportAsync)
+        public IncidentReportViewModel(IncidentReport report, IGetIncidentDetails detailsManager, Action<IncidentReportViewModel> deleteReport)
         {
             _report = report;
             _detailsManager = detailsManager;
-            _deleteReportAsync = deleteReportAsync;
+            _deleteReport = deleteReport;
 
             if (_report.Location != Guid.Empty)
             {
@@ -490,7 +490,7 @@ namespace NorleLor.ViewModels.ItemViewModels
 
             DeleteReportCommand = new Command(() =>
             {
-                _deleteReportAsync?.Invoke(this);
+                _deleteReport?.Invoke(this);
             });
         }
 
