@@ -18,7 +18,7 @@ namespace NorleLor.Logic.Logging
 
         public async Task<bool> LogUserLoginFree(string userName)
         {
-            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "registrationdetails.txt");
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ProjectConstants.Constants.FREE_REG_FILE_NAME);
             if(!File.Exists(path)) {
                 return false;
             }
