@@ -225,7 +225,7 @@ namespace NorleLor.Repository
                 File.WriteAllText(
                     Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.Personal),
-                        "registrationdetails.txt"),
+                        ProjectConstants.Constants.FREE_REG_FILE_NAME),
                     emailAddress + ";" + schoolName);
             }
 
